@@ -1,0 +1,715 @@
+// Part of the SQL Server stand-in: turns one T-SQL statement into PostgreSQL text. Variables become
+// literals of their values, [names] and #temp tables become PostgreSQL names, T-SQL-only syntax
+// (TOP, UPDATE ... FROM, DELETE ... FROM, CONVERT, DATEADD units, SELECT ... INTO #t) is rewritten.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+
+namespace SqlHost
+{
+    public sealed class Translator
+    {
+        static readonly HashSet<string> pgReserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "limit", "offset", "do", "only", "window", "analyse", "analyze", "array", "both", "leading", "trailing", "placing",
+            "returning", "symmetric", "asymmetric", "variadic", "verbose", "freeze", "ilike", "notnull", "similar", "overlaps",
+            "concurrently", "lateral", "user", "current_role", "localtime", "fetch", "authorization", "binary", "collation",
+            "tablesample", "current_user", "session_user", "cast", "end", "order", "group", "desc", "asc", "default", "check", "column"
+        };
+        static readonly HashSet<string> hints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "NOLOCK", "READPAST", "ROWLOCK", "UPDLOCK", "HOLDLOCK", "TABLOCK", "TABLOCKX", "PAGLOCK", "READUNCOMMITTED", "READCOMMITTED", "XLOCK", "NOWAIT", "SERIALIZABLE"
+        };
+
+        readonly Session session;
+        readonly Frame frame;
+        List<Token> t;
+
+        public Translator(Session session, Frame frame) { this.session = session; this.frame = frame; }
+
+        public List<Token> Tokens { get { return t; } }
+
+        public string Statement(List<Token> tokens)
+        {
+            t = tokens;
+            Token a = t[0];
+            Token b = t.Count > 1 ? t[1] : null;
+            if (a.Is("UPDATE")) return Update();
+            if (a.Is("DELETE")) return Delete();
+            if (a.Is("INSERT"))
+            {
+                int k = 1;
+                if (b != null && b.Is("INTO")) k = 2;
+                return "INSERT INTO " + Expr(k, t.Count);
+            }
+            if (a.Is("CREATE") && b != null && b.Is("TABLE")) return CreateTable();
+            if (a.Is("ALTER") && b != null && b.Is("TABLE")) return AlterTable();
+            if (a.Is("CREATE") && t.Take(5).Any(x => x.Is("INDEX"))) return CreateIndex();
+            if (a.Is("TRUNCATE")) return "TRUNCATE " + Expr(1, t.Count);
+            return Expr(0, t.Count);
+        }
+
+        // ---------- statement rewrites ----------
+
+        int Top(int from, int to, params string[] words)
+        {
+            int depth = 0;
+            for (int k = from; k < to; k++)
+            {
+                if (t[k].Kind == TokKind.LParen) depth++;
+                else if (t[k].Kind == TokKind.RParen) depth--;
+                else if (depth == 0 && t[k].Is(words)) return k;
+            }
+            return -1;
+        }
+
+        List<(int, int)> SplitTop(int from, int to)
+        {
+            List<(int, int)> parts = new List<(int, int)>();
+            int depth = 0, start = from;
+            for (int k = from; k < to; k++)
+            {
+                if (t[k].Kind == TokKind.LParen) depth++;
+                else if (t[k].Kind == TokKind.RParen) depth--;
+                else if (depth == 0 && t[k].Kind == TokKind.Comma) { parts.Add((start, k)); start = k + 1; }
+            }
+            if (to > start) parts.Add((start, to));
+            return parts;
+        }
+
+        int SkipTop(int k)
+        {
+            if (k < t.Count && t[k].Is("TOP"))
+            {
+                k++;
+                if (t[k].Kind == TokKind.LParen) k = Close(k) + 1; else k++;
+                if (k < t.Count && t[k].Is("PERCENT")) k++;
+            }
+            return k;
+        }
+
+        int Close(int open)
+        {
+            int depth = 0;
+            for (int k = open; k < t.Count; k++)
+            {
+                if (t[k].Kind == TokKind.LParen) depth++;
+                else if (t[k].Kind == TokKind.RParen) { depth--; if (depth == 0) return k; }
+            }
+            throw new SqlHostException("Incorrect syntax: missing ')'.", 102);
+        }
+
+        /// <summary>The name a table reference ends with (dbo.[Cust] gives Cust).</summary>
+        static string LastName(List<Token> toks, int from, int to)
+        {
+            for (int k = to - 1; k >= from; k--)
+                if (toks[k].Name != null) return toks[k].Name;
+            return "";
+        }
+
+        /// <summary>Finds in a FROM clause the table that the UPDATE/DELETE target names, as alias or table.</summary>
+        void FindTarget(string target, int from, int to, out string table, out string reference, out bool found)
+        {
+            table = null; reference = target; found = false;
+            int depth = 0;
+            for (int k = from; k < to; k++)
+            {
+                if (t[k].Kind == TokKind.LParen) { depth++; continue; }
+                if (t[k].Kind == TokKind.RParen) { depth--; continue; }
+                if (depth != 0 || t[k].Name == null || !string.Equals(t[k].Name, target, StringComparison.OrdinalIgnoreCase)) continue;
+                if (k > from && t[k - 1].Kind == TokKind.Dot) { }
+                int p = k - 1;
+                if (p >= from && t[p].Is("AS")) p--;
+                bool prevIsTable = p >= from && t[p].Name != null && !t[p].Is("FROM", "JOIN", "ON", "AND", "OR", "WHERE", "APPLY");
+                if (prevIsTable && (k - 1 >= from) && t[k - 1].Kind != TokKind.Dot)
+                {
+                    table = Ident(t[p]);
+                    if (p - 2 >= from && t[p - 1].Kind == TokKind.Dot && !t[p - 2].Is("dbo")) table = Ident(t[p - 2]) + "." + table;
+                    reference = Ident(t[k]);
+                    found = true;
+                    return;
+                }
+                if (k + 1 < to && t[k + 1].Kind == TokKind.Dot) continue;
+                table = Ident(t[k]);
+                reference = table;
+                int q = k + 1;
+                if (q < to && t[q].Is("AS")) q++;
+                if (q < to && t[q].Name != null && !t[q].Is("INNER", "LEFT", "RIGHT", "FULL", "CROSS", "JOIN", "ON", "WHERE", "OUTER", "WITH", "OPTION"))
+                    reference = Ident(t[q]);
+                found = true;
+                return;
+            }
+        }
+
+        string Update()
+        {
+            int k = SkipTop(1);
+            int setAt = Top(k, t.Count, "SET");
+            string target = LastName(t, k, setAt);
+            string targetSql = Expr(k, setAt);
+            int fromAt = Top(setAt + 1, t.Count, "FROM");
+            int whereAt = Top(fromAt > 0 ? fromAt : setAt + 1, t.Count, "WHERE");
+            int optionAt = Top(setAt + 1, t.Count, "OPTION");
+            int end = optionAt > 0 ? optionAt : t.Count;
+            int setEnd = fromAt > 0 ? fromAt : (whereAt > 0 ? whereAt : end);
+            List<string> cols = new List<string>();
+            List<string> values = new List<string>();
+            foreach ((int s, int e) in SplitTop(setAt + 1, setEnd))
+            {
+                int eq = -1;
+                for (int j = s; j < e; j++) if (t[j].IsOp("=") || t[j].IsOp("+=") || t[j].IsOp("-=")) { eq = j; break; }
+                if (eq < 0) throw new SqlHostException("Incorrect syntax near SET.", 102);
+                string col = Ident(t[eq - 1]);
+                string value = Expr(eq + 1, e);
+                if (t[eq].Text != "=") value = col + " " + t[eq].Text.Substring(0, 1) + " (" + value + ")";
+                cols.Add(col);
+                values.Add(value);
+            }
+            string where = whereAt > 0 ? " WHERE " + Expr(whereAt + 1, end) : "";
+            if (fromAt < 0)
+                return "UPDATE " + targetSql + " SET " + string.Join(", ", cols.Select((c, j) => c + " = " + values[j])) + where;
+            FindTarget(target, fromAt + 1, whereAt > 0 ? whereAt : end, out string table, out string reference, out bool found);
+            string fromSql = Expr(fromAt + 1, whereAt > 0 ? whereAt : end);
+            if (!found)
+                return "UPDATE " + targetSql + " SET " + string.Join(", ", cols.Select((c, j) => c + " = " + values[j])) + " FROM " + fromSql + where;
+            StringBuilder sb = new StringBuilder();
+            sb.Append("UPDATE " + table + " AS __u SET ");
+            sb.Append(string.Join(", ", cols.Select((c, j) => c + " = __s.__c" + j)));
+            sb.Append(" FROM (SELECT " + reference + ".ctid AS __ctid");
+            for (int j = 0; j < values.Count; j++) sb.Append(", (" + values[j] + ") AS __c" + j);
+            sb.Append(" FROM " + fromSql + where + ") AS __s WHERE __u.ctid = __s.__ctid");
+            return sb.ToString();
+        }
+
+        string Delete()
+        {
+            int k = SkipTop(1);
+            if (k < t.Count && t[k].Is("FROM")) k++;
+            int fromAt = Top(k, t.Count, "FROM");
+            int whereAt = Top(k, t.Count, "WHERE");
+            int optionAt = Top(k, t.Count, "OPTION");
+            int end = optionAt > 0 ? optionAt : t.Count;
+            if (fromAt < 0)
+                return "DELETE FROM " + Expr(k, end);
+            string target = LastName(t, k, fromAt);
+            int fromEnd = whereAt > 0 ? whereAt : end;
+            FindTarget(target, fromAt + 1, fromEnd, out string table, out string reference, out bool found);
+            string where = whereAt > 0 ? " WHERE " + Expr(whereAt + 1, end) : "";
+            if (!found)
+                return "DELETE FROM " + Expr(k, fromAt) + " USING " + Expr(fromAt + 1, fromEnd) + where;
+            return "DELETE FROM " + table + " WHERE ctid IN (SELECT " + reference + ".ctid FROM " + Expr(fromAt + 1, fromEnd) + where + ")";
+        }
+
+        string CreateTable()
+        {
+            int k = 2;
+            int open = -1;
+            for (int j = k; j < t.Count; j++) if (t[j].Kind == TokKind.LParen) { open = j; break; }
+            string name = Expr(k, open);
+            bool temp = t[open - 1].Name != null && t[open - 1].Name.StartsWith("#") && !t[open - 1].Name.StartsWith("##");
+            int close = Close(open);
+            List<string> items = new List<string>();
+            foreach ((int s, int e) in SplitTop(open + 1, close))
+                items.Add(ColumnOrConstraint(s, e));
+            return "CREATE " + (temp ? "TEMP " : "") + "TABLE " + name + " (" + string.Join(", ", items.Where(x => x.Length > 0)) + ")";
+        }
+
+        string ColumnOrConstraint(int s, int e)
+        {
+            if (t[s].Is("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX"))
+            {
+                int j = s;
+                if (t[j].Is("CONSTRAINT")) j += 2;
+                if (t[j].Is("INDEX")) return "";
+                return Expr(j, e);
+            }
+            StringBuilder sb = new StringBuilder();
+            sb.Append(Ident(t[s]));
+            session.RememberColumn(t[s].Name);
+            int k = s + 1;
+            if (k < e && t[k].Is("AS"))
+                return "";
+            int typeEnd = k + 1;
+            if (typeEnd < e && t[typeEnd].Kind == TokKind.LParen) typeEnd = Close(typeEnd) + 1;
+            sb.Append(" " + MapType(t, k, typeEnd));
+            k = typeEnd;
+            while (k < e)
+            {
+                Token x = t[k];
+                if (x.Is("IDENTITY"))
+                {
+                    sb.Append(" GENERATED BY DEFAULT AS IDENTITY");
+                    k++;
+                    if (k < e && t[k].Kind == TokKind.LParen) k = Close(k) + 1;
+                    continue;
+                }
+                if (x.Is("CONSTRAINT")) { k += 2; continue; }
+                if (x.Is("CLUSTERED", "NONCLUSTERED", "ROWGUIDCOL", "SPARSE")) { k++; continue; }
+                if (x.Is("COLLATE")) { k += 2; continue; }
+                if (x.Is("NOT") && k + 1 < e && t[k + 1].Is("FOR")) { k += 3; continue; }
+                if (x.Is("DEFAULT"))
+                {
+                    int ds = k + 1, de = ds + 1;
+                    if (t[ds].Kind == TokKind.LParen) de = Close(ds) + 1;
+                    else if (t[ds].IsOp("-")) de = ds + 2;
+                    else if (ds + 1 < e && t[ds + 1].Kind == TokKind.LParen) de = Close(ds + 1) + 1;
+                    sb.Append(" DEFAULT " + DefaultValue(ds, de, t[s + 1]));
+                    k = de;
+                    continue;
+                }
+                sb.Append(" " + Expr(k, k + 1));
+                k++;
+            }
+            return sb.ToString();
+        }
+
+        string DefaultValue(int s, int e, Token type)
+        {
+            string v = Expr(s, e);
+            if (type.Is("bit"))
+            {
+                string bare = v.Replace("(", "").Replace(")", "").Trim();
+                if (bare == "0" || bare == "1") return bare == "1" ? "true" : "false";
+            }
+            return v;
+        }
+
+        string AlterTable()
+        {
+            int k = 2;
+            int j = k;
+            while (j < t.Count && !t[j].Is("ADD", "ALTER", "DROP", "DISABLE", "ENABLE", "WITH", "NOCHECK", "CHECK")) j++;
+            string name = Expr(k, j);
+            if (j >= t.Count) return "ALTER TABLE " + name;
+            if (t[j].Is("ADD"))
+            {
+                List<string> adds = new List<string>();
+                foreach ((int s, int e) in SplitTop(j + 1, t.Count))
+                {
+                    string col = ColumnOrConstraint(s, e);
+                    if (col.Length > 0) adds.Add((t[s].Is("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK") ? "ADD " : "ADD COLUMN IF NOT EXISTS ") + col);
+                }
+                return "ALTER TABLE " + name + " " + string.Join(", ", adds);
+            }
+            if (t[j].Is("ALTER") && j + 1 < t.Count && t[j + 1].Is("COLUMN"))
+            {
+                int typeEnd = j + 4;
+                if (typeEnd < t.Count && t[typeEnd].Kind == TokKind.LParen) typeEnd = Close(typeEnd) + 1;
+                string pgType = MapType(t, j + 3, typeEnd);
+                string col = Ident(t[j + 2]);
+                string sql = "ALTER TABLE " + name + " ALTER COLUMN " + col + " TYPE " + pgType + " USING " + col + "::" + pgType;
+                if (typeEnd + 1 < t.Count && t[typeEnd].Is("NOT") && t[typeEnd + 1].Is("NULL")) sql += ", ALTER COLUMN " + col + " SET NOT NULL";
+                return sql;
+            }
+            if (t[j].Is("DROP"))
+            {
+                int c = j + 1;
+                if (t[c].Is("COLUMN")) c++;
+                if (t[c].Is("CONSTRAINT")) return "ALTER TABLE " + name + " DROP CONSTRAINT IF EXISTS " + Expr(c + 1, t.Count);
+                return "ALTER TABLE " + name + " DROP COLUMN " + Expr(c, t.Count);
+            }
+            return "ALTER TABLE " + name + " " + Expr(j, t.Count);
+        }
+
+        string CreateIndex()
+        {
+            int on = Top(0, t.Count, "ON");
+            int open = on + 1;
+            while (t[open].Kind != TokKind.LParen) open++;
+            int close = Close(open);
+            string table = Expr(on + 1, open);
+            bool unique = t.Take(on).Any(x => x.Is("UNIQUE"));
+            string index = LastName(t, 0, on);
+            List<string> cols = new List<string>();
+            foreach ((int s, int e) in SplitTop(open + 1, close)) cols.Add(Expr(s, e));
+            return "CREATE " + (unique ? "UNIQUE " : "") + "INDEX IF NOT EXISTS " + Ident(new Token(TokKind.Word, table.Replace("\"", "") + "_" + index)) + " ON " + table + " (" + string.Join(", ", cols) + ")";
+        }
+
+        // ---------- types ----------
+
+        /// <summary>The PostgreSQL type for the T-SQL type named by tokens [from, to).</summary>
+        public static string MapType(List<Token> toks, int from, int to)
+        {
+            string name = toks[from].Name.ToLowerInvariant();
+            string args = "";
+            if (from + 1 < to && toks[from + 1].Kind == TokKind.LParen)
+                args = string.Join("", toks.Skip(from + 2).Take(to - from - 3).Select(x => x.Text));
+            return MapType(name, args);
+        }
+
+        public static string MapType(string name, string args)
+        {
+            switch (name)
+            {
+                case "varchar": case "nvarchar": case "char": case "nchar": case "text": case "ntext": case "sysname": case "sql_variant":
+                    return "citext";
+                case "xml": return "text";
+                case "int": case "integer": return "integer";
+                case "bigint": return "bigint";
+                case "smallint": case "tinyint": return "smallint";
+                case "bit": return "boolean";
+                case "decimal": case "numeric": return args.Length > 0 ? "numeric(" + args + ")" : "numeric(18,0)";
+                case "money": return "numeric(19,4)";
+                case "smallmoney": return "numeric(10,4)";
+                case "float": return "double precision";
+                case "real": return "real";
+                case "datetime": case "datetime2": case "smalldatetime": case "datetimeoffset": return "timestamp(3)";
+                case "date": return "date";
+                case "time": return "time";
+                case "uniqueidentifier": return "citext";
+                case "image": case "varbinary": case "binary": case "timestamp": case "rowversion": return "bytea";
+                default: return name;
+            }
+        }
+
+        /// <summary>The .NET type that values of a PostgreSQL type read back as.</summary>
+        public static Type NetType(string pgType)
+        {
+            if (pgType.StartsWith("numeric")) return typeof(decimal);
+            switch (pgType)
+            {
+                case "integer": return typeof(int);
+                case "bigint": return typeof(long);
+                case "smallint": return typeof(short);
+                case "boolean": return typeof(bool);
+                case "double precision": return typeof(double);
+                case "real": return typeof(float);
+                case "timestamp(3)": case "date": return typeof(DateTime);
+                case "bytea": return typeof(byte[]);
+                default: return typeof(string);
+            }
+        }
+
+        // ---------- expressions ----------
+
+        public static string Ident(Token x)
+        {
+            string n = x.Name;
+            if (n == null) return x.Text;
+            if (x.Kind == TokKind.Quoted || n.StartsWith("#") || pgReserved.Contains(n) || n.Any(c => !(char.IsLetterOrDigit(c) || c == '_')))
+                return "\"" + n.ToLowerInvariant().Replace("\"", "\"\"") + "\"";
+            return n.ToLowerInvariant();
+        }
+
+        static readonly HashSet<string> keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "select", "from", "where", "and", "or", "not", "null", "is", "in", "like", "between", "exists", "case", "when", "then",
+            "else", "end", "as", "on", "join", "inner", "left", "right", "outer", "full", "cross", "group", "by", "order", "having",
+            "union", "all", "distinct", "into", "values", "set", "insert", "update", "delete", "top", "asc", "desc", "default",
+            "table", "create", "drop", "alter", "add", "column", "primary", "key", "foreign", "references", "unique", "check",
+            "constraint", "index", "escape", "over", "partition", "with", "if", "true", "false", "cast", "truncate", "any", "some",
+            "except", "intersect", "using", "view", "cascade", "collate", "percent", "ties", "offset", "fetch", "next", "rows", "only", "row", "apply"
+        };
+
+        /// <summary>Translates the tokens [from, to) of the current statement.</summary>
+        public string Expr(int from, int to)
+        {
+            StringBuilder sb = new StringBuilder();
+            // Each SELECT's TOP becomes a LIMIT at the end of that SELECT's scope.
+            List<(int depth, string limit)> tops = new List<(int, string)>();
+            int depth = 0;
+            bool afterSelect = false;
+            for (int k = from; k < to; k++)
+            {
+                Token x = t[k];
+                Token next = k + 1 < to ? t[k + 1] : null;
+                Token prev = k > from ? t[k - 1] : null;
+                if (x.Kind == TokKind.LParen)
+                {
+                    // table hints: WITH (NOLOCK), (NOLOCK)
+                    if (next != null && next.Kind == TokKind.Word && hints.Contains(next.Text))
+                    {
+                        k = Close(k);
+                        continue;
+                    }
+                    depth++;
+                    Append(sb, "(");
+                    continue;
+                }
+                if (x.Kind == TokKind.RParen)
+                {
+                    CloseTops(sb, tops, depth);
+                    depth--;
+                    Append(sb, ")");
+                    continue;
+                }
+                if (x.Is("UNION", "EXCEPT", "INTERSECT"))
+                    CloseTops(sb, tops, depth + 1);
+                if (x.Is("WITH") && next != null && next.Kind == TokKind.LParen && k + 2 < to && t[k + 2].Kind == TokKind.Word && hints.Contains(t[k + 2].Text))
+                {
+                    k = Close(k + 1);
+                    continue;
+                }
+                if (x.Is("SELECT"))
+                {
+                    Append(sb, "SELECT");
+                    int j = k + 1;
+                    if (j < to && t[j].Is("DISTINCT", "ALL")) { Append(sb, t[j].Text.ToUpperInvariant()); j++; }
+                    if (j < to && t[j].Is("TOP"))
+                    {
+                        string limit;
+                        if (t[j + 1].Kind == TokKind.LParen)
+                        {
+                            int c = Close(j + 1);
+                            limit = "(" + Sub(j + 2, c) + ")";
+                            j = c + 1;
+                        }
+                        else
+                        {
+                            limit = Sub(j + 1, j + 2);
+                            j += 2;
+                        }
+                        if (j < to && t[j].Is("PERCENT")) j++;
+                        if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
+                        tops.Add((depth + 1, limit));
+                    }
+                    k = j - 1;
+                    afterSelect = true;
+                    continue;
+                }
+                if (x.Is("INTO") && afterSelect && next != null)
+                {
+                    Append(sb, "INTO");
+                    if (next.Name != null && next.Name.StartsWith("#") && !next.Name.StartsWith("##"))
+                        Append(sb, "TEMP TABLE");
+                    continue;
+                }
+                switch (x.Kind)
+                {
+                    case TokKind.Str:
+                        Append(sb, Lit(x.Text));
+                        continue;
+                    case TokKind.Num:
+                        Append(sb, x.Text);
+                        continue;
+                    case TokKind.Var:
+                        Append(sb, VarSql(x.Text));
+                        continue;
+                    case TokKind.Dot:
+                        sb.Append(".");
+                        continue;
+                    case TokKind.Comma:
+                        sb.Append(",");
+                        continue;
+                    case TokKind.Semi:
+                        continue;
+                    case TokKind.Op:
+                        if (x.Text == "*" && prev != null && prev.Kind == TokKind.Dot) { sb.Append("*"); continue; }
+                        Append(sb, x.Text == "!<" ? ">=" : x.Text == "!>" ? "<=" : x.Text);
+                        continue;
+                }
+                // words and [quoted] names
+                if (x.Name != null && x.Name.Equals("dbo", StringComparison.OrdinalIgnoreCase) && next != null && next.Kind == TokKind.Dot)
+                {
+                    if (k + 2 < to && t[k + 2].Name != null && k + 3 < to && t[k + 3].Kind == TokKind.LParen)
+                    {
+                        string fn = t[k + 2].Name;
+                        if (session.IsClrFunction(fn))
+                        {
+                            int c = Close(k + 3);
+                            Append(sb, session.CallFunctionInline(fn, this, k + 4, c, frame));
+                            k = c;
+                            continue;
+                        }
+                    }
+                    k++;
+                    continue;
+                }
+                if (x.Kind == TokKind.Word && (x.Is("master", "tempdb") && next != null && next.Kind == TokKind.Dot))
+                {
+                    k++;
+                    while (k + 1 < to && (t[k + 1].Kind == TokKind.Dot || t[k + 1].Is("dbo"))) k++;
+                    continue;
+                }
+                if (x.Kind == TokKind.Word && next != null && next.Kind == TokKind.LParen && (prev == null || prev.Kind != TokKind.Dot))
+                {
+                    int c = Close(k + 1);
+                    string call = Function(x, k + 2, c);
+                    if (call != null)
+                    {
+                        Append(sb, call);
+                        k = c;
+                        continue;
+                    }
+                }
+                if (x.Kind == TokKind.Word && x.Is("CURRENT_TIMESTAMP")) { Append(sb, "getdate()"); continue; }
+                if (x.Kind == TokKind.Word && (prev == null || prev.Kind != TokKind.Dot) && (next == null || next.Kind != TokKind.LParen)
+                    && session.TriggerTable(x.Text) != null)
+                {
+                    Append(sb, "\"" + session.TriggerTable(x.Text) + "\"");
+                    continue;
+                }
+                if (x.Kind == TokKind.Word && keywords.Contains(x.Text) && !(prev != null && prev.Kind == TokKind.Dot))
+                {
+                    if (x.Is("AS") && next != null && next.Name != null) session.RememberName(next.Name);
+                    Append(sb, x.Text.ToUpperInvariant());
+                    continue;
+                }
+                if (prev != null && prev.Kind == TokKind.Dot)
+                    sb.Append(Ident(x));
+                else
+                    Append(sb, Ident(x));
+            }
+            CloseTops(sb, tops, 0);
+            return sb.ToString().Trim();
+        }
+
+        void CloseTops(StringBuilder sb, List<(int depth, string limit)> tops, int depth)
+        {
+            for (int j = tops.Count - 1; j >= 0; j--)
+            {
+                if (tops[j].depth < depth) break;
+                sb.Append(" LIMIT " + tops[j].limit);
+                tops.RemoveAt(j);
+            }
+        }
+
+        static void Append(StringBuilder sb, string s)
+        {
+            if (sb.Length > 0 && sb[sb.Length - 1] != '.' && sb[sb.Length - 1] != '(' && s != ")" && s != ",")
+                sb.Append(' ');
+            sb.Append(s);
+        }
+
+        /// <summary>Translates a sub-range as an expression of its own (its own TOP scopes).</summary>
+        public string Sub(int from, int to)
+        {
+            return Expr(from, to);
+        }
+
+        /// <summary>A T-SQL function call that PostgreSQL spells otherwise; null when it is a plain call.</summary>
+        string Function(Token name, int argFrom, int close)
+        {
+            string n = name.Text.ToUpperInvariant();
+            List<(int s, int e)> args = SplitTop(argFrom, close);
+            switch (n)
+            {
+                case "CONVERT":
+                    {
+                        (int ts, int te) = args[0];
+                        string pg = MapType(t, ts, te);
+                        string value = Sub(args[1].s, args[1].e);
+                        if (pg == "citext" && args.Count > 2)
+                            return "tsql_str(" + value + ", " + Sub(args[2].s, args[2].e) + ")";
+                        return CastSql(value, pg);
+                    }
+                case "CAST":
+                    {
+                        int asAt = -1;
+                        int depth = 0;
+                        for (int k = argFrom; k < close; k++)
+                        {
+                            if (t[k].Kind == TokKind.LParen) depth++;
+                            else if (t[k].Kind == TokKind.RParen) depth--;
+                            else if (depth == 0 && t[k].Is("AS")) asAt = k;
+                        }
+                        return CastSql(Sub(argFrom, asAt), MapType(t, asAt + 1, close));
+                    }
+                case "DATEADD":
+                case "DATEDIFF":
+                case "DATEPART":
+                case "DATENAME":
+                    {
+                        List<string> parts = new List<string> { Lit(t[args[0].s].Text.ToLowerInvariant()) };
+                        for (int j = 1; j < args.Count; j++) parts.Add(Sub(args[j].s, args[j].e));
+                        return n.ToLowerInvariant() + "(" + string.Join(", ", parts) + ")";
+                    }
+                case "COUNT":
+                    return "count(" + Sub(argFrom, close) + ")::int";
+                case "COUNT_BIG":
+                    return "count(" + Sub(argFrom, close) + ")";
+                case "ISNULL":
+                case "COALESCE":
+                    {
+                        List<string> parts = new List<string>();
+                        for (int j = 0; j < args.Count; j++)
+                        {
+                            bool number = (args[j].e - args[j].s == 1 && t[args[j].s].Kind == TokKind.Num)
+                                || (args[j].e - args[j].s == 2 && t[args[j].s].IsOp("-") && t[args[j].s + 1].Kind == TokKind.Num);
+                            string v = Sub(args[j].s, args[j].e);
+                            parts.Add(j > 0 && number ? Lit(v.Replace(" ", "")) : v);
+                        }
+                        return n.ToLowerInvariant() + "(" + string.Join(", ", parts) + ")";
+                    }
+                case "OBJECT_ID":
+                    return "object_id(" + Sub(argFrom, close) + ")";
+                case "ROUND":
+                    {
+                        List<string> parts = new List<string> { "(" + Sub(args[0].s, args[0].e) + ")::numeric" };
+                        parts.Add(args.Count > 1 ? Sub(args[1].s, args[1].e) : "0");
+                        return "round(" + string.Join(", ", parts) + ")";
+                    }
+                case "CEILING":
+                    return "ceiling(" + Sub(argFrom, close) + ")";
+                case "NEWID":
+                case "GETDATE":
+                case "GETUTCDATE":
+                case "SUSER_SNAME":
+                case "HOST_NAME":
+                case "APP_NAME":
+                case "DB_NAME":
+                case "SCOPE_IDENTITY":
+                    if (n == "SCOPE_IDENTITY") return "lastval()";
+                    return null;
+            }
+            return null;
+        }
+
+        static string CastSql(string value, string pg)
+        {
+            if (pg == "integer" || pg == "bigint" || pg == "smallint")
+                return "cast(tsql_int(" + value + ") as " + pg + ")";
+            return "cast(" + value + " as " + pg + ")";
+        }
+
+        public static string Lit(string s)
+        {
+            return "'" + s.Replace("'", "''") + "'";
+        }
+
+        string VarSql(string name)
+        {
+            if (name.StartsWith("@@"))
+            {
+                switch (name.ToUpperInvariant())
+                {
+                    case "@@ROWCOUNT": return frame.RowCount.ToString(CultureInfo.InvariantCulture);
+                    case "@@ERROR": return frame.Error.ToString(CultureInfo.InvariantCulture);
+                    case "@@TRANCOUNT": return "0";
+                    case "@@IDENTITY": return "lastval()";
+                    case "@@SERVERNAME": return "'localhost'";
+                    case "@@VERSION": return "version()";
+                    case "@@SPID": return "pg_backend_pid()";
+                    case "@@FETCH_STATUS": return frame.FetchStatus.ToString(CultureInfo.InvariantCulture);
+                }
+            }
+            Variable v = frame.Find(name);
+            if (v == null)
+                throw new SqlHostException("Must declare the scalar variable \"" + name + "\".", 137);
+            return ValueSql(v.Value, v.PgType);
+        }
+
+        /// <summary>A value as a PostgreSQL literal; strings stay untyped so that the context types them.</summary>
+        public static string ValueSql(object value, string pgType)
+        {
+            if (value == null || value == DBNull.Value)
+                return pgType == null || pgType == "citext" ? "NULL" : "NULL::" + pgType;
+            switch (value)
+            {
+                case string s: return pgType != null && pgType != "citext" && pgType != "text" ? Lit(s) + "::" + pgType : Lit(s);
+                case bool b: return b ? "true" : "false";
+                case DateTime d: return Lit(d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)) + "::timestamp";
+                case decimal m: return "(" + m.ToString(CultureInfo.InvariantCulture) + ")::numeric";
+                case double f: return "(" + f.ToString("R", CultureInfo.InvariantCulture) + ")::double precision";
+                case float f: return "(" + f.ToString("R", CultureInfo.InvariantCulture) + ")::real";
+                case int or long or short or byte: return "(" + Convert.ToString(value, CultureInfo.InvariantCulture) + ")" + (value is long ? "::bigint" : "");
+                case byte[] bytes: return "'\\x" + Convert.ToHexString(bytes) + "'::bytea";
+                case Guid g: return Lit(g.ToString().ToUpperInvariant());
+                case char c: return Lit(c.ToString());
+            }
+            return Lit(Convert.ToString(value, CultureInfo.InvariantCulture));
+        }
+    }
+}
