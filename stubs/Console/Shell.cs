@@ -19,12 +19,19 @@ namespace SqlHost.Console
         /// <summary>The messages (PRINT, Pipe.Send) and errors of the last Run.</summary>
         public List<string> Messages { get; } = new List<string>();
 
-        public Shell(string database, bool reset, TextWriter writer)
+        public Shell(string database, bool reset, TextWriter writer) : this(database, reset, writer, true) { }
+
+        /// <summary>Opens a session on the database; deploy is false where the database was copied from one the back end is deployed on.</summary>
+        public Shell(string database, bool reset, TextWriter writer, bool deploy)
         {
             this.writer = writer;
-            Deployer.EnsureDatabase(database, Path.Combine(AppContext.BaseDirectory, "schema.sql"), reset, this);
+            if (deploy)
+                Deployer.EnsureDatabase(database, Path.Combine(AppContext.BaseDirectory, "schema.sql"), reset, this);
             Session = new Session(Deployer.ConnectionString(database), this);
-            Deployer.DeployAssembly(Session, typeof(globals).Assembly);
+            if (deploy)
+                Deployer.DeployAssembly(Session, typeof(globals).Assembly);
+            else
+                Session.Assemblies.Add(typeof(globals).Assembly);
         }
 
         public void Message(string text)

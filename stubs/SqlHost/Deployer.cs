@@ -93,6 +93,17 @@ namespace SqlHost
             }
         }
 
+        /// <summary>A new database copied from one the back end is already deployed on.</summary>
+        public static void CopyDatabase(string from, string to)
+        {
+            using (NpgsqlConnection admin = new NpgsqlConnection(ConnectionString("postgres")))
+            {
+                admin.Open();
+                Admin(admin, "drop database if exists \"" + to + "\" with (force)");
+                Admin(admin, "create database \"" + to + "\" template \"" + from + "\"");
+            }
+        }
+
         public static void DropDatabase(string database)
         {
             using (NpgsqlConnection admin = new NpgsqlConnection(ConnectionString("postgres")))

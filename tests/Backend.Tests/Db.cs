@@ -1,0 +1,66 @@
+// The tests' one fixture: a database of its own for each test, copied from one that the back end is deployed on,
+// and T-SQL run through the console's session path (Shell).
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using SqlHost;
+using SqlHost.Console;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public sealed class Db : IDisposable
+    {
+        static readonly object gate = new object();
+        static bool deployed;
+        const string Base = "backend_test_base";
+        readonly string name;
+        public Shell Shell { get; }
+
+        public Db()
+        {
+            lock (gate)
+            {
+                if (!deployed)
+                {
+                    using (Shell shell = new Shell(Base, true, null)) { }
+                    deployed = true;
+                }
+                name = "backend_test_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+                Deployer.CopyDatabase(Base, name);
+            }
+            Shell = new Shell(name, false, null, false);
+        }
+
+        /// <summary>Runs T-SQL; fails the test on an error. Returns the first result set, if any.</summary>
+        public DataTable Run(string sql)
+        {
+            bool ok = Shell.RunScript(sql);
+            Assert.True(ok, string.Join(Environment.NewLine, Shell.Messages));
+            return Shell.Tables.Count > 0 ? Shell.Tables[0] : null;
+        }
+
+        /// <summary>Runs T-SQL that must fail; returns the error text.</summary>
+        public string Fails(string sql)
+        {
+            Assert.False(Shell.RunScript(sql));
+            return string.Join(Environment.NewLine, Shell.Messages);
+        }
+
+        /// <summary>The first column of the first row of the query.</summary>
+        public object Value(string sql)
+        {
+            DataTable t = Run(sql);
+            Assert.NotNull(t);
+            Assert.True(t.Rows.Count > 0, "no rows from: " + sql);
+            return t.Rows[0][0];
+        }
+
+        public void Dispose()
+        {
+            Shell.Dispose();
+            Deployer.DropDatabase(name);
+        }
+    }
+}
