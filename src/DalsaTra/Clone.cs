@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-namespace DalsaTra
-{
 	public partial class Clone
 	{
 		/// <summary>
@@ -637,7 +635,7 @@ namespace DalsaTra
 					myList.Add(", " + fromDetail + " b");
 				if (where != "")
 					myList.Add(where);
-				dbRoutines.execQuery(DalsaTra.globals.ListToString(myList), objList);
+				dbRoutines.execQuery(globals.ListToString(myList), objList);
 			}
 			catch (Exception e)
 			{
@@ -646,4 +644,3 @@ namespace DalsaTra
 			}
 		}
 	}
-}
