@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using Microsoft.SqlServer.Server;
-using DalsaTra;
 
 public class Issue
 {

@@ -4,11 +4,15 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using Microsoft.SqlServer.Server;
-using dbutils;
 using System.Collections.Generic;
 
 public class MatLink
 {
+    public enum HoldType
+    {
+        JOR = (int)globals.tMatLinkStatus.tMatHasJit,
+        HMP = (int)globals.tMatLinkStatus.tMatAllocate
+    }
 
     #region "Triggers"
 

@@ -101,7 +101,8 @@ public class globals
         tSearchPhone = 3,
         tSearchSerial = 4,
         tSearchNumber = 5,
-        tSearchNotes = 6
+        tSearchNotes = 6,
+        tSearchLong = 7
     }
 
     public enum tPayType
@@ -184,8 +185,9 @@ public class globals
         iRMAModified = 59,
         iStockSplit = 60,  // 60
         iTransCleared = 61,  // 61
-        iReversePOReceive = 62 // 62
-
+        iReversePOReceive = 62, // 62
+        iOrderXferAdd = iOrderMoveIn,
+        iOrderXferRem = iOrderMoveOut
     }
 
     public enum tMatLinkStatus
@@ -204,7 +206,16 @@ public class globals
         tMatRMACredit = 11,
         tMatReplacement = 12,
         tMatAllocate = 13,
-        tMatPInvoice = 14
+        tMatPInvoice = 14,
+        tMatIssued = tMatOnHold,
+        tMatInStock = tMatOnHold,
+        tMatOnStockToCust = tMatDelivered,
+        tMatOnOrderToCust = tMatSold,
+        tMatSetup = tMatLinkedEQ,
+        tMatJit = tMatHasJit,
+        tMatToStock = tMatHasJit,
+        tMatOnOrder = tMatHasOrderedJit,
+        tMatAllocated = tMatAllocate
     }
 
     public enum tChargeType
@@ -212,7 +223,8 @@ public class globals
         tCTDummy = 0,
         tCTLabor = 1,
         tCTMaterial = 2,
-        tCTService = 3
+        tCTService = 3,
+        tCTNone = tCTDummy
     }
 
     public enum tODItemType
@@ -226,7 +238,8 @@ public class globals
         tODPackService = 6,
         tODUnavailable = 7,
         tODPackLabor = 8,
-        tODSubTotal = 9
+        tODSubTotal = 9,
+        tODSubTotalItem = tODSubTotal
     }
 
     public enum tPropType
@@ -249,7 +262,10 @@ public class globals
         tCombined = 7,
         tCredit = 8,
         tRecurring = 9,
-        tQBInvoice = 10
+        tQBInvoice = 10,
+        tiiFixed = tFixed,
+        tiiTillDone = tCombined,
+        tiiPrepaid = tiiTillDone
     }
 
     public enum tInvState
@@ -289,6 +305,125 @@ public class globals
         ntContract = 11,
         ntTransfer = 12,
         ntROOrders = 13
+    }
+
+    public enum tNumMaster
+    {
+        tnService = (int)tNumTypes.ntService,
+        tnInstall = (int)tNumTypes.ntInstall
+    }
+
+    public enum tTransType
+    {
+        ttAddStock = (int)tInvAction.iStockAdd,
+        ttNewMatDetail = (int)tInvAction.iStockAdd,
+        ttRemoveStock = (int)tInvAction.iStockRemove,
+        ttDetailRecalced = (int)tInvAction.iRecreate,
+        ttMatDetailDeleted = (int)tInvAction.iDeleted,
+        ttDeleteFromInventory = (int)tInvAction.iDeleted
+    }
+
+    public enum tInvTransType
+    {
+        tttCustEQ = (int)tInvAction.iCustEQAdd
+    }
+
+    public enum tLinkstatus
+    {
+        tlReserved = (int)tMatLinkStatus.tMatOnHold,
+        tlToDeliver = (int)tMatLinkStatus.tMatOnHold,
+        tlDelivered = (int)tMatLinkStatus.tMatDelivered,
+        tlCompleted = (int)tMatLinkStatus.tMatInvoiced
+    }
+
+    public enum tEqStatus
+    {
+        Killed = (int)tMatLinkStatus.tMatReturned,
+        Illogical = (int)tMatLinkStatus.tMatInvoiced
+    }
+
+    public enum holdOrderTypes
+    {
+        holdOrderMatRecoursed = (int)tMatLinkStatus.tMatAllocate
+    }
+
+    public enum tCustEQStat
+    {
+        tcsDummy = 0,
+        tcsInstalled = 1,
+        tcsSpare = 2,
+        tcsInRMA = 3,
+        tcsRetired = 4,
+        tcsReplacement = 5
+    }
+
+    public enum tCustEQAudit
+    {
+        tcaDummy = 0,
+        tcaAuditOkay = 1,
+        tcaStatusChange = 2,
+        tcaNotAvail = 3
+    }
+
+    public enum tItemType
+    {
+        itTaskItem = (int)tODItemType.tODLabor,
+        itSvcItem = (int)tODItemType.tODService,
+        itMatItem = (int)tODItemType.tODMaterial,
+        itCustEQItem = (int)tODItemType.tODPackage,
+        itSubEQItem = (int)tODItemType.tODPackItem,
+        itMarkupSvcItem = (int)tODItemType.tODPackService,
+        itMarkupLabor = (int)tODItemType.tODPackLabor
+    }
+
+    public enum orderDetailTypes
+    {
+        kitHeader = (int)tODItemType.tODText,
+        Labor = (int)tODItemType.tODLabor,
+        Service = (int)tODItemType.tODService,
+        kitService = (int)tODItemType.tODPackService,
+        kitLabor = (int)tODItemType.tODPackLabor
+    }
+
+    public enum tInvoiceTypes
+    {
+        Combined = (int)tInvType.tCombined
+    }
+
+    public enum tInvoiceState
+    {
+        stReadyToInvoice = (int)tInvState.tInvNot,
+        stReadyToConvert = (int)tInvState.tConvNot
+    }
+
+    public enum frequencyTypes
+    {
+        ftDaily = 0,
+        ftWeekly = 1,
+        ftMonthly = 2,
+        ftYearly = 3
+    }
+
+    public enum Modules
+    {
+        mService = (int)tSubModule.tsService,
+        mInstall = (int)tSubModule.tsInstall,
+        mIssue = (int)tSubModule.tsCustIssue
+    }
+
+    public enum OrderType
+    {
+        otOrder = 1
+    }
+
+    public enum tQBSaleAction
+    {
+        tQBCredit = 2
+    }
+
+    public enum tCanadaTaxCodes
+    {
+        tcctcMixed = 2
     }
 
     #endregion Enums

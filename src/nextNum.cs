@@ -3,8 +3,24 @@ using System;
 using System.Data;
 using System.Collections.Generic;
 
+public enum NextNumTypes
+{
+    Order = (int)globals.tNumTypes.ntService,
+    Install = (int)globals.tNumTypes.ntInstall
+}
+
+public enum iTypes
+{
+    itSalesOrder = (int)globals.tInvType.tiiTillDone
+}
+
 public class nextNum
 {
+    public static class tNextNums
+    {
+        public const int invnum = (int)globals.tNumTypes.ntInvoice;
+    }
+
     [Microsoft.SqlServer.Server.SqlFunction]
     public static Int64 getNextNum(int aType)
     {
