@@ -285,7 +285,7 @@ public class MatLink
                         }
                         // Child records inherit changed parent values after all link processing,
                         // so they see the final state of this row.
-                        dbglobals.UpdateFromParent(dCustEq, dLink, "CustEquip", "");
+                        dbglobals.UpdateFromParent(dCustEq, dLink, "CustEquip", "", false, false, false);
                     }
                 }
                 // Cost reposting on order materials runs once per material after every inserted

@@ -1139,9 +1139,9 @@ public class Order
         string oldStatus = "";
         string newStatus = "";
 
-        if (isService && dbglobals.CustomExists(globals.tSubModule.tsService))
+        if (isService && dbglobals.CustomExists(globals.tSubModule.tsService, false))
 			tableName = "cService";
-		else if (!isService && dbglobals.CustomExists(globals.tSubModule.tsInstall))
+		else if (!isService && dbglobals.CustomExists(globals.tSubModule.tsInstall, false))
 			tableName = "cInstall";
 		else
 			return;

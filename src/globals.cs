@@ -1570,3 +1570,17 @@ public class globals
     #endregion
 
 }
+
+/// <summary>
+/// Lets the globals routines be called as methods of string and List&lt;string&gt;, e.g.
+/// aUID.QuotedStr() or query.ListToString(). Each one hands the work to globals.
+/// </summary>
+public static class globalsExtensions
+{
+    public static string QuotedStr(this string aString) { return globals.QuotedStr(aString); }
+    public static bool IsEmpty(this string aString) { return globals.IsEmpty(aString); }
+    public static string GetString(this string aString) { return globals.GetString(aString); }
+    public static int GetInt(this string aString) { return globals.GetInt(aString); }
+    public static bool GetBoolean(this string aString) { return globals.GetBoolean(aString); }
+    public static string ListToString(this List<string> aList) { return globals.ListToString(aList); }
+}
