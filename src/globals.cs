@@ -73,7 +73,9 @@ public class globals
         tsPayroll = 54,
         tsCustEquip = 55,
         tsVendItems = 56,
-        tsCustom = 57
+        tsCustom = 57,
+        tsProposal = tsProposals,
+        tsRepairEstimate = tsRecurOrder
     }
 
     public enum tSearchMasters
@@ -424,6 +426,42 @@ public class globals
     public enum tCanadaTaxCodes
     {
         tcctcMixed = 2
+    }
+
+    // Item type codes of detail rows (itemTypeCode), the same numbers as tODItemType.
+    public enum DetailTypeCodes
+    {
+        tTaskDetail = (int)tODItemType.tODLabor,
+        tServiceDetail = (int)tODItemType.tODService,
+        tMaterialDetail = (int)tODItemType.tODMaterial,
+        tMatPackage = (int)tODItemType.tODPackage,
+        tKitMat = (int)tODItemType.tODPackItem,
+        tServiceAddOnDetail = (int)tODItemType.tODPackService,
+        tTaskAddOnDetail = (int)tODItemType.tODPackLabor
+    }
+
+    // Number types passed to nextNum.getNextNum.
+    public enum NextType
+    {
+        tInvoice = (int)tNumTypes.ntInvoice
+    }
+
+    // Invoice type codes (INVOICETYPECODE), the same numbers as tInvType.
+    public enum InvoiceTypes
+    {
+        tFixedFeeInv = (int)tInvType.tFixed,
+        tNonBillableInv = (int)tInvType.tNonBillable,
+        tRecurringInv = (int)tInvType.tRecurring
+    }
+
+    // The number type Clone.CloneDataSets draws a clone's number from; 0 keeps the source number.
+    public enum OrderTypes
+    {
+        tORecurring = (int)tNumTypes.ntsDummy,
+        tOService = (int)tNumTypes.ntService,
+        tOInstall = (int)tNumTypes.ntInstall,
+        tOProposal = (int)tNumTypes.ntProposal,
+        tORepair = (int)tNumTypes.ntROOrders
     }
 
     #endregion Enums
