@@ -151,7 +151,7 @@ namespace SqlHost
         internal static void CreateTrigger(Session s, string name, string table, List<string> events, string cls, string method)
         {
             string pgTable = table.ToLowerInvariant().Replace("dbo.", "").Replace("[", "").Replace("]", "");
-            if (s.QueryPg("select to_regclass(" + Translator.Lit("public.\"" + pgTable + "\"") + ")").Rows[0][0] is DBNull)
+            if (s.QueryPg("select to_regclass(" + Translator.Lit("public.\"" + pgTable + "\"") + ")::text").Rows[0][0] is DBNull)
             {
                 s.Output?.Message("Trigger " + name + " not deployed: table " + table + " is not in the schema.");
                 return;
