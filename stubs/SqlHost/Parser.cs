@@ -173,7 +173,13 @@ namespace SqlHost
                     }
                     else if (x.Is("ELSE")) boundary = caseDepth == 0;
                     else if (caseDepth > 0) { }
-                    else if (kind == "CREATE" || kind == "ALTER" || kind == "MERGE" || kind == "GRANT") { }
+                    else if (kind == "MERGE" || kind == "GRANT") { }
+                    else if (kind == "CREATE" || kind == "ALTER")
+                    {
+                        // FOR INSERT, UPDATE / ON DELETE SET NULL / AS SELECT / DISABLE TRIGGER stay in the statement
+                        boundary = starts.Contains(x.Text) && !x.Is("WITH", "DISABLE", "ENABLE")
+                            && !prev.Is("ON", "FOR", "AFTER", "OF", "INSTEAD", "AS", "DELETE", "UPDATE", "INSERT") && prev.Kind != TokKind.Comma;
+                    }
                     else if (x.Is("SELECT"))
                     {
                         if (prev.Is("UNION", "ALL", "EXCEPT", "INTERSECT", "FOR")) boundary = false;

@@ -436,7 +436,7 @@ namespace SqlHost
                     continue;
                 }
                 if (x.Is("UNION", "EXCEPT", "INTERSECT"))
-                    CloseTops(sb, tops, depth + 1);
+                    CloseTops(sb, tops, depth);
                 if (x.Is("WITH") && next != null && next.Kind == TokKind.LParen && k + 2 < to && t[k + 2].Kind == TokKind.Word && hints.Contains(t[k + 2].Text))
                 {
                     k = Close(k + 1);
@@ -463,7 +463,7 @@ namespace SqlHost
                         }
                         if (j < to && t[j].Is("PERCENT")) j++;
                         if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
-                        tops.Add((depth + 1, limit));
+                        tops.Add((depth, limit));
                     }
                     k = j - 1;
                     afterSelect = true;
