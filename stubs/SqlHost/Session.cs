@@ -234,9 +234,18 @@ namespace SqlHost
 
         bool Condition(List<Token> cond, Frame frame)
         {
-            string sql = new Translator(this, frame).Statement(Prefix("SELECT CASE WHEN", cond, "THEN 1 ELSE 0 END"));
+            string sql = Translate(frame, Prefix("SELECT CASE WHEN", cond, "THEN 1 ELSE 0 END"));
             object v = Scalar(sql);
             return Convert.ToInt32(v) == 1;
+        }
+
+        /// <summary>Translates a statement; CLR functions it calls per row get their values computed first.</summary>
+        string Translate(Frame frame, List<Token> tk)
+        {
+            Translator tr = new Translator(this, frame);
+            string sql = tr.Statement(tk);
+            RunClrCalls(tr.Calls, frame);
+            return sql;
         }
 
         static List<Token> Prefix(string before, List<Token> tokens, string after)
@@ -276,7 +285,7 @@ namespace SqlHost
             if (a.Is("EXEC", "EXECUTE")) { ExecProc(tk, frame); return; }
             if (ExecCatalog(tk, frame)) return;
             if (a.Is("SELECT") && SelectAssign(tk, frame)) return;
-            Query(new Translator(this, frame).Statement(tk), frame);
+            Query(Translate(frame, tk), frame);
         }
 
         void Declare(List<Token> tk, Frame frame)
@@ -294,7 +303,7 @@ namespace SqlHost
                     List<Token> create = Lexer.Tokenize("CREATE TABLE #" + name.Substring(1));
                     create.AddRange(tk.GetRange(k + 1, close - k));
                     Query("DROP TABLE IF EXISTS \"#" + name.Substring(1).ToLowerInvariant() + "\"", frame);
-                    Query(new Translator(this, frame).Statement(create), frame);
+                    Query(Translate(frame, create), frame);
                     frame.Vars[name] = new Variable { PgType = "table", Value = "#" + name.Substring(1) };
                     k = close + 1;
                     if (k < tk.Count && tk[k].Kind == TokKind.Comma) k++;
@@ -369,7 +378,7 @@ namespace SqlHost
                 }
                 rewritten.Add(x);
             }
-            DataTable table = Table(new Translator(this, frame).Statement(rewritten), frame);
+            DataTable table = Table(Translate(frame, rewritten), frame);
             frame.RowCount = table.Rows.Count;
             if (table.Rows.Count == 0) return true;
             DataRow last = table.Rows[table.Rows.Count - 1];
@@ -428,7 +437,7 @@ namespace SqlHost
             }
             List<Token> sel = Lexer.Tokenize("SELECT");
             sel.AddRange(tk.GetRange(from, to - from));
-            object value = Scalar(new Translator(this, frame).Statement(sel));
+            object value = Scalar(Translate(frame, sel));
             return value is DBNull ? null : value;
         }
 

@@ -9,6 +9,13 @@ using System.Text;
 
 namespace SqlHost
 {
+    public sealed class ClrCall
+    {
+        public int Id;
+        public string Function;
+        public string ArgsSql;
+    }
+
     public sealed class Translator
     {
         static readonly HashSet<string> pgReserved = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -509,7 +516,7 @@ namespace SqlHost
                         if (session.IsClrFunction(fn))
                         {
                             int c = Close(k + 3);
-                            Append(sb, session.CallFunctionInline(fn, this, k + 4, c, frame));
+                            Append(sb, ClrCall(fn, k, k + 4, c));
                             k = c;
                             continue;
                         }
@@ -556,6 +563,65 @@ namespace SqlHost
             return sb.ToString().Trim();
         }
 
+        /// <summary>CLR function calls that run once per row of their statement (see Session.RunClrCalls).</summary>
+        public List<ClrCall> Calls { get; } = new List<ClrCall>();
+
+        /// <summary>
+        /// dbo.F(args): with constant arguments outside a FROM, the C# function runs now and its value is
+        /// inlined; otherwise it runs once per row of the statement's rows, before the statement, and each
+        /// row takes its value through tsql_clr.
+        /// </summary>
+        string ClrCall(string fn, int at, int argFrom, int close)
+        {
+            List<(int s, int e)> args = SplitTop(argFrom, close);
+            bool constant = true;
+            for (int k = argFrom; k < close; k++)
+            {
+                Token x = t[k];
+                bool function = k + 1 < close && t[k + 1].Kind == TokKind.LParen;
+                bool xmlMethod = k > argFrom && t[k - 1].Kind == TokKind.Dot && t[k - 2].Kind == TokKind.Var;
+                if ((x.Kind == TokKind.Word || x.Kind == TokKind.Quoted) && !function && !xmlMethod && !x.Is("NULL", "AS", "TRUE", "FALSE")
+                    && !(k > argFrom && t[k - 1].Is("AS")))
+                    constant = false;
+            }
+            // the scope: the SELECT (or UPDATE) that holds the call, and its FROM
+            int depth = 0, scope = -1;
+            for (int k = at - 1; k >= 0; k--)
+            {
+                if (t[k].Kind == TokKind.RParen) depth++;
+                else if (t[k].Kind == TokKind.LParen) { if (depth == 0) break; depth--; }
+                else if (depth == 0 && t[k].Is("SELECT", "UPDATE")) { scope = k; break; }
+            }
+            int end = t.Count;
+            depth = 0;
+            for (int k = at; k < t.Count; k++)
+            {
+                if (t[k].Kind == TokKind.LParen) depth++;
+                else if (t[k].Kind == TokKind.RParen) { if (depth == 0) { end = k; break; } depth--; }
+                else if (depth == 0 && t[k].Is("ORDER", "UNION", "GROUP", "HAVING", "OPTION")) { end = k; break; }
+            }
+            int from = scope >= 0 ? Top(scope + 1, end, "FROM") : -1;
+            if (constant && from < 0)
+                return session.CallFunctionInline(fn, this, argFrom, close, frame);
+            if (scope < 0)
+                throw new SqlHostException("dbo." + fn + " is not supported in this position by the stand-in.", 50000);
+            string rows;
+            if (t[scope].Is("UPDATE"))
+            {
+                int setAt = Top(scope + 1, end, "SET");
+                int whereAt = Top(setAt + 1, end, "WHERE");
+                rows = from > 0 ? Expr(from + 1, end) : Expr(SkipTop(scope + 1), setAt) + (whereAt > 0 ? " WHERE " + Expr(whereAt + 1, end) : "");
+            }
+            else
+                rows = from > 0 ? Expr(from + 1, end) : "";
+            ClrCall call = new ClrCall { Id = session.NextCallId(), Function = fn };
+            List<string> argSql = args.Select(a => "(" + Sub(a.s, a.e) + ")::text").ToList();
+            string array = argSql.Count > 0 ? "ARRAY[" + string.Join(", ", argSql) + "]" : "ARRAY[]::text[]";
+            call.ArgsSql = "SELECT " + array + (rows.Length > 0 ? " FROM " + rows : "");
+            Calls.Add(call);
+            return "tsql_clr(" + call.Id + ", " + array + ")::" + session.ClrReturnType(fn);
+        }
+
         void CloseTops(StringBuilder sb, List<(int depth, string limit)> tops, int depth)
         {
             for (int j = tops.Count - 1; j >= 0; j--)
@@ -591,8 +657,8 @@ namespace SqlHost
                         (int ts, int te) = args[0];
                         string pg = MapType(t, ts, te);
                         string value = Sub(args[1].s, args[1].e);
-                        if (pg == "citext" && args.Count > 2)
-                            return "tsql_str(" + value + ", " + Sub(args[2].s, args[2].e) + ")";
+                        if (pg == "citext")
+                            return "tsql_str(" + value + ", " + (args.Count > 2 ? Sub(args[2].s, args[2].e) : "0") + ")";
                         return CastSql(value, pg);
                     }
                 case "CAST":
@@ -659,6 +725,8 @@ namespace SqlHost
 
         static string CastSql(string value, string pg)
         {
+            if (pg == "citext")
+                return "tsql_str(" + value + ", 0)";
             if (pg == "integer" || pg == "bigint" || pg == "smallint")
                 return "cast(tsql_int(" + value + ") as " + pg + ")";
             return "cast(" + value + " as " + pg + ")";

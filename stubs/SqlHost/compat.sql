@@ -87,10 +87,13 @@ create function tsql_str(timestamp, integer) returns citext language sql immutab
     when 108 then to_char($1, 'HH24:MI:SS') when 110 then to_char($1, 'MM-DD-YYYY') when 111 then to_char($1, 'YYYY/MM/DD')
     when 112 then to_char($1, 'YYYYMMDD') when 120 then to_char($1, 'YYYY-MM-DD HH24:MI:SS') when 121 then to_char($1, 'YYYY-MM-DD HH24:MI:SS.MS')
     when 126 then to_char($1, 'YYYY-MM-DD"T"HH24:MI:SS.MS') when 114 then to_char($1, 'HH24:MI:SS:MS')
-    else to_char($1, 'Mon DD YYYY FMHH12:MIAM') end)::citext $$;
+    else to_char($1, 'Mon') || ' ' || lpad(extract(day from $1)::int::text, 2) || ' ' || to_char($1, 'YYYY') || ' '
+      || lpad(to_char($1, 'FMHH12'), 2) || ':' || to_char($1, 'MI') || to_char($1, 'AM') end)::citext $$;
 create function tsql_str(date, integer) returns citext language sql immutable as 'select tsql_str($1::timestamp, $2)';
 create function tsql_str(numeric, integer) returns citext language sql immutable as 'select $1::text::citext';
 create function tsql_str(text, integer) returns citext language sql immutable as 'select $1::citext';
+create function tsql_str(double precision, integer) returns citext language sql immutable as 'select $1::text::citext';
+create function tsql_str(boolean, integer) returns citext language sql immutable as 'select (case when $1 then ''1'' else ''0'' end)::citext';
 create function tsql_int(numeric) returns bigint language sql immutable as 'select trunc($1)::bigint';
 create function tsql_int(double precision) returns bigint language sql immutable as 'select trunc($1)::bigint';
 create function tsql_int(text) returns bigint language sql immutable as 'select trunc(trim($1)::numeric)::bigint';
@@ -148,4 +151,12 @@ begin
   else execute format('create temp table %I as select * from %I.%I where false', del, TG_TABLE_SCHEMA, TG_TABLE_NAME); end if;
   raise notice 'CLRTRIGGER|%|%|%|%', TG_ARGV[0], TG_OP, ins, del;
   return null;
+end $$;
+create function tsql_clr(integer, text[]) returns text language plpgsql volatile as $$
+declare r record;
+begin
+  select seq, value into r from pg_temp.__clr_results where callid = $1 and args is not distinct from $2 order by seq limit 1;
+  if not found then raise exception 'no value of CLR call % for these arguments', $1; end if;
+  delete from pg_temp.__clr_results where seq = r.seq;
+  return r.value;
 end $$;
