@@ -284,6 +284,7 @@ namespace SqlHost
             if (a.Is("RAISERROR", "THROW")) { RaiseError(tk, frame); return; }
             if (a.Is("EXEC", "EXECUTE")) { ExecProc(tk, frame); return; }
             if (ExecCatalog(tk, frame)) return;
+            if (ServiceBroker(tk, frame)) return;
             if (a.Is("SELECT") && SelectAssign(tk, frame)) return;
             Query(Translate(frame, tk), frame);
         }
@@ -553,7 +554,7 @@ namespace SqlHost
                 if (value is string s) return s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase);
                 return Convert.ToBoolean(value, CultureInfo.InvariantCulture);
             }
-            if (type == typeof(byte[])) return value;
+            if (type == typeof(byte[])) return value is string text ? System.Text.Encoding.UTF8.GetBytes(text) : value;
             if (value is bool bb) value = bb ? 1 : 0;
             if (type == typeof(int) || type == typeof(long) || type == typeof(short))
             {

@@ -449,6 +449,12 @@ namespace SqlHost
                     k = Close(k + 1);
                     continue;
                 }
+                if (x.Is("SELECT") && ForXml(k, to) is string xml)
+                {
+                    Append(sb, xml);
+                    k = forXmlEnd - 1;
+                    continue;
+                }
                 if (x.Is("SELECT"))
                 {
                     Append(sb, "SELECT");
@@ -492,6 +498,17 @@ namespace SqlHost
                         Append(sb, x.Text);
                         continue;
                     case TokKind.Var:
+                        if (k + 3 < to && t[k + 1].Kind == TokKind.Dot && t[k + 2].Is("value") && t[k + 3].Kind == TokKind.LParen)
+                        {
+                            // @xml.value('(/event/x)[1]', 'type')
+                            int c = Close(k + 3);
+                            List<(int s, int e)> xa = SplitTop(k + 4, c);
+                            string path = Sub(xa[0].s, xa[0].e);
+                            string type = Lexer.Tokenize(t[xa[1].s].Text) is List<Token> tt ? MapType(tt, 0, tt.Count) : "citext";
+                            Append(sb, CastSql("tsql_xml_value(" + VarSql(x.Text) + ", " + path + ")", type));
+                            k = c;
+                            continue;
+                        }
                         Append(sb, VarSql(x.Text));
                         continue;
                     case TokKind.Dot:
@@ -561,6 +578,43 @@ namespace SqlHost
             }
             CloseTops(sb, tops, 0);
             return sb.ToString().Trim();
+        }
+
+        int forXmlEnd;
+
+        /// <summary>
+        /// SELECT items [FROM ...] FOR XML PATH('name') [, TYPE]: one element per row holding an element per
+        /// item (NULL items left out), all rows' elements joined; PATH('') joins the items' text.
+        /// </summary>
+        string ForXml(int select, int to)
+        {
+            int end = to;
+            int depth = 0;
+            for (int k = select + 1; k < to; k++)
+            {
+                if (t[k].Kind == TokKind.LParen) depth++;
+                else if (t[k].Kind == TokKind.RParen) { if (depth == 0) { end = k; break; } depth--; }
+            }
+            int forAt = Top(select + 1, end, "FOR");
+            if (forAt < 0 || !(t[forAt + 1].Is("XML") && t[forAt + 2].Is("PATH"))) return null;
+            string element = t[forAt + 3].Kind == TokKind.LParen ? t[forAt + 4].Text : "row";
+            forXmlEnd = end;
+            int from = Top(select + 1, forAt, "FROM");
+            int itemsEnd = from > 0 ? from : forAt;
+            List<string> items = new List<string>();
+            foreach ((int s, int e) in SplitTop(select + 1, itemsEnd))
+            {
+                int asAt = -1;
+                for (int k = e - 2; k >= s; k--) if (t[k].Is("AS")) { asAt = k; break; }
+                if (asAt > 0)
+                    items.Add("(" + Expr(s, asAt) + ")::text AS \"" + t[asAt + 1].Name + "\"");
+                else
+                    items.Add("(" + Expr(s, e) + ")::text");
+            }
+            string rest = from > 0 ? " FROM " + Expr(from + 1, forAt) : "";
+            if (element.Length == 0)
+                return "SELECT coalesce(string_agg(" + string.Join(" || ", items.Select(i => "coalesce(" + i + ", '')")) + ", ''), '')" + rest;
+            return "SELECT string_agg(xmlelement(name \"" + element + "\", xmlforest(" + string.Join(", ", items) + "))::text, '')" + rest;
         }
 
         /// <summary>CLR function calls that run once per row of their statement (see Session.RunClrCalls).</summary>
@@ -725,6 +779,8 @@ namespace SqlHost
 
         static string CastSql(string value, string pg)
         {
+            if (pg == "text")
+                return "tsql_xml(" + value + ")";
             if (pg == "citext")
                 return "tsql_str(" + value + ", 0)";
             if (pg == "integer" || pg == "bigint" || pg == "smallint")

@@ -111,7 +111,8 @@ create table sys.service_queues (object_id integer primary key default nextval('
   activation_procedure citext, is_activation_enabled boolean default true);
 create table sys.services (service_id integer primary key default nextval('sys.clr_seq') + 1000000000, name citext not null unique, queue_name citext);
 create table sys.column_names (name citext primary key, cased text not null);
-create table sys.messages_queue (id serial primary key, queue_name citext, conversation_handle citext, message_type_name citext, message_body text);
+create table sys.messages_queue (id serial primary key, queue_name citext, conversation_handle citext, message_type_name citext, message_body bytea);
+create table sys.conversations (conversation_handle citext primary key, from_service citext, to_service citext);
 create view sys.procedures as select object_id, name from sys.clr_objects where type in ('P', 'PC');
 create view sys.objects as
   select c.oid::int as object_id, c.relname::citext as name, 'U'::citext as type from pg_class c join pg_namespace n on n.oid = c.relnamespace
@@ -160,3 +161,8 @@ begin
   delete from pg_temp.__clr_results where seq = r.seq;
   return r.value;
 end $$;
+create function tsql_xml(bytea) returns text language sql immutable as 'select convert_from($1, ''UTF8'')';
+create function tsql_xml(text) returns text language sql immutable as 'select $1';
+create function tsql_xml_value(text, text) returns text language sql immutable as $$
+  select replace(replace(replace(replace(replace((xpath($2 || '/text()', $1::xml))[1]::text,
+    '&lt;', '<'), '&gt;', '>'), '&quot;', '"'), '&apos;', ''''), '&amp;', '&') $$;
