@@ -31,6 +31,7 @@ create function charindex(text, text, integer) returns integer language sql immu
   'select case when strpos(lower(substr($2, greatest($3, 1))), lower($1)) = 0 then 0 else strpos(lower(substr($2, greatest($3, 1))), lower($1)) + greatest($3, 1) - 1 end';
 create function patindex(text, text) returns integer language sql immutable as
   'select coalesce((select position(m[1] in $2) from regexp_match($2, replace(replace(trim(both ''%'' from $1), ''_'', ''.''), ''%'', ''.*'')) m), 0)';
+create function quotename(text) returns text language sql immutable as $$ select '[' || replace($1, ']', ']]') || ']' $$;
 create function space(integer) returns text language sql immutable as 'select repeat('' '', $1)';
 create function replicate(text, integer) returns text language sql immutable as 'select repeat($1, $2)';
 create function stuff(text, integer, integer, text) returns text language sql immutable as 'select overlay($1 placing $4 from $2 for $3)';
