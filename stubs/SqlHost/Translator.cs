@@ -571,7 +571,8 @@ namespace SqlHost
                     Append(sb, x.Text.ToUpperInvariant());
                     continue;
                 }
-                if (prev != null && prev.Kind == TokKind.Dot)
+                bool afterDbo = k - 2 >= from && t[k - 2].Name != null && t[k - 2].Name.Equals("dbo", StringComparison.OrdinalIgnoreCase);
+                if (prev != null && prev.Kind == TokKind.Dot && !afterDbo)
                     sb.Append(Ident(x));
                 else
                     Append(sb, Ident(x));
@@ -611,10 +612,12 @@ namespace SqlHost
                 else
                     items.Add("(" + Expr(s, e) + ")::text");
             }
-            string rest = from > 0 ? " FROM " + Expr(from + 1, forAt) : "";
+            int orderAt = Top(select + 1, forAt, "ORDER");
+            string order = orderAt > 0 ? " " + Expr(orderAt, forAt) : "";
+            string rest = from > 0 ? " FROM " + Expr(from + 1, orderAt > 0 ? orderAt : forAt) : "";
             if (element.Length == 0)
-                return "SELECT coalesce(string_agg(" + string.Join(" || ", items.Select(i => "coalesce(" + i + ", '')")) + ", ''), '')" + rest;
-            return "SELECT string_agg(xmlelement(name \"" + element + "\", xmlforest(" + string.Join(", ", items) + "))::text, '')" + rest;
+                return "SELECT coalesce(string_agg(" + string.Join(" || ", items.Select(i => "coalesce(" + i + ", '')")) + ", ''" + order + "), '')" + rest;
+            return "SELECT string_agg(xmlelement(name \"" + element + "\", xmlforest(" + string.Join(", ", items) + "))::text, ''" + order + ")" + rest;
         }
 
         /// <summary>CLR function calls that run once per row of their statement (see Session.RunClrCalls).</summary>
