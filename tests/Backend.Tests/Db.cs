@@ -14,7 +14,9 @@ namespace Backend.Tests
     {
         static readonly object gate = new object();
         static bool deployed;
-        const string Base = "backend_test_base";
+        // one base database per checkout, so that test runs in two checkouts don't share it
+        static readonly string Base = "backend_test_base_" + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(
+            System.Text.Encoding.UTF8.GetBytes(AppContext.BaseDirectory))).Substring(0, 8).ToLowerInvariant();
         readonly string name;
         public Shell Shell { get; }
 
