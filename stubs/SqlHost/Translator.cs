@@ -159,8 +159,11 @@ namespace SqlHost
             int fromAt = Top(setAt + 1, t.Count, "FROM");
             int whereAt = Top(fromAt > 0 ? fromAt : setAt + 1, t.Count, "WHERE");
             int optionAt = Top(setAt + 1, t.Count, "OPTION");
+            int outputAt = Top(setAt + 1, t.Count, "OUTPUT");
             int end = optionAt > 0 ? optionAt : t.Count;
-            int setEnd = fromAt > 0 ? fromAt : (whereAt > 0 ? whereAt : end);
+            int setEnd = fromAt > 0 ? fromAt : (whereAt > 0 ? whereAt : (outputAt > 0 ? outputAt : end));
+            if (outputAt > 0 && fromAt < 0)
+                setEnd = outputAt;
             List<string> cols = new List<string>();
             List<string> values = new List<string>();
             foreach ((int s, int e) in SplitTop(setAt + 1, setEnd))
@@ -175,6 +178,25 @@ namespace SqlHost
                 values.Add(value);
             }
             string where = whereAt > 0 ? " WHERE " + Expr(whereAt + 1, end) : "";
+            if (outputAt > 0 && fromAt < 0)
+            {
+                // OUTPUT deleted.x, inserted.y INTO @t: the old row comes from a copy joined by ctid
+                int intoAt = Top(outputAt + 1, t.Count, "INTO");
+                int outEnd = whereAt > 0 ? whereAt : end;
+                List<string> outs = new List<string>();
+                List<string> olds = new List<string>();
+                foreach ((int s, int e) in SplitTop(outputAt + 1, intoAt > 0 ? intoAt : outEnd))
+                {
+                    string col = Ident(t[e - 1]);
+                    if (t[s].Is("deleted")) { olds.Add(col + " AS __o" + olds.Count); outs.Add("__d.__o" + (olds.Count - 1)); }
+                    else outs.Add("__t." + col);
+                }
+                string update = "UPDATE " + targetSql + " AS __t SET " + string.Join(", ", cols.Select((c, j) => c + " = " + values[j]))
+                    + " FROM (SELECT " + string.Join(", ", new[] { "ctid AS __ctid" }.Concat(olds)) + " FROM " + targetSql
+                    + (whereAt > 0 ? " WHERE " + Expr(whereAt + 1, end) : "") + ") AS __d WHERE __t.ctid = __d.__ctid RETURNING " + string.Join(", ", outs);
+                if (intoAt < 0) return update;
+                return "WITH __o AS (" + update + ") INSERT INTO " + Expr(intoAt + 1, outEnd) + " SELECT * FROM __o";
+            }
             if (fromAt < 0)
                 return "UPDATE " + targetSql + " SET " + string.Join(", ", cols.Select((c, j) => c + " = " + values[j])) + where;
             FindTarget(target, fromAt + 1, whereAt > 0 ? whereAt : end, out string table, out string reference, out bool found);
@@ -183,7 +205,7 @@ namespace SqlHost
                 return "UPDATE " + targetSql + " SET " + string.Join(", ", cols.Select((c, j) => c + " = " + values[j])) + " FROM " + fromSql + where;
             StringBuilder sb = new StringBuilder();
             sb.Append("UPDATE " + table + " AS __u SET ");
-            sb.Append(string.Join(", ", cols.Select((c, j) => c + " = __s.__c" + j)));
+            sb.Append(string.Join(", ", cols.Select((c, j) => c + " = __s.__c" + j + session.ColumnCast(table, c))));
             sb.Append(" FROM (SELECT " + reference + ".ctid AS __ctid");
             for (int j = 0; j < values.Count; j++) sb.Append(", (" + values[j] + ") AS __c" + j);
             sb.Append(" FROM " + fromSql + where + ") AS __s WHERE __u.ctid = __s.__ctid");
@@ -815,6 +837,8 @@ namespace SqlHost
             Variable v = frame.Find(name);
             if (v == null)
                 throw new SqlHostException("Must declare the scalar variable \"" + name + "\".", 137);
+            if (v.PgType == "table")
+                return "\"" + ((string)v.Value).ToLowerInvariant() + "\"";
             return ValueSql(v.Value, v.PgType);
         }
 
