@@ -62,6 +62,12 @@ namespace SqlHost
         public IOutput Output { get; set; }
         public List<System.Reflection.Assembly> Assemblies { get; } = new List<System.Reflection.Assembly>();
 
+        static Session()
+        {
+            // SQL Server's .NET Framework has the Windows code pages (1252 ...) built in.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        }
+
         public Session(string connectionString, IOutput output)
         {
             Output = output;

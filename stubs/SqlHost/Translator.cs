@@ -668,12 +668,12 @@ namespace SqlHost
             for (int k = at - 1; k >= 0; k--)
             {
                 if (t[k].Kind == TokKind.RParen) depth++;
-                else if (t[k].Kind == TokKind.LParen) { if (depth == 0) break; depth--; }
+                else if (t[k].Kind == TokKind.LParen) { if (depth > 0) depth--; else if (k > 0 && t[k - 1].Is("VALUES")) break; }
                 else if (depth == 0 && t[k].Is("SELECT", "UPDATE")) { scope = k; break; }
             }
             int end = t.Count;
             depth = 0;
-            for (int k = at; k < t.Count; k++)
+            for (int k = scope + 1; k < t.Count; k++)
             {
                 if (t[k].Kind == TokKind.LParen) depth++;
                 else if (t[k].Kind == TokKind.RParen) { if (depth == 0) { end = k; break; } depth--; }

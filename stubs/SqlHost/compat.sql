@@ -159,7 +159,10 @@ declare r record;
 begin
   select seq, value into r from pg_temp.__clr_results where callid = $1 and args is not distinct from $2 order by seq limit 1;
   if not found then raise exception 'no value of CLR call % for these arguments', $1; end if;
-  delete from pg_temp.__clr_results where seq = r.seq;
+  -- each row takes its own value; the last value for these arguments stays for later readers (nested calls)
+  if exists (select 1 from pg_temp.__clr_results where callid = $1 and args is not distinct from $2 and seq <> r.seq) then
+    delete from pg_temp.__clr_results where seq = r.seq;
+  end if;
   return r.value;
 end $$;
 create function tsql_xml(bytea) returns text language sql immutable as 'select convert_from($1, ''UTF8'')';
