@@ -6435,7 +6435,12 @@ CREATE TABLE dbo.SMPUser (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    EmailHost varchar(255) NULL,
+    EmailPort int NULL,
+    EmailUser varchar(255) NULL,
+    EmailPassword varchar(255) NULL,
+    EEncrypt bit NULL DEFAULT (0)
 )
 GO
 
