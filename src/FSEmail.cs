@@ -446,6 +446,8 @@ public class FSEmail
             // Start, end and stamp are converted to UTC with a trailing Z. Every attendee gets the
             // same braced UID, so a later cancel with that UID refers to the same meeting.
             strICAL = String.Format(strICLTypeText, dtStart.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), dtEnd.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), psLocation, psOrganizerName, psOrganizerEmail, "{" + psUID + "}", psSummary, psSubject, DateTime.Now.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), psUser);
+            // iCalendar lines end in CRLF (RFC 5545) whatever the host's newline; the 7bit part is sent as it is.
+            strICAL = strICAL.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
             // One MailMessage is reused for every attendee, so its views are cleared before each
             // rebuild.
