@@ -168,5 +168,7 @@ end $$;
 create function tsql_xml(bytea) returns text language sql immutable as 'select convert_from($1, ''UTF8'')';
 create function tsql_xml(text) returns text language sql immutable as 'select $1';
 create function tsql_xml_value(text, text) returns text language sql immutable as $$
-  select replace(replace(replace(replace(replace((xpath($2 || '/text()', $1::xml))[1]::text,
+  -- a fragment of several top-level elements is read inside a root of its own
+  select replace(replace(replace(replace(replace((xpath(regexp_replace($2, '(^|\()/', '\1/__root/', 'g') || '/text()',
+    ('<__root>' || regexp_replace($1, '^\s*<\?xml[^>]*\?>', '') || '</__root>')::xml))[1]::text,
     '&lt;', '<'), '&gt;', '>'), '&quot;', '"'), '&apos;', ''''), '&amp;', '&') $$;
