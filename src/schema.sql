@@ -1140,19 +1140,19 @@ CREATE TABLE dbo.Install (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -1312,7 +1312,9 @@ CREATE TABLE dbo.Install (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    SalesPerson varchar(255) NULL,
+    SalesPersonUID varchar(20) NULL
 )
 GO
 
@@ -2231,12 +2233,12 @@ CREATE TABLE dbo.OrderDetail (
     ParentRecUID int NULL,
     ParentUID varchar(20) NULL,
     PrintHide bit NULL DEFAULT (0),
-    pSortIndex int NULL,
+    pSortIndex decimal(18,4) NULL,
     QBVendor bit NULL DEFAULT (0),
     Quantity decimal(18,4) NULL,
     RecUID int IDENTITY(1,1) NOT NULL,
     Retail decimal(18,4) NULL,
-    Sequence int NULL,
+    Sequence decimal(18,4) NULL,
     SerialNumber varchar(100) NULL,
     ServiceID varchar(255) NULL,
     ServiceItem varchar(255) NULL,
@@ -2800,7 +2802,12 @@ CREATE TABLE dbo.Package (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    Retail1 decimal(18,4) NULL,
+    Retail2 decimal(18,4) NULL,
+    Retail3 decimal(18,4) NULL,
+    Retail4 decimal(18,4) NULL,
+    Retail5 decimal(18,4) NULL
 )
 GO
 
@@ -3323,7 +3330,8 @@ CREATE TABLE dbo.Projects (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    LaborTaxRate decimal(18,4) NULL
 )
 GO
 
@@ -3393,12 +3401,12 @@ CREATE TABLE dbo.PropDetail (
     ParentRecUID int NULL,
     ParentUID varchar(20) NULL,
     PrintHide bit NULL DEFAULT (0),
-    pSortIndex int NULL,
+    pSortIndex decimal(18,4) NULL,
     QBVendor bit NULL DEFAULT (0),
     Quantity decimal(18,4) NULL,
     RecUID int IDENTITY(1,1) NOT NULL,
     Retail decimal(18,4) NULL,
-    Sequence int NULL,
+    Sequence decimal(18,4) NULL,
     SerialNumber varchar(100) NULL,
     ServiceID varchar(255) NULL,
     ServiceItem varchar(255) NULL,
@@ -3648,19 +3656,19 @@ CREATE TABLE dbo.Proposal (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -4288,12 +4296,12 @@ CREATE TABLE dbo.RecurDetail (
     ParentRecUID int NULL,
     ParentUID varchar(20) NULL,
     PrintHide bit NULL DEFAULT (0),
-    pSortIndex int NULL,
+    pSortIndex decimal(18,4) NULL,
     QBVendor bit NULL DEFAULT (0),
     Quantity decimal(18,4) NULL,
     RecUID int IDENTITY(1,1) NOT NULL,
     Retail decimal(18,4) NULL,
-    Sequence int NULL,
+    Sequence decimal(18,4) NULL,
     SerialNumber varchar(100) NULL,
     ServiceID varchar(255) NULL,
     ServiceItem varchar(255) NULL,
@@ -5207,12 +5215,12 @@ CREATE TABLE dbo.RODetail (
     ParentRecUID int NULL,
     ParentUID varchar(20) NULL,
     PrintHide bit NULL DEFAULT (0),
-    pSortIndex int NULL,
+    pSortIndex decimal(18,4) NULL,
     QBVendor bit NULL DEFAULT (0),
     Quantity decimal(18,4) NULL,
     RecUID int IDENTITY(1,1) NOT NULL,
     Retail decimal(18,4) NULL,
-    Sequence int NULL,
+    Sequence decimal(18,4) NULL,
     SerialNumber varchar(100) NULL,
     ServiceID varchar(255) NULL,
     ServiceItem varchar(255) NULL,
@@ -6059,19 +6067,19 @@ CREATE TABLE dbo.Service (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -6231,7 +6239,9 @@ CREATE TABLE dbo.Service (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    SalesPerson varchar(255) NULL,
+    SalesPersonUID varchar(20) NULL
 )
 GO
 
@@ -6816,6 +6826,10 @@ CREATE TABLE dbo.Zones (
     EditModule varchar(50) NULL,
     EditTimeStamp timestamp NULL
 )
+GO
+
+INSERT INTO dbo.BillStat (UID, Name, EditCount)
+VALUES ('Voided', 'Voided', 0)
 GO
 
 INSERT INTO dbo.CustDefaults (UID, ContractLabel1, ContractLabel2, ContractLabel3, CustEQLabel1, CustEQLabel2, CustEQLabel3, Label1, Label10, Label11, Label12, Label13, Label14, Label15, Label16, Label17, Label18, Label19, Label2, Label20, Label21, Label22, Label23, Label24, Label25, Label26, Label27, Label28, Label29, Label3, Label30, Label31, Label32, Label33, Label34, Label35, Label36, Label37, Label38, Label39, Label4, Label40, Label5, Label6, Label7, Label8, Label9, Terms, TermUID, EditCount)
