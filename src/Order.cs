@@ -124,12 +124,12 @@ public class Order
 					}
 					// When the invoice, project or maintenance link changes, SetTotals is called
 					// with IsDeleted true in addition to its normal path. IsDeleted true skips the
-					// order recalculation but still refreshes the linked totals, using the new
-					// row's links.
+					// order recalculation but still refreshes the linked totals, using the old
+					// row's links, so the invoice, project or maintenance left drops this order.
 					if (dDeleted != null &&
 						(dRow["InvoiceUID"].ToString() != dDeleted["InvoiceUID"].ToString() || dRow["ProjectUID"].ToString() != dDeleted["ProjectUID"].ToString() ||
-						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) SetTotals(dRow, dDeleted, true, true, true);
-					else SetTotals(dRow, dDeleted, true, false, true);
+						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) SetTotals(dDeleted, null, true, true, true);
+					SetTotals(dRow, dDeleted, true, false, true);
 					if (ttx.TriggerAction == TriggerAction.Update)
 					{
 						// Tax is frozen once an order is both closed and invoiced. From then on
@@ -266,8 +266,8 @@ public class Order
 					}
 					if (dDeleted != null &&
 						(dRow["InvoiceUID"].ToString() != dDeleted["InvoiceUID"].ToString() || dRow["ProjectUID"].ToString() != dDeleted["ProjectUID"].ToString() ||
-						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) SetTotals(dRow, dDeleted, false, true, true);
-					else SetTotals(dRow, dDeleted, false, false, true);
+						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) SetTotals(dDeleted, null, false, true, true);
+					SetTotals(dRow, dDeleted, false, false, true);
 					if (ttx.TriggerAction == TriggerAction.Update)
 					{
 						if (globals.GetBoolean(dRow["Closed"].ToString()) && globals.GetBoolean(dRow["Invoiced"].ToString()))

@@ -564,9 +564,9 @@ using System.Collections.Generic;
 
                 SubTotalDetail(TableName, dRow);
 
-                // These are the only columns written back. Any other change made to dRow here,
-                // such as a Sequence set above, is not in this list.
-                ListNullFields = ListNullFields + ";totalcost;totalprice;totalprofit;totaldiscount;pSortIndex";
+                // These are the only columns written back, with the Sequence a new line is
+                // numbered with above.
+                ListNullFields = ListNullFields + ";totalcost;totalprice;totalprofit;totaldiscount;pSortIndex;Sequence";
 
                 if (ListNullFields != "")
                     dbRoutines.UpdateTable(dRow, TableName, ListNullFields);

@@ -289,12 +289,12 @@ public class Project
             }
 
             c_Query = " Select " + c_AList + " from Service where ProjectUID = @p1";
-            c_Query = c_Query + " union ";
+            c_Query = c_Query + " union all ";
             c_Query = c_Query + " Select " + c_AList + " from Install where ProjectUID = @p1";
-            c_Query = c_Query + " union ";
+            c_Query = c_Query + " union all ";
             // Closed proposals are left out, matching the proposal-hours rule in RecalcProject.
             c_Query = c_Query + " Select " + c_AList + " from Proposal where closed = 'false' and ProjectUID = @p1";
-            c_Query = c_Query + " union ";
+            c_Query = c_Query + " union all ";
             c_Query = c_Query + " Select " + c_AList + " from Invoice where IsFromOrder = 'false' and ProjectUID = @p1";
 
             return c_Query;
