@@ -103,6 +103,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void PublishedTaskOfAnOrderIsMailedAsAnInvitationOnce()
+        {
+            using Db db = new Db();
+            string summary = "Cams " + Guid.NewGuid().ToString("N");
+            DataTable t = db.Run(@"insert into sys.assemblies (name) values ('FieldScheduler')
+                insert into SMPUser (UID, Name, EmailAdd, EmailHost, EmailPort, EmailUser, EmailPassword, EEncrypt) values ('ADMIN', 'Admin', 'office@example.com', '127.0.0.1', " + Port + @", '', '', 0)
+                insert into SMPUser (UID, Name, UserName, EmailAdd) values ('T1', 'Tom', 'tom', 'tom@example.com')
+                insert into Cust (UID, Name) values ('C1', 'Acme')
+                insert into Service (UID, CustUID, CustName, Summary) values ('SV1', 'C1', 'Acme', '" + summary + @"')
+                insert into OrderTask (UID, OrderUID, TechUID, Tech, StartDateTime, EndDateTime, publish) values ('OT1', 'SV1', 'T1', 'Tom', '2026-12-20 09:00', '2026-12-20 10:00', 1)
+                update Service set CustName = 'Acme Inc' where UID = 'SV1'
+                select publish, (select count(*) from RecNotes where Source = 'FSEmail' and Note like '%Email Event Sent to tom@example.com') as logged from OrderTask where UID = 'OT1'");
+            Assert.Equal(false, t.Rows[0]["publish"]);
+            Assert.Equal(1, t.Rows[0]["logged"]);
+            string[] m = Delivered(summary);
+            Assert.Single(m);
+            Assert.Contains("To: tom@example.com", m[0]);
+            Assert.Contains("METHOD:REQUEST", m[0]);
+        }
+
+        [Fact]
         public void IncomingMailAddsOrAppendsAnIssueAndAddsALead()
         {
             using Db db = new Db();
@@ -126,10 +147,22 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void ConvertIssueToOrderAnswersMinusOneForAMissingIssue()
+        public void ConvertIssueToOrderClosesTheIssueAndMovesItsTaskDetails()
         {
             using Db db = new Db();
             Assert.Equal("-1", db.Value("declare @r varchar(20); exec dbo.convertIssueToOrder 'nope', @r output; select @r"));
+            DataTable t = db.Run(@"insert into Cust (UID, Name) values ('C1', 'Acme')
+                insert into Issue (UID, CustUID, CustName, Title, Article, DateIn) values ('I1', 'C1', 'Acme', 'Jam', '7', getdate())
+                insert into TaskDetail (UID, MasterUID) values ('TD1', 'I1'), ('TD2', 'I1')
+                declare @r varchar(20); exec dbo.convertIssueToOrder 'I1', @r output
+                select s.UID, s.Summary, s.RefNum, s.CustUID, i.Closed, i.OrderUID, (select count(*) from TaskDetail where MasterUID = s.UID) as moved
+                from Service s join Issue i on i.OrderUID = s.UID where s.UID = @r");
+            DataRow r = t.Rows[0];
+            Assert.Equal("Jam", r["Summary"]);
+            Assert.Equal("Issue #7", r["RefNum"]);
+            Assert.Equal("C1", r["CustUID"]);
+            Assert.Equal(true, r["Closed"]);
+            Assert.Equal(2, r["moved"]);
         }
     }
 }
