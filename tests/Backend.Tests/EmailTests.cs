@@ -124,6 +124,24 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void OrderStatusChangeMailsTheRecipientsItsStatusNames()
+        {
+            using Db db = new Db();
+            string summary = "Status " + Guid.NewGuid().ToString("N");
+            db.Run(@"insert into sys.assemblies (name) values ('FieldScheduler')
+                insert into SMPUser (UID, Name, EmailAdd, EmailHost, EmailPort, EmailUser, EmailPassword, EEncrypt) values ('ADMIN', 'Admin', 'office@example.com', '127.0.0.1', " + Port + @", '', '', 0)
+                insert into SMPUser (UID, Name, UserName, EmailAdd) values ('T1', 'Tom', 'tom', 'tom@example.com'), ('T2', 'Sue', 'sue', 'sue@example.com')
+                insert into OrderStatus (UID, Name, AssignedTo) values ('OS1', 'Scheduled', 1)
+                insert into Cust (UID, Name) values ('C1', 'Acme')
+                insert into Service (UID, CustUID, CustName, Summary, AssignedToUID, TakenByUID) values ('SV1', 'C1', 'Acme', '" + summary + @"', 'T1', 'T2')
+                update Service set OrderStatusUID = 'OS1' where UID = 'SV1'");
+            string[] m = Delivered(summary);
+            Assert.Single(m);
+            Assert.Contains("To: tom@example.com", m[0]);
+            Assert.Equal(1, db.Value("select count(*) from RecNotes where Subject = 'Emailed to: tom@example.com'"));
+        }
+
+        [Fact]
         public void IncomingMailAddsOrAppendsAnIssueAndAddsALead()
         {
             using Db db = new Db();
