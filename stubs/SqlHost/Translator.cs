@@ -590,6 +590,8 @@ namespace SqlHost
                 if (x.Kind == TokKind.Word && keywords.Contains(x.Text) && !(prev != null && prev.Kind == TokKind.Dot))
                 {
                     if (x.Is("AS") && next != null && next.Name != null) session.RememberName(next.Name);
+                    // SQL Server sorts NULL lowest: last when descending, first when ascending
+                    if (x.Is("DESC", "ASC") && !(next != null && next.Is("NULLS"))) { Append(sb, x.Is("DESC") ? "DESC NULLS LAST" : "ASC NULLS FIRST"); continue; }
                     Append(sb, x.Text.ToUpperInvariant());
                     continue;
                 }
