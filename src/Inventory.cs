@@ -120,7 +120,7 @@ public class Inventory
                     {
                         dRow = dbRoutines.GetInsertedRow(dRec["UID"].ToString(), TName);
 
-                        UpdateVICodes(dRow);
+                        dbRoutines.UpdateTable(dRow, TName, UpdateVICodes(dRow).TrimEnd(';'));
 
                         if (globals.GetBoolean(dRow["Preferred"].ToString()))
                         {
@@ -664,7 +664,7 @@ public class Inventory
 
                RecalcInvenDetail(dRow);
                UPList = UpdateDetailCodes(dRow);
-               dbRoutines.UpdateTable(dRow, "InvenDetail", GetDetailFList());
+               dbRoutines.UpdateTable(dRow, "InvenDetail", UPList + GetDetailFList());
             }
             if (doMaster)
             {
@@ -1143,7 +1143,7 @@ public class Inventory
                 if (iStatusUID != "")
                 {
                     Params.Add(iStatusUID);
-                    recSearch = recSearch + " and coalesce(InvStatus, '') = @p" + Params.Count.ToString();
+                    recSearch = recSearch + " and coalesce(InvStatusUID, '') = @p" + Params.Count.ToString();
                 }
                 if (iVendor != "")
                 {
@@ -1238,8 +1238,8 @@ public class Inventory
             dMat["AVAILABLE"] = globals.GetDecimal(dMat["AVAILABLE"].ToString()) + available;
             dMat["VPARTNUM"] = vPartNum;
             dMat["MPARTNUM"] = MPartNum;
-            dMat["Bin"] = Bin;
-            dMat["Shelf"] = Shelf;
+            dMat["Bin"] = iBin;
+            dMat["Shelf"] = iShelf;
             dMat["HWVersion"] = Hardware;
             dMat["SWVersion"] = Software;
             dMat["EditModule"] = "AddMatDetail: " + globals.GetLibVersion();
@@ -2157,9 +2157,8 @@ public class Inventory
                 // source and split into a new record at the target.
                 if (globals.GetDecimal(dMatDetail["QUANTITY"].ToString()) > fQty)
                 {
-                    // The amount is negated here and negated again in TransferReservedOut, so the
-                    // logged quantity is also negative.
-                    TransferReservedOut(fLocation, fQty * -1, dMatDetail, OrderUID, OrderNumber, (int)globals.tTransType.ttRemoveStock);
+                    // TransferReservedOut negates the amount, so the logged quantity is negative.
+                    TransferReservedOut(fLocation, fQty, dMatDetail, OrderUID, OrderNumber, (int)globals.tTransType.ttRemoveStock);
                     SplitMatDetail(MatDUID, tLocation, fQty, out newMatDUID);
                 }
                 else
@@ -2405,7 +2404,7 @@ public class Inventory
                         Status = Status + ";newmatuid =" + newMatDUID;
 
                     Status = Status + ";matdetail added, add trans2";
-                    AddTrans(globals.GetString(dDetail["ItemUID"].ToString()), OrderUID, 0, fQty, (int)globals.tTransType.ttAddStock, "", "Transfer inventory", false, true, TgtInvDetailUID, MatDUID);
+                    AddTrans(globals.GetString(dDetail["ItemUID"].ToString()), OrderUID, 0, fQty, (int)globals.tTransType.ttAddStock, "", "Transfer inventory", false, true, TgtInvDetailUID, newMatDUID);
                     Status = Status + ";result = true";
 
                     DidIt = true;

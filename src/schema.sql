@@ -1540,7 +1540,7 @@ CREATE TABLE dbo.InvenTrans (
     TransQty decimal(18,4) NULL,
     TransStatus varchar(50) NULL,
     TransString varchar(255) NULL,
-    TransType varchar(255) NULL,
+    TransType int NULL,
     Unallocated decimal(18,4) NULL,
     Notes text NULL,
     EditDateTime datetime NULL,
