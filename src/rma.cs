@@ -167,6 +167,7 @@ public class RMA
         {
             fields = UpdateRMACodes(dRow);
             dbRoutines.UpdateTable(dRow, "RMA", fields + "TotalRepair");
+            CalcRMATotal(dRow["UID"].ToString());
         }
         catch(Exception ex)
         {
@@ -397,8 +398,8 @@ public class RMA
     }
 
     /// <summary>
-    /// TotalRepair is written only when the summed repair cost differs from TotalCost, the column
-    /// compared here. With no items, coalesce makes the sum 0.
+    /// TotalRepair is written only when the summed repair cost differs from its stored value. With
+    /// no items, coalesce makes the sum 0.
     /// </summary>
     public static void CalcRMATotal(string aUID)
     {
@@ -417,7 +418,7 @@ public class RMA
                 if (dRow != null)
                 {
                     rAmt = globals.GetDecimal(dRow["tCost"].ToString());
-                    if (rAmt != globals.GetDecimal(dRMA["TotalCost"].ToString()))
+                    if (rAmt != globals.GetDecimal(dRMA["TotalRepair"].ToString()))
                     {
                         dRMA["TotalRepair"] = rAmt;
                         dbRoutines.UpdateTable(dRMA, "RMA", "TotalRepair");
@@ -654,10 +655,10 @@ public class RMA
                             tAmt = 0;
                         dDetail["Available"] = tAmt;
                         dbRoutines.UpdateTable(dDetail, "MatDetail", "Available");
-                        // A new line logs the resulting Available as an RMA-out transaction. Later
+                        // A new line logs the quantity sent out as an RMA-out transaction. Later
                         // edits log only increases in received quantity.
                         if (dOld == null)
-                            AddRMATrans(dNew, tAmt, globals.tInvAction.iRMAOut, dNew["StockUID"].ToString());
+                            AddRMATrans(dNew, rqdif, globals.tInvAction.iRMAOut, dNew["StockUID"].ToString());
                         else if(qdif > 0)
                         {    
                             if(!globals.GetBoolean(dNew["PRemoval"].ToString()))
