@@ -437,7 +437,7 @@ namespace SqlHost
         {
             StringBuilder sb = new StringBuilder();
             // Each SELECT's TOP becomes a LIMIT at the end of that SELECT's scope.
-            List<(int depth, string limit)> tops = new List<(int, string)>();
+            List<(int depth, string limit, int start)> tops = new List<(int, string, int)>();
             int depth = 0;
             bool afterSelect = false;
             for (int k = from; k < to; k++)
@@ -465,7 +465,12 @@ namespace SqlHost
                     continue;
                 }
                 if (x.Is("UNION", "EXCEPT", "INTERSECT"))
+                {
+                    // SELECT TOP n ... UNION: the LIMIT belongs to the first SELECT alone, in parentheses
+                    int open = tops.Count > 0 && tops[tops.Count - 1].depth == depth ? tops[tops.Count - 1].start : -1;
                     CloseTops(sb, tops, depth);
+                    if (open >= 0) { sb.Insert(open, "("); sb.Append(")"); }
+                }
                 if (x.Is("WITH") && next != null && next.Kind == TokKind.LParen && k + 2 < to && t[k + 2].Kind == TokKind.Word && hints.Contains(t[k + 2].Text))
                 {
                     k = Close(k + 1);
@@ -480,6 +485,7 @@ namespace SqlHost
                 if (x.Is("SELECT"))
                 {
                     Append(sb, "SELECT");
+                    int start = sb.Length - 6;
                     int j = k + 1;
                     if (j < to && t[j].Is("DISTINCT", "ALL")) { Append(sb, t[j].Text.ToUpperInvariant()); j++; }
                     if (j < to && t[j].Is("TOP"))
@@ -498,7 +504,7 @@ namespace SqlHost
                         }
                         if (j < to && t[j].Is("PERCENT")) j++;
                         if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
-                        tops.Add((depth, limit));
+                        tops.Add((depth, limit, start));
                     }
                     k = j - 1;
                     afterSelect = true;
@@ -701,7 +707,7 @@ namespace SqlHost
             return "tsql_clr(" + call.Id + ", " + array + ")::" + session.ClrReturnType(fn);
         }
 
-        void CloseTops(StringBuilder sb, List<(int depth, string limit)> tops, int depth)
+        void CloseTops(StringBuilder sb, List<(int depth, string limit, int start)> tops, int depth)
         {
             for (int j = tops.Count - 1; j >= 0; j--)
             {
