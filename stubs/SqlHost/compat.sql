@@ -3,6 +3,7 @@
 -- built-in functions) and the catalog that SQL Server keeps (sys.triggers, sys.assemblies ...).
 create extension if not exists citext;
 update pg_cast set castcontext = 'i' where castsource = 'int4'::regtype and casttarget = 'bool'::regtype;
+create cast (text as boolean) with inout as assignment;
 create function tsql_concat(text, text) returns text language sql immutable as 'select $1 || $2';
 create operator + (leftarg = text, rightarg = text, function = tsql_concat);
 create function tsql_concat(citext, citext) returns citext language sql immutable as 'select ($1::text || $2::text)::citext';
