@@ -751,9 +751,9 @@ public class Dispatch
             dbRoutines.CopyRec(dLabor, dAsset);
             if (!globals.IsEmpty(dLabor["TECHUID"].ToString()))
             {
-                tRec = dbRoutines.getDataByUID("SMPUser", globals.QuotedStr(dLabor["TechUID"].ToString()));
+                tRec = dbRoutines.getDataByUID("SMPUser", dLabor["TechUID"].ToString());
                 if (tRec == null)
-                    tRec = dbRoutines.getDataByUID("Vendor", globals.QuotedStr(dLabor["TechUID"].ToString()));
+                    tRec = dbRoutines.getDataByUID("Vendor", dLabor["TechUID"].ToString());
                 if (tRec != null)
                     dAsset["TECHNAME"] = tRec["NAME"].ToString();
             }

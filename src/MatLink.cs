@@ -860,9 +860,10 @@ public class MatLink
                 dbRoutines.ExecQuery(globals.ListToString(cmds));
                 cmds.Clear();
 		        cmds.Add("Update a");
-		        cmds.Add("set a.Reserved = Reserved - b.sQty, a.Available = a.Quantity + (a.Reserved - b.sQty)");
+		        cmds.Add("set a.Reserved = Reserved - b.sQty, a.Available = a.Quantity - (a.Reserved - b.sQty)");
                 cmds.Add("from " + tName + " a, " + tName2 + " b ");
 		        cmds.Add("where a.UID = b.matDetailUID and b.LinkStatusCode <> 1 and b.OldStatus = 1");
+                dbRoutines.ExecQuery(globals.ListToString(cmds));
                 dbRoutines.DropTempTable(tName2);
             }
         }

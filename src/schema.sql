@@ -1799,7 +1799,10 @@ CREATE TABLE dbo.Invoice (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    Summary varchar(max) NULL,
+    StartDate datetime NULL,
+    EndDate datetime NULL
 )
 GO
 
@@ -1948,7 +1951,8 @@ CREATE TABLE dbo.Location (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    Site bit NULL DEFAULT (0)
 )
 GO
 
@@ -2703,7 +2707,8 @@ CREATE TABLE dbo.OrderTask (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    Unavailable bit NULL DEFAULT (0)
 )
 GO
 
@@ -6424,7 +6429,7 @@ CREATE TABLE dbo.SMPUser (
     Retail decimal(18,4) NULL,
     SupervisorUID varchar(20) NULL,
     TechColor varchar(255) NULL,
-    TechRating varchar(255) NULL,
+    TechRating int NULL,
     TechStatus varchar(255) NULL,
     UserGroupUID varchar(20) NULL,
     UserName varchar(255) NULL,
@@ -6742,7 +6747,7 @@ CREATE TABLE dbo.Vendor (
     ShipMethodUID varchar(20) NULL,
     ShowDispatch bit NULL DEFAULT (0),
     St varchar(10) NULL,
-    TechRating varchar(255) NULL,
+    TechRating int NULL,
     TechStatus varchar(255) NULL,
     TollFree varchar(50) NULL,
     UseAsTech bit NULL DEFAULT (0),
