@@ -1306,7 +1306,8 @@ public class MatLink
                 UpdateCustEQCodes(dNew, true);
                 dbRoutines.InsertRecord(dNew, "CustEquip");
             }
-            cUID = dNew["UID"].ToString();
+            if (dNew != null)
+                cUID = dNew["UID"].ToString();
         }
         catch (Exception re)
         {
