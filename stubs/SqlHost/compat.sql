@@ -3,6 +3,7 @@
 -- built-in functions) and the catalog that SQL Server keeps (sys.triggers, sys.assemblies ...).
 create extension if not exists citext;
 update pg_cast set castcontext = 'i' where castsource = 'int4'::regtype and casttarget = 'bool'::regtype;
+create cast (text as boolean) with inout as assignment;
 create function tsql_concat(text, text) returns text language sql immutable as 'select $1 || $2';
 create operator + (leftarg = text, rightarg = text, function = tsql_concat);
 create function tsql_concat(citext, citext) returns citext language sql immutable as 'select ($1::text || $2::text)::citext';
@@ -127,7 +128,7 @@ declare n text := lower(replace(replace($1, '[', ''), ']', '')); r integer;
 begin
   if n like 'tempdb..%' then n := substr(n, 9); elsif n like 'tempdb.dbo.%' then n := substr(n, 12); end if;
   if n like 'dbo.%' then n := substr(n, 5); end if;
-  if n like '#%' then
+  if n like '#%' and n not like '##%' then
     select c.oid::int into r from pg_class c where c.relname = n and c.relnamespace = pg_my_temp_schema();
     return r;
   end if;
