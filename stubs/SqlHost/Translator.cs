@@ -479,6 +479,10 @@ namespace SqlHost
                 }
                 if (x.Is("SELECT"))
                 {
+                    // a SELECT TOP n that is one arm of a UNION/EXCEPT/INTERSECT keeps its LIMIT in parentheses
+                    int tp = k + 1 < to && t[k + 1].Is("DISTINCT", "ALL") ? k + 2 : k + 1;
+                    bool arm = tp < to && t[tp].Is("TOP") && SetOperand(k, from, to);
+                    if (arm) Append(sb, "(");
                     Append(sb, "SELECT");
                     int j = k + 1;
                     if (j < to && t[j].Is("DISTINCT", "ALL")) { Append(sb, t[j].Text.ToUpperInvariant()); j++; }
@@ -498,7 +502,7 @@ namespace SqlHost
                         }
                         if (j < to && t[j].Is("PERCENT")) j++;
                         if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
-                        tops.Add((depth, limit));
+                        tops.Add((depth, arm ? limit + ")" : limit));
                     }
                     k = j - 1;
                     afterSelect = true;
@@ -699,6 +703,24 @@ namespace SqlHost
             call.ArgsSql = "SELECT " + array + (rows.Length > 0 ? " FROM " + rows : "");
             Calls.Add(call);
             return "tsql_clr(" + call.Id + ", " + array + ")::" + session.ClrReturnType(fn);
+        }
+
+        /// <summary>Whether the SELECT at k stands beside a UNION, EXCEPT or INTERSECT in its own parentheses.</summary>
+        bool SetOperand(int k, int from, int to)
+        {
+            int start = from, end = to, depth = 0;
+            for (int j = k - 1; j >= from; j--)
+            {
+                if (t[j].Kind == TokKind.RParen) depth++;
+                else if (t[j].Kind == TokKind.LParen && depth-- == 0) { start = j + 1; break; }
+            }
+            depth = 0;
+            for (int j = k + 1; j < to; j++)
+            {
+                if (t[j].Kind == TokKind.LParen) depth++;
+                else if (t[j].Kind == TokKind.RParen && depth-- == 0) { end = j; break; }
+            }
+            return Top(start, end, "UNION", "EXCEPT", "INTERSECT") >= 0;
         }
 
         void CloseTops(StringBuilder sb, List<(int depth, string limit)> tops, int depth)
