@@ -678,6 +678,7 @@ public class PO
                             aCost = aCost + globals.GetDecimal(rec["Cost"].ToString());
                             itemTotal = itemTotal + tCost;
 
+                            dbRoutines.CopyRec(dRow, iRec, true);
                             iRec["UID"] = globals.GetUID("PI");
                             iRec["DateIn"] = DateTime.Now.Date;
                             iRec["ITEMDESC"] = globals.GetString(dRow["DESCRIPTION"].ToString());
@@ -769,8 +770,10 @@ public class PO
             UpdatePOStatus(dRow, dDeleted);
             for (int i = 0; i < tFields.Count; i++)
                 dbglobals.UpdateCodeValues(dRow, tFields[i], dFields[i], tTypes[i]);
-            // POStatusUID is added to the write list because UpdatePOStatus may have changed it.
+            // POStatusUID and Closed are added to the write list because UpdatePOStatus and the
+            // auto-close above may have changed them.
             tFields.Add("PoStatusUID");
+            tFields.Add("Closed");
             // A PO number is drawn only when the number is empty or zero, so edits to a numbered
             // PO never use up a new number.
             if (globals.IsEmpty(dRow["PONUMBER"].ToString()) || globals.GetLongInt(dRow["PONUMBER"].ToString()) == 0)
@@ -1452,7 +1455,7 @@ public class PO
             fields.Add("from ordermat o, custequip c, Vendor V, Inventory i, orderdetail od");
             fields.Add("where o.orderuid = @p1");
             fields.Add("and od.detailUID = o.UID");
-            fields.Add("and coalesce(len(o.VendorUID), 0) > 0");
+            fields.Add("and coalesce(len(o.VendorUID), 0) = 0");
             fields.Add("and o.UID = c.MatUID and i.VendorUID = v.UID and v.Name is not null");
             fields.Add("and c.ItemUID = i.UID and i.Name is not null");
             fields.Add("and o.IsPackage = 'false' and o.costAsPackage = 'false'");
@@ -2971,7 +2974,7 @@ public class PO
 
                 mRec = dbRoutines.getDataByUID("matDetail", dUID);
                 if (mRec != null)
-                    Inventory.AddTrans(iRec["ItemUID"].ToString(), iRec["POUID"].ToString(), globals.GetLongInt(iRec["PONUMBER"].ToString()),
+                    Inventory.AddTrans(dPackItem["ItemUID"].ToString(), dPOItem["POUID"].ToString(), globals.GetLongInt(dPOItem["PONUMBER"].ToString()),
                                        aQty, (int)globals.tMatLinkStatus.tMatHasJit, "", "PO Receive", false, true, mRec["INVENDUID"].ToString(), dUID);
             }
         }
@@ -3182,7 +3185,8 @@ public class PO
             else
                 butype = true;
 
-            oRec = dbRoutines.getDataByUID("OrderMat", globals.GetString(cRec["MatUID"].ToString()));
+            // An OrderTask UID matches neither table, so it reaches the task branch below.
+            oRec = cRec == null ? null : dbRoutines.getDataByUID("OrderMat", globals.GetString(cRec["MatUID"].ToString()));
             // A component whose parent package is not broken out is replaced by that parent, so
             // the whole package is added.
             if (oRec != null && (globals.GetBoolean(oRec["IsPackage"].ToString()) || globals.GetBoolean(oRec["asGroup"].ToString())))

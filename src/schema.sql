@@ -1506,7 +1506,8 @@ CREATE TABLE dbo.Inventory (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    VPartNum varchar(50) NULL
 )
 GO
 
