@@ -3134,7 +3134,7 @@ CREATE TABLE dbo.POItem (
     UID varchar(20) NOT NULL PRIMARY KEY,
     ActualQty decimal(18,4) NULL,
     AsGroup bit NULL DEFAULT (0),
-    BackOrder decimal(18,4) NULL,
+    BackOrder bit NULL DEFAULT (0),
     BillingUID varchar(20) NULL,
     Bin varchar(255) NULL,
     BOQty decimal(18,4) NULL,
