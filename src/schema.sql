@@ -1508,7 +1508,8 @@ CREATE TABLE dbo.Inventory (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    VPartNum varchar(50) NULL
 )
 GO
 
@@ -3145,7 +3146,7 @@ CREATE TABLE dbo.POItem (
     UID varchar(20) NOT NULL PRIMARY KEY,
     ActualQty decimal(18,4) NULL,
     AsGroup bit NULL DEFAULT (0),
-    BackOrder decimal(18,4) NULL,
+    BackOrder bit NULL DEFAULT (0),
     BillingUID varchar(20) NULL,
     Bin varchar(255) NULL,
     BOQty decimal(18,4) NULL,
