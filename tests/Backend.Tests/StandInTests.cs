@@ -177,5 +177,26 @@ namespace Backend.Tests
             Assert.Equal(globals.StripRTF("{\\rtf1\\ansi Hello\\par}") + "!", t.Rows[0]["t1"]);
             Assert.Equal("plain!", t.Rows[0]["t2"]);
         }
+
+        [Fact]
+        public void TriggersSwitchedOffAndOn()
+        {
+            using Db db = new Db();
+            DataTable t = db.Run(@"exec sp_MSforeachtable 'ALTER TABLE ? DISABLE TRIGGER ALL'
+                insert into Cust (UID, Name) values ('C1', 'Off')
+                select (select is_disabled from sys.triggers where name = 'CustUpdate') as off
+                exec sp_MSforeachtable 'ALTER TABLE ? ENABLE TRIGGER ALL'
+                insert into Cust (UID, Name) values ('C2', 'On')
+                disable trigger CustUpdate on Cust
+                insert into Cust (UID, Name) values ('C3', 'Off again')
+                enable trigger all on Cust
+                select UID, BillingUID from Cust order by UID");
+            Assert.Equal(true, db.Shell.Tables[0].Rows[0]["off"]);
+            DataTable c = db.Shell.Tables[1];
+            Assert.Equal(DBNull.Value, c.Rows[0]["BillingUID"]);
+            Assert.Equal("C2", c.Rows[1]["BillingUID"]);
+            Assert.Equal(DBNull.Value, c.Rows[2]["BillingUID"]);
+            Assert.Equal(false, db.Value("select is_disabled from sys.triggers where name = 'CustUpdate'"));
+        }
     }
 }
