@@ -375,9 +375,7 @@ public class Invoice
         try {
             if (context.TriggerAction == TriggerAction.Delete){
                 dDataSet = dbRoutines.GetDeletedDataSet(tTable);
-                // dRow is set to null just above, so this branch never runs its cleanup as
-                // written.
-                if (dRow != null) {
+                if (dDataSet != null) {
                     foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                         dRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
                         dbRoutines.execQuery("Delete from RecurTask where OrderUID = @p1", dRow["UID"]);
@@ -509,12 +507,10 @@ public class Invoice
             if (context.TriggerAction == TriggerAction.Delete)
             {
                 dDataSet = dbRoutines.GetDeletedDataSet(tTable);
-                // dCheckRow is set to null just above, so this branch never runs its cleanup as
-                // written.
-                if (dCheckRow != null) {
+                if (dDataSet != null) {
                     foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                         dCheckRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
-                        dbRoutines.execQuery("Delete from PayDetail where PaymentUID = @p1", dCheckRow["PaymentUID"]);
+                        dbRoutines.execQuery("Delete from PayDetail where PaymentUID = @p1", dCheckRow["UID"]);
                         dbglobals.DeleteCustoms(globals.tSubModule.tsPayments, dCheckRow["UID"].ToString());
                     }
                 }
@@ -554,11 +550,10 @@ public class Invoice
             if (context.TriggerAction == TriggerAction.Delete)
             {
                 dDataSet = dbRoutines.GetDeletedDataSet(tTable);
-                // dRow is set to null just above, so this branch never runs its cleanup as
-                // written.
-                if (dRow != null) {
+                if (dDataSet != null) {
                     foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                         dCheckRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
+                        dList.Clear();
                         dList.Add(dCheckRow["MatLinkUID"]);
                         dList.Add(dCheckRow["UID"]);
                         dRow = dbRoutines.getDataRow("Select coalesce(sum(InvoicedQty), 0) as iCount from matLInkD where matLinkuid = @p1 and UID <> @p2", dList);
@@ -896,9 +891,9 @@ public class Invoice
                 eErrorMsg = UpdateCodes(dRow);
                 dbglobals.FormatAddresses(dRow, false);
                 // When there is no separate billing party, the billing key falls back to the
-                // invoice's own UID. RecalcRecurring falls back to CustUID instead.
+                // invoice's customer, as in RecalcRecurring.
                 if (globals.IsEmpty(dRow["BillingUID"].ToString()))
-                    dRow["BillingUID"] = dRow["UID"].ToString();
+                    dRow["BillingUID"] = dRow["CustUID"].ToString();
                 // The saved fields are the codes UpdateCodes touched plus the fixed invoice field
                 // list. Any field set elsewhere but missing from both lists is not written.
                 dbRoutines.UpdateTable(dRow, "Invoice", eErrorMsg + GetInvoiceFList());

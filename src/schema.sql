@@ -1643,19 +1643,19 @@ CREATE TABLE dbo.Invoice (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -4562,19 +4562,19 @@ CREATE TABLE dbo.Recurring (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -6816,6 +6816,10 @@ CREATE TABLE dbo.Zones (
     EditModule varchar(50) NULL,
     EditTimeStamp timestamp NULL
 )
+GO
+
+INSERT INTO dbo.BillStat (UID, Name, EditCount)
+VALUES ('Voided', 'Voided', 0), ('NonBillable', 'NonBillable', 0)
 GO
 
 INSERT INTO dbo.CustDefaults (UID, ContractLabel1, ContractLabel2, ContractLabel3, CustEQLabel1, CustEQLabel2, CustEQLabel3, Label1, Label10, Label11, Label12, Label13, Label14, Label15, Label16, Label17, Label18, Label19, Label2, Label20, Label21, Label22, Label23, Label24, Label25, Label26, Label27, Label28, Label29, Label3, Label30, Label31, Label32, Label33, Label34, Label35, Label36, Label37, Label38, Label39, Label4, Label40, Label5, Label6, Label7, Label8, Label9, Terms, TermUID, EditCount)
