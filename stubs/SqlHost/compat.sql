@@ -128,7 +128,9 @@ begin
   if n like 'tempdb..%' then n := substr(n, 9); elsif n like 'tempdb.dbo.%' then n := substr(n, 12); end if;
   if n like 'dbo.%' then n := substr(n, 5); end if;
   if n like '#%' then
-    select c.oid::int into r from pg_class c where c.relname = n and c.relnamespace = pg_my_temp_schema();
+    -- ##global tables live in public, #local ones in the session's temp schema
+    select c.oid::int into r from pg_class c join pg_namespace s on s.oid = c.relnamespace
+      where c.relname = n and (c.relnamespace = pg_my_temp_schema() or (n like '##%' and s.nspname = 'public'));
     return r;
   end if;
   select c.oid::int into r from pg_class c join pg_namespace s on s.oid = c.relnamespace
