@@ -16,7 +16,7 @@ public class Invoice
                  + "AddressBlock;phone;fPhone;fFax;Fax;FCell;Cell;FPager;Pager;" 
                  + "BillAddressBlock;fBillphone;billPhone;FBillFax;BillFax;"  
                  + "MailAddressBlock;FMailPhone;MailPhone;" 
-                 + "BillingUID;CustName;Address1;Address2;City;St;Zip;" 
+                 + "BillingUID;CustName;Address1;Address2;City;St;Zip;LateFees;" 
                  + "BillName;BillAddress1;BillAddress2;BillCity;BillSt;BillZip;"
                  + "MailName;MailAddress1;MailAddress2;MailCity;MailSt;MailZip;" 
                  + "LaborTaxRate;MatTaxRate;OCTaxRate;ServiceTaxRate;OrderTaxRate;LockTax;ProfitPercent;qbExport;" 
@@ -1113,6 +1113,7 @@ public class Invoice
                 // a null check, so it must exist.
                 dCheckRow_2 = dbRoutines.getDataRow("Select coalesce(sum(LateFeeAmount), 0) as LateFees from InvoiceD where InvoiceUID = @p1", dRow["UID"]);
                 if (dCheckRow_2 != null) {
+                    dRow["LateFees"] = globals.GetDecimal(dCheckRow_2["LateFees"].ToString());
                     if (globals.GetBoolean(dCheckRow["TaxLateFees"].ToString()))
                         dRow["TaxSubTotal"] = globals.GetDecimal(dRow["TaxSubTotal"].ToString()) + globals.GetDecimal(dCheckRow_2["LateFees"].ToString());
                     else

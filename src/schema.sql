@@ -1140,19 +1140,19 @@ CREATE TABLE dbo.Install (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -1312,7 +1312,9 @@ CREATE TABLE dbo.Install (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    SalesPerson varchar(255) NULL,
+    SalesPersonUID varchar(20) NULL
 )
 GO
 
@@ -6059,19 +6061,19 @@ CREATE TABLE dbo.Service (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -6231,7 +6233,9 @@ CREATE TABLE dbo.Service (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    SalesPerson varchar(255) NULL,
+    SalesPersonUID varchar(20) NULL
 )
 GO
 
