@@ -1438,9 +1438,8 @@ public class Invoice
             else if (globals.GetDecimal(dRow["SUBTOTAL"].ToString()) == 0)
                 return;
             tRatio = 0;
-            billTax = 0;
+            billTax = dbglobals.GetTaxTotal("OrderTax", dRow["UID"].ToString());
             if (iCountryCode != "US") {
-                billTax = dbglobals.GetTaxTotal("OrderTax", dRow["UID"].ToString());
                 billAddTax = Customer.GetBillableTaxGroup(dRow["CUSTUID"].ToString());
                 billTotal = dbglobals.CalcItemTaxes(billAddTax, globals.GetDecimal(dRow["CREDITAMT"].ToString()), false, dRow["UID"].ToString(), "");
                 tSet = dbRoutines.getDataSet("Select * from OrderTax where OrderUID = @p1", dRow["UID"]);
@@ -1470,8 +1469,7 @@ public class Invoice
                         if ((globals.GetDecimal(aRow["TAXEDAMOUNT"].ToString()) != 0) && (billTax != 0)) {
                             // For the US, each row loses its share of the credit in proportion to
                             // its taxed amount. For example, a credit of 20 on a subtotal of 200
-                            // with a row of 100 removes 10 from the row. billTax stays zero on
-                            // this path, so this branch never runs as written.
+                            // with a row of 100 removes 10 from the row.
                             fAmount = globals.GetDecimal(dRow["CreditAmt"].ToString()) * (globals.GetDecimal(aRow["TaxedAmount"].ToString()) / globals.GetDecimal(dRow["SUBTOTAL"].ToString()));
                             aRow["TaxedAmount"] = globals.GetDecimal(aRow["TaxedAmount"].ToString()) - fAmount;
                             aRow["TaxTotal"] = globals.GetDecimal(aRow["TaxedAmount"].ToString()) * globals.GetDecimal(aRow["TaxRate"].ToString()) / 100;
