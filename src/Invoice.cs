@@ -736,9 +736,8 @@ public class Invoice
             tTable = "";
             dCheckRow_2 = dbRoutines.getDataRow("Select * from " + iTable + " where OrderUID = @p1", dRow["UID"]);
 
-            // DoCheckRows here is true when there are no RecurMat rows. RecalcInvoice sets it the
-            // opposite way round.
-            DoCheckRows = (dCheckRow_2 == null);
+            // DoCheckRows is true when there is at least one RecurMat row, as in RecalcInvoice.
+            DoCheckRows = (dCheckRow_2 != null);
             dbglobals.CalcItemTotals(dRow, iTable);
             dbglobals.CalcLaborTotals(dRow, rTable, sTable, false, DoCheckRows);
             dbglobals.CalcSubTotal(dRow, false, DoCheckRows);
@@ -1280,7 +1279,7 @@ public class Invoice
 
     /// <summary>
     /// Builds one summing SELECT per source table over every totals field and joins them with
-    /// UNION. Identical rows collapse under UNION, so two equal sums would be counted once.
+    /// UNION ALL, so two equal sums are both counted.
     /// </summary>
     static string BuildTotalQuery(string UID)
     {
@@ -1300,7 +1299,7 @@ public class Invoice
                 fComma = ", ";
             }
             tQuery = " Select " + fList + " from Service where InvoiceUID = @p1";
-            tQuery = tQuery + " union ";
+            tQuery = tQuery + " union all ";
             tQuery = tQuery + " Select " + fList + " from Install where InvoiceUID = @p1";
             return tQuery;
         }catch(Exception ex){

@@ -175,6 +175,20 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void CombinedInvoiceCountsTwoEqualOrdersBoth()
+        {
+            using Db db = new Db();
+            db.Run(Setup + @"
+                insert into Service (UID, CustUID) values ('S7', 'C1')
+                insert into Install (UID, CustUID) values ('N7', 'C1')
+                insert into OrderMat (UID, OrderUID, Quantity, Retail, TotalRetail, NonTaxable) values ('M7', 'S7', 1, 100, 100, 1), ('M8', 'N7', 1, 100, 100, 1)
+                update Service set InvoiceUID = 'I7', Invoiced = 1 where UID = 'S7'
+                update Install set InvoiceUID = 'I7', Invoiced = 1 where UID = 'N7'
+                insert into Invoice (UID, CustUID, InvoiceDate, InvoiceTypeCode) values ('I7', 'C1', '2024-05-01', 7)");
+            Assert.Equal(200m, db.Value("select Total from Invoice"));
+        }
+
+        [Fact]
         public void OrderInvLinksKeepDetailCountsOrderTotalsAndCogs()
         {
             using Db db = new Db();
@@ -242,6 +256,22 @@ namespace Backend.Tests
             Assert.Equal(false, db.Value("declare @r bit exec dbo.CalcRecurringTotals 'NOPE', @r output select @r"));
             db.Run("insert into RecurTask (UID, OrderUID) values ('RT1', 'R1') delete from Recurring where UID = 'R1'");
             Assert.Equal(0, db.Value("select (select count(*) from RecurMat) + (select count(*) from RecurTask)"));
+        }
+
+        [Fact]
+        public void RecurringLaborIsTaxedOnlyWithMaterialsUnderDTLOnly()
+        {
+            using Db db = new Db();
+            db.Run(Setup + @"
+                update Defaults set DTLOnly = 1
+                insert into Recurring (UID, CustUID, TaxGroupUID) values ('R1', 'C1', 'TG1'), ('R2', 'C1', 'TG1')
+                insert into RecurMat (UID, OrderUID, Quantity, Retail, TotalRetail, NonTaxable) values ('RM1', 'R1', 2, 50, 100, 0)
+                insert into RecurTask (UID, OrderUID, BillHours, Quantity, LaborRate, Retail, NonTaxable) values ('RT1', 'R1', 2, 2, 40, 40, 0), ('RT2', 'R2', 2, 2, 40, 40, 0)");
+            DataTable t = db.Run("select Labor, SalesTax from Recurring order by UID");
+            Assert.Equal(80m, t.Rows[0]["Labor"]);
+            Assert.Equal(14.4m, t.Rows[0]["SalesTax"]);
+            Assert.Equal(80m, t.Rows[1]["Labor"]);
+            Assert.Equal(0m, t.Rows[1]["SalesTax"]);
         }
 
         [Fact]
