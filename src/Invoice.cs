@@ -518,9 +518,9 @@ public class Invoice
                 dDataSet = dbRoutines.GetInsertedDataSet(tTable);
                 foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                     dCheckRow = dbRoutines.GetInsertedRow(aRow["UID"].ToString(), tTable);
-                    // PayType text is taken from PayTypeID on the in-memory row only. It is not
-                    // saved in this method.
+                    // PayType text is taken from PayTypeID.
                     dCheckRow["PAYTYPE"] = globals.PayTypeToString(globals.GetInt(dCheckRow["PayTypeID"].ToString()));
+                    dbRoutines.UpdateTable(dCheckRow, tTable, "PayType");
                     RecalcPayment(dCheckRow["UID"].ToString());
                 }
             }

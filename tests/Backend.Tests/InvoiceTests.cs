@@ -302,9 +302,10 @@ namespace Backend.Tests
         {
             using Db db = new Db();
             db.Run(Invoice1 + @"
-                insert into Payment (UID, CustUID, PaymentAmount, PayTypeID, QBExport) values ('P1', 'C1', 200, 1, 1)
-                insert into PayDetail (UID, PaymentUID, InvoiceUID, PayTypeID, InvoiceBalance, AppliedAmt, Applied) values ('PD1', 'P1', 'I1', 1, 158, 200, 1)");
-            DataRow r = db.Run("select Balance, IsDistributed, Overpayment, QBExport from Payment").Rows[0];
+                insert into Payment (UID, CustUID, PaymentAmount, PayTypeID, QBExport) values ('P1', 'C1', 200, 2, 1)
+                insert into PayDetail (UID, PaymentUID, InvoiceUID, PayTypeID, InvoiceBalance, AppliedAmt, Applied) values ('PD1', 'P1', 'I1', 2, 158, 200, 1)");
+            DataRow r = db.Run("select PayType, Balance, IsDistributed, Overpayment, QBExport from Payment").Rows[0];
+            Assert.Equal("Check", r["PayType"]);
             Assert.Equal(0m, r["Balance"]);
             Assert.Equal(true, r["IsDistributed"]);
             Assert.Equal(true, r["Overpayment"]);
