@@ -16,7 +16,7 @@ public class Invoice
                  + "AddressBlock;phone;fPhone;fFax;Fax;FCell;Cell;FPager;Pager;" 
                  + "BillAddressBlock;fBillphone;billPhone;FBillFax;BillFax;"  
                  + "MailAddressBlock;FMailPhone;MailPhone;" 
-                 + "BillingUID;CustName;Address1;Address2;City;St;Zip;" 
+                 + "BillingUID;CustName;Address1;Address2;City;St;Zip;LateFees;" 
                  + "BillName;BillAddress1;BillAddress2;BillCity;BillSt;BillZip;"
                  + "MailName;MailAddress1;MailAddress2;MailCity;MailSt;MailZip;" 
                  + "LaborTaxRate;MatTaxRate;OCTaxRate;ServiceTaxRate;OrderTaxRate;LockTax;ProfitPercent;qbExport;" 
@@ -375,9 +375,7 @@ public class Invoice
         try {
             if (context.TriggerAction == TriggerAction.Delete){
                 dDataSet = dbRoutines.GetDeletedDataSet(tTable);
-                // dRow is set to null just above, so this branch never runs its cleanup as
-                // written.
-                if (dRow != null) {
+                if (dDataSet != null) {
                     foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                         dRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
                         dbRoutines.execQuery("Delete from RecurTask where OrderUID = @p1", dRow["UID"]);
@@ -509,12 +507,10 @@ public class Invoice
             if (context.TriggerAction == TriggerAction.Delete)
             {
                 dDataSet = dbRoutines.GetDeletedDataSet(tTable);
-                // dCheckRow is set to null just above, so this branch never runs its cleanup as
-                // written.
-                if (dCheckRow != null) {
+                if (dDataSet != null) {
                     foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                         dCheckRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
-                        dbRoutines.execQuery("Delete from PayDetail where PaymentUID = @p1", dCheckRow["PaymentUID"]);
+                        dbRoutines.execQuery("Delete from PayDetail where PaymentUID = @p1", dCheckRow["UID"]);
                         dbglobals.DeleteCustoms(globals.tSubModule.tsPayments, dCheckRow["UID"].ToString());
                     }
                 }
@@ -522,9 +518,9 @@ public class Invoice
                 dDataSet = dbRoutines.GetInsertedDataSet(tTable);
                 foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                     dCheckRow = dbRoutines.GetInsertedRow(aRow["UID"].ToString(), tTable);
-                    // PayType text is taken from PayTypeID on the in-memory row only. It is not
-                    // saved in this method.
+                    // PayType text is taken from PayTypeID.
                     dCheckRow["PAYTYPE"] = globals.PayTypeToString(globals.GetInt(dCheckRow["PayTypeID"].ToString()));
+                    dbRoutines.UpdateTable(dCheckRow, tTable, "PayType");
                     RecalcPayment(dCheckRow["UID"].ToString());
                 }
             }
@@ -554,11 +550,10 @@ public class Invoice
             if (context.TriggerAction == TriggerAction.Delete)
             {
                 dDataSet = dbRoutines.GetDeletedDataSet(tTable);
-                // dRow is set to null just above, so this branch never runs its cleanup as
-                // written.
-                if (dRow != null) {
+                if (dDataSet != null) {
                     foreach (DataRow aRow in dDataSet.Tables["Table"].Rows) {
                         dCheckRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
+                        dList.Clear();
                         dList.Add(dCheckRow["MatLinkUID"]);
                         dList.Add(dCheckRow["UID"]);
                         dRow = dbRoutines.getDataRow("Select coalesce(sum(InvoicedQty), 0) as iCount from matLInkD where matLinkuid = @p1 and UID <> @p2", dList);
@@ -741,9 +736,8 @@ public class Invoice
             tTable = "";
             dCheckRow_2 = dbRoutines.getDataRow("Select * from " + iTable + " where OrderUID = @p1", dRow["UID"]);
 
-            // DoCheckRows here is true when there are no RecurMat rows. RecalcInvoice sets it the
-            // opposite way round.
-            DoCheckRows = (dCheckRow_2 == null);
+            // DoCheckRows is true when there is at least one RecurMat row, as in RecalcInvoice.
+            DoCheckRows = (dCheckRow_2 != null);
             dbglobals.CalcItemTotals(dRow, iTable);
             dbglobals.CalcLaborTotals(dRow, rTable, sTable, false, DoCheckRows);
             dbglobals.CalcSubTotal(dRow, false, DoCheckRows);
@@ -896,9 +890,9 @@ public class Invoice
                 eErrorMsg = UpdateCodes(dRow);
                 dbglobals.FormatAddresses(dRow, false);
                 // When there is no separate billing party, the billing key falls back to the
-                // invoice's own UID. RecalcRecurring falls back to CustUID instead.
+                // invoice's customer, as in RecalcRecurring.
                 if (globals.IsEmpty(dRow["BillingUID"].ToString()))
-                    dRow["BillingUID"] = dRow["UID"].ToString();
+                    dRow["BillingUID"] = dRow["CustUID"].ToString();
                 // The saved fields are the codes UpdateCodes touched plus the fixed invoice field
                 // list. Any field set elsewhere but missing from both lists is not written.
                 dbRoutines.UpdateTable(dRow, "Invoice", eErrorMsg + GetInvoiceFList());
@@ -1118,6 +1112,7 @@ public class Invoice
                 // a null check, so it must exist.
                 dCheckRow_2 = dbRoutines.getDataRow("Select coalesce(sum(LateFeeAmount), 0) as LateFees from InvoiceD where InvoiceUID = @p1", dRow["UID"]);
                 if (dCheckRow_2 != null) {
+                    dRow["LateFees"] = globals.GetDecimal(dCheckRow_2["LateFees"].ToString());
                     if (globals.GetBoolean(dCheckRow["TaxLateFees"].ToString()))
                         dRow["TaxSubTotal"] = globals.GetDecimal(dRow["TaxSubTotal"].ToString()) + globals.GetDecimal(dCheckRow_2["LateFees"].ToString());
                     else
@@ -1284,7 +1279,7 @@ public class Invoice
 
     /// <summary>
     /// Builds one summing SELECT per source table over every totals field and joins them with
-    /// UNION. Identical rows collapse under UNION, so two equal sums would be counted once.
+    /// UNION ALL, so two equal sums are both counted.
     /// </summary>
     static string BuildTotalQuery(string UID)
     {
@@ -1304,7 +1299,7 @@ public class Invoice
                 fComma = ", ";
             }
             tQuery = " Select " + fList + " from Service where InvoiceUID = @p1";
-            tQuery = tQuery + " union ";
+            tQuery = tQuery + " union all ";
             tQuery = tQuery + " Select " + fList + " from Install where InvoiceUID = @p1";
             return tQuery;
         }catch(Exception ex){
@@ -1442,9 +1437,8 @@ public class Invoice
             else if (globals.GetDecimal(dRow["SUBTOTAL"].ToString()) == 0)
                 return;
             tRatio = 0;
-            billTax = 0;
+            billTax = dbglobals.GetTaxTotal("OrderTax", dRow["UID"].ToString());
             if (iCountryCode != "US") {
-                billTax = dbglobals.GetTaxTotal("OrderTax", dRow["UID"].ToString());
                 billAddTax = Customer.GetBillableTaxGroup(dRow["CUSTUID"].ToString());
                 billTotal = dbglobals.CalcItemTaxes(billAddTax, globals.GetDecimal(dRow["CREDITAMT"].ToString()), false, dRow["UID"].ToString(), "");
                 tSet = dbRoutines.getDataSet("Select * from OrderTax where OrderUID = @p1", dRow["UID"]);
@@ -1474,8 +1468,7 @@ public class Invoice
                         if ((globals.GetDecimal(aRow["TAXEDAMOUNT"].ToString()) != 0) && (billTax != 0)) {
                             // For the US, each row loses its share of the credit in proportion to
                             // its taxed amount. For example, a credit of 20 on a subtotal of 200
-                            // with a row of 100 removes 10 from the row. billTax stays zero on
-                            // this path, so this branch never runs as written.
+                            // with a row of 100 removes 10 from the row.
                             fAmount = globals.GetDecimal(dRow["CreditAmt"].ToString()) * (globals.GetDecimal(aRow["TaxedAmount"].ToString()) / globals.GetDecimal(dRow["SUBTOTAL"].ToString()));
                             aRow["TaxedAmount"] = globals.GetDecimal(aRow["TaxedAmount"].ToString()) - fAmount;
                             aRow["TaxTotal"] = globals.GetDecimal(aRow["TaxedAmount"].ToString()) * globals.GetDecimal(aRow["TaxRate"].ToString()) / 100;
