@@ -216,7 +216,9 @@ public class Customer
                         tSl1.Add("Update service set MaintUID = '', ContractNumber = 0 where MaintUID = @p1;");
                         tSl1.Add("Update Install set MaintUID = '', ContractNumber = 0 where MaintUID = @p1;");
                         tSl1.Add("Update Proposal set MaintUID = '', ContractNumber = 0 where MaintUID = @p1;");
-                        tSl1.Add("Update Invoices set MaintUID = '', ContractNumber = 0 where MaintUID = @p1;");
+                        tSl1.Add("Update Invoice set MaintUID = '', ContractNumber = 0 where MaintUID = @p1;");
+                        dbRoutines.execQuery(globals.ListToString(tSl1), dr["UID"]);
+                        tSl1.Clear();
                     }
                 }
             }

@@ -1799,7 +1799,8 @@ CREATE TABLE dbo.Invoice (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    ContractNumber int NULL
 )
 GO
 
@@ -2025,7 +2026,8 @@ CREATE TABLE dbo.Maint (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    IsActive bit NULL DEFAULT (0)
 )
 GO
 
@@ -3051,7 +3053,8 @@ CREATE TABLE dbo.PM (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    ended bit NULL DEFAULT (0)
 )
 GO
 
