@@ -88,8 +88,10 @@ public class CustHour
                         //If this is an insert we need to know set the remaining amount to the total hours/quantity
                         if (dDeleted == null)
                         {
-                            // A new block starts with its full quantity available.
-                            dInserted["remaining"] = dInserted["quantity"];
+                            // A new block starts with its full quantity available, logged as its
+                            // opening transaction so that its transactions sum to its balance.
+                            dInserted["remaining"] = 0;
+                            addCHTrans(dInserted, globals.GetDecimal(dInserted["quantity"].ToString()), "Record Added");
                         }
                         else
                         {
@@ -99,8 +101,8 @@ public class CustHour
                                 //Clear the remaining and recalcuate it const
                                 dResult = dbRoutines.getDataRow("Select sum(transAmount) as total from custHourTrans where prepaiduid = @p1", dInserted["UID"].ToString());
 
-                                // With no transactions, the sum is null, and the balance is set to
-                                // whatever GetDecimal returns for an empty value.
+                                // The opening transaction of the insert and every later movement
+                                // are in the sum, so it is the balance.
                                 dInserted["Remaining"] = globals.GetDecimal(dResult["Total"].ToString()); 
                             }
                         }

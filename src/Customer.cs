@@ -1443,6 +1443,7 @@ public class Customer
         string tName = "";
         string wString = "";
         List<object> tAL = new List<object>();
+        List<string> goneList = new List<string>();
 
         string errLoc = "Customer.updateRecContacts " + rType.ToString();
         try
@@ -1450,46 +1451,37 @@ public class Customer
             if (rType == 1)
             {
                 tName = "cust";
-                wString = "isActive = @p1";
-                tAL.Add(true);
+                wString = "isActive = 'true'";
             }
             else if (rType == 2)
             {
                 tName = "Service";
-                wString = "closed = @p1 and invoiced = @p2";
-                tAL.Add(false);
-                tAL.Add(false);
+                wString = "closed = 'false' and invoiced = 'false'";
             }
             else if (rType == 3)
             {
                 tName = "Install";
-                wString = "closed = @p1 and invoiced = @p2";
-                tAL.Add(false);
-                tAL.Add(false);
+                wString = "closed = 'false' and invoiced = 'false'";
             }
             else if (rType == 4)
             {
                 tName = "Invoice";
-                wString = "closed = @p1";
-                tAL.Add(false);
+                wString = "closed = 'false'";
             }
             else if (rType == 5)
             {
                 tName = "Recurring";
-                wString = "closed = @p1";
-                tAL.Add(false);
+                wString = "closed = 'false'";
             }
             else if (rType == 6)
             {
                 tName = "ROOrder";
-                wString = "closed = @p1";
-                tAL.Add(false);
+                wString = "closed = 'false'";
             }
             else if (rType == 7)
             {
                 tName = "Proposal";
-                wString = "closed = @p1";
-                tAL.Add(false);
+                wString = "closed = 'false'";
             }
             else if (rType == 8)
             {
@@ -1499,8 +1491,7 @@ public class Customer
             else if (rType == 9)
             {
                 tName = "Maint";
-                wString = "isactive = @p1";
-                tAL.Add(true);
+                wString = "isactive = 'true'";
             }
             else
                 return;
@@ -1514,13 +1505,15 @@ public class Customer
             {
                 foreach (DataRow dr in dRec.Tables["Table"].Rows)
                 {
+                    goneList.Clear();
                     if (!globals.IsEmpty(dr["ContactUID"].ToString()))
                     {
                         dCont = dbRoutines.getDataByUID("CustCont", globals.GetString(dr["ContactUID"].ToString()));
-                        // A reference to a contact that no longer exists is cleared. An existing
-                        // one is copied in again.
+                        // A reference to a contact that no longer exists is cleared, after the row
+                        // is written back so the write does not restore it. An existing one is
+                        // copied in again.
                         if (dCont == null)
-                            clearContact(tName, dr["ContactUID"].ToString(), wString);
+                            goneList.Add(dr["ContactUID"].ToString());
                         else if (dr["ContactUID"].Equals(dCont["UID"]))
                             MapPhoneFields("phone", "cell", "fax", "pager", "email", "contact", dr, dCont);
                     }
@@ -1528,7 +1521,7 @@ public class Customer
                     {
                         dCont = dbRoutines.getDataByUID("CustCont", globals.GetString(dr["BillContactUID"].ToString()));
                         if (dCont == null)
-                            clearContact(tName, dr["BillContactUID"].ToString(), wString);
+                            goneList.Add(dr["BillContactUID"].ToString());
                         else if (dr["BillContactUID"].Equals(dCont["UID"]))
                             MapPhoneFields("BillPhone", "", "BillFax", "", "BillingEmail", "BillContact", dr, dCont);
                     }
@@ -1536,12 +1529,14 @@ public class Customer
                     {
                         dCont = dbRoutines.getDataByUID("CustCont", globals.GetString(dr["MailContactUID"].ToString()));
                         if (dCont == null)
-                            clearContact(tName, dr["MailContactUID"].ToString(), wString);
+                            goneList.Add(dr["MailContactUID"].ToString());
                         else if (dr["MailContactUID"].Equals(dCont["UID"]))
                             MapPhoneFields("MailPhone", "", "", "", "MailingEmail", "MailContact", dr, dCont);
                     }
                     // Every selected row is written back, whether or not any slot changed.
                     dbRoutines.UpdateFullRec(dr, tName);
+                    foreach (string goneUID in goneList)
+                        clearContact(tName, goneUID, wString);
                 }
            }
         }
