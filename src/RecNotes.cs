@@ -58,10 +58,10 @@ public class RecNotes
     }
 
     /// <summary>
-    /// The attribute registers this trigger for insert only, so the event seen here is always
-    /// Insert.
+    /// Registered for insert, update and delete: a delete detaches the children, an insert or
+    /// update takes the parent's names.
     /// </summary>
-    [SqlTrigger(Name = "ClassUpdate", Target = "Classes", Event = "FOR INSERT")]
+    [SqlTrigger(Name = "ClassUpdate", Target = "Classes", Event = "FOR INSERT, UPDATE, DELETE")]
     public static void ClassUpdate()
     {
         DataSet dDataSet;

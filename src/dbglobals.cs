@@ -3385,7 +3385,7 @@ public class dbglobals
         }
     }
 
-    public static void UpdateAllChildren(DataRow dRow, bool forDelete, string tName, bool isVendor, bool hasName, bool isDetail)
+    public static void UpdateAllChildren(DataRow dRow, bool forDelete, string tName, bool isVendor, bool hasName, bool isDetail, string qbField = "")
     {
 
         List<string> mSQL = new List<string>();
@@ -3424,7 +3424,8 @@ public class dbglobals
                     mSQL.Clear();
                 }
                 parms.Clear();
-                parms.Add(dRow["ParentID"]);
+                // A child's ParentID holds its parent's own id (qbField), as UpdateFromParent sets it.
+                parms.Add(qbField != "" ? dRow[qbField] : dRow["ParentID"]);
                 parms.Add(dRow["FullName"]);
                 parms.Add(dRow["UID"]);
                 mSQL.Add("Update " + tName + " Set ParentID = @p1");
@@ -3582,7 +3583,7 @@ public class dbglobals
                 if ((qbField != "") && ((globals.CompFields(dRow, dDeleted, "ParentUID") == false)
                     || (globals.CompFields(dRow, dDeleted, "ParentID") == false) ||
                     (globals.CompFields(dRow, dDeleted, "Name") == false) || (globals.CompFields(dRow, dDeleted, "FullName") == false)))
-                    UpdateAllChildren(dRow, false, tTable, isVendor, hasName, isDetail);
+                    UpdateAllChildren(dRow, false, tTable, isVendor, hasName, isDetail, qbField);
             }
         }
         catch (Exception ex)
