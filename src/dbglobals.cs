@@ -1928,7 +1928,7 @@ public class dbglobals
             dUser = dbRoutines.getDataRow("Select userGroupUID from SMPUser where UID = @p1", TechUID);
             if ((dUser != null) && (globals.IsEmpty(dUser["userGroupUID"].ToString()) == false))
             {
-                dGroup = dbRoutines.getDataRow("Select " + QuoteIdentifier(pField) + " from userGroup where UID = @p1", dUser["UserGroupUID"]);
+                dGroup = dbRoutines.getDataRow("Select " + QuoteIdentifier(pField) + " from userGroups where UID = @p1", dUser["UserGroupUID"]);
                 if (dGroup != null)
                     result = globals.GetBoolean(dGroup[pField].ToString());
             }
@@ -2641,9 +2641,11 @@ public class dbglobals
                 {
                     ts = DateTime.Now.Date.Subtract(globals.GetDate(dRow["LastSnapShot"].ToString()));
                     if (globals.IsEmpty(dRow["LastSnapShot"].ToString()) || ts.Days >= globals.GetInt(dRow["SnapDays"].ToString()))
+                    {
                         doDo = true;
-                    dRow["lastSnapShot"] = DateTime.Now.Date;
-                    dbRoutines.UpdateTable(dRow, "defaults", "lastSnapShot");
+                        dRow["lastSnapShot"] = DateTime.Now.Date;
+                        dbRoutines.UpdateTable(dRow, "defaults", "lastSnapShot");
+                    }
                 }
             }
             else

@@ -530,7 +530,7 @@ public class globals
 
     public static int NextSeq(int aStep)
     {
-        return GetInt(seq.Next(aStep).ToString());
+        return GetInt(seq.Next(aStep + 1).ToString());
     }
 
     public static string ItemTypeToStr(int iType)

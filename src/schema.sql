@@ -102,7 +102,8 @@ CREATE TABLE dbo.CertCode (
 GO
 
 CREATE TABLE dbo.CertDetail (
-    CertUID varchar(20) NULL
+    CertUID varchar(20) NULL,
+    ServiceCodeUID varchar(20) NULL
 )
 GO
 
