@@ -127,7 +127,7 @@ declare n text := lower(replace(replace($1, '[', ''), ']', '')); r integer;
 begin
   if n like 'tempdb..%' then n := substr(n, 9); elsif n like 'tempdb.dbo.%' then n := substr(n, 12); end if;
   if n like 'dbo.%' then n := substr(n, 5); end if;
-  if n like '#%' then
+  if n like '#%' and n not like '##%' then
     select c.oid::int into r from pg_class c where c.relname = n and c.relnamespace = pg_my_temp_schema();
     return r;
   end if;
