@@ -935,7 +935,7 @@ CREATE TABLE dbo.Defaults (
     SHIPNAME varchar(255) NULL,
     SHIPST varchar(255) NULL,
     SHIPZIP varchar(20) NULL,
-    SLATimeCheck bit NULL DEFAULT (0),
+    SLATimeCheck int NULL,
     SnapDays int NULL,
     SnapShots bit NULL DEFAULT (0),
     St varchar(10) NULL,
