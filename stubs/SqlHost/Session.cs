@@ -51,6 +51,8 @@ namespace SqlHost
     {
         [ThreadStatic] static Session current;
         public static Session Current { get { return current; } }
+        // The host's .NET Framework has the Windows code pages (e.g. 1252) built in; .NET has them once registered.
+        static Session() { System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance); }
 
         readonly NpgsqlConnection conn;
         readonly List<TriggerFrame> triggers = new List<TriggerFrame>();
