@@ -1928,7 +1928,7 @@ public class dbglobals
             dUser = dbRoutines.getDataRow("Select userGroupUID from SMPUser where UID = @p1", TechUID);
             if ((dUser != null) && (globals.IsEmpty(dUser["userGroupUID"].ToString()) == false))
             {
-                dGroup = dbRoutines.getDataRow("Select " + QuoteIdentifier(pField) + " from userGroup where UID = @p1", dUser["UserGroupUID"]);
+                dGroup = dbRoutines.getDataRow("Select " + QuoteIdentifier(pField) + " from userGroups where UID = @p1", dUser["UserGroupUID"]);
                 if (dGroup != null)
                     result = globals.GetBoolean(dGroup[pField].ToString());
             }
@@ -2641,9 +2641,11 @@ public class dbglobals
                 {
                     ts = DateTime.Now.Date.Subtract(globals.GetDate(dRow["LastSnapShot"].ToString()));
                     if (globals.IsEmpty(dRow["LastSnapShot"].ToString()) || ts.Days >= globals.GetInt(dRow["SnapDays"].ToString()))
+                    {
                         doDo = true;
-                    dRow["lastSnapShot"] = DateTime.Now.Date;
-                    dbRoutines.UpdateTable(dRow, "defaults", "lastSnapShot");
+                        dRow["lastSnapShot"] = DateTime.Now.Date;
+                        dbRoutines.UpdateTable(dRow, "defaults", "lastSnapShot");
+                    }
                 }
             }
             else
@@ -3385,7 +3387,7 @@ public class dbglobals
         }
     }
 
-    public static void UpdateAllChildren(DataRow dRow, bool forDelete, string tName, bool isVendor, bool hasName, bool isDetail)
+    public static void UpdateAllChildren(DataRow dRow, bool forDelete, string tName, bool isVendor, bool hasName, bool isDetail, string qbField = "")
     {
 
         List<string> mSQL = new List<string>();
@@ -3424,7 +3426,8 @@ public class dbglobals
                     mSQL.Clear();
                 }
                 parms.Clear();
-                parms.Add(dRow["ParentID"]);
+                // A child's ParentID holds its parent's own id (qbField), as UpdateFromParent sets it.
+                parms.Add(qbField != "" ? dRow[qbField] : dRow["ParentID"]);
                 parms.Add(dRow["FullName"]);
                 parms.Add(dRow["UID"]);
                 mSQL.Add("Update " + tName + " Set ParentID = @p1");
@@ -3582,7 +3585,7 @@ public class dbglobals
                 if ((qbField != "") && ((globals.CompFields(dRow, dDeleted, "ParentUID") == false)
                     || (globals.CompFields(dRow, dDeleted, "ParentID") == false) ||
                     (globals.CompFields(dRow, dDeleted, "Name") == false) || (globals.CompFields(dRow, dDeleted, "FullName") == false)))
-                    UpdateAllChildren(dRow, false, tTable, isVendor, hasName, isDetail);
+                    UpdateAllChildren(dRow, false, tTable, isVendor, hasName, isDetail, qbField);
             }
         }
         catch (Exception ex)

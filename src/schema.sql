@@ -102,7 +102,8 @@ CREATE TABLE dbo.CertCode (
 GO
 
 CREATE TABLE dbo.CertDetail (
-    CertUID varchar(20) NULL
+    CertUID varchar(20) NULL,
+    ServiceCodeUID varchar(20) NULL
 )
 GO
 
@@ -934,7 +935,7 @@ CREATE TABLE dbo.Defaults (
     SHIPNAME varchar(255) NULL,
     SHIPST varchar(255) NULL,
     SHIPZIP varchar(20) NULL,
-    SLATimeCheck bit NULL DEFAULT (0),
+    SLATimeCheck int NULL,
     SnapDays int NULL,
     SnapShots bit NULL DEFAULT (0),
     St varchar(10) NULL,
@@ -1805,7 +1806,8 @@ CREATE TABLE dbo.Invoice (
     EditTimeStamp timestamp NULL,
     Summary varchar(max) NULL,
     StartDate datetime NULL,
-    EndDate datetime NULL
+    EndDate datetime NULL,
+    ContractNumber int NULL
 )
 GO
 
@@ -2032,7 +2034,8 @@ CREATE TABLE dbo.Maint (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    IsActive bit NULL DEFAULT (0)
 )
 GO
 
@@ -3064,7 +3067,8 @@ CREATE TABLE dbo.PM (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    ended bit NULL DEFAULT (0)
 )
 GO
 
