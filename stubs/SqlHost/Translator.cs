@@ -3,6 +3,7 @@
 // (TOP, UPDATE ... FROM, DELETE ... FROM, CONVERT, DATEADD units, SELECT ... INTO #t) is rewritten.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -55,7 +56,48 @@ namespace SqlHost
             if (a.Is("ALTER") && b != null && b.Is("TABLE")) return AlterTable();
             if (a.Is("CREATE") && t.Take(5).Any(x => x.Is("INDEX"))) return CreateIndex();
             if (a.Is("TRUNCATE")) return "TRUNCATE " + Expr(1, t.Count);
+            if (a.Is("SELECT")) BlankUnionItems();
             return Expr(0, t.Count);
+        }
+
+        /// <summary>
+        /// SELECT x ... UNION SELECT '' ...: SQL Server converts such a '' to the type of the first SELECT's column,
+        /// a number giving 0, where PostgreSQL rejects '' as a number. A lone '' item whose first-SELECT column
+        /// is a number becomes 0 (the first SELECT's types are read from a LIMIT 0 run of it).
+        /// </summary>
+        void BlankUnionItems()
+        {
+            List<int> unions = new List<int>();
+            for (int k = Top(0, t.Count, "UNION"); k > 0; k = Top(k + 1, t.Count, "UNION")) unions.Add(k);
+            if (unions.Count == 0) return;
+            List<(int item, int at)> blanks = new List<(int, int)>();
+            for (int u = 0; u < unions.Count; u++)
+            {
+                int sel = unions[u] + 1;
+                if (sel < t.Count && t[sel].Is("ALL")) sel++;
+                if (sel >= t.Count || !t[sel].Is("SELECT")) continue;
+                int end = u + 1 < unions.Count ? unions[u + 1] : t.Count;
+                int stop = Top(sel + 1, end, "FROM", "INTO", "WHERE", "ORDER", "GROUP");
+                List<(int s, int e)> items = SplitTop(SkipTop(t[sel + 1].Is("DISTINCT", "ALL") ? sel + 2 : sel + 1), stop > 0 ? stop : end);
+                for (int i = 0; i < items.Count; i++)
+                {
+                    (int s, int e) = items[i];
+                    if (t[s].Kind == TokKind.Str && t[s].Text.Length == 0 && (e - s == 1 || (e - s == 2 && t[s + 1].Name != null) || (e - s == 3 && t[s + 1].Is("AS"))))
+                        blanks.Add((i, s));
+                }
+            }
+            if (blanks.Count == 0) return;
+            List<Token> first = t.GetRange(0, unions[0]);
+            int into = first.FindIndex(x => x.Is("INTO"));
+            if (into > 0) first.RemoveRange(into, 2);
+            DataTable probe = session.QueryPg("SELECT * FROM (" + new Translator(session, frame).Statement(first) + ") AS __p LIMIT 0");
+            foreach ((int item, int at) in blanks)
+            {
+                if (item >= probe.Columns.Count) continue;
+                Type type = probe.Columns[item].DataType;
+                if (type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(decimal) || type == typeof(double) || type == typeof(float))
+                    t[at] = new Token(TokKind.Num, "0");
+            }
         }
 
         // ---------- statement rewrites ----------
@@ -646,7 +688,7 @@ namespace SqlHost
         public List<ClrCall> Calls { get; } = new List<ClrCall>();
 
         /// <summary>
-        /// dbo.F(args): with constant arguments outside a FROM, the C# function runs now and its value is
+        /// dbo.F(args): with constant arguments outside a FROM and an UPDATE, the C# function runs now and its value is
         /// inlined; otherwise it runs once per row of the statement's rows, before the statement, and each
         /// row takes its value through tsql_clr.
         /// </summary>
@@ -680,7 +722,7 @@ namespace SqlHost
                 else if (depth == 0 && t[k].Is("ORDER", "UNION", "GROUP", "HAVING", "OPTION")) { end = k; break; }
             }
             int from = scope >= 0 ? Top(scope + 1, end, "FROM") : -1;
-            if (constant && from < 0)
+            if (constant && from < 0 && !(scope >= 0 && t[scope].Is("UPDATE")))
                 return session.CallFunctionInline(fn, this, argFrom, close, frame);
             if (scope < 0)
                 throw new SqlHostException("dbo." + fn + " is not supported in this position by the stand-in.", 50000);

@@ -3,6 +3,9 @@
 -- built-in functions) and the catalog that SQL Server keeps (sys.triggers, sys.assemblies ...).
 create extension if not exists citext;
 update pg_cast set castcontext = 'i' where castsource = 'int4'::regtype and casttarget = 'bool'::regtype;
+-- SELECT 'text' AS x INTO #t gives a text column; SQL Server converts its strings when they are stored in a datetime column
+create cast (text as timestamp) with inout as assignment;
+create cast (citext as timestamp) with inout as assignment;
 create function tsql_concat(text, text) returns text language sql immutable as 'select $1 || $2';
 create operator + (leftarg = text, rightarg = text, function = tsql_concat);
 create function tsql_concat(citext, citext) returns citext language sql immutable as 'select ($1::text || $2::text)::citext';
