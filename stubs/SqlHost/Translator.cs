@@ -479,7 +479,7 @@ namespace SqlHost
         {
             StringBuilder sb = new StringBuilder();
             // Each SELECT's TOP becomes a LIMIT at the end of that SELECT's scope.
-            List<(int depth, string limit)> tops = new List<(int, string)>();
+            List<(int depth, string limit, int start)> tops = new List<(int, string, int)>();
             int depth = 0;
             bool afterSelect = false;
             for (int k = from; k < to; k++)
@@ -507,7 +507,7 @@ namespace SqlHost
                     continue;
                 }
                 if (x.Is("UNION", "EXCEPT", "INTERSECT"))
-                    CloseTops(sb, tops, depth);
+                    CloseTops(sb, tops, depth, true);
                 if (x.Is("WITH") && next != null && next.Kind == TokKind.LParen && k + 2 < to && t[k + 2].Kind == TokKind.Word && hints.Contains(t[k + 2].Text))
                 {
                     k = Close(k + 1);
@@ -521,6 +521,7 @@ namespace SqlHost
                 }
                 if (x.Is("SELECT"))
                 {
+                    int start = sb.Length;
                     Append(sb, "SELECT");
                     int j = k + 1;
                     if (j < to && t[j].Is("DISTINCT", "ALL")) { Append(sb, t[j].Text.ToUpperInvariant()); j++; }
@@ -540,7 +541,7 @@ namespace SqlHost
                         }
                         if (j < to && t[j].Is("PERCENT")) j++;
                         if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
-                        tops.Add((depth, limit));
+                        tops.Add((depth, limit, start));
                     }
                     k = j - 1;
                     afterSelect = true;
@@ -556,7 +557,7 @@ namespace SqlHost
                 switch (x.Kind)
                 {
                     case TokKind.Str:
-                        Append(sb, Lit(x.Text));
+                        Append(sb, Lit(Meridiem(x.Text)));
                         continue;
                     case TokKind.Num:
                         Append(sb, x.Text);
@@ -743,12 +744,15 @@ namespace SqlHost
             return "tsql_clr(" + call.Id + ", " + array + ")::" + session.ClrReturnType(fn);
         }
 
-        void CloseTops(StringBuilder sb, List<(int depth, string limit)> tops, int depth)
+        /// <summary>Ends the TOP scopes at this depth with LIMIT; before a UNION the SELECT is put in parentheses,
+        /// as TOP there limits only its own SELECT.</summary>
+        void CloseTops(StringBuilder sb, List<(int depth, string limit, int start)> tops, int depth, bool branch = false)
         {
             for (int j = tops.Count - 1; j >= 0; j--)
             {
                 if (tops[j].depth < depth) break;
-                sb.Append(" LIMIT " + tops[j].limit);
+                if (branch) sb.Insert(tops[j].start, " (");
+                sb.Append(" LIMIT " + tops[j].limit + (branch ? ")" : ""));
                 tops.RemoveAt(j);
             }
         }
@@ -853,6 +857,13 @@ namespace SqlHost
             if (pg == "integer" || pg == "bigint" || pg == "smallint")
                 return "cast(tsql_int(" + value + ") as " + pg + ")";
             return "cast(" + value + " as " + pg + ")";
+        }
+
+        /// <summary>'2024-05-01 18:30 PM': SQL Server reads a 24-hour time followed by PM as that time; PostgreSQL rejects it.</summary>
+        static string Meridiem(string s)
+        {
+            if (s.Length < 18 || !s.EndsWith("PM", StringComparison.OrdinalIgnoreCase)) return s;
+            return System.Text.RegularExpressions.Regex.Replace(s, @"^(\d{4}-\d\d-\d\d (1[3-9]|2[0-3]):\d\d(:\d\d(\.\d+)?)?) *PM$", "$1", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
 
         public static string Lit(string s)
