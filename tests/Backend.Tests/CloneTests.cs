@@ -143,6 +143,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ValidateOrderCanStopInvoicing()
+        {
+            using Db db = new Db();
+            db.Run(Order + "GO\ncreate procedure dbo.ValidateOrder @UID varchar(20), @IsService bit, @User varchar(20), @DoIt bit output as set @DoIt = 0");
+            Assert.Equal("", db.Value("declare @r varchar(20) exec dbo.ConvertOrderToInvoice 'S1', 1, 0, 0, 100, 'U1', @r output select @r"));
+            Assert.Equal("", db.Value("declare @r varchar(20) exec dbo.CreateQuickCombinedInvoice 'S1', 0, 1, 'U1', @r output select @r"));
+            Assert.Equal(0, db.Value("select count(*) from Invoice"));
+            Assert.Equal(false, db.Value("select Invoiced from Service"));
+        }
+
+        [Fact]
         public void CreateOrderFromProposalUsesTheSelectionTables()
         {
             using Db db = new Db();
