@@ -4345,7 +4345,8 @@ CREATE TABLE dbo.RecurHours (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    CustUID varchar(20) NULL
 )
 GO
 
