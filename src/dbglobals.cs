@@ -2245,7 +2245,7 @@ public class dbglobals
         {
             dRow = dbRoutines.getDataRow("Select top 1 UID from smpUser where UID = @p1 and isActive = 'true' and isTech = 'true'", UID);
             if ((dRow == null) || (dRow.Table.Rows.Count == 0))
-                dRow = dbRoutines.getDataRow("Select top 1 UID from vcontact a, vendor b where a.UID = @p1 and a.vendoruid = b.uid and b.isActive = 'true' and b.isSub = 'true'", UID);
+                dRow = dbRoutines.getDataRow("Select top 1 a.UID from vcontact a, vendor b where a.UID = @p1 and a.vendoruid = b.uid and b.isActive = 'true' and b.isSub = 'true'", UID);
             if ((dRow == null) || (dRow.Table.Rows.Count == 0))
                 return false;
             return true;

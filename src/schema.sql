@@ -191,7 +191,9 @@ CREATE TABLE dbo.cfLayout (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    ShowCP bit NULL DEFAULT (0),
+    ShowTP bit NULL DEFAULT (0)
 )
 GO
 

@@ -225,9 +225,9 @@ public class wsCalls
             qParms.Add(tsOn);
 
             if (setBilling)
-                dbRoutines.execQuery("update ordertask set scheduledHours = (DateDiff(n, StartDateTime, @p2)/60), timeEnd = @p2, BillHours = scheduledHours, TaskStatusUID = @p3 where techUID = @p1 and taskStatusUID = @p4", qParms);
+                dbRoutines.execQuery("update ordertask set scheduledHours = (DateDiff(n, StartDateTime, @p2)/60.0), timeEnd = @p2, BillHours = (DateDiff(n, StartDateTime, @p2)/60.0), TaskStatusUID = @p3 where techUID = @p1 and taskStatusUID = @p4", qParms);
             else
-                dbRoutines.execQuery("update ordertask set scheduledHours = (DateDiff(n, StartDateTime, @p2)/60), timeEnd = @p2, TaskStatusUID = @p3 where techUID = @p1 and taskStatusUID = @p4", qParms);
+                dbRoutines.execQuery("update ordertask set scheduledHours = (DateDiff(n, StartDateTime, @p2)/60.0), timeEnd = @p2, TaskStatusUID = @p3 where techUID = @p1 and taskStatusUID = @p4", qParms);
 
             return;
         }
@@ -384,7 +384,7 @@ public class wsCalls
             {
                 if (dTable.Columns.Contains(item.Key))
                 {
-                    tRow[item.Key] = item.Value;
+                    tRow[item.Key] = item.Value ?? DBNull.Value;
                 }
             }
 
@@ -473,6 +473,7 @@ public class wsCalls
             DataRow defRow = dbRoutines.GetDataRow("Select * from CustDefaults");
             dbRoutines.CopyRec(defRow, cRow); 
             dbRoutines.InsertRecord(cRow, "Cust");
+            cRow.Table.Rows.Add(cRow);
             nCust = fastJSON.JSON.Instance.ToJSON(cRow.Table.DataSet);               
         }
         catch (Exception ex)
@@ -962,12 +963,14 @@ public class wsCalls
                 tTable = dbRoutines.getDataTable("Select * from custequip where matuid = @p1 and (linkStatusCode = 9)", oUID);
                 while (pQty != 0)
                 {
+                    if (tTable != null)
                     foreach (DataRow tRow in tTable.Rows)
                     {
                         if (globals.GetDecimal(tRow["Quantity"]) <= pQty)
                         {
                             pQty = pQty - globals.GetDecimal(tRow["Quantity"]);
                             dbRoutines.execQuery("delete from custequip where uid = @p1", tRow["UID"]);
+                            isCounted = true;
                         }
                         else
                         {
@@ -1134,8 +1137,11 @@ public class wsCalls
             }
 
             DataTable dTable = dbRoutines.getDataTable(aQry, qParm);
-            dStruct = fastJSON.JSON.Instance.ToJSON(structToJSON(dTable));
-            dValues = fastJSON.JSON.Instance.ToJSON(dataToJSON(dTable));
+            if (dTable != null)
+            {
+                dStruct = fastJSON.JSON.Instance.ToJSON(structToJSON(dTable));
+                dValues = fastJSON.JSON.Instance.ToJSON(dataToJSON(dTable));
+            }
         }
         catch (Exception ex)
         {
