@@ -182,8 +182,9 @@ public class AddItem {
     DataRow dItem = null;
     int tResult;
     // A trailing "%" makes every LIKE below a starts-with match. The one exception is empID, which
-    // is compared with "=" and so needs the exact text.
+    // is compared with "=" against the search text itself (@p2) and so needs the exact text.
     String fUID = sString + "%";
+    List<object> args = new List<object>();
     result = 0;
     eString = "";
     sType = 0;
@@ -221,7 +222,7 @@ public class AddItem {
       cString.Add("union all");
       cString.Add("Select count(UID) as sCount, 32 as sType");
       cString.Add("from smpUser");
-      cString.Add("where (name like @p1 or empID = @p1)");
+      cString.Add("where (name like @p1 or empID = @p2)");
       cString.Add("and isActive = 'true'");
       // Techs must be active and not hidden on labour to count.
       cString.Add("and isTech = 'true' and hideonlabor = 'false'");
@@ -236,7 +237,9 @@ public class AddItem {
       cString.Add("where name like @p1");
       cString.Add("and isActive = 'true'");
 
-      dList = dbRoutines.getDataTable(globals.ListToString(cString), fUID);
+      args.Add(fUID);
+      args.Add(sString);
+      dList = dbRoutines.getDataTable(globals.ListToString(cString), args);
       if (dList != null) {
         tResult = 0;
         foreach (DataRow dRow in dList.Rows) {
@@ -283,6 +286,7 @@ public class AddItem {
     List<String> cString = new List<String>();
     DataRow dItem = null;
     String fUID = sString + "%";
+    List<object> args = new List<object>();
     String fullCommand = "AddItem.findItemByType : parms = " + globals.QuotedStr(sString) + ", " + sType;
 
     try {
@@ -315,9 +319,8 @@ public class AddItem {
           case globals.tSubModule.tsUserAdmin: //Tech (User)
             cString.Add("Select UID, 32 as sType");
             cString.Add("from smpUser");
-            cString.Add("where (name like @p1 or empID = @p1)");
-            // Unlike the count query, this query does not filter on isTech.
-            cString.Add("and isActive = 'true' and hideOnLabor = 'false'");
+            cString.Add("where (name like @p1 or empID = @p2)");
+            cString.Add("and isActive = 'true' and isTech = 'true' and hideOnLabor = 'false'");
             break;
           case globals.tSubModule.tsVendors: //Subcontractors (vendors)
             cString.Add("Select UID, 18 as sType");
@@ -332,7 +335,9 @@ public class AddItem {
             cString.Add("and isActive = 'true'");
             break;
       }
-      dItem = dbRoutines.getDataRow(globals.ListToString(cString), fUID);
+      args.Add(fUID);
+      args.Add(sString);
+      dItem = dbRoutines.getDataRow(globals.ListToString(cString), args);
       return dItem;
     } catch (System.Exception ex) {
       dbglobals.writeELog(fullCommand, ex.Message, ex);

@@ -855,15 +855,15 @@ public class OrderMat
                         // inventory and service parts. The loop below adds the rows together.
                         // Empty sums count as 0.
                         sList.Add("select sum(a.cost * b.Quantity) as sCost, sum(a.retail * b.Quantity) as sRetail");
-                        sList.Add("from vendItem a, packItems b");
+                        sList.Add("from vendItem a, PackItem b");
                         sList.Add("Where coalesce(len(b.vItemUID), 0) > 0 and a.UID = b.VItemUID and b.PackUID = @p1");
                         sList.Add("union all");
                         sList.Add("Select sum(a.cost * b.Quantity) as sCost, sum(a.retail" + plevel + " * b.Quantity) as sRetail");
-                        sList.Add("from inventory a, packitems b");
+                        sList.Add("from inventory a, PackItem b");
                         sList.Add("where coalesce(len(b.vItemUID), 0) = 0 and a.uid = b.itemuid and b.PackUID =@p1");
                         sList.Add("union all");
                         sList.Add("Select sum(a.cost * b.Quantity) as sCost, sum(a.retail * b.Quantity) as sRetail");
-                        sList.Add("from ServiceItem a, packitems b");
+                        sList.Add("from ServiceItem a, PackItem b");
                         sList.Add("where a.uid = b.itemuid and b.PackUID =@p1");
                         tTable = dbRoutines.getDataTable(globals.ListToString(sList), dRow["ItemUID"]);
                         sCost = 0;
@@ -925,7 +925,7 @@ public class OrderMat
                      dRow["Cost"] = iRow["Cost"];
                      dRow["ItemHours"] = globals.GetDecimal(iRow["LABORHOURS"].ToString());
                      dRow["Retail"] =  globals.GetDecimal(iRow["RETAIL" + curLevel].ToString());
-                     if (!globals.IsEmpty(dRow["Markup"].ToString()) && globals.GetBoolean(iRow["USEMARKUP1"].ToString()))  dRow["Markup"] = globals.GetBoolean(iRow["MARKUP1"].ToString());
+                     if (!globals.IsEmpty(dRow["Markup"].ToString()) && globals.GetBoolean(iRow["USEMARKUP1"].ToString()))  dRow["Markup"] = globals.GetDecimal(iRow["MARKUP1"].ToString());
                      dRow["DateIn"] = System.DateTime.Now.Date;
                      dRow["VendorUID"] = globals.GetString(iRow["VENDORUID"].ToString());
                      dRow["ServiceItem"] = false;
@@ -1309,7 +1309,7 @@ public class OrderMat
                 uRow["MatDetailUID"] = mRow["UID"].ToString();
                 uRow["LocationUID"] = tLocation;
                 uRow["SerialNumber"] = serial;
-                uRow["Quantity"] = 1;
+                uRow["Quantity"] = mRow["Available"];
                 uRow["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatAllocated;
                 if (globals.GetDecimal(uRow["InvoicedQty"].ToString()) > globals.GetDecimal(uRow["Quantity"].ToString())) uRow["InvoicedQty"] = uRow["Quantity"];
                 dbRoutines.UpdateTable(uRow, "CustEquip", "MatDetailUID;LocationUID;Quantity;InvoicedQty;SerialNumber;LinkStatusCode");
