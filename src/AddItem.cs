@@ -117,9 +117,9 @@ public class AddItem {
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) { 
               tcString = "";
               dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
-              // Only the exact text "Validated" counts as a pass. Any other text is returned to
-              // the caller as the error message.
-              tcResult = (tcString == "Validated");
+              // Only an empty answer, with no failed certification listed, counts as a pass. Any
+              // other text is returned to the caller as the error message.
+              tcResult = (tcString == "");
               if (!tcResult) { 
                 eString = tcString;
                 // A failed certification reuses code -10, the same code as an invalid invoice
@@ -138,7 +138,7 @@ public class AddItem {
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) {
               tcString = "";
               dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
-              tcResult = (tcString == "Validated");
+              tcResult = (tcString == "");
               if (!tcResult) { 
                 eString = tcString;
                 result = -10;
