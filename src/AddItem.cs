@@ -206,7 +206,7 @@ public class AddItem {
       // Vendor items count only when their linked inventory item is active.
       cString.Add("select count(a.UID) as sCount, 56 as sType");
       cString.Add("from venditem a, inventory b");
-      cString.Add("where (vPartNum like @p1 or lineNumber like @p1)");
+      cString.Add("where (a.vPartNum like @p1 or a.lineNumber like @p1)");
       cString.Add("and a.itemuid = b.uid and b.isActive = 'true'");
       cString.Add("union all");
       cString.Add("select count(UID) as sCount, 16 as sType");
