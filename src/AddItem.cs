@@ -117,9 +117,9 @@ public class AddItem {
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) { 
               tcString = "";
               dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
-              // Only the exact text "Validated" counts as a pass. Any other text is returned to
-              // the caller as the error message.
-              tcResult = (tcString == "Validated");
+              // Only an empty answer, with no failed certification listed, counts as a pass. Any
+              // other text is returned to the caller as the error message.
+              tcResult = (tcString == "");
               if (!tcResult) { 
                 eString = tcString;
                 // A failed certification reuses code -10, the same code as an invalid invoice
@@ -138,7 +138,7 @@ public class AddItem {
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) {
               tcString = "";
               dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
-              tcResult = (tcString == "Validated");
+              tcResult = (tcString == "");
               if (!tcResult) { 
                 eString = tcString;
                 result = -10;
@@ -182,8 +182,9 @@ public class AddItem {
     DataRow dItem = null;
     int tResult;
     // A trailing "%" makes every LIKE below a starts-with match. The one exception is empID, which
-    // is compared with "=" and so needs the exact text.
+    // is compared with "=" against the search text itself (@p2) and so needs the exact text.
     String fUID = sString + "%";
+    List<object> args = new List<object>();
     result = 0;
     eString = "";
     sType = 0;
@@ -205,7 +206,7 @@ public class AddItem {
       // Vendor items count only when their linked inventory item is active.
       cString.Add("select count(a.UID) as sCount, 56 as sType");
       cString.Add("from venditem a, inventory b");
-      cString.Add("where (vPartNum like @p1 or lineNumber like @p1)");
+      cString.Add("where (a.vPartNum like @p1 or a.lineNumber like @p1)");
       cString.Add("and a.itemuid = b.uid and b.isActive = 'true'");
       cString.Add("union all");
       cString.Add("select count(UID) as sCount, 16 as sType");
@@ -221,7 +222,7 @@ public class AddItem {
       cString.Add("union all");
       cString.Add("Select count(UID) as sCount, 32 as sType");
       cString.Add("from smpUser");
-      cString.Add("where (name like @p1 or empID = @p1)");
+      cString.Add("where (name like @p1 or empID = @p2)");
       cString.Add("and isActive = 'true'");
       // Techs must be active and not hidden on labour to count.
       cString.Add("and isTech = 'true' and hideonlabor = 'false'");
@@ -236,7 +237,9 @@ public class AddItem {
       cString.Add("where name like @p1");
       cString.Add("and isActive = 'true'");
 
-      dList = dbRoutines.getDataTable(globals.ListToString(cString), fUID);
+      args.Add(fUID);
+      args.Add(sString);
+      dList = dbRoutines.getDataTable(globals.ListToString(cString), args);
       if (dList != null) {
         tResult = 0;
         foreach (DataRow dRow in dList.Rows) {
@@ -283,6 +286,7 @@ public class AddItem {
     List<String> cString = new List<String>();
     DataRow dItem = null;
     String fUID = sString + "%";
+    List<object> args = new List<object>();
     String fullCommand = "AddItem.findItemByType : parms = " + globals.QuotedStr(sString) + ", " + sType;
 
     try {
@@ -315,9 +319,8 @@ public class AddItem {
           case globals.tSubModule.tsUserAdmin: //Tech (User)
             cString.Add("Select UID, 32 as sType");
             cString.Add("from smpUser");
-            cString.Add("where (name like @p1 or empID = @p1)");
-            // Unlike the count query, this query does not filter on isTech.
-            cString.Add("and isActive = 'true' and hideOnLabor = 'false'");
+            cString.Add("where (name like @p1 or empID = @p2)");
+            cString.Add("and isActive = 'true' and isTech = 'true' and hideOnLabor = 'false'");
             break;
           case globals.tSubModule.tsVendors: //Subcontractors (vendors)
             cString.Add("Select UID, 18 as sType");
@@ -332,7 +335,9 @@ public class AddItem {
             cString.Add("and isActive = 'true'");
             break;
       }
-      dItem = dbRoutines.getDataRow(globals.ListToString(cString), fUID);
+      args.Add(fUID);
+      args.Add(sString);
+      dItem = dbRoutines.getDataRow(globals.ListToString(cString), args);
       return dItem;
     } catch (System.Exception ex) {
       dbglobals.writeELog(fullCommand, ex.Message, ex);

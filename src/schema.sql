@@ -2790,7 +2790,7 @@ CREATE TABLE dbo.Package (
     UID varchar(20) NOT NULL PRIMARY KEY,
     AddToCustEQ bit NULL DEFAULT (0),
     AsGroup bit NULL DEFAULT (0),
-    BREAKDOWN varchar(255) NULL,
+    BREAKDOWN bit NULL DEFAULT (0),
     Class varchar(255) NULL,
     ClassUID varchar(20) NULL,
     Cost decimal(18,4) NULL,
