@@ -88,10 +88,8 @@ public class CustHour
                         //If this is an insert we need to know set the remaining amount to the total hours/quantity
                         if (dDeleted == null)
                         {
-                            // A new block starts with its full quantity available, logged as its
-                            // opening transaction so that its transactions sum to its balance.
-                            dInserted["remaining"] = 0;
-                            addCHTrans(dInserted, globals.GetDecimal(dInserted["quantity"].ToString()), "Record Added");
+                            // A new block starts with its full quantity available.
+                            dInserted["remaining"] = dInserted["quantity"];
                         }
                         else
                         {
@@ -101,8 +99,8 @@ public class CustHour
                                 //Clear the remaining and recalcuate it const
                                 dResult = dbRoutines.getDataRow("Select sum(transAmount) as total from custHourTrans where prepaiduid = @p1", dInserted["UID"].ToString());
 
-                                // The opening transaction of the insert and every later movement
-                                // are in the sum, so it is the balance.
+                                // The opening transaction that the block's creator writes and every
+                                // later movement are in the sum, so it is the balance.
                                 dInserted["Remaining"] = globals.GetDecimal(dResult["Total"].ToString()); 
                             }
                         }

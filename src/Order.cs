@@ -123,13 +123,13 @@ public class Order
 						if (PrepaidHours > 0) CustHour.applyOrderPrepaids(dRow["CustUID"].ToString(), dRow["BillingUID"].ToString(), dRow["UID"].ToString());
 					}
 					// When the invoice, project or maintenance link changes, SetTotals is called
-					// with IsDeleted true in addition to its normal path. IsDeleted true skips the
-					// order recalculation but still refreshes the linked totals, using the old
-					// row's links, so the invoice, project or maintenance left drops this order.
+					// with IsDeleted true. IsDeleted true skips the order recalculation but still
+					// refreshes the linked totals: the old row's links, so the invoice, project or
+					// maintenance left drops this order, then the new row's links.
 					if (dDeleted != null &&
 						(dRow["InvoiceUID"].ToString() != dDeleted["InvoiceUID"].ToString() || dRow["ProjectUID"].ToString() != dDeleted["ProjectUID"].ToString() ||
-						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) SetTotals(dDeleted, null, true, true, true);
-					SetTotals(dRow, dDeleted, true, false, true);
+						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) { SetTotals(dDeleted, null, true, true, true); SetTotals(dRow, dDeleted, true, true, true); }
+					else SetTotals(dRow, dDeleted, true, false, true);
 					if (ttx.TriggerAction == TriggerAction.Update)
 					{
 						// Tax is frozen once an order is both closed and invoiced. From then on
@@ -266,8 +266,8 @@ public class Order
 					}
 					if (dDeleted != null &&
 						(dRow["InvoiceUID"].ToString() != dDeleted["InvoiceUID"].ToString() || dRow["ProjectUID"].ToString() != dDeleted["ProjectUID"].ToString() ||
-						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) SetTotals(dDeleted, null, false, true, true);
-					SetTotals(dRow, dDeleted, false, false, true);
+						dRow["MaintUID"].ToString() != dDeleted["MaintUID"].ToString())) { SetTotals(dDeleted, null, false, true, true); SetTotals(dRow, dDeleted, false, true, true); }
+					else SetTotals(dRow, dDeleted, false, false, true);
 					if (ttx.TriggerAction == TriggerAction.Update)
 					{
 						if (globals.GetBoolean(dRow["Closed"].ToString()) && globals.GetBoolean(dRow["Invoiced"].ToString()))

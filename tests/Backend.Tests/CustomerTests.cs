@@ -220,6 +220,7 @@ namespace Backend.Tests
             DataTable t = db.Run(@"insert into SMPUser (UID, Name) values ('EU', 'Eddie')
                 insert into CustHours (UID, CustUID, Quantity, ExpireDate, EditUID) values ('H1', 'C1', 10, dateadd(day, -1, getdate()), 'EU'),
                     ('H2', 'C1', 8, dateadd(day, 30, getdate()), 'EU'), ('H3', 'C1', 5, null, 'EU')
+                insert into CustHourTrans (UID, PrepaidUID, CustUID, StartAmount, TransAmount, EndAmount, TransType) values ('X2', 'H2', 'C1', 0, 8, 8, 'Record Added')
                 update CustHours set Quantity = 12 where UID = 'H2'
                 update CustHours set Notes = 'seen' where UID = 'H2'
                 select UID, Remaining, isExpired from CustHours order by UID");
@@ -231,7 +232,7 @@ namespace Backend.Tests
             Assert.Equal(new object[] { "H2", 0m, 8m, 8m, "Record Added" }, t.Rows[0].ItemArray);
             Assert.Equal(new object[] { "H2", 8m, 4m, 12m, "Quantity Modified - Eddie" }, t.Rows[1].ItemArray);
             Assert.Equal(new object[] { "H3", 5m, -5m, 0m, "Record Deleted" }, t.Rows[2].ItemArray);
-            Assert.Equal(new object[] { "H3", 0m, 5m, 5m, "Record Added" }, t.Rows[3].ItemArray);
+            Assert.Equal(3, t.Rows.Count);
         }
 
         [Fact]

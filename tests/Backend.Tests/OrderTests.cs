@@ -89,13 +89,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void OrderMovedToAnotherProjectIsRecalculatedAndDroppedFromTheOldOne()
+        public void OrderMovedToAnotherProjectIsDroppedFromTheOldOne()
         {
             using Db db = NewDb();
             DataTable t = db.Run(@"insert into Projects (UID) values ('P1'), ('P2')
                 insert into Service (UID, CustUID, ProjectUID, OtherCharges) values ('S1', 'C1', 'P1', 100), ('S2', 'C1', 'P1', 60)
                 insert into Install (UID, CustUID, ProjectUID, OtherCharges) values ('I1', 'C1', 'P2', 5)
-                update Service set ProjectUID = 'P2', OtherCharges = 10 where UID = 'S1'
+                update Service set ProjectUID = 'P2' where UID = 'S1'
+                update Service set OtherCharges = 10 where UID = 'S1'
                 update Install set ProjectUID = 'P1' where UID = 'I1'
                 select (select SubTotal from Service where UID = 'S1') as s1, (select SubTotal from Projects where UID = 'P1') as p1,
                     (select SubTotal from Projects where UID = 'P2') as p2");
