@@ -59,6 +59,10 @@ namespace SqlHost
         readonly Dictionary<string, (string type, string cls, string method, string def)> objects =
             new Dictionary<string, (string, string, string, string)>(StringComparer.OrdinalIgnoreCase);
 
+        // ##global temp tables are plain tables here; those this session makes go when it ends, as in SQL Server
+        const string GlobalTemps = "select c.relname::text from pg_class c join pg_namespace n on n.oid = c.relnamespace where n.nspname = 'public' and c.relkind = 'r' and c.relname like '##%'";
+        readonly HashSet<string> globalTempsBefore = new HashSet<string>();
+
         public IOutput Output { get; set; }
         public List<System.Reflection.Assembly> Assemblies { get; } = new List<System.Reflection.Assembly>();
 
@@ -77,11 +81,18 @@ namespace SqlHost
             using (NpgsqlCommand cmd = new NpgsqlCommand("select cased from sys.column_names", conn))
             using (NpgsqlDataReader r = cmd.ExecuteReader())
                 while (r.Read()) nameCase[r.GetString(0)] = r.GetString(0);
+            foreach (DataRow row in Table(GlobalTemps, null).Rows) globalTempsBefore.Add((string)row[0]);
         }
 
         public void Dispose()
         {
             if (current == this) current = null;
+            try
+            {
+                foreach (DataRow row in Table(GlobalTemps, null).Rows)
+                    if (!globalTempsBefore.Contains((string)row[0])) ExecPg("drop table if exists \"" + ((string)row[0]).Replace("\"", "\"\"") + "\"");
+            }
+            catch (NpgsqlException) { }
             conn.Dispose();
         }
 

@@ -133,7 +133,7 @@ namespace SqlHost
                 if (prevIsTable && (k - 1 >= from) && t[k - 1].Kind != TokKind.Dot)
                 {
                     table = Ident(t[p]);
-                    if (p - 2 >= from && t[p - 1].Kind == TokKind.Dot && !t[p - 2].Is("dbo")) table = Ident(t[p - 2]) + "." + table;
+                    if (p - 2 >= from && t[p - 1].Kind == TokKind.Dot && !string.Equals(t[p - 2].Name, "dbo", StringComparison.OrdinalIgnoreCase)) table = Ident(t[p - 2]) + "." + table;
                     reference = Ident(t[k]);
                     found = true;
                     return;
@@ -479,6 +479,7 @@ namespace SqlHost
                 }
                 if (x.Is("SELECT"))
                 {
+                    int selectAt = sb.Length;
                     Append(sb, "SELECT");
                     int j = k + 1;
                     if (j < to && t[j].Is("DISTINCT", "ALL")) { Append(sb, t[j].Text.ToUpperInvariant()); j++; }
@@ -498,7 +499,13 @@ namespace SqlHost
                         }
                         if (j < to && t[j].Is("PERCENT")) j++;
                         if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
-                        tops.Add((depth, limit));
+                        // a TOP select that is one part of a UNION gets parentheses, so that its LIMIT stays its own
+                        int end = k + 1;
+                        for (int d = 0; end < to && !(d == 0 && t[end].Kind == TokKind.RParen); end++)
+                            d += t[end].Kind == TokKind.LParen ? 1 : t[end].Kind == TokKind.RParen ? -1 : 0;
+                        bool part = (prev != null && prev.Is("UNION", "EXCEPT", "INTERSECT", "ALL")) || Top(k + 1, end, "UNION", "EXCEPT", "INTERSECT") > 0;
+                        if (part) sb.Insert(selectAt, " (");
+                        tops.Add((depth, limit + (part ? ")" : "")));
                     }
                     k = j - 1;
                     afterSelect = true;
@@ -561,6 +568,13 @@ namespace SqlHost
                         }
                     }
                     k++;
+                    continue;
+                }
+                if (x.Is("information_schema") && next != null && next.Kind == TokKind.Dot && k + 2 < to && t[k + 2].Is("views"))
+                {
+                    // INFORMATION_SCHEMA.VIEWS with names that compare ignoring case
+                    Append(sb, "sys.information_schema_views");
+                    k += 2;
                     continue;
                 }
                 if (x.Kind == TokKind.Word && (x.Is("master", "tempdb") && next != null && next.Kind == TokKind.Dot))

@@ -11,6 +11,11 @@ create function tsql_adddays(timestamp, numeric) returns timestamp language sql 
 create operator + (leftarg = timestamp, rightarg = numeric, function = tsql_adddays);
 create function tsql_subdays(timestamp, numeric) returns timestamp language sql immutable as 'select $1 - $2 * interval ''1 day''';
 create operator - (leftarg = timestamp, rightarg = numeric, function = tsql_subdays);
+-- int = varchar compares as numbers, the string converted to int as SQL Server does
+create function tsql_inteq(integer, citext) returns boolean language sql immutable as 'select $1 = trim($2::text)::numeric';
+create operator = (leftarg = integer, rightarg = citext, function = tsql_inteq, commutator = =);
+create function tsql_inteq(citext, integer) returns boolean language sql immutable as 'select trim($1::text)::numeric = $2';
+create operator = (leftarg = citext, rightarg = integer, function = tsql_inteq, commutator = =);
 create function isnull(text, text) returns text language sql immutable as 'select coalesce($1, $2)';
 create function isnull(citext, citext) returns citext language sql immutable as 'select coalesce($1, $2)';
 create function isnull(numeric, numeric) returns numeric language sql immutable as 'select coalesce($1, $2)';
@@ -31,6 +36,10 @@ create function charindex(text, text, integer) returns integer language sql immu
   'select case when strpos(lower(substr($2, greatest($3, 1))), lower($1)) = 0 then 0 else strpos(lower(substr($2, greatest($3, 1))), lower($1)) + greatest($3, 1) - 1 end';
 create function patindex(text, text) returns integer language sql immutable as
   'select coalesce((select position(m[1] in $2) from regexp_match($2, replace(replace(trim(both ''%'' from $1), ''_'', ''.''), ''%'', ''.*'')) m), 0)';
+-- CONTAINS(column, 'a near b'): a full-text predicate; every term (punctuation such as % and " dropped) is a whole word of the text
+create function contains(text, text) returns boolean language sql immutable as $$
+  select $1 is not null and not exists (select 1 from regexp_split_to_table(lower(trim(regexp_replace($2, '[%"*]', '', 'g'))), '\s+(near|and)\s+') w
+    where w <> '' and lower($1) !~ ('\m' || regexp_replace(w, '([^a-z0-9 ])', '\\\1', 'g') || '\M')) $$;
 create function quotename(text) returns text language sql immutable as $$ select '[' || replace($1, ']', ']]') || ']' $$;
 create function space(integer) returns text language sql immutable as 'select repeat('' '', $1)';
 create function replicate(text, integer) returns text language sql immutable as 'select repeat($1, $2)';
@@ -122,12 +131,14 @@ create view sys.objects as
   union all select object_id, name, 'TA'::citext from sys.triggers;
 create view sys.tables as select object_id, name from sys.objects where type = 'U';
 create view sysobjects as select object_id as id, name, type as xtype from sys.objects;
+create view sys.information_schema_views as select table_catalog::citext as table_catalog, 'dbo'::citext as table_schema,
+  table_name::citext as table_name, view_definition::text as view_definition from information_schema.views where table_schema = 'public';
 create function object_id(text) returns integer language plpgsql stable as $$
 declare n text := lower(replace(replace($1, '[', ''), ']', '')); r integer;
 begin
   if n like 'tempdb..%' then n := substr(n, 9); elsif n like 'tempdb.dbo.%' then n := substr(n, 12); end if;
   if n like 'dbo.%' then n := substr(n, 5); end if;
-  if n like '#%' then
+  if n like '#%' and n not like '##%' then
     select c.oid::int into r from pg_class c where c.relname = n and c.relnamespace = pg_my_temp_schema();
     return r;
   end if;
