@@ -357,7 +357,47 @@ CREATE TABLE dbo.Cust (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    Field1 varchar(255) NULL,
+    Field2 varchar(255) NULL,
+    Field3 varchar(255) NULL,
+    Field4 varchar(255) NULL,
+    Field5 varchar(255) NULL,
+    Field6 varchar(255) NULL,
+    Field7 varchar(255) NULL,
+    Field8 varchar(255) NULL,
+    Field9 varchar(255) NULL,
+    Field10 varchar(255) NULL,
+    Field11 varchar(255) NULL,
+    Field12 varchar(255) NULL,
+    Field13 varchar(255) NULL,
+    Field14 varchar(255) NULL,
+    Field15 varchar(255) NULL,
+    Field16 varchar(255) NULL,
+    Field17 varchar(255) NULL,
+    Field18 varchar(255) NULL,
+    Field19 varchar(255) NULL,
+    Field20 varchar(255) NULL,
+    Field21 varchar(255) NULL,
+    Field22 varchar(255) NULL,
+    Field23 varchar(255) NULL,
+    Field24 varchar(255) NULL,
+    Field25 varchar(255) NULL,
+    Field26 varchar(255) NULL,
+    Field27 varchar(255) NULL,
+    Field28 varchar(255) NULL,
+    Field29 varchar(255) NULL,
+    Field30 varchar(255) NULL,
+    Field31 varchar(255) NULL,
+    Field32 varchar(255) NULL,
+    Field33 varchar(255) NULL,
+    Field34 varchar(255) NULL,
+    Field35 varchar(255) NULL,
+    Field36 varchar(255) NULL,
+    Field37 varchar(255) NULL,
+    Field38 varchar(255) NULL,
+    Field39 varchar(255) NULL,
+    Field40 varchar(255) NULL
 )
 GO
 
@@ -573,7 +613,12 @@ CREATE TABLE dbo.CustEQ (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    CustName varchar(255) NULL,
+    ItemName varchar(255) NULL,
+    ItemUID varchar(20) NULL,
+    LocationUID varchar(20) NULL,
+    SerialNumber varchar(100) NULL
 )
 GO
 
@@ -707,7 +752,10 @@ CREATE TABLE dbo.CustEquip (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    CustField1 varchar(255) NULL,
+    CustField2 varchar(255) NULL,
+    CustField3 varchar(255) NULL
 )
 GO
 
@@ -2027,7 +2075,11 @@ CREATE TABLE dbo.Maint (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    IsActive bit NULL DEFAULT (0),
+    CustField1 varchar(255) NULL,
+    CustField2 varchar(255) NULL,
+    CustField3 varchar(255) NULL
 )
 GO
 
@@ -2103,7 +2155,10 @@ CREATE TABLE dbo.MatLink (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    ItemName varchar(255) NULL,
+    ItemUID varchar(20) NULL,
+    LocationUID varchar(20) NULL
 )
 GO
 
@@ -2771,7 +2826,16 @@ CREATE TABLE dbo.OrderTech (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    DateIn datetime NULL,
+    LaborCost decimal(18,4) NULL,
+    LaborRate decimal(18,4) NULL,
+    NonTaxable bit NULL DEFAULT (0),
+    OrderNumber int NULL,
+    OrderUID varchar(20) NULL,
+    Tech varchar(255) NULL,
+    TechUID varchar(20) NULL,
+    TimeStart datetime NULL
 )
 GO
 
@@ -4169,7 +4233,16 @@ CREATE TABLE dbo.PropTech (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    DateIn datetime NULL,
+    LaborCost decimal(18,4) NULL,
+    LaborRate decimal(18,4) NULL,
+    NonTaxable bit NULL DEFAULT (0),
+    OrderNumber int NULL,
+    OrderUID varchar(20) NULL,
+    Tech varchar(255) NULL,
+    TechUID varchar(20) NULL,
+    TimeStart datetime NULL
 )
 GO
 
@@ -4570,19 +4643,19 @@ CREATE TABLE dbo.Recurring (
     fBillPhone varchar(50) NULL,
     FCell varchar(50) NULL,
     FFax varchar(50) NULL,
-    FixedLaborItem decimal(18,4) NULL,
+    FixedLaborItem varchar(255) NULL,
     FixedLaborItemUID varchar(20) NULL,
     FixedLaborMarkup decimal(18,4) NULL,
     FixedLaborPrice decimal(18,4) NULL,
     FixedLaborProfit decimal(18,4) NULL,
     FixedMarkupPct decimal(18,4) NULL,
-    FixedMatItem decimal(18,4) NULL,
+    FixedMatItem varchar(255) NULL,
     FixedMatItemUID varchar(20) NULL,
     FixedMatMarkup decimal(18,4) NULL,
     FixedMatPrice decimal(18,4) NULL,
     FixedMatProfit decimal(18,4) NULL,
     FixedProfitPct decimal(18,4) NULL,
-    FixedServiceItem decimal(18,4) NULL,
+    FixedServiceItem varchar(255) NULL,
     FixedServiceItemUID varchar(20) NULL,
     FixedServiceMarkup decimal(18,4) NULL,
     FixedServicePrice decimal(18,4) NULL,
@@ -5007,7 +5080,16 @@ CREATE TABLE dbo.RecurTech (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    DateIn datetime NULL,
+    LaborCost decimal(18,4) NULL,
+    LaborRate decimal(18,4) NULL,
+    NonTaxable bit NULL DEFAULT (0),
+    OrderNumber int NULL,
+    OrderUID varchar(20) NULL,
+    Tech varchar(255) NULL,
+    TechUID varchar(20) NULL,
+    TimeStart datetime NULL
 )
 GO
 
@@ -5822,7 +5904,16 @@ CREATE TABLE dbo.ROTech (
     EditCount int NULL,
     WhoEdit varchar(50) NULL,
     EditModule varchar(50) NULL,
-    EditTimeStamp timestamp NULL
+    EditTimeStamp timestamp NULL,
+    DateIn datetime NULL,
+    LaborCost decimal(18,4) NULL,
+    LaborRate decimal(18,4) NULL,
+    NonTaxable bit NULL DEFAULT (0),
+    OrderNumber int NULL,
+    OrderUID varchar(20) NULL,
+    Tech varchar(255) NULL,
+    TechUID varchar(20) NULL,
+    TimeStart datetime NULL
 )
 GO
 
