@@ -1053,6 +1053,7 @@ public class Conversions
       if (isStd)
       {
         n = 0;
+        y = 0;
         rw = 0;
         crow = dbRoutines.NewRec("cfHeader", "cv");
         crow["ModuleID"] = 6;
@@ -1085,6 +1086,7 @@ public class Conversions
       if (isStd)
       {
         n = 0;
+        y = 0;
         rw = 0;
         crow = dbRoutines.NewRec("cfHeader", "cv");
         crow["ModuleID"] = 35;
@@ -1252,7 +1254,7 @@ public class Conversions
         // Column lists are built in matching order. Each added field name goes into both the
         // insert list and the select list.
         f.Add("Insert into cCustD(UID, CustUID, CustName, MasterUID ");
-        sql.Add("Select CustUID, CustName, custUID as MasterUID");
+        sql.Add("Select UID, CustUID, CustName, custUID as MasterUID");
         c = ", ";
         foreach (DataRow dr2 in ds.Tables["Table"].Rows)
         {
@@ -1455,7 +1457,7 @@ public class Conversions
       // Full names have a single level, parent name plus name. A row that is its own parent keeps
       // its earlier FullName.
       dbRoutines.ExecQuery("Update Inventory set FullName = ParentName + ':' + Name where coalesce(Len(ParentUID), 0) > 0 and ParentUID <> UID; Enable Trigger All on Inventory;");
-      dbRoutines.ExecQuery("Update a set a.ParentUID = b.UID, a.ParentName = b.Name from ServiceItem a, ServiceItem b where a.ParentID = b.ServiceID and a.ParentID <> a.ParentID");
+      dbRoutines.ExecQuery("Update a set a.ParentUID = b.UID, a.ParentName = b.Name from ServiceItem a, ServiceItem b where a.ParentID = b.ServiceID and a.ParentID <> a.ServiceID");
       dbRoutines.ExecQuery("Update ServiceItem set FullName = Name where coalesce(Len(ParentUID), 0) = 0");
       dbRoutines.ExecQuery("Update ServiceItem set FullName = ParentName + ':' + Name where coalesce(Len(ParentUID), 0) > 0 and ParentUID <> UID");
     }
@@ -1501,7 +1503,7 @@ public class Conversions
         fl = dr2["FieldList"].ToString();
         // A null data set means the saved query failed. That triggers the rebuild from the field
         // list.
-        ds = dbRoutines.GetDataSet(q);
+        ds = TryGetDataSet(q);
         // CREATE VIEW rejects ORDER BY without TOP, so such saved views are dropped, not
         // converted.
         if (q.Contains("ORDER BY"))
@@ -1510,7 +1512,7 @@ public class Conversions
           if (ds == null)
           {
             q = "Select top 1 " + dr2["fieldList"].ToString() + " from " + globals.CustomModToString((globals.tSubModule)globals.GetInt(dr2["Module"].ToString()));
-            ds = dbRoutines.GetDataSet(q);
+            ds = TryGetDataSet(q);
             f = "";
             if (ds == null)
             {
@@ -1523,7 +1525,7 @@ public class Conversions
               {
                 fl = s + f + temp;
                 q = "Select Top 1 " + fl + " from " + globals.CustomModToString((globals.tSubModule)globals.GetInt(dr2["Module"].ToString()));
-                ds = dbRoutines.GetDataSet(q);
+                ds = TryGetDataSet(q);
                 if (ds != null)
                   s = fl;
                 f = ", ";
@@ -1604,6 +1606,21 @@ public class Conversions
     {
       dbglobals.writeELog(methodName, ex.Message, ex);
       throw ex;
+    }
+  }
+
+  /// <summary>
+  /// GetDataSet throws when a query fails; ConvertViews reads a failed query as a null data set.
+  /// </summary>
+  private static DataSet TryGetDataSet(string q)
+  {
+    try
+    {
+      return dbRoutines.GetDataSet(q);
+    }
+    catch (SqlException)
+    {
+      return null;
     }
   }
 
@@ -1689,6 +1706,9 @@ public class Conversions
               dbRoutines.InsertRecord(drt, "CustHourTrans");
             }
           }
+          // The CustHours insert trigger starts a new row at its full quantity, so the balance is
+          // written again once the uses are logged.
+          dbRoutines.UpdateTable(dr, "CustHours", "Remaining");
         }
       }
     }

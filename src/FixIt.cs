@@ -658,7 +658,7 @@ public class FixIt
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.country = b.BillCountry");
-            aList.Add("from custCont a, cust b where a.UID = b.ContactUID and coalesce(len(a.Country), 0) = 0;");
+            aList.Add("from custCont a, cust b where a.UID = b.BillContactUID and coalesce(len(a.Country), 0) = 0;");
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.Address1 = b.MailAddress1, a.Address2 = b.MailAddress2, a.City = b.MailCity, a.St = b.MailSt, a.Zip = b.MailZip,");
@@ -667,7 +667,7 @@ public class FixIt
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.country = b.MailCountry");
-            aList.Add("from custCont a, cust b where a.UID = b.ContactUID and coalesce(len(a.Country), 0) = 0;");
+            aList.Add("from custCont a, cust b where a.UID = b.MailContactUID and coalesce(len(a.Country), 0) = 0;");
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.Address1 = b.Address1, a.Address2 = b.Address2, a.City = b.City, a.St = b.St, a.Zip = b.Zip, ");
@@ -685,7 +685,7 @@ public class FixIt
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.country = b.BillCountry");
-            aList.Add("from Salescontacts a, Sales b where a.UID = b.ContactUID and coalesce(len(a.Country), 0) = 0;");
+            aList.Add("from Salescontacts a, Sales b where a.UID = b.BillContactUID and coalesce(len(a.Country), 0) = 0;");
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.Address1 = b.MailAddress1, a.Address2 = b.MailAddress2, a.City = b.MailCity, a.St = b.MailSt, a.Zip = b.MailZip, ");
@@ -694,7 +694,7 @@ public class FixIt
             dbRoutines.ExecQuery(globals.ListToString(aList));
             aList.Clear();
             aList.Add("update a set a.country = b.MailCountry");
-            aList.Add("from Salescontacts a, Sales b where a.UID = b.ContactUID and coalesce(len(a.Country), 0) = 0;");
+            aList.Add("from Salescontacts a, Sales b where a.UID = b.MailContactUID and coalesce(len(a.Country), 0) = 0;");
             dbRoutines.ExecQuery(globals.ListToString(aList));
             // handle proposals
             aList.Clear();
@@ -1013,6 +1013,7 @@ public class FixIt
     public static void process80132(string tName)
     {
         DataTable workTable = null;
+        List<object> p = new List<object>();
         
         // Only rows with stored Signature text are read. Each one is decoded from Base64 into the
         // pngSignature column.
@@ -1024,7 +1025,11 @@ public class FixIt
                 try
                 {
                     aRow["pngSignature"] = Convert.FromBase64String(aRow["Signature"].ToString());                    
-                    dbRoutines.UpdateTable(aRow, tName, "pngsignature");
+                    // UpdateTable skips pngSignature, so the column is written here.
+                    p.Clear();
+                    p.Add(aRow["pngSignature"]);
+                    p.Add(aRow["UID"]);
+                    dbRoutines.execQuery("Update " + QuoteTableName(tName) + " set pngSignature = @p1 where UID = @p2", p);
                 }
                 catch 
                 { 
