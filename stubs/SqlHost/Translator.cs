@@ -175,7 +175,7 @@ namespace SqlHost
                 if (prevIsTable && (k - 1 >= from) && t[k - 1].Kind != TokKind.Dot)
                 {
                     table = Ident(t[p]);
-                    if (p - 2 >= from && t[p - 1].Kind == TokKind.Dot && !t[p - 2].Is("dbo")) table = Ident(t[p - 2]) + "." + table;
+                    if (p - 2 >= from && t[p - 1].Kind == TokKind.Dot && !string.Equals(t[p - 2].Name, "dbo", StringComparison.OrdinalIgnoreCase)) table = Ident(t[p - 2]) + "." + table;
                     reference = Ident(t[k]);
                     found = true;
                     return;
@@ -526,6 +526,7 @@ namespace SqlHost
                 }
                 if (x.Is("SELECT"))
                 {
+                    int selectAt = sb.Length;
                     Append(sb, "SELECT");
                     int start = sb.Length - 6;
                     int j = k + 1;
@@ -546,7 +547,11 @@ namespace SqlHost
                         }
                         if (j < to && t[j].Is("PERCENT")) j++;
                         if (j < to && t[j].Is("WITH") && j + 1 < to && t[j + 1].Is("TIES")) j += 2;
-                        tops.Add((depth, limit, start));
+                        // a TOP select after UNION/EXCEPT/INTERSECT gets parentheses, so that its LIMIT stays its own
+                        // (the first part gets them when the UNION is reached)
+                        bool part = prev != null && prev.Is("UNION", "EXCEPT", "INTERSECT", "ALL");
+                        if (part) sb.Insert(selectAt, " (");
+                        tops.Add((depth, limit + (part ? ")" : ""), start + (part ? 2 : 0)));
                     }
                     k = j - 1;
                     afterSelect = true;
@@ -609,6 +614,13 @@ namespace SqlHost
                         }
                     }
                     k++;
+                    continue;
+                }
+                if (x.Is("information_schema") && next != null && next.Kind == TokKind.Dot && k + 2 < to && t[k + 2].Is("views"))
+                {
+                    // INFORMATION_SCHEMA.VIEWS with names that compare ignoring case
+                    Append(sb, "sys.information_schema_views");
+                    k += 2;
                     continue;
                 }
                 if (x.Kind == TokKind.Word && (x.Is("master", "tempdb") && next != null && next.Kind == TokKind.Dot))
