@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts a local PostgreSQL server (Debian's package) for the SQL Server stand-in; installs it when missing.
-# Listens on 127.0.0.1:${PGPORT:-5432}, trust auth, data in ${PGDATA_DIR:-/tmp/backend-pgdata}.
+# Listens on 127.0.0.1:${BACKEND_PG_PORT:-55432}, trust auth, data in ${PGDATA_DIR:-/tmp/backend-pgdata}.
 set -e
-PGPORT=${PGPORT:-5432}
+PGPORT=${BACKEND_PG_PORT:-55432}
 PGDATA_DIR=${PGDATA_DIR:-/tmp/backend-pgdata}
 BIN=$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -n 1)
 if [ -z "$BIN" ] || [ ! -x "$BIN/initdb" ]; then

@@ -15,10 +15,10 @@ namespace SqlHost
 {
     public static class Deployer
     {
-        /// <summary>The PostgreSQL server, from BACKEND_PG (default: this machine's server on port 5432).</summary>
+        /// <summary>The PostgreSQL server, from BACKEND_PG (default: this machine's server on port 55432).</summary>
         public static string Server
         {
-            get { return Environment.GetEnvironmentVariable("BACKEND_PG") ?? "Host=127.0.0.1;Port=5432;Username=postgres"; }
+            get { return Environment.GetEnvironmentVariable("BACKEND_PG") ?? "Host=127.0.0.1;Port=55432;Username=postgres"; }
         }
 
         public static string ConnectionString(string database)
