@@ -496,10 +496,15 @@ namespace SqlHost
             List<DataTable> tables = new List<DataTable>();
             List<string> saved = pendingFires;
             pendingFires = new List<string>();
-            List<string> fires;
+            List<string> fires = null;
+            // As SQL Server does, a statement sent outside a transaction commits with its triggers' work or not at all;
+            // one sent inside (by a trigger) is undone alone when it fails, so its caller may catch the error and go on.
+            bool outer = pgDepth == 0;
+            string savepoint = outer ? null : "s" + (++savepoints);
+            pgDepth++;
             try
             {
-                using (NpgsqlCommand cmd = new NpgsqlCommand(sql, conn))
+                using (NpgsqlCommand cmd = new NpgsqlCommand((outer ? "BEGIN; " : "SAVEPOINT " + savepoint + "; ") + sql, conn))
                 using (NpgsqlDataReader reader = cmd.ExecuteReader())
                 {
                     do
@@ -509,19 +514,32 @@ namespace SqlHost
                     } while (reader.NextResult());
                     rows = reader.RecordsAffected;
                 }
+                fires = pendingFires;
+                pendingFires = saved;
+                foreach (string fire in fires)
+                    Fire(fire);
+                if (outer) Command("COMMIT");
             }
-            catch (PostgresException ex)
+            catch (Exception ex)
             {
-                throw ToSqlException(ex, sql);
+                if (fires == null) pendingFires = saved;
+                Command(outer ? "ROLLBACK" : "ROLLBACK TO SAVEPOINT " + savepoint);
+                if (ex is PostgresException pg) throw ToSqlException(pg, sql);
+                throw;
             }
             finally
             {
-                fires = pendingFires;
-                pendingFires = saved;
+                pgDepth--;
             }
-            foreach (string fire in fires)
-                Fire(fire);
             return tables;
+        }
+
+        int pgDepth, savepoints;
+
+        void Command(string sql)
+        {
+            using (NpgsqlCommand cmd = new NpgsqlCommand(sql, conn))
+                cmd.ExecuteNonQuery();
         }
 
         DataTable Load(NpgsqlDataReader reader)
@@ -592,8 +610,11 @@ namespace SqlHost
             string del = parts[4];
             try
             {
-                if (triggers.Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
+                // only direct recursion is held back (RECURSIVE_TRIGGERS off); other nesting goes on to 32 levels
+                if (triggers.Count > 0 && string.Equals(triggers[triggers.Count - 1].Name, name, StringComparison.OrdinalIgnoreCase))
                     return;
+                if (triggers.Count >= 32)
+                    throw new SqlHostException("Maximum stored procedure, function, trigger, or view nesting level exceeded (limit 32).", 217);
                 var info = Lookup(name, "TA");
                 if (info.cls == null) return;
                 System.Reflection.MethodInfo method = FindMethod(info.cls, info.method);

@@ -236,6 +236,15 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void CustHourUpdateThatFailsLeavesItsStatementUndone()
+        {
+            using Db db = new Db();
+            db.Run("insert into CustHours (UID, CustUID, Quantity, EditUID) values ('H1', 'C1', 5, 'EU')");
+            Assert.Contains("CustHourUpdate", db.Fails("update CustHours set Quantity = 7, EditUID = 'NOPE' where UID = 'H1'"));
+            Assert.Equal(new object[] { 5m, 5m }, db.Run("select Quantity, Remaining from CustHours").Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void RecNoteUpdateStampsOnlyNotesWithoutTime()
         {
             using Db db = new Db();

@@ -244,6 +244,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void OrderDetailOfALaborLineDeletedUnderASubtotalLeavesTheSubtotalOfTheRest()
+        {
+            using Db db = NewDb();
+            DataTable t = db.Run(@"insert into Service (UID, CustUID) values ('S1', 'C1')
+                insert into OrderMat (UID, OrderUID, Quantity, Retail, Cost) values ('M1', 'S1', 2, 50, 30)
+                insert into OrderTask (UID, OrderUID, TechUID, BillHours, ScheduledHours, LaborRate) values ('OT1', 'S1', 'U1', 3, 3, 30), ('OT2', 'S1', 'U1', 1, 1, 90)
+                insert into OrderDetail (UID, OrderUID, ItemTypeCode, Sequence) values ('SB', 'S1', 9, 0)
+                delete from OrderDetail where DetailUID = 'OT1'
+                select (select TotalPrice from OrderDetail where UID = 'SB') as sb, Total from Service");
+            Assert.Equal(new object[] { 190m, 190m }, t.Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void PropDetailLinesTakeTheirConvertedStateAndDeleteRemovesTheMaterial()
         {
             using Db db = NewDb();
