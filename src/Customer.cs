@@ -940,6 +940,7 @@ public class Customer
         List<object> tAL = new List<object>();
         string tName;
         string status;
+        bool result;
         string errLoc = "Customer.MergeCustoomer " + globals.QuotedStr(fUID) + ", " + globals.QuotedStr(tUID) + ", " + globals.QuotedStr(EditUID);
 
         try
@@ -1163,9 +1164,11 @@ public class Customer
                 }
 
                 status = status + ";Recalc 'to' cust'";
-                // No-op update so CustUpdate recalculates the target's totals and names over the
-                // records it now owns.
+                // No-op update so CustUpdate rebuilds the target's names; both balances are then
+                // recalculated from the invoices moved above with their triggers off.
                 dbRoutines.execQuery("update cust set uid = uid where UID = @p1", tUID);
+                CalcCustBalance(tUID, out result);
+                CalcCustBalance(fUID, out result);
 
                 status = status + ";Add recnotes";
                 dRec = dbRoutines.NewRec("RecNotes", "CM");

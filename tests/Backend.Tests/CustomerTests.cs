@@ -195,6 +195,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void MergeCustomersRecalculatesBothBalances()
+        {
+            using Db db = new Db();
+            DataTable t = db.Run(QuietOrders + @"insert into Cust (UID, Name, IsBillable, IsActive, Balance, YTD) values ('F1', 'From Co', 1, 1, 25, 25), ('T1', 'To Co', 1, 1, 5, 5)
+                insert into Invoice (UID, CustUID, BillingUID, Total, Balance, Closed, InvoiceDate, DueDate) values ('I1', 'F1', 'F1', 25, 25, 0, getdate(), getdate()), ('I2', 'T1', 'T1', 5, 5, 0, getdate(), getdate())
+                exec dbo.MergeCustomers 'F1', 'T1', 'E1'
+                select Balance, YTD from Cust order by UID");
+            Assert.Equal(new object[] { 0m, 0m }, t.Rows[0].ItemArray);
+            Assert.Equal(new object[] { 30m, 30m }, t.Rows[1].ItemArray);
+        }
+
+        [Fact]
         public void UpdateRecContactsRefreshesSlotsAndClearsMissingContacts()
         {
             using Db db = new Db();
