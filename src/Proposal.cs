@@ -103,8 +103,8 @@ public class Proposal
                     {
                         Customer.RecalcMaint(mRow["MaintUID"].ToString());
                     }
-                    // On update the proposal may have moved to another maintenance record; the old
-                    // one is recalculated as well, so both sides stay correct.
+                    // On update the proposal may have moved to another maintenance record or
+                    // project; the old one is recalculated as well, so both sides stay correct.
                     if (tcInfo.TriggerAction == TriggerAction.Update)
                     {
 
@@ -112,6 +112,9 @@ public class Proposal
                         if (dRow != null && !IsEmpty(dRow["MaintUID"].ToString()))
                             if (!CompFields(mRow, dRow, "MaintUID"))
                                 Customer.RecalcMaint(dRow["MaintUID"].ToString());
+                        if (dRow != null && !IsEmpty(dRow["ProjectUID"].ToString()))
+                            if (!CompFields(mRow, dRow, "ProjectUID"))
+                                Project.CalcProjectTotals(dRow["ProjectUID"].ToString(), out OK);
                     }
                 }
             }

@@ -331,6 +331,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ProposalMovedToAnotherProjectIsDroppedFromTheOldOne()
+        {
+            using Db db = NewDb();
+            DataTable t = db.Run(@"insert into Projects (UID) values ('P1'), ('P2')
+                insert into Proposal (UID, CustUID, ProjectUID) values ('PR1', 'C1', 'P1'), ('PR2', 'C1', 'P1')
+                insert into PropMat (UID, OrderUID, Quantity, Retail, Cost) values ('PM1', 'PR1', 2, 10, 5), ('PM2', 'PR2', 3, 122, 50)
+                update Proposal set ProjectUID = 'P2' where UID = 'PR1'
+                select Total from Projects order by UID");
+            Assert.Equal(366m, t.Rows[0][0]);
+            Assert.Equal(20m, t.Rows[1][0]);
+        }
+
+        [Fact]
         public void CalcProposalTotalsResavesTheProposalAndAnswersFalseForAnUnknownUID()
         {
             using Db db = NewDb();
