@@ -1084,7 +1084,7 @@ public class Dispatch
 				+ ", coalesce(M.SLACategory, '') as SLACategory"
 				+ ", M.OrderStatus, M.DateTimeDue as DueDate"
                 + " from OrderAssets O, Service M "
-                + "where O.OrderUID = M.UID and O.LaborUID is null "
+                + "where O.OrderUID = M.UID and coalesce(O.LaborUID, '') = '' "
                 + zFilter;
             if (aFilter != "")
                 sStr = sStr + " and " + aFilter;  // have to have to for both parts of the join
@@ -1107,7 +1107,7 @@ public class Dispatch
 				+ ", coalesce(M.SLACategory, '') as SLACategory"
 				+ ", M.OrderStatus, M.DateTimeDue as DueDate"
 				+ " from OrderAssets O, Install M "
-                + "where O.OrderUID = M.UID and O.LaborUID is null " 
+                + "where O.OrderUID = M.UID and coalesce(O.LaborUID, '') = '' " 
                 + zFilter;
             if (aFilter != "")
                 iStr = iStr + " and " + aFilter;  // have to have to for both parts of the join
@@ -1133,7 +1133,7 @@ public class Dispatch
 				+ ", coalesce(M.SLACategory, '') as SLACategory"
 				+ ", 'Invoiced' as OrderStatus, M.DueDate as DueDate"
                 + " from OrderAssets O, Invoice M "
-                + "where O.LaborUID is null and O.OrderUID = M.UID and " 
+                + "where coalesce(O.LaborUID, '') = '' and O.OrderUID = M.UID and " 
                 + " M.InvoiceTypeCode <> 8 "
                 + " and M.IsFromOrder = 'false' and m.QBInvoice = 'false' "
                 + zFilter;

@@ -190,6 +190,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void FillLaborTableKeepsAVehicleSavedWithoutALaborRow()
+        {
+            using Db db = Open();
+            DataTable t = db.Run(Board + @"
+                insert into #lt (rType, UID, OrderUID, CustUID, TechUID, DateIn, IsService, Layer, IsNew, IsModified, AsAsset, AssetUID, AssetName, processing) values (1, 'NEW2', 'S1', 'C1', 'V1', '2024-05-05', 0, 2, 1, 1, 0, 'VH1', 'Truck', 0)
+                exec dbo.ProcessLaborChanges '#lt'
+                exec dbo.FillLaborTable '#lt', '#tt', '#ot', '#at', '', '', 1, 0, 0, 0, 0, 1, 0
+                select AssetName from #lt where AssetUID = 'VH1'");
+            Assert.Equal("Truck", List(t, "AssetName"));
+        }
+
+        [Fact]
         public void GetRecordTypeTellsTheKindOfOrder()
         {
             using Db db = Open();
