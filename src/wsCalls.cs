@@ -910,6 +910,7 @@ public class wsCalls
 
         string loc = "";
         string zUID = "";
+        string holdUID = "";
 
         bool isApplied = false;
         bool isCounted = false;
@@ -1019,9 +1020,9 @@ public class wsCalls
                         loc = dbglobals.GetDefaultLocation(zUID, mRow["ItemUID"].ToString());
 
                         if (!globals.GetBoolean(mRow["forceJit"].ToString()))
-                            MatLink.ApplyHold(pQty, 13, "", false, mRow["UID"].ToString(), out isApplied, out status, loc, zUID, 0);
+                            MatLink.ApplyHold(pQty, 13, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
                         else
-                            MatLink.ApplyHold(pQty, 9, "", false, mRow["UID"].ToString(), out isApplied, out status, loc, zUID, 0);
+                            MatLink.ApplyHold(pQty, 9, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
 
                         hRow = dbRoutines.getDataRow("Select sum(quantity) as qty from custequip where matuid = @p1", oUID);
                         if (hRow != null)

@@ -271,6 +271,13 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void UpdateQtyAnswersOKWhenItMakesANewHold()
+        {
+            using Db db = Open(Lines + "\ndelete from CustEquip\nupdate OrderMat set Quantity = 0 where UID = 'OM1'");
+            Assert.Equal(("OK", 0, 3m, 3m), Qty(db, "OM1", 3));
+        }
+
+        [Fact]
         public void DataToWSRunsAQueryWithJsonParameters()
         {
             using Db db = Open("insert into SMPUser (UID, Name, UserName, IsActive, LaborRate) values ('T2','Ann','ann',1,40)");
