@@ -1887,6 +1887,7 @@ CREATE TABLE dbo.Issue (
     OrderUID varchar(20) NULL,
     Priority int NULL,
     Problem text NULL,
+    Product varchar(255) NULL,
     RecUID int IDENTITY(1,1) NOT NULL,
     Severity varchar(50) NULL,
     Solution text NULL,

@@ -103,6 +103,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void NewIssueMailsItsTechnicianWithTheProduct()
+        {
+            using Db db = new Db();
+            string title = "Tech " + Guid.NewGuid().ToString("N");
+            db.Run(@"insert into sys.assemblies (name) values ('FieldScheduler')
+                exec dbo.FSEmailInstall
+                insert into SMPUser (UID, Name, EmailAdd, EmailHost, EmailPort, EmailUser, EmailPassword, EEncrypt) values ('ADMIN', 'Admin', 'office@example.com', '127.0.0.1', " + Port + @", '', '', 0), ('T1', 'Tom', 'tom@example.com', null, null, null, null, 0)
+                insert into Settings (UID, Name, Value) values ('S1', 'EmailOutgoingIssueTech', '1')
+                insert into Issue (UID, CustUID, CustName, Title, AssignedToUID, AssignedTo, Product, DateIn) values ('I1', 'C1', 'Acme', '" + title + @"', 'T1', 'Tom', 'Printer X', getdate())");
+            string[] m = Delivered("Subject: New Issue: " + title);
+            Assert.Single(m);
+            Assert.Contains("To: tom@example.com", m[0]);
+            Assert.Contains("Product: Printer X", (string)db.Value("select Note from RecNotes where Subject = 'Emailed to: tom@example.com'"));
+        }
+
+        [Fact]
         public void PublishedTaskOfAnOrderIsMailedAsAnInvitationOnce()
         {
             using Db db = new Db();
