@@ -80,12 +80,13 @@ public class Incomingmail
 
             cmd.Add("select @xmlbody = a.RecData");
             cmd.Add("From Inserted a left outer join incomingMail b on a.UID = b.UID");
+            cmd.Add("where a.UID = @p1");
             cmd.Add("select @assignedTo = (select @xmlbody.value('(/assignedto)[1]', 'nvarchar(max)')),");
             cmd.Add("@OrderNum = (select @xmlbody.value('(/issuenum)[1]', 'nvarchar(max)')),");
             cmd.Add("@Account = (select @xmlbody.value('(/accountnumber)[1]', 'nvarchar(max)'))");
             cmd.Add("Select @assignedTo as AssignedTo, @OrderNum as OrderNum, @Account as Account");
 
-            dRow = dbRoutines.GetDataRow(globals.ListToString(cmd));
+            dRow = dbRoutines.getDataRow(globals.ListToString(cmd), dData["UID"]);
             smpUserData = dbRoutines.getDataRow("Select * from smpUser where Name = @p1", dRow["AssignedTo"]);
 
             if (globals.GetLongInt(dRow["OrderNum"].ToString()) > 0)
@@ -253,12 +254,13 @@ public class Incomingmail
 
             cmd.Add("select @xmlbody = a.RecData");
             cmd.Add("From Inserted a left outer join incomingMail b on a.UID = b.UID");
+            cmd.Add("where a.UID = @p1");
             cmd.Add("select @leadName = (select @xmlbody.value('(/name)[1]', 'nvarchar(max)')),");
             cmd.Add("@phone = (select @xmlbody.value('(/phone)[1]', 'nvarchar(max)')),");
             cmd.Add("@contact = (select @xmlbody.value('(/contact)[1]', 'nvarchar(max)'))");
             cmd.Add("Select @leadName as leadName, @phone as phone, @contact as contact");
 
-            dRow = dbRoutines.GetDataRow(globals.ListToString(cmd));
+            dRow = dbRoutines.getDataRow(globals.ListToString(cmd), dData["UID"]);
 
             string leadCompany = globals.GetString(dRow["leadName"].ToString());
             string phone = globals.GetString(dRow["phone"].ToString());
@@ -407,11 +409,12 @@ public class Incomingmail
 
                         cmd.Add("select @xmlbody = a.RecData");
                         cmd.Add("From Inserted a left outer join incomingMail b on a.UID = b.UID");
+                        cmd.Add("where a.UID = @p1");
                         cmd.Add("select @aValue = (select @xmlbody.value('(/" + leadCompany.ToLower() + ")[1]', 'nvarchar(max)'))");
 
                         cmd.Add("Select @aValue as aValue");
 
-                        dRow = dbRoutines.GetDataRow(globals.ListToString(cmd));
+                        dRow = dbRoutines.getDataRow(globals.ListToString(cmd), dData["UID"]);
 
                         if (dRow != null)
                             if (!globals.IsEmpty(dRow["aValue"].ToString()))
@@ -504,13 +507,14 @@ public class Incomingmail
 
             cmd.Add("select @xmlbody = a.RecData");
             cmd.Add("From Inserted a left outer join incomingMail b on a.UID = b.UID");
+            cmd.Add("where a.UID = @p1");
             cmd.Add("select @assignedTo = (select @xmlbody.value('(/assignedto)[1]', 'nvarchar(max)')),");
             cmd.Add("@OrderNum = (select @xmlbody.value('(/ordernum)[1]', 'nvarchar(max)')),");
             cmd.Add("@Account = (select @xmlbody.value('(/accountnumber)[1]', 'nvarchar(max)'))");
             cmd.Add("Select @assignedTo as AssignedTo, @OrderNum as OrderNum, @Account as Account");
 
 
-            tmpData = dbRoutines.GetDataRow(globals.ListToString(cmd));
+            tmpData = dbRoutines.getDataRow(globals.ListToString(cmd), dData["UID"]);
             smpUserData = dbRoutines.getDataRow("Select * from smpUser where Name = @p1", tmpData["AssignedTo"]);
             oldRow = dbRoutines.getDataRow("Select * from " + dSet + " where Ordernumber = @p1", tmpData["OrderNum"]);
 
@@ -642,11 +646,12 @@ public class Incomingmail
 
                         cmd.Add("select @xmlbody = a.RecData");
                         cmd.Add("From Inserted a left outer join incomingMail b on a.UID = b.UID");
+                        cmd.Add("where a.UID = @p1");
                         cmd.Add("select @aValue = (select @xmlbody.value('(/" + colName.ToLower() + ")[1]', 'nvarchar(max)'))");
 
                         cmd.Add("Select @aValue as aValue");
 
-                        tmpData = dbRoutines.GetDataRow(globals.ListToString(cmd));
+                        tmpData = dbRoutines.getDataRow(globals.ListToString(cmd), dData["UID"]);
 
                         if (tmpData != null)
                             if (!globals.IsEmpty(tmpData["aValue"].ToString()))

@@ -181,6 +181,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void IncomingMailsInOneInsertEachReadTheirOwnData()
+        {
+            using Db db = new Db();
+            DataTable t = db.Run(@"insert into Settings (UID, Name, Value) values ('S2', 'EmailIncomingIssue', '1')
+                insert into Cust (UID, Name, AccountNumber) values ('C1', 'Acme', 'A-100'), ('C2', 'Beta', 'B-200')
+                insert into CustCont (UID, CustUID, Name, Email) values ('K1', 'C1', 'Ann', 'ann@example.com'), ('K2', 'C2', 'Bob', 'bob@example.com')
+                insert into SMPUser (UID, Name, UserName) values ('U1', 'Tom', 'tom')
+                insert into IncomingMail (UID, Type, FromEmail, FromName, Subject, Body, RecData) values ('M1', 'Issue', 'ann@example.com', 'Ann', 'First', 'a', '<assignedto>Tom</assignedto><accountnumber>A-100</accountnumber>'),
+                    ('M2', 'Issue', 'bob@example.com', 'Bob', 'Second', 'b', '<accountnumber>B-200</accountnumber>')
+                select CustUID, AssignedTo from Issue order by Title");
+            Assert.Equal(new object[] { "C1", "tom" }, t.Rows[0].ItemArray);
+            Assert.Equal("C2", t.Rows[1]["CustUID"]);
+        }
+
+        [Fact]
         public void ConvertIssueToOrderClosesTheIssueAndMovesItsTaskDetails()
         {
             using Db db = new Db();
