@@ -449,9 +449,10 @@ public class FSEmail
             // iCalendar lines end in CRLF (RFC 5545) whatever the host's newline; the 7bit part is sent as it is.
             strICAL = strICAL.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
-            // One MailMessage is reused for every attendee, so its views are cleared before each
-            // rebuild.
+            // One MailMessage is reused for every attendee, so its views and attachments are
+            // cleared before each rebuild.
             mMsg.AlternateViews.Clear();
+            mMsg.Attachments.Clear();
 
             mMsg.IsBodyHtml = true;
             if (!bHasHTML)
@@ -472,6 +473,7 @@ public class FSEmail
                 {
                     AlternateView pPlainView = AlternateView.CreateAlternateViewFromString(strEventText, pHTMLContentType);
                     mMsg.AlternateViews.Add(pPlainView);
+                    wkbMemoryStream.Position = 0;
                     mMsg.Attachments.Add(new Attachment(wkbMemoryStream, psSubject + ".html", "text/html"));
                 }
             }

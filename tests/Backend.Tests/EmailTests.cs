@@ -64,6 +64,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void SendEmailEventGivesEachAttendeeTheHtmlAttachmentOnce()
+        {
+            using Db db = new Db();
+            string subject = "Html-" + Guid.NewGuid().ToString("N");
+            db.Value("select dbo.SendEmailEvent('2026-12-20 09:00', '2026-12-20 10:00', '" + subject + "', 'line1<br>line2', 'Main St', 'Ann', 'ann@example.com;bob@example.com', 'Office', 'office@example.com', '127.0.0.1', " + Port + ", 10000, '', '', 0, 'T1', 0)");
+            string[] m = Delivered("Subject: " + subject);
+            Assert.Equal(2, m.Length);
+            foreach (string x in m)
+            {
+                Assert.Equal(2, x.Split("name=" + subject + ".html").Length);
+                Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("<html>line1<br>line2</html>")), x);
+            }
+        }
+
+        [Fact]
         public void FSEmailInstallCreatesTheEmailObjectsOnlyWhenItsModuleIsThere()
         {
             using Db db = new Db();
