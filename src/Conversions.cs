@@ -562,6 +562,8 @@ public class Conversions
         // The task is linked to its detail here only when the detail is new. A reused detail keeps
         // whatever CopyRec brought over from the tech row.
         dWTConvert["OrderDetailUID"] = dWOTechDetail["UID"].ToString();
+        // Saved now, so that SetTotals below finds this line by its DetailUID and builds no other.
+        dbRoutines.InsertRecord(dWOTechDetail, dTableName);
       }
       // Cleared before allocation so that a value copied from the tech row is not counted twice.
       // Only the allocation below may set it.
@@ -710,12 +712,8 @@ public class Conversions
         dWOTechDetail["ItemQuantity"] = globals.GetFloat(dWTConvert["ScheduledHours"].ToString());
       dWOTechDetail["TOTALPRICE"] = globals.GetCurrency(dWTConvert["TotalCharge"].ToString());
       dWOTechDetail["TOTALPROFIT"] = globals.GetCurrency(dWTConvert["TotalProfit"].ToString());
-      // Only the detail for the task that reused the tech UID already exists in the table. Every
-      // other detail is new.
-      if (dWTConvert["UID"].ToString() == dLabor["UID"].ToString())
-        dbRoutines.UpdateFullRec(dWOTechDetail, dTableName);
-      else
-        dbRoutines.InsertRecord(dWOTechDetail, dTableName);
+      // Every detail is in the table by now: a reused one, or a new one saved above.
+      dbRoutines.UpdateFullRec(dWOTechDetail, dTableName);
       // The task is always inserted, never updated. This works only because the caller deletes
       // existing tasks for these UIDs first.
       dbRoutines.InsertRecord(dWTConvert, tTableName);

@@ -286,6 +286,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void Process1014MakesOneDetailLinePerTaskWithItsInvoiceLink()
+        {
+            using Db db = OldDb(@"insert into Service (UID, OrderNumber) values ('SO1', 100)
+                insert into OrderTech (UID, OrderUID, OrderNumber, ActualLabor, ActualTravel, ActualWeekend, LaborRate, TravelRate, WeekendRate) values ('OT1', 'SO1', 100, 3, 1, 2, 80, 50, 120)
+                insert into OrderDetail (UID, DetailUID, OrderUID, ItemTypeCode, InvoicedCount) values ('ODT1', 'OT1', 'SO1', 1, 6)
+                insert into OrderInvLink (UID, dUID, DetailUID, OrderUID, InvoiceUID, InvoiceNumber, InvoicedQty, OrderNumber) values ('OL1', 'OT1', 'ODT1', 'SO1', 'INV1', 7, 6, 100)");
+            DataTable t = db.Run(@"exec dbo.Process1014
+                select (select count(*) from OrderTask) as tasks, (select count(*) from OrderDetail) as lines,
+                    (select count(*) from OrderInvLink l join OrderTask k on k.OrderDetailUID = l.DetailUID) as linked");
+            Assert.Equal(new object[] { 3, 3, 3 }, t.Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void Process1014BillsExpectedHoursOnProposalsUpToTheConvertedCount()
         {
             using Db db = OldDb(@"insert into Proposal (UID, OrderNumber, Labor) values ('PR1', 5, 77)
