@@ -64,6 +64,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void SendEmailEventGivesEachAttendeeTheHtmlAttachmentOnce()
+        {
+            using Db db = new Db();
+            string subject = "Html-" + Guid.NewGuid().ToString("N");
+            db.Value("select dbo.SendEmailEvent('2026-12-20 09:00', '2026-12-20 10:00', '" + subject + "', 'line1<br>line2', 'Main St', 'Ann', 'ann@example.com;bob@example.com', 'Office', 'office@example.com', '127.0.0.1', " + Port + ", 10000, '', '', 0, 'T1', 0)");
+            string[] m = Delivered("Subject: " + subject);
+            Assert.Equal(2, m.Length);
+            foreach (string x in m)
+            {
+                Assert.Equal(2, x.Split("name=" + subject + ".html").Length);
+                Assert.Contains(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("<html>line1<br>line2</html>")), x);
+            }
+        }
+
+        [Fact]
         public void FSEmailInstallCreatesTheEmailObjectsOnlyWhenItsModuleIsThere()
         {
             using Db db = new Db();
@@ -100,6 +115,22 @@ namespace Backend.Tests
             Assert.Equal("Emailed to: ann@example.com", t.Rows[0]["Subject"]);
             Assert.Equal("Email Sent", t.Rows[1]["Note"]);
             Assert.Equal(0, db.Value("select count(*) from sys.messages_queue"));
+        }
+
+        [Fact]
+        public void NewIssueMailsItsTechnicianWithTheProduct()
+        {
+            using Db db = new Db();
+            string title = "Tech " + Guid.NewGuid().ToString("N");
+            db.Run(@"insert into sys.assemblies (name) values ('FieldScheduler')
+                exec dbo.FSEmailInstall
+                insert into SMPUser (UID, Name, EmailAdd, EmailHost, EmailPort, EmailUser, EmailPassword, EEncrypt) values ('ADMIN', 'Admin', 'office@example.com', '127.0.0.1', " + Port + @", '', '', 0), ('T1', 'Tom', 'tom@example.com', null, null, null, null, 0)
+                insert into Settings (UID, Name, Value) values ('S1', 'EmailOutgoingIssueTech', '1')
+                insert into Issue (UID, CustUID, CustName, Title, AssignedToUID, AssignedTo, Product, DateIn) values ('I1', 'C1', 'Acme', '" + title + @"', 'T1', 'Tom', 'Printer X', getdate())");
+            string[] m = Delivered("Subject: New Issue: " + title);
+            Assert.Single(m);
+            Assert.Contains("To: tom@example.com", m[0]);
+            Assert.Contains("Product: Printer X", (string)db.Value("select Note from RecNotes where Subject = 'Emailed to: tom@example.com'"));
         }
 
         [Fact]
@@ -162,6 +193,21 @@ namespace Backend.Tests
             Assert.Equal("tom", r["AssignedTo"]);
             Assert.Equal("It jams<div>*************************<br>Still jams</div>", r["Problem"]);
             Assert.Equal("Lee Corp", r["lead"]);
+        }
+
+        [Fact]
+        public void IncomingMailsInOneInsertEachReadTheirOwnData()
+        {
+            using Db db = new Db();
+            DataTable t = db.Run(@"insert into Settings (UID, Name, Value) values ('S2', 'EmailIncomingIssue', '1')
+                insert into Cust (UID, Name, AccountNumber) values ('C1', 'Acme', 'A-100'), ('C2', 'Beta', 'B-200')
+                insert into CustCont (UID, CustUID, Name, Email) values ('K1', 'C1', 'Ann', 'ann@example.com'), ('K2', 'C2', 'Bob', 'bob@example.com')
+                insert into SMPUser (UID, Name, UserName) values ('U1', 'Tom', 'tom')
+                insert into IncomingMail (UID, Type, FromEmail, FromName, Subject, Body, RecData) values ('M1', 'Issue', 'ann@example.com', 'Ann', 'First', 'a', '<assignedto>Tom</assignedto><accountnumber>A-100</accountnumber>'),
+                    ('M2', 'Issue', 'bob@example.com', 'Bob', 'Second', 'b', '<accountnumber>B-200</accountnumber>')
+                select CustUID, AssignedTo from Issue order by Title");
+            Assert.Equal(new object[] { "C1", "tom" }, t.Rows[0].ItemArray);
+            Assert.Equal("C2", t.Rows[1]["CustUID"]);
         }
 
         [Fact]
