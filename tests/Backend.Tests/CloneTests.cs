@@ -19,16 +19,14 @@ namespace Backend.Tests
         const string Proposal = Customers + @"insert into Proposal (UID, OrderNumber, CustUID, Name, Freight) values ('P1', 500, 'C1', 'Acme', 40)
             insert into PropTask (UID, OrderUID, OrderNumber, TechUID, BillHours, ScheduledHours, LaborRate) values ('PT1', 'P1', 500, 'U1', 10, 10, 50)
             insert into PropMat (UID, OrderUID, OrderNumber, ItemName, Quantity, Retail, Cost) values ('PM1', 'P1', 500, 'Widget', 4, 12.5, 5)
-            insert into PropServices (UID, OrderUID, OrderNumber, Quantity, Retail, TotalCharge, ServiceDesc, OrderDetailUID) values ('PS1', 'P1', 500, 2, 25, 50, 'Inspection', 'PDS1')
-            insert into PropDetail (UID, OrderUID, OrderNumber, ItemTypeCode, ItemType, DetailUID, ItemName, ItemQuantity, TotalPrice, Sequence) values ('PDS1', 'P1', 500, 2, 'Service', 'PS1', 'Inspection', 2, 50, 3)
+            insert into PropServices (UID, OrderUID, OrderNumber, Quantity, Retail, ServiceDesc) values ('PS1', 'P1', 500, 2, 25, 'Inspection')
             ";
 
-        // a service order of 8 hours at 60 and 3 gadgets at 20 (total 560 with freight 20), and a checkup line
+        // a service order of 8 hours at 60, 3 gadgets at 20 and a checkup at 30 (total 590 with freight 20)
         const string Order = Customers + @"insert into Service (UID, OrderNumber, CustUID, CustName, Freight) values ('S1', 100, 'C1', 'Acme', 20)
             insert into OrderTask (UID, OrderUID, OrderNumber, TechUID, BillHours, ScheduledHours, LaborRate) values ('OT1', 'S1', 100, 'U1', 8, 8, 60)
             insert into OrderMat (UID, OrderUID, OrderNumber, ItemName, Quantity, Retail, Cost) values ('OM1', 'S1', 100, 'Gadget', 3, 20, 8)
-            insert into OrderServices (UID, OrderUID, OrderNumber, Quantity, Retail, TotalCharge, ServiceDesc, OrderDetailUID) values ('OS1', 'S1', 100, 1, 30, 30, 'Checkup', 'ODS1')
-            insert into OrderDetail (UID, OrderUID, OrderNumber, ItemTypeCode, ItemType, DetailUID, ItemName, ItemQuantity, TotalPrice, Sequence) values ('ODS1', 'S1', 100, 2, 'Service', 'OS1', 'Checkup', 1, 30, 3)
+            insert into OrderServices (UID, OrderUID, OrderNumber, Quantity, Retail, ServiceDesc) values ('OS1', 'S1', 100, 1, 30, 'Checkup')
             ";
 
         // monthly recurring billing of 150 from 2090-01-01 to the end of 2090: 2 hours at 45 and 2 cartridges at 30
@@ -120,7 +118,7 @@ namespace Backend.Tests
             string r = (string)db.Value("declare @r varchar(20) exec dbo.ConvertOrderToInvoice 'S1', 1, 0, 0, 100, 'U1', @r output select @r");
             DataRow i = db.Run("select * from Invoice where UID = '" + r + "'").Rows[0];
             Assert.Equal(true, i["IsFromOrder"]);
-            Assert.Equal(560m, i["Total"]);
+            Assert.Equal(590m, i["Total"]);
             DataRow o = db.Run("select Invoiced, InvoiceUID, InvoiceTotalRate, Closed from Service").Rows[0];
             Assert.Equal(true, o["Invoiced"]);
             Assert.Equal(r, o["InvoiceUID"]);
@@ -139,7 +137,7 @@ namespace Backend.Tests
             Assert.Equal(50m, db.Value("select InvoiceTotalRate from Service"));
             db.Run("declare @r varchar(20) exec dbo.ConvertOrderToInvoice 'S1', 1, 1, 0, 50, 'U1', @r output");
             Assert.Equal(true, db.Value("select Closed from Service"));
-            Assert.Equal(560m, db.Value("select sum(Total) from Invoice"));
+            Assert.Equal(590m, db.Value("select sum(Total) from Invoice"));
         }
 
         [Fact]
@@ -193,7 +191,7 @@ namespace Backend.Tests
             Assert.Equal(7, i["InvoiceTypeCode"]);
             Assert.Equal("BS1", i["BillingStatusUID"]);
             Assert.Equal("55 Mail Ln", i["Address1"]);
-            Assert.Equal(560m, i["Balance"]);
+            Assert.Equal(590m, i["Balance"]);
             Assert.Equal(r, db.Value("select InvoiceUID from Service"));
             Assert.Equal(3, db.Value("select count(*) from OrderInvLink where InvoiceUID = '" + r + "'"));
         }
@@ -213,7 +211,7 @@ namespace Backend.Tests
             Assert.Equal(55, o["InvoiceNumber"]);
             Assert.Equal(7, o["InvoiceTypeCode"]);
             Assert.Equal(true, o["Closed"]);
-            Assert.Equal(740m, db.Value("select Total from Invoice"));
+            Assert.Equal(770m, db.Value("select Total from Invoice"));
             Assert.Equal(false, db.Value("declare @ok bit exec dbo.AddOrderToCombined '" + inv + "', 'NOPE', 1, 'U1', @ok output, 55 select @ok"));
         }
 
@@ -274,9 +272,10 @@ namespace Backend.Tests
             db.Run(Order);
             string r = (string)db.Value(@"exec dbo.FillOrderSelectTable 50, 1, 1, '##tdO', '##tmO', 0, 'S1'
                 declare @r varchar(20) exec dbo.CreateInvoiceFromOrder 'S1', 50, 1, '##tdO', '##tmO', 0, @r output select @r");
-            DataRow i = db.Run("select Labor, Materials, Freight from Invoice where UID = '" + r + "'").Rows[0];
+            DataRow i = db.Run("select Labor, Materials, Service, Freight from Invoice where UID = '" + r + "'").Rows[0];
             Assert.Equal(240m, i["Labor"]);
             Assert.Equal(30m, i["Materials"]);
+            Assert.Equal(15m, i["Service"]);
             Assert.Equal(10m, i["Freight"]);
             Assert.Equal(50m, db.Value("select InvoiceTotalRate from Service"));
             Assert.Equal(4m, db.Value("select InvoicedCount from OrderDetail where DetailUID = 'OT1'"));
@@ -355,7 +354,7 @@ namespace Backend.Tests
             Assert.Equal("ST9", o["OrderStatusUID"]);
             DataRow l = db.Run("select InvoicedQty, InvoicedAmt, DetailUID from OrderInvLink").Rows[0];
             Assert.Equal(0m, l["InvoicedQty"]);
-            Assert.Equal(560m, l["InvoicedAmt"]);
+            Assert.Equal(590m, l["InvoicedAmt"]);
             Assert.Equal(DBNull.Value, db.Value("select object_id('tempdb..##tdQ')"));
             db.Run(@"exec dbo.FillOrderSelectTable 100, 0, 1, '##tdR', '##tmR', 0, 'S1'
                 exec dbo.ProcessOrderInvoiced 1, 0, '##tdR', '##tmR', 'IY', 'S1', 1, 78");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    /// <summary>Order materials and labor (src/OrderMat.cs, src/OrderTask.cs) and adding items (src/AddItem.cs).</summary>
+    /// <summary>Order materials, labor and services (src/OrderMat.cs, src/OrderTask.cs, src/OrderService.cs) and adding items (src/AddItem.cs).</summary>
     public class OrderMatTests
     {
         // A customer at price level 2, two service orders, stock items, a vendor item, a tech, a
@@ -405,6 +405,52 @@ namespace Backend.Tests
             Assert.Equal(77m, r["d"]);
             Assert.Equal(120m, r["e"]);
             Assert.Equal(50m, r["f"]);
+        }
+
+        // ---- OrderService.cs ----
+
+        [Fact]
+        public void ServiceLinesTotalTheirDocuments()
+        {
+            using Db db = Make();
+            db.Run(@"insert into Proposal (UID, CustUID, Name) values ('PR1', 'C1', 'Acme')
+                insert into Recurring (UID, CustUID, CustName) values ('RC1', 'C1', 'Acme')");
+            foreach (string order in new[] { "S1", "PR1", "RC1" })
+                Assert.Equal(0, db.Run(string.Format(AddLine, "SI1", order, 2)).Rows[0]["r"]);
+            DataRow r = db.Run(@"select TotalRetail, TotalProfit, (select TotalPrice from OrderDetail where ItemTypeCode = 2 and DetailUID = OrderServices.UID) as d, (select Total from Service where UID = 'S1') as t,
+                (select Service from Proposal) as p, (select Service from Recurring) as rc from OrderServices").Rows[0];
+            Assert.Equal(140m, r["TotalRetail"]);
+            Assert.Equal(90m, r["TotalProfit"]);
+            Assert.Equal(140m, r["d"]);
+            Assert.Equal(140m, r["t"]);
+            Assert.Equal(140m, r["p"]);
+            Assert.Equal(140m, r["rc"]);
+            db.Run("update OrderServices set Quantity = 3 update PropServices set Quantity = 3");
+            r = db.Run("select (select Service from Service where UID = 'S1') as s, (select TotalPrice from OrderDetail) as d, (select Service from Proposal) as p").Rows[0];
+            Assert.Equal(210m, r["s"]);
+            Assert.Equal(210m, r["d"]);
+            Assert.Equal(210m, r["p"]);
+            db.Run("delete from OrderServices delete from RecurServices");
+            r = db.Run("select (select Total from Service where UID = 'S1') as t, (select Service from Recurring) as rc, (select count(*) from OrderDetail) + (select count(*) from RecurDetail) as d").Rows[0];
+            Assert.Equal(0m, r["t"]);
+            Assert.Equal(0m, r["rc"]);
+            Assert.Equal(0, r["d"]);
+        }
+
+        [Fact]
+        public void ServiceLinesUnderAnSlaThatCoversServicesChargeNothing()
+        {
+            using Db db = Make();
+            db.Run(@"insert into SLACategory (UID, Name, Materials, Labor, Services) values ('SLA1', 'Covered', 1, 1, 0)
+                insert into OrderServices (UID, OrderUID, ServiceName, Quantity, Cost, Retail) values ('OS1', 'S1', 'Tuneup', 2, 25, 70)");
+            Assert.Equal(140m, db.Value("select Service from Service where UID = 'S1'"));
+            DataRow r = db.Run(@"exec dbo.InitializeSLA 'SLA1', 'S1'
+                select TotalRetail, TotalCost, (select TotalPrice from OrderDetail) as d, (select Service from Service where UID = 'S1') as s, (select CostService from Service where UID = 'S1') as c from OrderServices").Rows[0];
+            Assert.Equal(0m, r["TotalRetail"]);
+            Assert.Equal(50m, r["TotalCost"]);
+            Assert.Equal(0m, r["d"]);
+            Assert.Equal(0m, r["s"]);
+            Assert.Equal(50m, r["c"]);
         }
 
         // ---- AddItem.cs ----
