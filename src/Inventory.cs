@@ -2143,22 +2143,26 @@ public class Inventory
             //that splits the mat detail:  
 
             dMatDetail = dbRoutines.getDataByUID("MatDetail", MatDUID);
-            Params.Add(dMatDetail["ItemUID"]);
-            Params.Add(tLocation);
-            dDetail = dbRoutines.getDataRow("Select UID from InvenDetail where ItemUID = @p1 and LocationUID = @p2", Params);
-            if (dDetail == null)
-                CreateInvDetail(dMatDetail["ItemUID"].ToString(), tLocation, "", out nDUID);
-            else
-                nDUID = dDetail["UID"].ToString();
-
             if (dMatDetail != null)
             {
+                Params.Add(dMatDetail["ItemUID"]);
+                Params.Add(tLocation);
+                dDetail = dbRoutines.getDataRow("Select UID from InvenDetail where ItemUID = @p1 and LocationUID = @p2", Params);
+                if (dDetail == null)
+                    CreateInvDetail(dMatDetail["ItemUID"].ToString(), tLocation, "", out nDUID);
+                else
+                    nDUID = dDetail["UID"].ToString();
+
                 // Only part of the record is transferred, so that amount is logged out of the
                 // source and split into a new record at the target.
                 if (globals.GetDecimal(dMatDetail["QUANTITY"].ToString()) > fQty)
                 {
                     // TransferReservedOut negates the amount, so the logged quantity is negative.
                     TransferReservedOut(fLocation, fQty, dMatDetail, OrderUID, OrderNumber, (int)globals.tTransType.ttRemoveStock);
+                    // The source is reduced before the split, as in TransferInventory, so the moved
+                    // links' quantity is not counted in both places.
+                    dMatDetail["AVAILABLE"] = globals.GetDecimal(dMatDetail["AVAILABLE"].ToString()) - fQty;
+                    dbRoutines.UpdateTable(dMatDetail, "MatDetail", "Available");
                     SplitMatDetail(MatDUID, tLocation, fQty, out newMatDUID);
                 }
                 else

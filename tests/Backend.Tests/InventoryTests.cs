@@ -440,6 +440,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void TransferReservedOfPartOfIssuedStockKeepsTheTotal()
+        {
+            using Db db = new Db();
+            db.Run(Items + Add("I1", "L1", 6) + @"insert into CustEquip (UID, ItemUID, MatDetailUID, LinkStatusCode, Quantity, LocationUID) select 'CE1', 'I1', UID, 1, 4, 'L1' from MatDetail
+                insert into CustEquip (UID, ItemUID, MatDetailUID, LinkStatusCode, Quantity, LocationUID) select 'CE2', 'I1', UID, 1, 2, 'L1' from MatDetail");
+            string src = (string)db.Value("select UID from MatDetail");
+            Assert.Equal("-1", db.Value("declare @r varchar(20) exec dbo.TransferReserved 'L1', 'L2', 2, 'NOPE', '', 0, @r output, '' select @r"));
+            db.Run("declare @r varchar(20) exec dbo.TransferReserved 'L1', 'L2', 2, '" + src + "', '', 0, @r output, 'CE2'");
+            DataTable t = db.Run("select Available, Reserved from MatDetail order by LocationUID");
+            Assert.Equal((0m, 4m), ((decimal)t.Rows[0]["Available"], (decimal)t.Rows[0]["Reserved"]));
+            Assert.Equal((0m, 2m), ((decimal)t.Rows[1]["Available"], (decimal)t.Rows[1]["Reserved"]));
+            Assert.Equal(6m, db.Value("select Quantity from Inventory where UID = 'I1'"));
+        }
+
+        [Fact]
         public void TransferInventoryMovesWholeRecordsAndSplitsParts()
         {
             using Db db = new Db();
