@@ -2097,7 +2097,7 @@ public class Inventory
                 else 
                     DUID = dDetail["UID"].ToString();
  
-                CreateMatDetail(dRow["ITEMUID"].ToString(), dRow["ItemNum"].ToString(), dRow["ItemName"].ToString(), dRow["ItemDesc"].ToString(), dRow["LOCATIONUID"].ToString(), dRow["VENDORUID"].ToString(), "", "", "", dRow["SERIALNUMBER"].ToString(), dRow["ORDERUID"].ToString(), dRow["Shelf"].ToString(), dRow["Bin"].ToString(), globals.GetDecimal(dRow["Quantity"].ToString()), globals.GetDecimal(dRow["itemCost"].ToString()), globals.GetDecimal(dRow["itemRetail"].ToString()), DUID, false, "", out newMatUID, dRow["ZoneUID"].ToString(), "", "");
+                CreateMatDetail(dRow["ITEMUID"].ToString(), dRow["ItemNum"].ToString(), dRow["ItemName"].ToString(), dRow["ItemDesc"].ToString(), dRow["LOCATIONUID"].ToString(), dRow["VENDORUID"].ToString(), "", "", "", dRow["SERIALNUMBER"].ToString(), dRow["ORDERUID"].ToString(), dRow["Shelf"].ToString(), dRow["Bin"].ToString(), 0, globals.GetDecimal(dRow["itemCost"].ToString()), globals.GetDecimal(dRow["itemRetail"].ToString()), DUID, false, "", out newMatUID, dRow["ZoneUID"].ToString(), "", "");
 
                 dRow["MATDETAILUID"] = newMatUID;
                 dbRoutines.UpdateTable(dRow, "CustEquip", "MatDetailUID");

@@ -407,6 +407,7 @@ namespace Backend.Tests
             string m = (string)db.Value("select MatDetailUID from CustEquip where UID = 'CE1'");
             Assert.NotEqual("GONE", m);
             Assert.Equal("L2", db.Value("select LocationUID from MatDetail where UID = '" + m + "'"));
+            Assert.Equal(0m, db.Value("select Available from MatDetail where UID = '" + m + "'"));
             Assert.Equal("GONE", db.Value("select MatDetailUID from CustEquip where UID = 'CE2'"));
         }
 
