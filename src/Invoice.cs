@@ -1492,9 +1492,9 @@ public class Invoice
         string aErrorSource = "Invoice.InitInvoiceFromCust " + globals.QuotedStr(dInvoice["UID"].ToString()) + ", " + globals.QuotedStr(dCust["UID"].ToString());
 
         try {
+            dbRoutines.CopyRec(dCust, dInvoice, false, true);
             dInvoice["CUSTUID"] = dCust["UID"].ToString();
             dInvoice["CUSTNAME"] = dCust["NAME"].ToString();
-            dbRoutines.CopyRec(dCust, dInvoice, false, true);
             dInvoice["ACCOUNTID"] = dCust["IACCOUNTID"].ToString();
             dInvoice["ACCOUNTNAME"] = dCust["IACCOUNTNAME"].ToString();
             if ((globals.GetBoolean(dCust["MAILADDINVOICE"].ToString())) && (!globals.IsEmpty(dCust["MAILADDRESSBLOCK"].ToString()))) {

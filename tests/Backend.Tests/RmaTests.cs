@@ -215,15 +215,17 @@ namespace Backend.Tests
         {
             using Db db = new Db();
             db.Run(Sold + Line("RI1", 30, 1, "", 0) + "exec dbo.DoRMACredit 'RI1'");
-            DataTable n = db.Run("select UID, InvoiceNumber, InvoiceTypeCode from Invoice where UID <> 'N1'");
+            DataTable n = db.Run("select UID, InvoiceNumber, InvoiceTypeCode, CustName from Invoice where UID <> 'N1'");
             string inv = (string)n.Rows[0]["UID"];
             Assert.Equal(8, n.Rows[0]["InvoiceTypeCode"]);
+            Assert.Equal("Bob Co", n.Rows[0]["CustName"]);
             Assert.Equal(n.Rows[0]["InvoiceNumber"], db.Value("select CreditNumber from RMAItem"));
             Assert.Equal(10m, db.Value("select Retail from OrderMat where OrderUID = '" + inv + "'"));
             Assert.Equal(11, db.Value("select LinkStatusCode from CustEquip where OrderUID = '" + inv + "'"));
-            DataTable p = db.Run("select PaymentAmount, PayTypeID from Payment");
+            DataTable p = db.Run("select PaymentAmount, PayTypeID, CustUID from Payment");
             Assert.Equal(30m, p.Rows[0]["PaymentAmount"]);
             Assert.Equal(8, p.Rows[0]["PayTypeID"]);
+            Assert.Equal("C1", p.Rows[0]["CustUID"]);
             Assert.Equal(inv, db.Value("select CreditUID from RMALink where DestType = 'Created Invoice'"));
         }
 
