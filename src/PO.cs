@@ -3747,8 +3747,6 @@ public class PO
 
                             // For the non-jit items remove a quantity from the detail representing the cost offset, avaiable contains that much more of the higher priced items ...
 
-                            newDetail = CreateDetailFromItem(dPOItem, globals.GetDecimal(mRec["itemRetail"].ToString()), pLink["SerialNumber"].ToString(), mRec["InvConditionUID"].ToString(),
-                                         mRec["InvStatusUID"].ToString(), globals.GetDecimal(pLink["qty"].ToString()), zrec["ZoneUID"].ToString());
                             fields.Clear();
                             fields.Add(newDetail);
                             fields.Add(DateTime.Now);
@@ -3759,7 +3757,7 @@ public class PO
                             // make adjustments to items linked to the individual po link record also move them to a new detail
 
                             dbRoutines.execQuery("update poLink set destUID = @p1, editDateTime = @p2, editModule = @p3, whoEdit = @p4, editCount = editCount + 1 where uid = @p5", fields);
-                            dbRoutines.execQuery("update matDetail set available = available - " + cQty.ToString() + " where uid = @p1", pLink["UID"]);
+                            dbRoutines.execQuery("update matDetail set available = available - " + cQty.ToString() + " where uid = @p1", pLink["DestUID"]);
 
                         }
                         else if (onCustomer <= cQty)

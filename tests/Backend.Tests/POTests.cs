@@ -143,6 +143,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void POItemUpdateRepricesAReceiptInTwoPartsWithoutAddingStock()
+        {
+            using Db db = new Db();
+            Run(db, Po + @"exec dbo.ReceivePOItem 'PI1', '', 'C1', '', 2, 'Z1'
+                exec dbo.ReceivePOItem 'PI1', '', 'C1', '', 1, 'Z1'
+                update POItem set ItemCost = 12 where UID = 'PI1'");
+            Assert.Equal(3m, db.Value("select Quantity from Inventory where UID = 'I1'"));
+            Assert.Equal(3m, db.Value("select sum(Available) from MatDetail where ItemCost = 12"));
+        }
+
+        [Fact]
         public void POLinkUpdateMarksBillAndPOIdsExported()
         {
             using Db db = new Db();
