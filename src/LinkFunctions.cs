@@ -931,7 +931,8 @@ public class LinkFunctions
                 dNew["MatDetailUID"] = "";
                 dNew["SerialNumber"] = "";
             }
-            else dNew["JitCount"] = 0;
+            // An ordered-JIT link keeps the JIT count still waiting beside its PO count.
+            else if (eStatus != globals.tMatLinkStatus.tMatHasOrderedJit) dNew["JitCount"] = 0;
 
             // Any status other than ordered-JIT clears an outstanding PO count and sets its PO
             // status code.

@@ -202,6 +202,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ApplyPOStatusOfPartOfTheJitLeavesTheRestWaiting()
+        {
+            using Db db = new Db();
+            Run(db, Order + @"update CustEquip set Quantity = 5, JitCount = 5 where UID = 'CE1'
+                insert into POItem (UID, ItemUID, Quantity, ItemCost, LocationUID) values ('PX1', 'I1', 3, 12.5, 'L1')
+                exec dbo.ApplyPOStatus 'CE1', '', 'PX1', 1, 'SV1', 101, 3");
+            DataRow r = db.Run("select JitCount, POCount, LinkStatusCode from CustEquip where UID = 'CE1'").Rows[0];
+            Assert.Equal((2m, 3m, 10), ((decimal)r["JitCount"], (decimal)r["POCount"], (int)r["LinkStatusCode"]));
+        }
+
+        [Fact]
         public void ReversePOStatusCancelsAnOrderedJitRow()
         {
             using Db db = new Db();
