@@ -2523,14 +2523,14 @@ public class PO
                 zoneRec = dbRoutines.getDataByUID("Zones", ZoneUID);
             fields.Add("Select d.ItemUID, d.UID, VI.VendorUID, d.LocationUID, d.MinLevel, d.Available, L.ZoneUID, d.OnPO");
             fields.Add(" from Inventory I, invendetail d, VendItem VI, location L");
-            fields.Add(" where I.NonInventory <> 'true' and d.Available <= (d.MinLevel + d.OnPO) and I.Reorder > 0 ");
+            fields.Add(" where I.NonInventory <> 'true' and (d.Available + d.OnPO) <= d.MinLevel and I.Reorder > 0 ");
             if (ZoneUID != "")
                 fields.Add(" and d.LocationUID  in (Select UID from location where ZoneUID = @p1)");
             fields.Add(" and I.UID = d.ItemUID and d.LocationUID = L.UID and VI.ZoneUID = L.ZoneUID and VI.ItemUID = d.ItemUID and VI.Preferred = 'true'");
             fields.Add("Union");
             fields.Add("Select d.ItemUID, d.UID, I.VendorUID, d.LocationUID, d.MinLevel, d.Available, L.ZoneUID, d.OnPO");
             fields.Add(" from Inventory I, invendetail d, location L");
-            fields.Add(" where I.NonInventory <> 'true' and d.Available <= (d.MinLevel + d.OnPO) and I.Reorder > 0 and coalesce(len(I.VendorUID), 0) > 0");
+            fields.Add(" where I.NonInventory <> 'true' and (d.Available + d.OnPO) <= d.MinLevel and I.Reorder > 0 and coalesce(len(I.VendorUID), 0) > 0");
             if (ZoneUID != "")
                 fields.Add(" and d.LocationUID  in (Select UID from location where ZoneUID = @p1)");
             // Items whose location zone has no preferred vendor fall back to the vendor set on the
@@ -2729,14 +2729,14 @@ public class PO
                 zoneRec = dbRoutines.getDataByUID("Location", LocationUID);
             fields.Add("Select d.ItemUID, d.UID, VI.VendorUID, d.LocationUID, d.MinLevel, d.Available, L.ZoneUID, d.OnPO");
             fields.Add(" from Inventory I, invendetail d, VendItem VI, location L");
-            fields.Add(" where I.NonInventory <> 'true' and d.Available <= (d.MinLevel + d.OnPO) and I.Reorder > 0 ");
+            fields.Add(" where I.NonInventory <> 'true' and (d.Available + d.OnPO) <= d.MinLevel and I.Reorder > 0 ");
             if (LocationUID != "")
                 fields.Add(" and coalesce(d.LocationUID, '') = @p1");
             fields.Add(" and I.UID = d.ItemUID and d.LocationUID = L.UID and VI.ZoneUID = L.ZoneUID and VI.ItemUID = d.ItemUID and VI.Preferred = 'true'");
             fields.Add("Union");
             fields.Add("Select d.ItemUID, d.UID, I.VendorUID, d.LocationUID, d.MinLevel, d.Available, L.ZoneUID, d.OnPO");
             fields.Add(" from Inventory I, invendetail d, location L");
-            fields.Add(" where I.NonInventory <> 'true' and d.Available <= (d.MinLevel + d.OnPO) and I.Reorder > 0 and coalesce(len(I.VendorUID), 0) > 0");
+            fields.Add(" where I.NonInventory <> 'true' and (d.Available + d.OnPO) <= d.MinLevel and I.Reorder > 0 and coalesce(len(I.VendorUID), 0) > 0");
             if (LocationUID != "")
                 fields.Add(" and d.LocationUID = @p1");
             fields.Add("and i.UID = d.ItemUID and d.LocationUID = L.UID and L.ZoneUID not in (select zoneUID from VendItem VI where VI.ItemUID = d.ItemUID and VI.Preferred = 'true')");

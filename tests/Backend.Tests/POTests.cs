@@ -480,6 +480,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void CreatePOForMinsSkipsMinimumsCoveredByStockOnOrder()
+        {
+            using Db db = new Db();
+            DataTable t = Run(db, Mins + @"declare @a int, @b int, @c int
+                exec dbo.CreatePOForMins 'U1', 'Z1', @a output
+                exec dbo.CreatePOForMins 'U1', 'Z1', @b output
+                exec dbo.CreatePOForMinsByLocation 'U1', 'L1', @c output
+                select @a as a, @b as b, @c as c");
+            Assert.Equal((3, 0, 0), ((int)t.Rows[0]["a"], (int)t.Rows[0]["b"], (int)t.Rows[0]["c"]));
+        }
+
+        [Fact]
         public void ClonePOCopiesTheLinesToAnotherVendor()
         {
             using Db db = new Db();
