@@ -2642,11 +2642,12 @@ public class MatLink
                     if (dRow != null)
                         qTotal = globals.GetDecimal(dRow["total"].ToString());
                     // The split only happens while the order material still has quantity not
-                    // covered by links. For example, 10 ordered with 7 linked leaves room.
+                    // covered by links, and takes no more than that. For example, 10 ordered with
+                    // 7 linked leaves room for 3.
                     if (qOrdered > qTotal)
                     {
                         CreateMatLink(OldUID, dLink["LocationUID"].ToString(), dOldLink["SerialNumber"].ToString(),
-                                      OldQty - globals.GetDecimal(dLink["Quantity"].ToString()), (int)OldStat, false,
+                                      Math.Min(OldQty - globals.GetDecimal(dLink["Quantity"].ToString()), qOrdered - qTotal), (int)OldStat, false,
                                       globals.GetBoolean(dLink["IsEquipment"].ToString()), dLink["MatUID"].ToString(), out tmpUID, dLink["ZoneUID"].ToString(),0);
                         if (dStock != null)
                             Inventory.ReCalcInventoryTotals(dStock["UID"].ToString());

@@ -208,6 +208,20 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void PickStockForOrderMatLinksNoMoreThanTheLineBesideOtherAllocations()
+        {
+            using Db db = Make();
+            db.Run(Stock + @"insert into OrderMat (UID, OrderUID, ItemUID, Quantity, Cost, Retail) values ('M12', 'S1', 'I1', 12, 10, 20)
+                GO
+                insert into CustEquip (UID, MatUID, OrderUID, ItemUID, Quantity, ItemCost, LinkStatusCode) values ('CE12', 'M12', 'S1', 'I1', 12, 10, 9)");
+            Assert.Equal(0, db.Value(string.Format(Pick, "M5", 2, "", "L2", "L2")));
+            // 10 at L2 with 2 allocated to M5: 8 are allocated to the line, the other 4 wait as JIT
+            Assert.Equal(-7, db.Value(string.Format(Pick, "M12", 12, "", "L2", "L2")));
+            Assert.Equal(12m, db.Value("select sum(Quantity) from CustEquip where MatUID = 'M12'"));
+            Assert.Equal(8m, db.Value("select Quantity from CustEquip where UID = 'CE12' and LinkStatusCode = 13"));
+        }
+
+        [Fact]
         public void PickStockForOrderMatResultCodes()
         {
             using Db db = Make();
