@@ -2097,7 +2097,7 @@ public class Inventory
                 else 
                     DUID = dDetail["UID"].ToString();
  
-                CreateMatDetail(dRow["ITEMUID"].ToString(), dRow["ItemNum"].ToString(), dRow["ItemName"].ToString(), dRow["ItemDesc"].ToString(), dRow["LOCATIONUID"].ToString(), dRow["VENDORUID"].ToString(), "", "", "", dRow["SERIALNUMBER"].ToString(), dRow["ORDERUID"].ToString(), dRow["Shelf"].ToString(), dRow["Bin"].ToString(), globals.GetDecimal(dRow["Quantity"].ToString()), globals.GetDecimal(dRow["itemCost"].ToString()), globals.GetDecimal(dRow["itemRetail"].ToString()), DUID, false, "", out newMatUID, dRow["ZoneUID"].ToString(), "", "");
+                CreateMatDetail(dRow["ITEMUID"].ToString(), dRow["ItemNum"].ToString(), dRow["ItemName"].ToString(), dRow["ItemDesc"].ToString(), dRow["LOCATIONUID"].ToString(), dRow["VENDORUID"].ToString(), "", "", "", dRow["SERIALNUMBER"].ToString(), dRow["ORDERUID"].ToString(), dRow["Shelf"].ToString(), dRow["Bin"].ToString(), 0, globals.GetDecimal(dRow["itemCost"].ToString()), globals.GetDecimal(dRow["itemRetail"].ToString()), DUID, false, "", out newMatUID, dRow["ZoneUID"].ToString(), "", "");
 
                 dRow["MATDETAILUID"] = newMatUID;
                 dbRoutines.UpdateTable(dRow, "CustEquip", "MatDetailUID");
@@ -2143,22 +2143,26 @@ public class Inventory
             //that splits the mat detail:  
 
             dMatDetail = dbRoutines.getDataByUID("MatDetail", MatDUID);
-            Params.Add(dMatDetail["ItemUID"]);
-            Params.Add(tLocation);
-            dDetail = dbRoutines.getDataRow("Select UID from InvenDetail where ItemUID = @p1 and LocationUID = @p2", Params);
-            if (dDetail == null)
-                CreateInvDetail(dMatDetail["ItemUID"].ToString(), tLocation, "", out nDUID);
-            else
-                nDUID = dDetail["UID"].ToString();
-
             if (dMatDetail != null)
             {
+                Params.Add(dMatDetail["ItemUID"]);
+                Params.Add(tLocation);
+                dDetail = dbRoutines.getDataRow("Select UID from InvenDetail where ItemUID = @p1 and LocationUID = @p2", Params);
+                if (dDetail == null)
+                    CreateInvDetail(dMatDetail["ItemUID"].ToString(), tLocation, "", out nDUID);
+                else
+                    nDUID = dDetail["UID"].ToString();
+
                 // Only part of the record is transferred, so that amount is logged out of the
                 // source and split into a new record at the target.
                 if (globals.GetDecimal(dMatDetail["QUANTITY"].ToString()) > fQty)
                 {
                     // TransferReservedOut negates the amount, so the logged quantity is negative.
                     TransferReservedOut(fLocation, fQty, dMatDetail, OrderUID, OrderNumber, (int)globals.tTransType.ttRemoveStock);
+                    // The source is reduced before the split, as in TransferInventory, so the moved
+                    // links' quantity is not counted in both places.
+                    dMatDetail["AVAILABLE"] = globals.GetDecimal(dMatDetail["AVAILABLE"].ToString()) - fQty;
+                    dbRoutines.UpdateTable(dMatDetail, "MatDetail", "Available");
                     SplitMatDetail(MatDUID, tLocation, fQty, out newMatDUID);
                 }
                 else

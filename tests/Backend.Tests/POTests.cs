@@ -143,6 +143,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void POItemUpdateRepricesAReceiptInTwoPartsWithoutAddingStock()
+        {
+            using Db db = new Db();
+            Run(db, Po + @"exec dbo.ReceivePOItem 'PI1', '', 'C1', '', 2, 'Z1'
+                exec dbo.ReceivePOItem 'PI1', '', 'C1', '', 1, 'Z1'
+                update POItem set ItemCost = 12 where UID = 'PI1'");
+            Assert.Equal(3m, db.Value("select Quantity from Inventory where UID = 'I1'"));
+            Assert.Equal(3m, db.Value("select sum(Available) from MatDetail where ItemCost = 12"));
+        }
+
+        [Fact]
         public void POLinkUpdateMarksBillAndPOIdsExported()
         {
             using Db db = new Db();
@@ -188,6 +199,17 @@ namespace Backend.Tests
             r = db.Run("select JitCount, POCount, LinkStatusCode, POStatusCode, LocationUID from CustEquip where UID = 'CE1'").Rows[0];
             Assert.Equal((2m, 0m, 9, 3), ((decimal)r["JitCount"], (decimal)r["POCount"], (int)r["LinkStatusCode"], (int)r["POStatusCode"]));
             Assert.Equal("L2", r["LocationUID"]);
+        }
+
+        [Fact]
+        public void ApplyPOStatusOfPartOfTheJitLeavesTheRestWaiting()
+        {
+            using Db db = new Db();
+            Run(db, Order + @"update CustEquip set Quantity = 5, JitCount = 5 where UID = 'CE1'
+                insert into POItem (UID, ItemUID, Quantity, ItemCost, LocationUID) values ('PX1', 'I1', 3, 12.5, 'L1')
+                exec dbo.ApplyPOStatus 'CE1', '', 'PX1', 1, 'SV1', 101, 3");
+            DataRow r = db.Run("select JitCount, POCount, LinkStatusCode from CustEquip where UID = 'CE1'").Rows[0];
+            Assert.Equal((2m, 3m, 10), ((decimal)r["JitCount"], (decimal)r["POCount"], (int)r["LinkStatusCode"]));
         }
 
         [Fact]
@@ -455,6 +477,18 @@ namespace Backend.Tests
             Assert.Equal(0, db.Value("select count(*) from POItem where LocationUID <> 'L1'"));
             DataRow p = db.Run("select LocationUID, ShipName, Total from PO where VendorUID = 'V1'").Rows[0];
             Assert.Equal(("L1", "Main WH", 120m), ((string)p[0], (string)p[1], (decimal)p[2]));
+        }
+
+        [Fact]
+        public void CreatePOForMinsSkipsMinimumsCoveredByStockOnOrder()
+        {
+            using Db db = new Db();
+            DataTable t = Run(db, Mins + @"declare @a int, @b int, @c int
+                exec dbo.CreatePOForMins 'U1', 'Z1', @a output
+                exec dbo.CreatePOForMins 'U1', 'Z1', @b output
+                exec dbo.CreatePOForMinsByLocation 'U1', 'L1', @c output
+                select @a as a, @b as b, @c as c");
+            Assert.Equal((3, 0, 0), ((int)t.Rows[0]["a"], (int)t.Rows[0]["b"], (int)t.Rows[0]["c"]));
         }
 
         [Fact]
