@@ -577,7 +577,7 @@ public partial class Clone
                         dEquip["JITCOUNT"] = 0;
                         dEquip["POSTATUSCODE"] = 0;
                         dEquip["POSTATUS"] =  null;
-                        dEquip["POSTATUSDATE"] = null;
+                        dEquip["POSTATUSDATE"] = DBNull.Value;
                         dEquip["INVOICEUID"] = dInvoice["UID"].ToString();
                         dbRoutines.InsertRecord(dEquip, "CustEquip");
                     }
