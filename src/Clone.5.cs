@@ -55,8 +55,8 @@ public partial class Clone
                 // type 9 and subtotal rows are never touched. The <> test skips rows whose count
                 // would not change, such as rows with an IncludeCount of 0.
                 qry.Add("where a.IsSubTotal = 'false' and a.ItemTypeCode <> 9 and a.UID = b.UID" + " and a.invoicedCount <> Coalesce(a.InvoicedCount, 0) + b.IncludeCount and b.Include = 'true';");
-                // The list is cleared before anything is run, so this InvoicedCount update never
-                // reaches the database.
+                // The InvoicedCount update is run before the list is cleared.
+                dbRoutines.execQuery(globals.ListToString(qry), DORec["UID"].ToString());
                 qry.Clear();
                 // Subtotals are recomputed on OrderDetail for the order that was read above.
                 dbglobals.SubtotalDetails("OrderDetail", DORec["UID"].ToString());
@@ -294,10 +294,12 @@ public partial class Clone
                 {
                     qry.Add("Update " + detailTable);
                     qry.Add("Set include = 'false', IncTotal = 0;");
-                    // matLinkTable is only created when includeLinks is set, so this statement
-                    // needs that table to exist.
-                    qry.Add("Update " + matLinkTable);
-                    qry.Add("Set include = 'false', IncCount = 0;");
+                    // matLinkTable is only created when includeLinks is set.
+                    if (includeLinks)
+                    {
+                        qry.Add("Update " + matLinkTable);
+                        qry.Add("Set include = 'false', IncCount = 0;");
+                    }
                 }
                 //punt any left
                 qry.Add("Update " + detailTable);
@@ -427,6 +429,11 @@ public partial class Clone
                     qry.Add("Update " + detailTable);
                     qry.Add("Set include = 'false', IncTotal = 0;");
                 }
+                qry.Add("Update a");
+                qry.Add("Set a.Qty = cast(((c.Quantity/b.ItemQuantity) * b.IncludeCount) as numeric(15,4)),");
+                qry.Add("a.StartCount = cast(((c.Quantity/b.ItemQuantity) * b.IncludeCount) as numeric(15,4))");
+                qry.Add("from " + propLinkTable + " a, " + detailTable + " b, PropPack c");
+                qry.Add("where a.MatUID = c.UID and a.DetailUID = b.DetailUID;");
                 //punt any left
                 qry.Add("Update " + detailTable);
                 qry.Add("set Include = 0");
