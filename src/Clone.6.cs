@@ -90,7 +90,7 @@ public partial class Clone
                     list.Add("Select a.UID, a.OrderUID, a.ItemTypeCode, a.Sequence, a.DetailUID, b.custUID");
                     list.Add("From roDetail a, roOrder b");
                     list.Add("Where " + rSectionOne);
-                    list.Add("and a.OrderUID = b.UID");
+                    list.Add("and a.OrderUID = b.UID and (a.ItemTypeCode = 0 or coalesce(len(a.DetailUID), 0) > 0)");
                     list.Add("and coalesce(Len(CustUID), 0) > 0");
                     list.Add("Order by CustUID, OrderUID, Sequence");
                     dSet = dbRoutines.getDataSet(globals.ListToString(list), parms);
@@ -316,7 +316,7 @@ public partial class Clone
                                     // Retail is derived from cost plus a markup percent. For
                                     // example, cost 80 with COSTPERCENT 25 gives a retail of 80 *
                                     // 1.25 = 100.
-                                    if (globals.GetDecimal(dOrderDetail["COSTPERCENT"].ToString()) != 0)  dOrderDetail["RETAIL"] = globals.GetDecimal(dItem["COST"].ToString()) * (1 + (globals.GetDecimal(dItem["COSTPERCENT"].ToString()) / 100));
+                                    if (globals.GetDecimal(dOrderDetail["COSTPERCENT"].ToString()) != 0)  dOrderDetail["RETAIL"] = globals.GetDecimal(dItem["COST"].ToString()) * (1 + (globals.GetDecimal(dOrderDetail["COSTPERCENT"].ToString()) / 100));
                                 }
                                 
                                 dbRoutines.InsertRecord(dOrderDetail, "OrderServices");
@@ -356,12 +356,12 @@ public partial class Clone
                                 // Add the Order Mat to the database
                                 dbRoutines.InsertRecord(dOrderDetail, "OrderMat");
                                 // Packages expand into their pack items. Other materials place a
-                                // hold for the quantity. Both use the customer's zone, so dCust is
-                                // read here without a null check.
+                                // hold for the quantity. Both use the customer's zone, which is
+                                // blank when the customer is not found.
                                 if (globals.GetBoolean(dOrderDetail["ISPACKAGE"].ToString())) Package.AddMatPackItems("OrderMat", "OrderPack", "OrderServices", "OrderTask", "OrderDetail",
-                                    globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), true, false, false, orderDetail, out workToDo, false, "", dCust["ZoneUID"].ToString(), 0);
+                                    globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), true, false, false, orderDetail, out workToDo, false, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
                                 else MatLink.ApplyHold(globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), (int)globals.holdOrderTypes.holdOrderMatRecoursed, "",
-                                     false, orderDetail, out workToDo, out matService, "", dCust["ZoneUID"].ToString(), 0);
+                                     false, orderDetail, out workToDo, out matService, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
                                 dOrderDetail = dbRoutines.getDataByUID("OrderMat", orderDetail);
                                 dItemDetail = dbRoutines.getDataByUID("orderDetail", dOrderDetail["OrderDetailUID"].ToString());
                                 pValues.Clear();
@@ -436,9 +436,8 @@ public partial class Clone
                 //iupdate any unlikned child rows        
                 if (roUID == "")
                 {
-                    // Date mode moves to the next day, then fills in parent links for this pass
-                    // before searching again.
-                    iDate = iDate.AddDays(1);
+                    // Date mode fills in parent links for this pass before searching the
+                    // following days.
                     workToDo = false;
                     // Self-join on the mapping table: each row's new parent is the new id of the
                     // row whose old id was its old parent.
@@ -459,7 +458,7 @@ public partial class Clone
                         list.Add("Select a.UID, a.OrderUID, a.ItemTypeCode, a.Sequence, a.DetailUID, b.custUID");
                         list.Add("From roDetail a, roOrder b");
                         list.Add("Where " + rSectionOne);
-                        list.Add("and a.OrderUID = b.UID");
+                        list.Add("and a.OrderUID = b.UID and (a.ItemTypeCode = 0 or coalesce(len(a.DetailUID), 0) > 0)");
                         list.Add("and coalesce(Len(CustUID), 0) > 0");
                         list.Add("Order by CustUID, OrderUID, Sequence");
                         dSet = dbRoutines.getDataSet(globals.ListToString(list), parms);
@@ -468,7 +467,7 @@ public partial class Clone
                     if (!workToDo) return;
                     // When the day found is at or past EndDate, the loop ends after this final
                     // pass.
-                    workToDo = (iDate >= EndDate) ? true : false;
+                    workToDo = false;
                 }
                 else
                 {
@@ -634,10 +633,10 @@ public partial class Clone
         {
             if (UID == "")
             {
-                // In date mode, a record qualifies when it is open, its EndDate has not passed its
-                // next invoice date, and that date is at or before EndDate.
+                // In date mode, a record qualifies when it is open, its EndDate, if set, has not passed its
+                // next invoice date, and that date, if set, is at or before EndDate.
                 parms.Add(globals.DateToStr(EndDate));
-                sSQL = "Closed = 'false' and (EndDate >= NextInvoiceDate) and ((nextInvoiceDate is null) or (NextInvoiceDate <= @p1))";
+                sSQL = "Closed = 'false' and ((EndDate is null) or (nextInvoiceDate is null) or (EndDate >= NextInvoiceDate)) and ((nextInvoiceDate is null) or (NextInvoiceDate <= @p1))";
             }
             else
             {

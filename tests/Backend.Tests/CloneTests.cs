@@ -240,6 +240,9 @@ namespace Backend.Tests
             Assert.Equal(2, db.Value("select count(*) from OrderDetail where OrderUID = '" + r + "'"));
             Assert.Equal(new DateTime(2090, 2, 1), db.Value("select NextInvoiceDate from Recurring"));
             Assert.Equal("", db.Value("declare @r varchar(20) exec dbo.CreateInvoiceFromRecurring 'NOPE', @r output select @r"));
+            // a schedule with no end date is invoiced when due
+            Assert.Equal(1, db.Value("update Recurring set EndDate = null declare @n int, @t varchar(30) exec dbo.GenerateRecurring '2090-01-01', '2090-02-10', '', @n output, @t output select @n"));
+            Assert.Equal(new DateTime(2090, 3, 1), db.Value("select NextInvoiceDate from Recurring"));
         }
 
         [Fact]
@@ -418,6 +421,10 @@ namespace Backend.Tests
             Assert.Equal(4, db.Value("select count(*) from OrderDetail where OrderUID in (select UID from Service)"));
             Assert.Equal(new DateTime(2090, 3, 2), db.Value("select NextDate from ROTask"));
             Assert.Equal("Pat Tech", db.Value("select top 1 TakenBy from Service"));
+            // a daily template is due on each of four days
+            db.Run("update ROTask set FreqIndex = 0 update ROMat set FreqIndex = 0, NextDate = '2090-03-02'");
+            Assert.Equal(4, db.Value("declare @n int, @t varchar(30) exec dbo.GenerateRecurOrders '2090-03-02', '2090-03-05', '', 'U1', @n output, @t output select @n"));
+            Assert.Equal(new DateTime(2090, 3, 6), db.Value("select NextDate from ROTask"));
         }
 
         [Fact]
