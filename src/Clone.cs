@@ -276,6 +276,7 @@ public partial class Clone
                 sqlText.Add("Set a.ConvertedCount = Coalesce(a.ConvertedCount, 0) + b.IncludeCount");
                 sqlText.Add("from PropDetail a, " + tDetailName + " b");
                 sqlText.Add("where a.IsSubTotal = 'false' and a.ItemTypeCode <> 9 and a.UID = b.UID and b.Include = 'true';");
+                dbRoutines.ExecQuery(globals.ListToString(sqlText));
                 dbglobals.SubtotalDetails("PropDetail", dProposal["UID"].ToString());
                 dbRoutines.DropTempTable(tDetailName);
                 dbRoutines.DropTempTable(tMatLinkName);
@@ -449,6 +450,7 @@ public partial class Clone
                 sqlText.Add("Set a.ConvertedCount = Coalesce(a.ConvertedCount, 0) + b.IncludeCount");
                 sqlText.Add("from PropDetail a, " + tDetailName + " b");
                 sqlText.Add("where a.IsSubTotal = 'false' and a.ItemTypeCode <> 9 and a.UID = b.UID and b.Include = 'true';");
+                dbRoutines.ExecQuery(globals.ListToString(sqlText));
                 dbglobals.SubtotalDetails("PropDetail", dProposal["UID"].ToString());
                 dbRoutines.DropTempTable(tDetailName);
                 dbRoutines.DropTempTable(tMatLinkName);
