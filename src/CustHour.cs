@@ -306,7 +306,7 @@ public class CustHour
                     // TransAmount on a draw is negative, so the negated value is the hours that
                     // draw took. If the whole draw fits in the excess it is returned in full;
                     // otherwise only the excess is returned.
-                    if (mRemaining >= (globals.GetDecimal(dT["TransAmount"].ToString()) * -1))
+                    if ((mRemaining * -1) >= (globals.GetDecimal(dT["TransAmount"].ToString()) * -1))
                     {
                         //we can use the entire remaining amount and use it all 
                         addLaborTrans(dLabor, (globals.GetDecimal(dT["TransAmount"].ToString()) * -1), "Labor reversal", dData);
@@ -354,8 +354,8 @@ public class CustHour
                         if (mRemaining >= globals.GetDecimal(dR["Remaining"].ToString()))
                         {
                             //we can use the entire remaining amount and use it all 
-                            addLaborTrans(dLabor, (globals.GetDecimal(dR["Remaining"].ToString()) * -1), "Used on " + orderNum.ToString(), dR);
                             mRemaining = mRemaining - globals.GetDecimal(dR["Remaining"].ToString());
+                            addLaborTrans(dLabor, (globals.GetDecimal(dR["Remaining"].ToString()) * -1), "Used on " + orderNum.ToString(), dR);
 
                         }
                         else
@@ -396,8 +396,8 @@ public class CustHour
                             if (mRemaining >= globals.GetDecimal(dR["Remaining"].ToString()))
                             {
                                 //we can use the entire remaining amount and use it all 
-                                addLaborTrans(dLabor, (globals.GetDecimal(dR["Remaining"].ToString()) * -1), "Used on " + orderNum.ToString(), dR);
                                 mRemaining = mRemaining - globals.GetDecimal(dR["Remaining"].ToString());
+                                addLaborTrans(dLabor, (globals.GetDecimal(dR["Remaining"].ToString()) * -1), "Used on " + orderNum.ToString(), dR);
 
                             }
                             else

@@ -257,6 +257,26 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void OrderLaborDrawsPrepaidBlocksOldestFirstAndReturnsTheNewestDrawFirst()
+        {
+            using Db db = new Db();
+            db.Run(@"insert into CustHours (UID, CustUID, Quantity, DateIn) values ('H1', 'C1', 4, '2026-01-01'), ('H2', 'C1', 10, '2026-02-01')
+                insert into CustHourTrans (UID, PrepaidUID, CustUID, StartAmount, TransAmount, EndAmount, TransType) values ('X1', 'H1', 'C1', 0, 4, 4, 'Record Added'), ('X2', 'H2', 'C1', 0, 10, 10, 'Record Added')
+                insert into Service (UID, OrderNumber, CustUID, CustName, InvoiceTypeCode) values ('S1', 100, 'C1', 'Acme', 7)
+                insert into OrderTask (UID, OrderUID, OrderNumber, BillHours, ScheduledHours, LaborRate) values ('T1', 'S1', 100, 6, 6, 50)");
+            Assert.Equal(new object[] { 0m, 8m }, Remaining(db));
+            // 5 of the 6 hours go back: the 2 drawn last from H2, then 3 of H1's 4
+            db.Run("update OrderTask set BillHours = 1 where UID = 'T1'");
+            Assert.Equal(new object[] { 3m, 10m }, Remaining(db));
+        }
+
+        static object[] Remaining(Db db)
+        {
+            DataTable t = db.Run("select Remaining from CustHours order by UID");
+            return new object[] { t.Rows[0][0], t.Rows[1][0] };
+        }
+
+        [Fact]
         public void RecNoteUpdateStampsOnlyNotesWithoutTime()
         {
             using Db db = new Db();
