@@ -675,7 +675,7 @@ public class Dispatch
                 aBool = AddALaborRec(dLabor);
             if (!globals.GetBoolean(dLabor["ISNEW"].ToString()) && FindOrderAssetRecord(dLabor["ORDERASSETUID"].ToString()))
 				aBool = UpdateOrderAsset(dLabor);
-            else if (!globals.GetBoolean(dLabor["ISSERVICE"].ToString()))
+            else if (!globals.GetBoolean(dLabor["ISSERVICE"].ToString()) && !globals.GetBoolean(dLabor["ASASSET"].ToString()))
 				aBool = AddOrderAsset(dLabor);
 			
             return aBool;

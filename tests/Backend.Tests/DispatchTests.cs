@@ -187,6 +187,11 @@ namespace Backend.Tests
                 select (select count(*) from OrderTask where UID = 'OT1') as ot, (select OrderUID from PropTask where UID = 'OT1') as pt");
             Assert.Equal(0, t.Rows[0]["ot"]);
             Assert.Equal("P1", t.Rows[0]["pt"]);
+
+            // a new row placed as an asset adds one asset record
+            Assert.Equal(1, db.Value(@"insert into #lt (rType, UID, OrderUID, CustUID, TechUID, DateIn, IsService, Layer, IsNew, IsModified, AsAsset, AssetUID, AssetName, processing) values (1, 'NEW3', 'S1', 'C1', 'V1', '2024-05-06', 0, 2, 1, 1, 1, 'VH2', 'Van', 0)
+                exec dbo.ProcessLaborChanges '#lt'
+                select count(*) from OrderAssets where AssetUID = 'VH2'"));
         }
 
         [Fact]
