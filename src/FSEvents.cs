@@ -386,8 +386,8 @@ public class FSEvents
                     q.Add("'SLA Category: ' + coalesce(a.SLACategory, '') + '<br>' +");
                     q.Add("'Contact ' + coalesce(b.Name, '') + '<br>' +");
                     q.Add("'Contact Phone: ' + coalesce(b.fPhone1, '') + '<br>' +");
-                    q.Add("'Service Requested: ' + Coalesce(a.ServReq,' ') + '<br>'  + ");
-                    q.Add("'Service Performed: ' + Coalesce(a.ServPerf, ' ') as summary");
+                    q.Add("'Service Requested: ' + Coalesce(a.sServReq,' ') + '<br>'  + ");
+                    q.Add("'Service Performed: ' + Coalesce(a.sServPerf, ' ') as summary");
                 }
                 q.Add(", c.OrderStatus, c.Closed");
                 // Reading from Inserted only works inside the trigger that fired. The status and
@@ -914,7 +914,7 @@ public class FSEvents
             globals.tSubModule sM = globals.tSubModule.tsService;
             globals.tSubModule sO = globals.tSubModule.tsService;
             // Unpublished tasks send nothing, including no cancel to a previous tech.
-            if (!globals.GetBoolean(dNew["Publish"].ToString()))
+            if (dNew != null && !globals.GetBoolean(dNew["Publish"].ToString()))
                 return;
                 if (!isDeleted)
                 {

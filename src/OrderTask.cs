@@ -56,7 +56,7 @@ public class OrderTask
                     // now fire off the email event if there is one installed
                     if ((dbglobals.doEmail()) && (autopublish || globals.GetBoolean(dDeleted["publish"].ToString())))
                     {
-                        FSEvents.DoTaskEmail(dDeleted, null, true);
+                        FSEvents.DoTaskEmail(null, dDeleted, true);
                     }
                 }
             }

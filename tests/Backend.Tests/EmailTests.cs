@@ -152,6 +152,9 @@ namespace Backend.Tests
             Assert.Single(m);
             Assert.Contains("To: tom@example.com", m[0]);
             Assert.Contains("METHOD:REQUEST", m[0]);
+            // deleting the task sends its tech a cancel
+            db.Run("update Defaults set AutoPublishDispatch = 1 delete from OrderTask where UID = 'OT1'");
+            Assert.Equal(1, db.Value("select count(*) from RecNotes where Subject = 'Email Sent to (Order deleted) Tom'"));
         }
 
         [Fact]
