@@ -402,7 +402,8 @@ public class Issue
 
             dEmail = dbRoutines.getDataRow(query.ListToString(), args);
 
-            SendEmailToQueue(dEmail, dNew["CustUID"].ToString(), dNew["UID"].ToString(), (int) globals.Modules.mIssue, "EmailIssue");
+            if (dEmail != null)
+                SendEmailToQueue(dEmail, dNew["CustUID"].ToString(), dNew["UID"].ToString(), (int) globals.Modules.mIssue, "EmailIssue");
         } // try
         catch (Exception ex)
         {

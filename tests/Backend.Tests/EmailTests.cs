@@ -115,6 +115,11 @@ namespace Backend.Tests
             Assert.Equal("Emailed to: ann@example.com", t.Rows[0]["Subject"]);
             Assert.Equal("Email Sent", t.Rows[1]["Note"]);
             Assert.Equal(0, db.Value("select count(*) from sys.messages_queue"));
+            // the multi-call alert for a contact whose customer is gone finds no row, and the issue stays
+            db.Run(@"insert into Settings (UID, Name, Value) values ('S2', 'multiCallAlert', '1'), ('S3', 'multiCallNum', '1')
+                insert into CustCont (UID, CustUID, Name) values ('K9', 'GONE', 'Gil')
+                insert into Issue (UID, CustUID, CustContUID, Title, NotifyCustomer, DateIn) values ('I3', 'GONE', 'K9', 'lost', 1, getdate())");
+            Assert.Equal(1, db.Value("select count(*) from Issue where UID = 'I3'"));
         }
 
         [Fact]
