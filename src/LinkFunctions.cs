@@ -8,7 +8,7 @@ public class LinkFunctions
 {
     #region Transactions
     /// <summary>
-    /// Writes a CustEQTrans history row for a link. With no old row it logs the full link quantity.
+    /// Writes a CustEQTrans history row for a link. With no old row it logs the change passed in.
     /// With an old row it writes a row only when dbglobals.CompDif returns false, and logs the
     /// quantity difference.
     /// </summary>
@@ -75,7 +75,7 @@ public class LinkFunctions
                 dTrans["CustEQUID"] = globals.GetString(dLink["UID"].ToString());
                 int iNew = globals.GetInt(dLink["LinkStatusCode"].ToString());
                 dTrans["TransProc"] = "Update Link Status";
-                dTrans["TransQty"] = globals.GetDecimal(dLink["Quantity"].ToString());
+                dTrans["TransQty"] = aChange;
                 dTrans["TransType"] = (int)iAction;
                 dTrans["TransString"] = globals.TransTypeToStr((int)iAction);
                 dTrans["TransStatus"] = dLink["LinkStatus"].ToString();
@@ -349,7 +349,6 @@ public class LinkFunctions
                 // result stays false.
                 if (sInvenDUID2 != "-1" && sInvenDUID2 != "" && sMatDUID != sMatDUID2) {
                     dbRoutines.UpdateTable(dNew, "CustEquip", "matDetailUID;InvenDUID");
-                    AddTrans(dNew, dOld, globals.GetDecimal(dNew["Quantity"].ToString()), globals.tInvAction.iOrderXfer);
                     result = true;
                 }
             }
