@@ -312,7 +312,7 @@ public class dbRoutines
 	{
 		DataRow dRow = null;
 
-		dRow = GetDataRow("select * from dbo.sysobjects where id = object_id('dbo." + tName + "') and OBJECTPROPERTY(id, 'IsUserTable') = 1");
+		dRow = getDataRow("select * from dbo.sysobjects where id = object_id(@p1) and OBJECTPROPERTY(id, 'IsUserTable') = 1", "dbo." + tName);
 
 		if (dRow == null)
 			return false;
