@@ -73,7 +73,7 @@ public class OrderTask
                     SetTotals(dNew, dDeleted, tTable, true, false);
                     if (dDeleted != null)
                     {
-                        if (!globals.CompFields(dNew, dDeleted, "TechUID")) InvChanged = true;
+                        InvChanged = !globals.CompFields(dNew, dDeleted, "TechUID");
                         // If the task moved to another order, both the old and the new order must
                         // be re-totaled. Otherwise only the current one is.
                         if (dDeleted["OrderUID"].ToString() == dNew["OrderUID"].ToString())
@@ -223,11 +223,11 @@ public class OrderTask
                     dNew = dbRoutines.GetInsertedRow(dNotNew["UID"].ToString(), tTable);
                     // Proposal tasks pass no old row, so SetPublish is not involved and SetTotals
                     // does no comparison.
-                    SetTotals(dNew, null, "PropTask", true, true);
+                    SetTotals(dNew, null, "PropTask", false, true);
                     dDeleted = dbRoutines.GetDeletedRow(dNew["UID"].ToString(), tTable);
                     if (dDeleted != null)
                     {
-                        if (!globals.CompFields(dNew, dDeleted, "TechUID")) InvChanged = true;
+                        InvChanged = !globals.CompFields(dNew, dDeleted, "TechUID");
                         if (dDeleted["OrderUID"].ToString() == dNew["OrderUID"].ToString())
                         {
                             if (!TotalsChanged) TotalsChanged = (globals.GetDecimal(dDeleted["TotalCost"].ToString()) != globals.GetDecimal(dNew["TotalCost"].ToString()) ||
@@ -522,6 +522,14 @@ public class OrderTask
                 {
                     dNew = dbRoutines.GetInsertedRow(dRec["UID"].ToString(), tTable);
                     dOld = dbRoutines.GetDeletedRow(dNew["UID"].ToString(), tTable);
+                    strCol = "";
+                    mClause = "";
+                    extraNotes = false;
+                    tRec = null;
+                    doUpdate = false;
+                    masterColName = "OrderNumber";
+                    masterTableName = "ordertask";
+                    masterbillColName = "BillingStatUID";
                     if (dOld != null)
                     {
                         // Toggling Tracking on restarts the clock and clears Stopped. Toggling it
@@ -1025,7 +1033,7 @@ public class OrderTask
                                 {
                                     mtRec = dbRoutines.getDataRow("Select sum(coalesce(totalTime,0)) as tTime from taskdetail where sys_isDeleted = 'false' and isBillable = 'true' and taskUID = @p1", dRow["UID"]);
                                     if (mtRec != null)
-                                        if (!mtRec["tTime"].Equals(0)) dRow["BillHours"] = mtRec["tTime"];
+                                        if (globals.GetDecimal(mtRec["tTime"].ToString()) != 0) dRow["BillHours"] = mtRec["tTime"];
                                 }
                             }
                         }

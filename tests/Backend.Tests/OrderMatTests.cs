@@ -278,6 +278,11 @@ namespace Backend.Tests
             Assert.Equal(true, r["QBExport"]);
             Assert.Equal(true, r["QBBillExport"]);
             Assert.Equal("VN1", r["a"]);
+            // in one statement, only the task whose tech changed moves its order's assignee
+            db.Run(@"insert into OrderTask (UID, OrderUID, TechUID, ScheduledHours, LaborCost, LaborRate, DateIn) values ('T2', 'S2', 'U1', 1, 30, 80, '2024-03-05')
+                update Service set AssignedToUID = 'VN1' where UID = 'S2'
+                update OrderTask set TechUID = 'U1', ScheduledHours = 3");
+            Assert.Equal(new object[] { "U1", "VN1" }, db.Run("select (select AssignedToUID from Service where UID = 'S1'), (select AssignedToUID from Service where UID = 'S2')").Rows[0].ItemArray);
         }
 
         [Fact]
@@ -341,6 +346,11 @@ namespace Backend.Tests
             Assert.Equal(70m, r["rate"]);
             Assert.Equal(2.5m, r["al"]);
             Assert.Equal(1, r["links"]);
+            // entries for a proposal and for another order in one statement each get a task of their own
+            db.Run(@"insert into Proposal (UID, CustUID, Name, OrderNumber) values ('PR1', 'C1', 'Acme', 501)
+                insert into TaskDetail (UID, MasterUID, EditUID, Start, Stopped, ActivityDate) values ('TD3', 'PR1', 'U1', '2024-03-07 08:00', '2024-03-07 09:00', '2024-03-07'),
+                    ('TD4', 'S2', 'U1', '2024-03-07 10:00', '2024-03-07 12:00', '2024-03-07')");
+            Assert.Equal(new object[] { 501, 1002 }, db.Run("select (select OrderNumber from PropTask) as p, (select OrderNumber from OrderTask where OrderUID = 'S2') as o").Rows[0].ItemArray);
         }
 
         [Fact]
