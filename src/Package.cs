@@ -455,7 +455,7 @@ public class Package
             if (globals.GetBoolean(dMTable["CostAsPackage"].ToString()))
                 Temp["Cost"] = 0;
             Temp["dParentUID"] = dMTable["OrderDetailUID"].ToString();
-            dMTable["dParentRecUID"] = dRecUID;
+            Temp["dParentRecUID"] = dRecUID;
             dbRoutines.InsertRecord(Temp,oTable);
             // The material row is always inserted first. Only afterwards does the code decide
             // whether any stock is held for it.
@@ -504,7 +504,7 @@ public class Package
             if (globals.GetBoolean(dMTable["CostAsPackage"].ToString()))
                 Temp["Cost"] = 0;
             Temp["dParentUID"] = dMTable["OrderDetailUID"].ToString();
-            dMTable["dParentRecUID"] = dRecUID;
+            Temp["dParentRecUID"] = dRecUID;
             dbRoutines.InsertRecord(Temp,oTable);
             if (globals.GetBoolean(dPackItems["ISLABOR"].ToString()) ||
                 !globals.GetBoolean(dPackItems["UPDATEINVENTORY"].ToString())) return;
