@@ -71,7 +71,7 @@ namespace fastJSON
                         {
                             // The quote just appended is at Length - 1, so a \" inside a string
                             // does not end it.
-                            if (!IsEscaped(output, output.Length - 1))
+                            if (ch == quote.Value && !IsEscaped(output, output.Length - 1))
                                 quote = null;
                         }
                         else
