@@ -84,7 +84,7 @@ public class nextNum
             {
                 try
                 {
-                    // Set before the attempt so that only an exception can cause a retry.
+                    // Set before the attempt so that only an exception or a zero result can cause a retry.
                     success = true;
                     defaultsRow = dbRoutines.GetDataRow("Select UID, doRandom, rNum from defaults");
                     if (defaultsRow != null)
@@ -113,10 +113,13 @@ public class nextNum
                     SQL.Add("select result from @holding");
                     defaultsRow = dbRoutines.GetDataRow(globals.ListToString(SQL));
                     result = globals.GetLongInt(defaultsRow["result"].ToString());
-                    // A counter that starts at 0 hands out 1 instead, so 0 is never returned after
+                    // A counter that starts at 0 is advanced once more, so 0 is never returned after
                     // a successful update; it stays reserved for the ten-failure case.
                     if (result == 0)
-                        result = 1;
+                    {
+                        r = r + 1;
+                        success = false;
+                    }
                 }
                 catch (Exception)
                 {

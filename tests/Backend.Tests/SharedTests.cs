@@ -83,6 +83,13 @@ namespace Backend.Tests
                 exec dbo.GetSMENum 3, @i output
                 select @s1, @s2, @i, dbo.getNextNum(99), (select NEXTSERVICENUM from Defaults), (select NEXTINVOICENUM from Defaults)");
             Assert.Equal(new object[] { 500L, 501L, 40L, 502L, 503, 41 }, t.Rows[0].ItemArray);
+            // a counter that starts at 0 hands out 1, then 2
+            t = db.Run(@"update Defaults set NEXTPONUM = 0
+                declare @p1 bigint, @p2 bigint
+                exec dbo.GetSMENum 5, @p1 output
+                exec dbo.GetSMENum 5, @p2 output
+                select @p1, @p2");
+            Assert.Equal(new object[] { 1L, 2L }, t.Rows[0].ItemArray);
             // With doRandom the step is drawn from 1 to rNum, so twenty numbers at rNum = 2 take more than twenty.
             t = db.Run(@"update Defaults set NEXTCONTRACTNUM = 100, doRandom = 1, rNum = 2
                 declare @n bigint, @k int = 0
