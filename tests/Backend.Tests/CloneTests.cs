@@ -178,7 +178,7 @@ namespace Backend.Tests
             Assert.Equal(r, db.Value("select ProgressUID from Proposal"));
         }
 
-        // ---------- clone.2.cs ----------
+        // ---------- Clone.Invoices.cs ----------
 
         [Fact]
         public void CreateQuickCombinedInvoiceBillsTheWholeOrder()
@@ -266,7 +266,7 @@ namespace Backend.Tests
             Assert.Equal("A1", db.Value("select LineNumber from OrderDetail where ItemTypeCode = 1 and OrderUID = '" + r + "'"));
         }
 
-        // ---------- Clone.3.cs ----------
+        // ---------- Clone.OrderInvoicesAndCopies.cs ----------
 
         [Fact]
         public void CreateInvoiceFromOrderInvoicesTheSelectedPart()
@@ -341,7 +341,7 @@ namespace Backend.Tests
             Assert.Equal(2, db.Value("select count(*) from RecurDetail where OrderUID = '" + r + "'"));
         }
 
-        // ---------- Clone.5.cs ----------
+        // ---------- Clone.SelectionTables.cs ----------
 
         [Fact]
         public void ProcessOrderInvoicedLinksAndMarksTheOrder()
@@ -407,7 +407,7 @@ namespace Backend.Tests
             Assert.Equal(0, db.Value("select count(*) from OrderMat where ItemName = 'Nothing' and OrderUID = '" + r + "'"));
         }
 
-        // ---------- Clone.6.cs ----------
+        // ---------- Clone.RecurringGeneration.cs ----------
 
         [Fact]
         public void GenerateRecurOrdersMakesAnOrderPerDueDate()
@@ -457,7 +457,7 @@ namespace Backend.Tests
             Assert.Equal(2, db.Value("select count(*) from CustHourTrans where TransType = 'Recurring cleared' and TransAmount = -3"));
         }
 
-        // ---------- Clone.7.cs ----------
+        // ---------- Clone.PMsAndRecurringOrders.cs ----------
 
         [Fact]
         public void GeneratePMsMakesOrdersUntilTheScheduleIsPastTheEnd()
