@@ -2996,8 +2996,8 @@ public class PO
         // The source PO row is edited in memory and inserted under a new UID and number, so
         // everything not reset below is carried over.
         DataRow defRec = dbRoutines.GetDataRow("select dExportPO from defaults");
-        DataRow rap = dbRoutines.getDataByUID("PO", oldUID);
-        DataRow qbp2 = dbRoutines.getDataByUID("Vendor", VendorUID);
+        DataRow dPO = dbRoutines.getDataByUID("PO", oldUID);
+        DataRow dVendor = dbRoutines.getDataByUID("Vendor", VendorUID);
         newUID = globals.GetUID("PO");
         result = newUID;
         string spName = "PO.ClonePO " + globals.QuotedStr(oldUID) + ", " + globals.QuotedStr(VendorUID) + ", " +
@@ -3005,16 +3005,16 @@ public class PO
 
         try
         {
-            rap["UID"] = newUID;
-            rap["PONumber"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
-            rap["QBExport"] = defRec["dExportPO"];
+            dPO["UID"] = newUID;
+            dPO["PONumber"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
+            dPO["QBExport"] = defRec["dExportPO"];
             rec = dbRoutines.getDataRow("Select UserName from SMPUser where UID = @p1", UserUID);
-            if (qbp2 != null)
+            if (dVendor != null)
             {
-                rap["VENDORUID"] = VendorUID;
-                rap["VNAME"] = qbp2["NAME"];
-                rap["VACCOUNTNUM"] = qbp2["ACCOUNTNUM"];
-                dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, qbp2["UID"].ToString(), rap["UID"].ToString());
+                dPO["VENDORUID"] = VendorUID;
+                dPO["VNAME"] = dVendor["NAME"];
+                dPO["VACCOUNTNUM"] = dVendor["ACCOUNTNUM"];
+                dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, dVendor["UID"].ToString(), dPO["UID"].ToString());
             }
             // Only top-level lines are copied here. Each package's components are cloned under the
             // new package line right after it.
@@ -3023,7 +3023,7 @@ public class PO
             {
                 nUID = globals.GetUID("PI");
                 oldItemUID = dr["UID"].ToString();
-                dbRoutines.CopyRec(rap, dr);
+                dbRoutines.CopyRec(dPO, dr);
                 dr["UID"] = nUID;
                 dr["POUID"] = newUID;
                 dr["DateIn"] = DateTime.Now.Date;
@@ -3047,7 +3047,7 @@ public class PO
                     custEQ = dbRoutines.getDataSet("Select * from poItem where PackDetail = @p1", oldItemUID);
                     foreach (DataRow cEq in custEQ.Tables["Table"].Rows)
                     {
-                            dbRoutines.CopyRec(rap, cEq);
+                            dbRoutines.CopyRec(dPO, cEq);
                             cEq["UID"] = globals.GetUID("PI");
                             cEq["PackDetail"] = nUID;
                             cEq["POUID"] = result;
@@ -3072,21 +3072,21 @@ public class PO
             }
             if (rec != null)
             {
-                rap["WhoEdit"] = rec["UserName"];
-                rap["EditUID"] = UserUID;
+                dPO["WhoEdit"] = rec["UserName"];
+                dPO["EditUID"] = UserUID;
             }
-            rap["Closed"] = false;
-            rap["Approved"] = false;
+            dPO["Closed"] = false;
+            dPO["Approved"] = false;
             if (rec != null)
             {
-                rap["TakenBy"] = rec["UserName"];
-                rap["TakenByUID"] = UserUID;
+                dPO["TakenBy"] = rec["UserName"];
+                dPO["TakenByUID"] = UserUID;
             }
-            rap["ApprovedBy"] = "";
-            rap["ApprovedByUID"] = "";
-            rap["DateIn"] = DateTime.Now.Date;
-            rap["DueDate"] = DBNull.Value;
-            dbRoutines.InsertRecord(rap, "PO");
+            dPO["ApprovedBy"] = "";
+            dPO["ApprovedByUID"] = "";
+            dPO["DateIn"] = DateTime.Now.Date;
+            dPO["DueDate"] = DBNull.Value;
+            dbRoutines.InsertRecord(dPO, "PO");
 
         }
         catch (Exception ex)
