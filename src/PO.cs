@@ -2988,7 +2988,7 @@ public class PO
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void ClonePO(string oldUID, string VendorUID, string UserUID, out string result)
     {
-        DataSet cPO, custEQ;
+        DataSet cPO, pItems;
         DataRow rec;
         string newUID;
         string nUID;
@@ -3044,29 +3044,29 @@ public class PO
                 dbRoutines.InsertRecord(dr, "poItem");
                 if (globals.GetBoolean(dr["IsPackage"].ToString()))
                 {
-                    custEQ = dbRoutines.getDataSet("Select * from poItem where PackDetail = @p1", oldItemUID);
-                    foreach (DataRow cEq in custEQ.Tables["Table"].Rows)
+                    pItems = dbRoutines.getDataSet("Select * from poItem where PackDetail = @p1", oldItemUID);
+                    foreach (DataRow pItem in pItems.Tables["Table"].Rows)
                     {
-                            dbRoutines.CopyRec(dPO, cEq);
-                            cEq["UID"] = globals.GetUID("PI");
-                            cEq["PackDetail"] = nUID;
-                            cEq["POUID"] = result;
-                            cEq["DateIn"] = DateTime.Now.Date;
-                            cEq["ActualQty"] = 0;
-                            cEq["OrderUID"] = "";
-                            cEq["OrderNumber"] = 0;
-                            cEq["CustEQUID"] = "";
-                            cEq["BOQty"] = 0;
-                            cEq["JitCount"] = 0;
-                            cEq["Canceled"] = false;
-                            cEq["ReceivedDate"] = DBNull.Value;
-                            cEq["Updated"] = false;
+                            dbRoutines.CopyRec(dPO, pItem);
+                            pItem["UID"] = globals.GetUID("PI");
+                            pItem["PackDetail"] = nUID;
+                            pItem["POUID"] = result;
+                            pItem["DateIn"] = DateTime.Now.Date;
+                            pItem["ActualQty"] = 0;
+                            pItem["OrderUID"] = "";
+                            pItem["OrderNumber"] = 0;
+                            pItem["CustEQUID"] = "";
+                            pItem["BOQty"] = 0;
+                            pItem["JitCount"] = 0;
+                            pItem["Canceled"] = false;
+                            pItem["ReceivedDate"] = DBNull.Value;
+                            pItem["Updated"] = false;
                             if (rec != null)
                             {
-                                cEq["WhoEdit"] = rec["UserName"];
-                                cEq["EditUID"] = UserUID;
+                                pItem["WhoEdit"] = rec["UserName"];
+                                pItem["EditUID"] = UserUID;
                             }
-                            dbRoutines.InsertRecord(cEq, "poItem");
+                            dbRoutines.InsertRecord(pItem, "poItem");
                     }
                 }
             }
