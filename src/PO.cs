@@ -3171,7 +3171,7 @@ public class PO
     {
         DataRow oRec;
         DataRow cRec = null, sRec, iRec, poRec, pRec;
-        bool butype = false;
+        bool isCustEQ = false;
         List<object> fields = new List<object>();
         string spName = "PO.AddItemFromOrder " + globals.QuotedStr(UID) + ", " + globals.QuotedStr(POUID);
 
@@ -3183,7 +3183,7 @@ public class PO
             if (cRec == null)
                 cRec = dbRoutines.getDataByUID("OrderServices", UID);
             else
-                butype = true;
+                isCustEQ = true;
 
             // An OrderTask UID matches neither table, so it reaches the task branch below.
             oRec = cRec == null ? null : dbRoutines.getDataByUID("OrderMat", globals.GetString(cRec["MatUID"].ToString()));
@@ -3212,7 +3212,7 @@ public class PO
                     if (pRec != null)
                         return;
                 }
-                if (butype)
+                if (isCustEQ)
                     AddOrderMatToPO(oRec, cRec, poRec, cRec["LocationUID"].ToString(), false);
                 else
                     AddOrderMatToPO(oRec, null, poRec, "", false);
