@@ -729,8 +729,8 @@ public class PO
     {
         string fields;
         string delim = "";
-        DataRow zoneRec = null;
-        DataRow dRow2 = dbRoutines.GetDataRow("Select NoPOAutoclose from defaults");
+        DataRow poItemRec = null;
+        DataRow defRec = dbRoutines.GetDataRow("Select NoPOAutoclose from defaults");
         List<string> tFields = new List<string>();
         List<string> dFields = new List<string>();
         List<string> tTypes = new List<string>();
@@ -749,18 +749,18 @@ public class PO
             tFields.Add("Delivery"); dFields.Add("DeliveryUID"); tTypes.Add("Delivery");
             // Auto-close is considered only for a PO that has at least one line. A PO with no
             // lines keeps its Closed flag unchanged.
-            zoneRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1", dRow["UID"].ToString());
-            if (zoneRec != null && zoneRec.Table.Rows.Count > 0)
+            poItemRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1", dRow["UID"].ToString());
+            if (poItemRec != null && poItemRec.Table.Rows.Count > 0)
             {
                 // Any line that is neither received nor canceled keeps the PO open.
-                zoneRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1 and received = 'false' and canceled = 'false'", dRow["UID"].ToString());
-                if (zoneRec != null && zoneRec.Table.Rows.Count > 0)
+                poItemRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1 and received = 'false' and canceled = 'false'", dRow["UID"].ToString());
+                if (poItemRec != null && poItemRec.Table.Rows.Count > 0)
                     dRow["Closed"] = false;
                 else
                 {
                     // With no open lines left, the PO closes unless the NoPOAutoClose default is
                     // set. If the defaults row is missing, Closed is left unchanged.
-                    if (dRow2 != null && !globals.GetBoolean(dRow2["NoPOAutoClose"].ToString()))
+                    if (defRec != null && !globals.GetBoolean(defRec["NoPOAutoClose"].ToString()))
                         dRow["Closed"] = true;
                 }
             }
