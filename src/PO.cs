@@ -999,8 +999,8 @@ public class PO
     {
         string dUID;
         decimal bucketPrice, cRetail;
-        DataRow rec = null, mRec = null, custEQRec = null;
-        DataSet custEQs = null;
+        DataRow rec = null, mRec = null, vRec = null;
+        DataSet packDetails = null;
         List<object> fields = new List<object>();
        
         string spName = "PO.ReceivePOItem " + globals.QuotedStr(POItemUID) + ", " + globals.QuotedStr(aSerial) + ", " +
@@ -1025,22 +1025,22 @@ public class PO
             // check venditem for a cost first ...
 
             if(!globals.IsEmpty(rec["vItemUID"].ToString()))
-                custEQRec = dbRoutines.getDataRow("select cost from venditem where uid = @p1", rec["vITemUID"]);
-            if (custEQRec == null)
+                vRec = dbRoutines.getDataRow("select cost from venditem where uid = @p1", rec["vITemUID"]);
+            if (vRec == null)
             {
                 fields.Add(rec["ItemUID"]);
                 fields.Add(rec["VendorUID"]);
                 fields.Add(ZoneUID);
-                custEQRec = dbRoutines.getDataRow("Select Cost from Venditem where ItemUID = @p1 and VendorUID = @p2 and ZoneUID = @p3", fields);
+                vRec = dbRoutines.getDataRow("Select Cost from Venditem where ItemUID = @p1 and VendorUID = @p2 and ZoneUID = @p3", fields);
             }
             // Cost source order: vendor item by vItemUID, then the vendor and zone price, then the
             // line's own cost. Lines costed as a package always use the line cost.
             if (!globals.GetBoolean(rec["CostAsPackage"].ToString()))
             {
-                if (custEQRec == null)
+                if (vRec == null)
                     bucketPrice = globals.GetDecimal(rec["ITEMCOST"].ToString());
                 else
-                    bucketPrice = globals.GetDecimal(custEQRec["Cost"].ToString());
+                    bucketPrice = globals.GetDecimal(vRec["Cost"].ToString());
             }
             else
                 bucketPrice = globals.GetDecimal(rec["ItemCost"].ToString());
@@ -1079,8 +1079,8 @@ public class PO
                     {
                         // break out packages into components for this part
 
-                        custEQs = dbRoutines.getDataSet("Select * from PackItem where PackUID = @p1",rec["ItemUID"]);
-                        foreach (DataRow ci in custEQs.Tables["Table"].Rows)
+                        packDetails = dbRoutines.getDataSet("Select * from PackItem where PackUID = @p1",rec["ItemUID"]);
+                        foreach (DataRow ci in packDetails.Tables["Table"].Rows)
                         {
                             if (globals.GetBoolean(ci["UPDATEINVENTORY"].ToString()))
                                 CreateDetailFromPackItem(rec, ci, aSerial, conditionUID, StatusUID, aQuantity, ZoneUID);
