@@ -3341,8 +3341,8 @@ public class PO
     public static void GenerateBatchPO(string LocationUID, string UserUID, out int result, out string tTable)
     {
         DataTable iDetail;
-        DataRow poRec = null, pRec = null, rec = null, locRec, re;
-        string clocUID;
+        DataRow poRec = null, pRec = null, rec = null, defRec, re;
+        string vUID;
 
         result = 0;
         string spName = "PO.GenerateBatchPO " + globals.QuotedStr(LocationUID) + ", " + globals.QuotedStr(UserUID);
@@ -3363,36 +3363,36 @@ public class PO
             sSQL.Add("Order by VendorUID");
             iDetail = dbRoutines.getDataTable(globals.ListToString(sSQL), LocationUID);
             if (iDetail == null) return;
-            locRec = dbRoutines.GetDataRow("Select * from Defaults");
-            clocUID = "";
+            defRec = dbRoutines.GetDataRow("Select * from Defaults");
+            vUID = "";
             rec = dbRoutines.getDataByUID("Location", LocationUID);
             dbRoutines.ExecQuery("Create table " + tTable + "( UID nvarchar(20))");
             foreach (DataRow dr in iDetail.Rows)
             {
                 // Batch POs are split by vendor only, because every row already belongs to the
                 // single LocationUID passed in.
-                if (dr["VENDORUID"].ToString() != clocUID)
+                if (dr["VENDORUID"].ToString() != vUID)
                 {
-                    if (clocUID != "")
+                    if (vUID != "")
                     {
                         // Each finished PO UID is also recorded in the global temp table. That
                         // table's row count becomes the result that is returned.
                         dbRoutines.InsertRecord(poRec, "PO");
                         dbRoutines.execQuery("Insert into " + tTable + "  select @p1", poRec["UID"]);
                     }
-                    clocUID = globals.GetString(dr["VENDORUID"].ToString());
-                    pRec = dbRoutines.getDataByUID("Vendor", clocUID);
+                    vUID = globals.GetString(dr["VENDORUID"].ToString());
+                    pRec = dbRoutines.getDataByUID("Vendor", vUID);
                     poRec = dbRoutines.NewRec("PO", "PO");
-                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, clocUID, poRec["UID"].ToString());
+                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, vUID, poRec["UID"].ToString());
                     result = result + 1;
                     poRec["PONUMBER"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
-                    poRec["QBExport"] = locRec["dExportPO"];
+                    poRec["QBExport"] = defRec["dExportPO"];
                     poRec["LocationUID"] = LocationUID;
-                    poRec["VENDORUID"] = clocUID;
+                    poRec["VENDORUID"] = vUID;
                     poRec["TAKENBYUID"] = UserUID;
                     poRec["REQUESTEDBYUID"] = UserUID;
-                    poRec["DeliveryUID"] = locRec["DeliveryUID"];
-                    poRec["Delivery"] = locRec["Delivery"];
+                    poRec["DeliveryUID"] = defRec["DeliveryUID"];
+                    poRec["Delivery"] = defRec["Delivery"];
                     if (rec != null && (globals.GetString(rec["CONTACT"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS1"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS2"].ToString()) != "" ||
@@ -3422,33 +3422,33 @@ public class PO
                     }
                     else
                     {
-                        if (globals.IsEmpty(globals.GetString(locRec["ShipAddressBlock"].ToString())))
+                        if (globals.IsEmpty(globals.GetString(defRec["ShipAddressBlock"].ToString())))
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["COMPANY"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["ADDRESS1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["ADDRESS2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["CITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["ST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["ZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["Email"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["COMPANY"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["ADDRESS1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["ADDRESS2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["CITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["ST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["ZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["Email"].ToString());
                         }
                         else
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["SHIPNAME"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["SHIPADDR1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["SHIPADDR2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["SHIPCITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["SHIPST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["SHIPZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["ShipEmail"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["SHIPNAME"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["SHIPADDR1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["SHIPADDR2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["SHIPCITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["SHIPST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["SHIPZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["ShipEmail"].ToString());
                         }
                         poRec["CUSTOMERSHIPPING"] = false;
 
-                        poRec["SHIPCONTACT"] = globals.GetString(locRec["SHIPCONT"].ToString());
-                        poRec["SHIPPHONE"] = globals.GetString(locRec["phone"].ToString());
-                        poRec["fShipPhone"] = globals.GetString(locRec["fphone"].ToString());
-                        poRec["SHIPFAX"] = globals.GetString(locRec["Fax"].ToString());
-                        poRec["FSHIPFAX"] = globals.GetString(locRec["fFax"].ToString());
+                        poRec["SHIPCONTACT"] = globals.GetString(defRec["SHIPCONT"].ToString());
+                        poRec["SHIPPHONE"] = globals.GetString(defRec["phone"].ToString());
+                        poRec["fShipPhone"] = globals.GetString(defRec["fphone"].ToString());
+                        poRec["SHIPFAX"] = globals.GetString(defRec["Fax"].ToString());
+                        poRec["FSHIPFAX"] = globals.GetString(defRec["fFax"].ToString());
                         poRec["SHIPCELL"] = "";
                         poRec["FSHIPCELL"] = "";
                         poRec["ZoneUID"] = globals.GetString(pRec["ZoneUID"].ToString());
@@ -3507,8 +3507,8 @@ public class PO
     public static void GenerateFilteredBatchPO(string LocationUID, string iTable, string UserUID, out int result, out string tTable)
     {
         DataTable iDetail;
-        DataRow poRec = null, pRec = null, rec = null, locRec, re;
-        string clocUID;
+        DataRow poRec = null, pRec = null, rec = null, defRec, re;
+        string vUID;
 
         DataRow iRec;
         result = 0;
@@ -3527,32 +3527,32 @@ public class PO
             sSQL.Add("Order by VendorUID");
             iDetail = dbRoutines.getDataTable(globals.ListToString(sSQL), LocationUID);
             if (iDetail == null) return;
-            locRec = dbRoutines.GetDataRow("Select * from Defaults");
-            clocUID = "";
+            defRec = dbRoutines.GetDataRow("Select * from Defaults");
+            vUID = "";
             rec = dbRoutines.getDataByUID("Location", LocationUID);
             dbRoutines.ExecQuery("Create table " + tTable + "( UID nvarchar(20))");
             foreach (DataRow dr in iDetail.Rows)
             {
-                if (dr["VENDORUID"].ToString() != clocUID)
+                if (dr["VENDORUID"].ToString() != vUID)
                 {
-                    if (clocUID != "")
+                    if (vUID != "")
                     {
                         dbRoutines.InsertRecord(poRec, "PO");
                         dbRoutines.execQuery("Insert into " + tTable + "  select @p1", poRec["UID"]);
                     }
-                    clocUID = globals.GetString(dr["VENDORUID"].ToString());
-                    pRec = dbRoutines.getDataByUID("Vendor", clocUID);
+                    vUID = globals.GetString(dr["VENDORUID"].ToString());
+                    pRec = dbRoutines.getDataByUID("Vendor", vUID);
                     poRec = dbRoutines.NewRec("PO", "PO");
-                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, clocUID, poRec["UID"].ToString());
+                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, vUID, poRec["UID"].ToString());
                     result = result + 1;
                     poRec["PONUMBER"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
-                    poRec["QBExport"] = locRec["dExportPO"];
+                    poRec["QBExport"] = defRec["dExportPO"];
                     poRec["LocationUID"] = LocationUID;
-                    poRec["VENDORUID"] = clocUID;
+                    poRec["VENDORUID"] = vUID;
                     poRec["TAKENBYUID"] = UserUID;
                     poRec["REQUESTEDBYUID"] = UserUID;
-                    poRec["DeliveryUID"] = locRec["DeliveryUID"];
-                    poRec["Delivery"] = locRec["Delivery"];
+                    poRec["DeliveryUID"] = defRec["DeliveryUID"];
+                    poRec["Delivery"] = defRec["Delivery"];
                     if (rec != null && (globals.GetString(rec["CONTACT"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS1"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS2"].ToString()) != "" ||
@@ -3582,33 +3582,33 @@ public class PO
                     }
                     else
                     {
-                        if (globals.IsEmpty(globals.GetString(locRec["ShipAddressBlock"].ToString())))
+                        if (globals.IsEmpty(globals.GetString(defRec["ShipAddressBlock"].ToString())))
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["COMPANY"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["ADDRESS1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["ADDRESS2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["CITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["ST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["ZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["Email"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["COMPANY"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["ADDRESS1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["ADDRESS2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["CITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["ST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["ZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["Email"].ToString());
                         }
                         else
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["SHIPNAME"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["SHIPADDR1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["SHIPADDR2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["SHIPCITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["SHIPST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["SHIPZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["ShipEmail"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["SHIPNAME"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["SHIPADDR1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["SHIPADDR2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["SHIPCITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["SHIPST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["SHIPZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["ShipEmail"].ToString());
                         }
                         poRec["CUSTOMERSHIPPING"] = false;
 
-                        poRec["SHIPCONTACT"] = globals.GetString(locRec["SHIPCONT"].ToString());
-                        poRec["SHIPPHONE"] = globals.GetString(locRec["phone"].ToString());
-                        poRec["fShipPhone"] = globals.GetString(locRec["fphone"].ToString());
-                        poRec["SHIPFAX"] = globals.GetString(locRec["Fax"].ToString());
-                        poRec["FSHIPFAX"] = globals.GetString(locRec["fFax"].ToString());
+                        poRec["SHIPCONTACT"] = globals.GetString(defRec["SHIPCONT"].ToString());
+                        poRec["SHIPPHONE"] = globals.GetString(defRec["phone"].ToString());
+                        poRec["fShipPhone"] = globals.GetString(defRec["fphone"].ToString());
+                        poRec["SHIPFAX"] = globals.GetString(defRec["Fax"].ToString());
+                        poRec["FSHIPFAX"] = globals.GetString(defRec["fFax"].ToString());
                         poRec["SHIPCELL"] = "";
                         poRec["FSHIPCELL"] = "";
                         poRec["ZoneUID"] = globals.GetString(pRec["ZoneUID"].ToString());
