@@ -1373,7 +1373,7 @@ public class PO
         bool SERVICE = false;
         bool INSTALL = false;
         bool INVOICE = false;
-        string aPLoc = "";
+        string assignedUID = "";
         List<string> fields = new List<string>();
         System.Text.StringBuilder sql = new StringBuilder();
 
@@ -1413,7 +1413,7 @@ public class PO
                 fZone = globals.GetString(orderRec["ZoneUID"].ToString());
                 fZoneName = globals.GetString(orderRec["Zone"].ToString());
                 rsRefNum = globals.GetString(orderRec["RefNum"].ToString());
-                aPLoc = globals.GetString(orderRec["AssignedToUID"]);
+                assignedUID = globals.GetString(orderRec["AssignedToUID"]);
             }
 
             // Get Order Materials ....
@@ -1577,7 +1577,7 @@ public class PO
                     else
                         poRec["RefNum"] = poRec["PONumber"];
                     poRec["TAKENBYUID"] = UserUID;
-                    poRec["REQUESTEDBYUID"] = aPLoc;
+                    poRec["REQUESTEDBYUID"] = assignedUID;
 
                     locRec = dbRoutines.getDataByUID("Location", cLocUID);
                     // The location's address is used only if at least one address field is filled.
