@@ -1209,7 +1209,6 @@ public class PO
         bool jItem;
         decimal Retail = 0;
         string cUID;
-        decimal cQty;
         DataRow jRec, iRec, pRec;
         DataRow bucket = null;
         decimal iCost;
@@ -1268,16 +1267,14 @@ public class PO
 
                 if (iRec != null)
                 {
-                    cQty = 0;
-                    cQty = aQuantity;                   
-                    cUID = CreateDetailFromItem(dPOItem, Retail, aSerial, ConditionUID, StatusUID, cQty, ZoneUID);
-                    if (cQty > 0)
-                        AddPOLink(dPOItem, cUID, "Added to Inventory", cQty, aSerial);
+                    cUID = CreateDetailFromItem(dPOItem, Retail, aSerial, ConditionUID, StatusUID, aQuantity, ZoneUID);
+                    if (aQuantity > 0)
+                        AddPOLink(dPOItem, cUID, "Added to Inventory", aQuantity, aSerial);
 
                     // The new stock detail is then tied to the waiting customer row at the
                     // resolved cost.
                     if (jItem)
-                        AddCustEQ(cUID, aSerial, cQty, globals.GetString(jRec["UID"].ToString()), globals.GetString(dPOItem["UID"].ToString()), iCost);
+                        AddCustEQ(cUID, aSerial, aQuantity, globals.GetString(jRec["UID"].ToString()), globals.GetString(dPOItem["UID"].ToString()), iCost);
                 }
             }
             if (jRec != null)
@@ -4064,7 +4061,7 @@ public class PO
                                                             splitRec["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatHasJit;
                                                             dbRoutines.InsertRecord(splitRec, "CustEquip");
                                                             fields.Clear();
-                                                            fields.Add((decimal)zQty);
+                                                            fields.Add(zQty);
                                                             fields.Add(cRec["UID"]);
                                                             dbRoutines.execQuery("update custequip set quantity = quantity - " + zQty.ToString() + " where uid = @p1", cRec["UID"]);
                                                         }
