@@ -2036,7 +2036,7 @@ public class PO
             rec = dbRoutines.getDataByUID("POItem", aUID);
             // Action 42 hands the line's JIT count back to its CustEquip row and clears the PO
             // counts. Other actions rebuild the component lines of package lines instead.
-            if (iAction != 42)
+            if (iAction != (int)globals.tInvAction.iPOCancelled)
             {                           
                 // This rebuild happens only for package lines and a non-zero quantity change. Old
                 // components are deleted and new ones are regenerated from PackItem.
@@ -2050,7 +2050,7 @@ public class PO
                 }
                   
             }
-            else if (iAction == 42)
+            else if (iAction == (int)globals.tInvAction.iPOCancelled)
             {
                 dbRoutines.execQuery("Update custequip set jitcount = jitcount + " + rec["JitCount"].ToString() +
                     ", linkstatuscode = 9, POCount = 0, POStatusCode = 0 where UID = @p1", rec["CustEQUID"].ToString());
