@@ -2217,8 +2217,8 @@ public class dbglobals
         string procName = "dbglobals.validateUser " + globals.QuotedStr(empID);
         try
         {
-            DataRow tSQL = findWSUser(empID, wPass);
-            if ((tSQL == null) || (tSQL.Table.Rows.Count == 0))
+            DataRow dUser = findWSUser(empID, wPass);
+            if ((dUser == null) || (dUser.Table.Rows.Count == 0))
             {
                 result = false;
                 UID = "failed";
@@ -2226,7 +2226,7 @@ public class dbglobals
             else
             {
                 result = true;
-                UID = globals.GetString(tSQL["UID"]);
+                UID = globals.GetString(dUser["UID"]);
             }
         }
         catch (Exception ex)
@@ -2627,7 +2627,7 @@ public class dbglobals
     {
         DataSet dRows = null;
         DataRow dRow = null;
-        bool doDo = false;
+        bool doSnap = false;
         TimeSpan ts;
 
         string procName = "dbglobals.doSnapShots " + globals.QuotedStr(manual.ToString()) + ", "
@@ -2642,15 +2642,15 @@ public class dbglobals
                     ts = DateTime.Now.Date.Subtract(globals.GetDate(dRow["LastSnapShot"].ToString()));
                     if (globals.IsEmpty(dRow["LastSnapShot"].ToString()) || ts.Days >= globals.GetInt(dRow["SnapDays"].ToString()))
                     {
-                        doDo = true;
+                        doSnap = true;
                         dRow["lastSnapShot"] = DateTime.Now.Date;
                         dbRoutines.UpdateTable(dRow, "defaults", "lastSnapShot");
                     }
                 }
             }
             else
-                doDo = true;
-            if (doDo == false)
+                doSnap = true;
+            if (doSnap == false)
                 return;
             if (forceAll == false)
                 dRows = dbRoutines.GetDataSet("Select UID from inventory where isActive = 'true'");
@@ -3680,7 +3680,7 @@ public class dbglobals
     [SqlProcedure]
     public static void CheckSLAStatus()
     {
-        DataSet defs = null;
+        DataSet dOrders = null;
         DataRow dRow = null;
         List<string> mSQL = new List<string>();
         DataRow nd = null;
@@ -3706,10 +3706,10 @@ public class dbglobals
             mSQL.Add("and b.UID is null");
             mSQL.Add("and a.DateTimeDue is not null and a.DateTimeDue <= @p1");
             mSQL.Add("and a.Closed = 'false'");
-            defs = dbRoutines.getDataSet(globals.ListToString(mSQL), parms);
-            if (defs != null)
+            dOrders = dbRoutines.getDataSet(globals.ListToString(mSQL), parms);
+            if (dOrders != null)
             {
-                foreach (DataRow dRow1 in defs.Tables["Table"].Rows)
+                foreach (DataRow dRow1 in dOrders.Tables["Table"].Rows)
                 {
                     nd = dbRoutines.getDataByUID("SLACategory", dRow1["SLACatUID"].ToString());
                     if ((nd != null) && (globals.IsEmpty(nd["nOrderStatusUID"].ToString()) == false)
