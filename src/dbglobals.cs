@@ -254,7 +254,7 @@ public class dbglobals
                 }
                 dRow["MaterialDiscount"] = globals.GetDecimal(dTotals["TotalDiscount"].ToString());
             }
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if (globals.GetDecimal(dRow["FixedMatMarkup"].ToString()) != 0)
                     dRow["FixedMatPrice"] = globals.GetDecimal(dRow["CostMaterials"].ToString()) * (globals.GetDecimal(dRow["FixedMatMarkup"].ToString()) / 100 + 1);
@@ -361,7 +361,7 @@ public class dbglobals
                         dRow["PREPAIDTAXABLE"] = globals.GetDecimal(dTotals["PREPAIDTAXABLE"].ToString());
                 }
             }
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if (globals.GetDecimal(dRow["FixedLaborMarkup"].ToString()) != 0)
                     dRow["FixedLaborPrice"] = globals.GetDecimal(dRow["CostLabor"].ToString()) * (globals.GetDecimal(dRow["FixedLaborMarkup"].ToString()) / 100 + 1);
@@ -403,7 +403,7 @@ public class dbglobals
                 }
                 dRow["COSTSERVICE"] = globals.GetDecimal(mTotals["TOTALCOST"].ToString());
             }
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if (globals.GetDecimal(dRow["FixedServiceMarkup"].ToString()) != 0)
                     dRow["FixedServicePrice"] = globals.GetDecimal(dRow["CostService"].ToString()) * (globals.GetDecimal(dRow["FixedServiceMarkup"].ToString()) / 100 + 1);
@@ -1036,7 +1036,7 @@ public class dbglobals
             taxable = laborAmt + matAmt + serviceAmt + otherAmt;
             if (groupUID != "")
                 totalTax = totalTax + CalcItemTaxes(groupUID, taxable, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
-            else if (globals.GetInt(dMaster["InvoiceTypeCode"].ToString()) == 5)
+            else if (globals.GetInt(dMaster["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedMatItemUID"].ToString()), "");
                 fixedTax = fixedTax + CalcItemTaxes(taxUID, matAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
@@ -1521,7 +1521,7 @@ public class dbglobals
                 globals.GetDecimal(dRow["PROFITSERVICE"].ToString()) + globals.GetDecimal(dRow["PROFITOTHER"].ToString()) + globals.GetDecimal(dRow["PROFITFREIGHT"].ToString()) +
                 globals.GetDecimal(dRow["PROFITDISCOUNT"].ToString())));
             dRow["PROFITTOTAL"] = globals.GetCurrency((globals.GetDecimal(dRow["PROFITSUBTOTAL"].ToString()) + globals.GetDecimal(dRow["PROFITSALESTAX"].ToString())));
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 dRow["FixedMatProfit"] = globals.GetCurrency((globals.GetDecimal(dRow["FixedMatPrice"].ToString()) - globals.GetDecimal(dRow["CostMaterials"].ToString())));
                 dRow["FixedLaborProfit"] = globals.GetCurrency((globals.GetDecimal(dRow["FixedLaborPrice"].ToString()) - globals.GetDecimal(dRow["CostLabor"].ToString())));
@@ -1606,7 +1606,7 @@ public class dbglobals
                 if (dRate > 100)
                     dRate = 100;
             }
-            if (globals.GetInt(aTable["InvoiceTypeCode"]) == 5)
+            if (globals.GetInt(aTable["InvoiceTypeCode"]) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if ((dInvTotal > 0) && (globals.GetCurrency(aTable["FixedSubTotal"]) != 0))
                     dProgRate = dInvTotal / (globals.GetCurrency(aTable["FixedSubTotal"])) * 100;
