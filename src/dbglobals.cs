@@ -2145,11 +2145,11 @@ public class dbglobals
         string procName = "dbglobals.FindOrder " + modID.ToString() + ", " + globals.QuotedStr(orderUID);
         try
         {
-            if (modID == 8)
+            if (modID == (int)globals.tSubModule.tsService)
                 result = dbRoutines.getDataByUID("Service", orderUID);
-            else if (modID == 9)
+            else if (modID == (int)globals.tSubModule.tsInstall)
                 result = dbRoutines.getDataByUID("Install", orderUID);
-            else if (modID == 12)
+            else if (modID == (int)globals.tSubModule.tsInvoices)
                 result = dbRoutines.getDataByUID("Invoice", orderUID);
             return result;
         }
@@ -3976,19 +3976,19 @@ public class dbglobals
         {
             dRow = dbRoutines.getDataRow("Select UID from service where UID = @p1", UID);
             if (dRow != null)
-                return 8;
+                return (int)globals.tSubModule.tsService;
             dRow = dbRoutines.getDataRow("Select UID from install where UID = @p1", UID);
             if (dRow != null)
-                return 9;
+                return (int)globals.tSubModule.tsInstall;
             dRow = dbRoutines.getDataRow("Select UID from invoice where UID = @p1", UID);
             if (dRow != null)
-                return 12;
+                return (int)globals.tSubModule.tsInvoices;
             dRow = dbRoutines.getDataRow("Select UID from cust where UID = @p1", UID);
             if (dRow != null)
-                return 5;
+                return (int)globals.tSubModule.tsCustomer;
             dRow = dbRoutines.getDataRow("Select UID from custEquip where UID = @p1", UID);
             if (dRow != null)
-                return 55;
+                return (int)globals.tSubModule.tsCustEquip;
             return 0;
         }
         catch (Exception ex)
