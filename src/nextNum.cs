@@ -26,7 +26,7 @@ public class nextNum
     {
         int r;
         Boolean success; 
-        int ten;
+        int step;
         Int64 result = 0;
         DataRow defaultsRow = null;
         string fieldName = "NEXTSERVICENUM";
@@ -91,12 +91,12 @@ public class nextNum
                     {
                         if (globals.GetBoolean(defaultsRow["DORANDOM"].ToString()) && globals.GetInt(defaultsRow["RNUM"].ToString()) > 1)
                         {
-                            ten = 0;
+                            step = 0;
                             // Redraws until the step lies between 1 and RNUM inclusive; a zero
                             // step would hand two callers the same number.
-                            while (ten == 0 || ten > globals.GetInt(defaultsRow["RNUM"].ToString()))
-                                ten = globals.NextSeq(globals.GetInt(defaultsRow["rNum"].ToString()));
-                            amount = ten;
+                            while (step == 0 || step > globals.GetInt(defaultsRow["RNUM"].ToString()))
+                                step = globals.NextSeq(globals.GetInt(defaultsRow["rNum"].ToString()));
+                            amount = step;
                         }
                     }
 
