@@ -729,8 +729,8 @@ public class PO
     {
         string fields;
         string delim = "";
-        DataRow zoneRec = null;
-        DataRow dRow2 = dbRoutines.GetDataRow("Select NoPOAutoclose from defaults");
+        DataRow poItemRec = null;
+        DataRow defRec = dbRoutines.GetDataRow("Select NoPOAutoclose from defaults");
         List<string> tFields = new List<string>();
         List<string> dFields = new List<string>();
         List<string> tTypes = new List<string>();
@@ -749,18 +749,18 @@ public class PO
             tFields.Add("Delivery"); dFields.Add("DeliveryUID"); tTypes.Add("Delivery");
             // Auto-close is considered only for a PO that has at least one line. A PO with no
             // lines keeps its Closed flag unchanged.
-            zoneRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1", dRow["UID"].ToString());
-            if (zoneRec != null && zoneRec.Table.Rows.Count > 0)
+            poItemRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1", dRow["UID"].ToString());
+            if (poItemRec != null && poItemRec.Table.Rows.Count > 0)
             {
                 // Any line that is neither received nor canceled keeps the PO open.
-                zoneRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1 and received = 'false' and canceled = 'false'", dRow["UID"].ToString());
-                if (zoneRec != null && zoneRec.Table.Rows.Count > 0)
+                poItemRec = dbRoutines.getDataRow("Select top 1 UID from poitem where pouid = @p1 and received = 'false' and canceled = 'false'", dRow["UID"].ToString());
+                if (poItemRec != null && poItemRec.Table.Rows.Count > 0)
                     dRow["Closed"] = false;
                 else
                 {
                     // With no open lines left, the PO closes unless the NoPOAutoClose default is
                     // set. If the defaults row is missing, Closed is left unchanged.
-                    if (dRow2 != null && !globals.GetBoolean(dRow2["NoPOAutoClose"].ToString()))
+                    if (defRec != null && !globals.GetBoolean(defRec["NoPOAutoClose"].ToString()))
                         dRow["Closed"] = true;
                 }
             }
@@ -999,8 +999,8 @@ public class PO
     {
         string dUID;
         decimal bucketPrice, cRetail;
-        DataRow rec = null, mRec = null, custEQRec = null;
-        DataSet custEQs = null;
+        DataRow rec = null, mRec = null, vRec = null;
+        DataSet packDetails = null;
         List<object> fields = new List<object>();
        
         string spName = "PO.ReceivePOItem " + globals.QuotedStr(POItemUID) + ", " + globals.QuotedStr(aSerial) + ", " +
@@ -1025,22 +1025,22 @@ public class PO
             // check venditem for a cost first ...
 
             if(!globals.IsEmpty(rec["vItemUID"].ToString()))
-                custEQRec = dbRoutines.getDataRow("select cost from venditem where uid = @p1", rec["vITemUID"]);
-            if (custEQRec == null)
+                vRec = dbRoutines.getDataRow("select cost from venditem where uid = @p1", rec["vITemUID"]);
+            if (vRec == null)
             {
                 fields.Add(rec["ItemUID"]);
                 fields.Add(rec["VendorUID"]);
                 fields.Add(ZoneUID);
-                custEQRec = dbRoutines.getDataRow("Select Cost from Venditem where ItemUID = @p1 and VendorUID = @p2 and ZoneUID = @p3", fields);
+                vRec = dbRoutines.getDataRow("Select Cost from Venditem where ItemUID = @p1 and VendorUID = @p2 and ZoneUID = @p3", fields);
             }
             // Cost source order: vendor item by vItemUID, then the vendor and zone price, then the
             // line's own cost. Lines costed as a package always use the line cost.
             if (!globals.GetBoolean(rec["CostAsPackage"].ToString()))
             {
-                if (custEQRec == null)
+                if (vRec == null)
                     bucketPrice = globals.GetDecimal(rec["ITEMCOST"].ToString());
                 else
-                    bucketPrice = globals.GetDecimal(custEQRec["Cost"].ToString());
+                    bucketPrice = globals.GetDecimal(vRec["Cost"].ToString());
             }
             else
                 bucketPrice = globals.GetDecimal(rec["ItemCost"].ToString());
@@ -1079,8 +1079,8 @@ public class PO
                     {
                         // break out packages into components for this part
 
-                        custEQs = dbRoutines.getDataSet("Select * from PackItem where PackUID = @p1",rec["ItemUID"]);
-                        foreach (DataRow ci in custEQs.Tables["Table"].Rows)
+                        packDetails = dbRoutines.getDataSet("Select * from PackItem where PackUID = @p1",rec["ItemUID"]);
+                        foreach (DataRow ci in packDetails.Tables["Table"].Rows)
                         {
                             if (globals.GetBoolean(ci["UPDATEINVENTORY"].ToString()))
                                 CreateDetailFromPackItem(rec, ci, aSerial, conditionUID, StatusUID, aQuantity, ZoneUID);
@@ -1209,7 +1209,6 @@ public class PO
         bool jItem;
         decimal Retail = 0;
         string cUID;
-        decimal cQty;
         DataRow jRec, iRec, pRec;
         DataRow bucket = null;
         decimal iCost;
@@ -1268,16 +1267,14 @@ public class PO
 
                 if (iRec != null)
                 {
-                    cQty = 0;
-                    cQty = aQuantity;                   
-                    cUID = CreateDetailFromItem(dPOItem, Retail, aSerial, ConditionUID, StatusUID, cQty, ZoneUID);
-                    if (cQty > 0)
-                        AddPOLink(dPOItem, cUID, "Added to Inventory", cQty, aSerial);
+                    cUID = CreateDetailFromItem(dPOItem, Retail, aSerial, ConditionUID, StatusUID, aQuantity, ZoneUID);
+                    if (aQuantity > 0)
+                        AddPOLink(dPOItem, cUID, "Added to Inventory", aQuantity, aSerial);
 
                     // The new stock detail is then tied to the waiting customer row at the
                     // resolved cost.
                     if (jItem)
-                        AddCustEQ(cUID, aSerial, cQty, globals.GetString(jRec["UID"].ToString()), globals.GetString(dPOItem["UID"].ToString()), iCost);
+                        AddCustEQ(cUID, aSerial, aQuantity, globals.GetString(jRec["UID"].ToString()), globals.GetString(dPOItem["UID"].ToString()), iCost);
                 }
             }
             if (jRec != null)
@@ -1373,7 +1370,7 @@ public class PO
         bool SERVICE = false;
         bool INSTALL = false;
         bool INVOICE = false;
-        string aPLoc = "";
+        string assignedUID = "";
         List<string> fields = new List<string>();
         System.Text.StringBuilder sql = new StringBuilder();
 
@@ -1413,7 +1410,7 @@ public class PO
                 fZone = globals.GetString(orderRec["ZoneUID"].ToString());
                 fZoneName = globals.GetString(orderRec["Zone"].ToString());
                 rsRefNum = globals.GetString(orderRec["RefNum"].ToString());
-                aPLoc = globals.GetString(orderRec["AssignedToUID"]);
+                assignedUID = globals.GetString(orderRec["AssignedToUID"]);
             }
 
             // Get Order Materials ....
@@ -1577,7 +1574,7 @@ public class PO
                     else
                         poRec["RefNum"] = poRec["PONumber"];
                     poRec["TAKENBYUID"] = UserUID;
-                    poRec["REQUESTEDBYUID"] = aPLoc;
+                    poRec["REQUESTEDBYUID"] = assignedUID;
 
                     locRec = dbRoutines.getDataByUID("Location", cLocUID);
                     // The location's address is used only if at least one address field is filled.
@@ -2039,7 +2036,7 @@ public class PO
             rec = dbRoutines.getDataByUID("POItem", aUID);
             // Action 42 hands the line's JIT count back to its CustEquip row and clears the PO
             // counts. Other actions rebuild the component lines of package lines instead.
-            if (iAction != 42)
+            if (iAction != (int)globals.tInvAction.iPOCancelled)
             {                           
                 // This rebuild happens only for package lines and a non-zero quantity change. Old
                 // components are deleted and new ones are regenerated from PackItem.
@@ -2053,7 +2050,7 @@ public class PO
                 }
                   
             }
-            else if (iAction == 42)
+            else if (iAction == (int)globals.tInvAction.iPOCancelled)
             {
                 dbRoutines.execQuery("Update custequip set jitcount = jitcount + " + rec["JitCount"].ToString() +
                     ", linkstatuscode = 9, POCount = 0, POStatusCode = 0 where UID = @p1", rec["CustEQUID"].ToString());
@@ -2988,7 +2985,7 @@ public class PO
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void ClonePO(string oldUID, string VendorUID, string UserUID, out string result)
     {
-        DataSet cPO, custEQ;
+        DataSet cPO, pItems;
         DataRow rec;
         string newUID;
         string nUID;
@@ -2996,8 +2993,8 @@ public class PO
         // The source PO row is edited in memory and inserted under a new UID and number, so
         // everything not reset below is carried over.
         DataRow defRec = dbRoutines.GetDataRow("select dExportPO from defaults");
-        DataRow rap = dbRoutines.getDataByUID("PO", oldUID);
-        DataRow qbp2 = dbRoutines.getDataByUID("Vendor", VendorUID);
+        DataRow dPO = dbRoutines.getDataByUID("PO", oldUID);
+        DataRow dVendor = dbRoutines.getDataByUID("Vendor", VendorUID);
         newUID = globals.GetUID("PO");
         result = newUID;
         string spName = "PO.ClonePO " + globals.QuotedStr(oldUID) + ", " + globals.QuotedStr(VendorUID) + ", " +
@@ -3005,16 +3002,16 @@ public class PO
 
         try
         {
-            rap["UID"] = newUID;
-            rap["PONumber"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
-            rap["QBExport"] = defRec["dExportPO"];
+            dPO["UID"] = newUID;
+            dPO["PONumber"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
+            dPO["QBExport"] = defRec["dExportPO"];
             rec = dbRoutines.getDataRow("Select UserName from SMPUser where UID = @p1", UserUID);
-            if (qbp2 != null)
+            if (dVendor != null)
             {
-                rap["VENDORUID"] = VendorUID;
-                rap["VNAME"] = qbp2["NAME"];
-                rap["VACCOUNTNUM"] = qbp2["ACCOUNTNUM"];
-                dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, qbp2["UID"].ToString(), rap["UID"].ToString());
+                dPO["VENDORUID"] = VendorUID;
+                dPO["VNAME"] = dVendor["NAME"];
+                dPO["VACCOUNTNUM"] = dVendor["ACCOUNTNUM"];
+                dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, dVendor["UID"].ToString(), dPO["UID"].ToString());
             }
             // Only top-level lines are copied here. Each package's components are cloned under the
             // new package line right after it.
@@ -3023,7 +3020,7 @@ public class PO
             {
                 nUID = globals.GetUID("PI");
                 oldItemUID = dr["UID"].ToString();
-                dbRoutines.CopyRec(rap, dr);
+                dbRoutines.CopyRec(dPO, dr);
                 dr["UID"] = nUID;
                 dr["POUID"] = newUID;
                 dr["DateIn"] = DateTime.Now.Date;
@@ -3044,49 +3041,49 @@ public class PO
                 dbRoutines.InsertRecord(dr, "poItem");
                 if (globals.GetBoolean(dr["IsPackage"].ToString()))
                 {
-                    custEQ = dbRoutines.getDataSet("Select * from poItem where PackDetail = @p1", oldItemUID);
-                    foreach (DataRow cEq in custEQ.Tables["Table"].Rows)
+                    pItems = dbRoutines.getDataSet("Select * from poItem where PackDetail = @p1", oldItemUID);
+                    foreach (DataRow pItem in pItems.Tables["Table"].Rows)
                     {
-                            dbRoutines.CopyRec(rap, cEq);
-                            cEq["UID"] = globals.GetUID("PI");
-                            cEq["PackDetail"] = nUID;
-                            cEq["POUID"] = result;
-                            cEq["DateIn"] = DateTime.Now.Date;
-                            cEq["ActualQty"] = 0;
-                            cEq["OrderUID"] = "";
-                            cEq["OrderNumber"] = 0;
-                            cEq["CustEQUID"] = "";
-                            cEq["BOQty"] = 0;
-                            cEq["JitCount"] = 0;
-                            cEq["Canceled"] = false;
-                            cEq["ReceivedDate"] = DBNull.Value;
-                            cEq["Updated"] = false;
+                            dbRoutines.CopyRec(dPO, pItem);
+                            pItem["UID"] = globals.GetUID("PI");
+                            pItem["PackDetail"] = nUID;
+                            pItem["POUID"] = result;
+                            pItem["DateIn"] = DateTime.Now.Date;
+                            pItem["ActualQty"] = 0;
+                            pItem["OrderUID"] = "";
+                            pItem["OrderNumber"] = 0;
+                            pItem["CustEQUID"] = "";
+                            pItem["BOQty"] = 0;
+                            pItem["JitCount"] = 0;
+                            pItem["Canceled"] = false;
+                            pItem["ReceivedDate"] = DBNull.Value;
+                            pItem["Updated"] = false;
                             if (rec != null)
                             {
-                                cEq["WhoEdit"] = rec["UserName"];
-                                cEq["EditUID"] = UserUID;
+                                pItem["WhoEdit"] = rec["UserName"];
+                                pItem["EditUID"] = UserUID;
                             }
-                            dbRoutines.InsertRecord(cEq, "poItem");
+                            dbRoutines.InsertRecord(pItem, "poItem");
                     }
                 }
             }
             if (rec != null)
             {
-                rap["WhoEdit"] = rec["UserName"];
-                rap["EditUID"] = UserUID;
+                dPO["WhoEdit"] = rec["UserName"];
+                dPO["EditUID"] = UserUID;
             }
-            rap["Closed"] = false;
-            rap["Approved"] = false;
+            dPO["Closed"] = false;
+            dPO["Approved"] = false;
             if (rec != null)
             {
-                rap["TakenBy"] = rec["UserName"];
-                rap["TakenByUID"] = UserUID;
+                dPO["TakenBy"] = rec["UserName"];
+                dPO["TakenByUID"] = UserUID;
             }
-            rap["ApprovedBy"] = "";
-            rap["ApprovedByUID"] = "";
-            rap["DateIn"] = DateTime.Now.Date;
-            rap["DueDate"] = DBNull.Value;
-            dbRoutines.InsertRecord(rap, "PO");
+            dPO["ApprovedBy"] = "";
+            dPO["ApprovedByUID"] = "";
+            dPO["DateIn"] = DateTime.Now.Date;
+            dPO["DueDate"] = DBNull.Value;
+            dbRoutines.InsertRecord(dPO, "PO");
 
         }
         catch (Exception ex)
@@ -3171,7 +3168,7 @@ public class PO
     {
         DataRow oRec;
         DataRow cRec = null, sRec, iRec, poRec, pRec;
-        bool butype = false;
+        bool isCustEQ = false;
         List<object> fields = new List<object>();
         string spName = "PO.AddItemFromOrder " + globals.QuotedStr(UID) + ", " + globals.QuotedStr(POUID);
 
@@ -3183,7 +3180,7 @@ public class PO
             if (cRec == null)
                 cRec = dbRoutines.getDataByUID("OrderServices", UID);
             else
-                butype = true;
+                isCustEQ = true;
 
             // An OrderTask UID matches neither table, so it reaches the task branch below.
             oRec = cRec == null ? null : dbRoutines.getDataByUID("OrderMat", globals.GetString(cRec["MatUID"].ToString()));
@@ -3212,7 +3209,7 @@ public class PO
                     if (pRec != null)
                         return;
                 }
-                if (butype)
+                if (isCustEQ)
                     AddOrderMatToPO(oRec, cRec, poRec, cRec["LocationUID"].ToString(), false);
                 else
                     AddOrderMatToPO(oRec, null, poRec, "", false);
@@ -3341,8 +3338,8 @@ public class PO
     public static void GenerateBatchPO(string LocationUID, string UserUID, out int result, out string tTable)
     {
         DataTable iDetail;
-        DataRow poRec = null, pRec = null, rec = null, locRec, re;
-        string clocUID;
+        DataRow poRec = null, pRec = null, rec = null, defRec, re;
+        string vUID;
 
         result = 0;
         string spName = "PO.GenerateBatchPO " + globals.QuotedStr(LocationUID) + ", " + globals.QuotedStr(UserUID);
@@ -3363,36 +3360,36 @@ public class PO
             sSQL.Add("Order by VendorUID");
             iDetail = dbRoutines.getDataTable(globals.ListToString(sSQL), LocationUID);
             if (iDetail == null) return;
-            locRec = dbRoutines.GetDataRow("Select * from Defaults");
-            clocUID = "";
+            defRec = dbRoutines.GetDataRow("Select * from Defaults");
+            vUID = "";
             rec = dbRoutines.getDataByUID("Location", LocationUID);
             dbRoutines.ExecQuery("Create table " + tTable + "( UID nvarchar(20))");
             foreach (DataRow dr in iDetail.Rows)
             {
                 // Batch POs are split by vendor only, because every row already belongs to the
                 // single LocationUID passed in.
-                if (dr["VENDORUID"].ToString() != clocUID)
+                if (dr["VENDORUID"].ToString() != vUID)
                 {
-                    if (clocUID != "")
+                    if (vUID != "")
                     {
                         // Each finished PO UID is also recorded in the global temp table. That
                         // table's row count becomes the result that is returned.
                         dbRoutines.InsertRecord(poRec, "PO");
                         dbRoutines.execQuery("Insert into " + tTable + "  select @p1", poRec["UID"]);
                     }
-                    clocUID = globals.GetString(dr["VENDORUID"].ToString());
-                    pRec = dbRoutines.getDataByUID("Vendor", clocUID);
+                    vUID = globals.GetString(dr["VENDORUID"].ToString());
+                    pRec = dbRoutines.getDataByUID("Vendor", vUID);
                     poRec = dbRoutines.NewRec("PO", "PO");
-                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, clocUID, poRec["UID"].ToString());
+                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, vUID, poRec["UID"].ToString());
                     result = result + 1;
                     poRec["PONUMBER"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
-                    poRec["QBExport"] = locRec["dExportPO"];
+                    poRec["QBExport"] = defRec["dExportPO"];
                     poRec["LocationUID"] = LocationUID;
-                    poRec["VENDORUID"] = clocUID;
+                    poRec["VENDORUID"] = vUID;
                     poRec["TAKENBYUID"] = UserUID;
                     poRec["REQUESTEDBYUID"] = UserUID;
-                    poRec["DeliveryUID"] = locRec["DeliveryUID"];
-                    poRec["Delivery"] = locRec["Delivery"];
+                    poRec["DeliveryUID"] = defRec["DeliveryUID"];
+                    poRec["Delivery"] = defRec["Delivery"];
                     if (rec != null && (globals.GetString(rec["CONTACT"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS1"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS2"].ToString()) != "" ||
@@ -3422,33 +3419,33 @@ public class PO
                     }
                     else
                     {
-                        if (globals.IsEmpty(globals.GetString(locRec["ShipAddressBlock"].ToString())))
+                        if (globals.IsEmpty(globals.GetString(defRec["ShipAddressBlock"].ToString())))
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["COMPANY"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["ADDRESS1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["ADDRESS2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["CITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["ST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["ZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["Email"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["COMPANY"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["ADDRESS1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["ADDRESS2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["CITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["ST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["ZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["Email"].ToString());
                         }
                         else
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["SHIPNAME"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["SHIPADDR1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["SHIPADDR2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["SHIPCITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["SHIPST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["SHIPZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["ShipEmail"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["SHIPNAME"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["SHIPADDR1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["SHIPADDR2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["SHIPCITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["SHIPST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["SHIPZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["ShipEmail"].ToString());
                         }
                         poRec["CUSTOMERSHIPPING"] = false;
 
-                        poRec["SHIPCONTACT"] = globals.GetString(locRec["SHIPCONT"].ToString());
-                        poRec["SHIPPHONE"] = globals.GetString(locRec["phone"].ToString());
-                        poRec["fShipPhone"] = globals.GetString(locRec["fphone"].ToString());
-                        poRec["SHIPFAX"] = globals.GetString(locRec["Fax"].ToString());
-                        poRec["FSHIPFAX"] = globals.GetString(locRec["fFax"].ToString());
+                        poRec["SHIPCONTACT"] = globals.GetString(defRec["SHIPCONT"].ToString());
+                        poRec["SHIPPHONE"] = globals.GetString(defRec["phone"].ToString());
+                        poRec["fShipPhone"] = globals.GetString(defRec["fphone"].ToString());
+                        poRec["SHIPFAX"] = globals.GetString(defRec["Fax"].ToString());
+                        poRec["FSHIPFAX"] = globals.GetString(defRec["fFax"].ToString());
                         poRec["SHIPCELL"] = "";
                         poRec["FSHIPCELL"] = "";
                         poRec["ZoneUID"] = globals.GetString(pRec["ZoneUID"].ToString());
@@ -3507,8 +3504,8 @@ public class PO
     public static void GenerateFilteredBatchPO(string LocationUID, string iTable, string UserUID, out int result, out string tTable)
     {
         DataTable iDetail;
-        DataRow poRec = null, pRec = null, rec = null, locRec, re;
-        string clocUID;
+        DataRow poRec = null, pRec = null, rec = null, defRec, re;
+        string vUID;
 
         DataRow iRec;
         result = 0;
@@ -3527,32 +3524,32 @@ public class PO
             sSQL.Add("Order by VendorUID");
             iDetail = dbRoutines.getDataTable(globals.ListToString(sSQL), LocationUID);
             if (iDetail == null) return;
-            locRec = dbRoutines.GetDataRow("Select * from Defaults");
-            clocUID = "";
+            defRec = dbRoutines.GetDataRow("Select * from Defaults");
+            vUID = "";
             rec = dbRoutines.getDataByUID("Location", LocationUID);
             dbRoutines.ExecQuery("Create table " + tTable + "( UID nvarchar(20))");
             foreach (DataRow dr in iDetail.Rows)
             {
-                if (dr["VENDORUID"].ToString() != clocUID)
+                if (dr["VENDORUID"].ToString() != vUID)
                 {
-                    if (clocUID != "")
+                    if (vUID != "")
                     {
                         dbRoutines.InsertRecord(poRec, "PO");
                         dbRoutines.execQuery("Insert into " + tTable + "  select @p1", poRec["UID"]);
                     }
-                    clocUID = globals.GetString(dr["VENDORUID"].ToString());
-                    pRec = dbRoutines.getDataByUID("Vendor", clocUID);
+                    vUID = globals.GetString(dr["VENDORUID"].ToString());
+                    pRec = dbRoutines.getDataByUID("Vendor", vUID);
                     poRec = dbRoutines.NewRec("PO", "PO");
-                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, clocUID, poRec["UID"].ToString());
+                    dbglobals.CopyCustoms(globals.tSubModule.tsVendors, globals.tSubModule.tsPurchaseOrders, vUID, poRec["UID"].ToString());
                     result = result + 1;
                     poRec["PONUMBER"] = nextNum.getNextNum((int)globals.tSubModule.tsPurchaseOrders);
-                    poRec["QBExport"] = locRec["dExportPO"];
+                    poRec["QBExport"] = defRec["dExportPO"];
                     poRec["LocationUID"] = LocationUID;
-                    poRec["VENDORUID"] = clocUID;
+                    poRec["VENDORUID"] = vUID;
                     poRec["TAKENBYUID"] = UserUID;
                     poRec["REQUESTEDBYUID"] = UserUID;
-                    poRec["DeliveryUID"] = locRec["DeliveryUID"];
-                    poRec["Delivery"] = locRec["Delivery"];
+                    poRec["DeliveryUID"] = defRec["DeliveryUID"];
+                    poRec["Delivery"] = defRec["Delivery"];
                     if (rec != null && (globals.GetString(rec["CONTACT"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS1"].ToString()) != "" ||
                                     globals.GetString(rec["ADDRESS2"].ToString()) != "" ||
@@ -3582,33 +3579,33 @@ public class PO
                     }
                     else
                     {
-                        if (globals.IsEmpty(globals.GetString(locRec["ShipAddressBlock"].ToString())))
+                        if (globals.IsEmpty(globals.GetString(defRec["ShipAddressBlock"].ToString())))
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["COMPANY"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["ADDRESS1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["ADDRESS2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["CITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["ST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["ZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["Email"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["COMPANY"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["ADDRESS1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["ADDRESS2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["CITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["ST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["ZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["Email"].ToString());
                         }
                         else
                         {
-                            poRec["SHIPNAME"] = globals.GetString(locRec["SHIPNAME"].ToString());
-                            poRec["SHIPADDRESS1"] = globals.GetString(locRec["SHIPADDR1"].ToString());
-                            poRec["SHIPADDRESS2"] = globals.GetString(locRec["SHIPADDR2"].ToString());
-                            poRec["SHIPCITY"] = globals.GetString(locRec["SHIPCITY"].ToString());
-                            poRec["SHIPST"] = globals.GetString(locRec["SHIPST"].ToString());
-                            poRec["SHIPZIP"] = globals.GetString(locRec["SHIPZIP"].ToString());
-                            poRec["SHIPEMAIL"] = globals.GetString(locRec["ShipEmail"].ToString());
+                            poRec["SHIPNAME"] = globals.GetString(defRec["SHIPNAME"].ToString());
+                            poRec["SHIPADDRESS1"] = globals.GetString(defRec["SHIPADDR1"].ToString());
+                            poRec["SHIPADDRESS2"] = globals.GetString(defRec["SHIPADDR2"].ToString());
+                            poRec["SHIPCITY"] = globals.GetString(defRec["SHIPCITY"].ToString());
+                            poRec["SHIPST"] = globals.GetString(defRec["SHIPST"].ToString());
+                            poRec["SHIPZIP"] = globals.GetString(defRec["SHIPZIP"].ToString());
+                            poRec["SHIPEMAIL"] = globals.GetString(defRec["ShipEmail"].ToString());
                         }
                         poRec["CUSTOMERSHIPPING"] = false;
 
-                        poRec["SHIPCONTACT"] = globals.GetString(locRec["SHIPCONT"].ToString());
-                        poRec["SHIPPHONE"] = globals.GetString(locRec["phone"].ToString());
-                        poRec["fShipPhone"] = globals.GetString(locRec["fphone"].ToString());
-                        poRec["SHIPFAX"] = globals.GetString(locRec["Fax"].ToString());
-                        poRec["FSHIPFAX"] = globals.GetString(locRec["fFax"].ToString());
+                        poRec["SHIPCONTACT"] = globals.GetString(defRec["SHIPCONT"].ToString());
+                        poRec["SHIPPHONE"] = globals.GetString(defRec["phone"].ToString());
+                        poRec["fShipPhone"] = globals.GetString(defRec["fphone"].ToString());
+                        poRec["SHIPFAX"] = globals.GetString(defRec["Fax"].ToString());
+                        poRec["FSHIPFAX"] = globals.GetString(defRec["fFax"].ToString());
                         poRec["SHIPCELL"] = "";
                         poRec["FSHIPCELL"] = "";
                         poRec["ZoneUID"] = globals.GetString(pRec["ZoneUID"].ToString());
@@ -4064,7 +4061,7 @@ public class PO
                                                             splitRec["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatHasJit;
                                                             dbRoutines.InsertRecord(splitRec, "CustEquip");
                                                             fields.Clear();
-                                                            fields.Add((decimal)zQty);
+                                                            fields.Add(zQty);
                                                             fields.Add(cRec["UID"]);
                                                             dbRoutines.execQuery("update custequip set quantity = quantity - " + zQty.ToString() + " where uid = @p1", cRec["UID"]);
                                                         }

@@ -254,7 +254,7 @@ public class dbglobals
                 }
                 dRow["MaterialDiscount"] = globals.GetDecimal(dTotals["TotalDiscount"].ToString());
             }
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if (globals.GetDecimal(dRow["FixedMatMarkup"].ToString()) != 0)
                     dRow["FixedMatPrice"] = globals.GetDecimal(dRow["CostMaterials"].ToString()) * (globals.GetDecimal(dRow["FixedMatMarkup"].ToString()) / 100 + 1);
@@ -361,7 +361,7 @@ public class dbglobals
                         dRow["PREPAIDTAXABLE"] = globals.GetDecimal(dTotals["PREPAIDTAXABLE"].ToString());
                 }
             }
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if (globals.GetDecimal(dRow["FixedLaborMarkup"].ToString()) != 0)
                     dRow["FixedLaborPrice"] = globals.GetDecimal(dRow["CostLabor"].ToString()) * (globals.GetDecimal(dRow["FixedLaborMarkup"].ToString()) / 100 + 1);
@@ -403,7 +403,7 @@ public class dbglobals
                 }
                 dRow["COSTSERVICE"] = globals.GetDecimal(mTotals["TOTALCOST"].ToString());
             }
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if (globals.GetDecimal(dRow["FixedServiceMarkup"].ToString()) != 0)
                     dRow["FixedServicePrice"] = globals.GetDecimal(dRow["CostService"].ToString()) * (globals.GetDecimal(dRow["FixedServiceMarkup"].ToString()) / 100 + 1);
@@ -1036,7 +1036,7 @@ public class dbglobals
             taxable = laborAmt + matAmt + serviceAmt + otherAmt;
             if (groupUID != "")
                 totalTax = totalTax + CalcItemTaxes(groupUID, taxable, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
-            else if (globals.GetInt(dMaster["InvoiceTypeCode"].ToString()) == 5)
+            else if (globals.GetInt(dMaster["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedMatItemUID"].ToString()), "");
                 fixedTax = fixedTax + CalcItemTaxes(taxUID, matAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
@@ -1521,7 +1521,7 @@ public class dbglobals
                 globals.GetDecimal(dRow["PROFITSERVICE"].ToString()) + globals.GetDecimal(dRow["PROFITOTHER"].ToString()) + globals.GetDecimal(dRow["PROFITFREIGHT"].ToString()) +
                 globals.GetDecimal(dRow["PROFITDISCOUNT"].ToString())));
             dRow["PROFITTOTAL"] = globals.GetCurrency((globals.GetDecimal(dRow["PROFITSUBTOTAL"].ToString()) + globals.GetDecimal(dRow["PROFITSALESTAX"].ToString())));
-            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 dRow["FixedMatProfit"] = globals.GetCurrency((globals.GetDecimal(dRow["FixedMatPrice"].ToString()) - globals.GetDecimal(dRow["CostMaterials"].ToString())));
                 dRow["FixedLaborProfit"] = globals.GetCurrency((globals.GetDecimal(dRow["FixedLaborPrice"].ToString()) - globals.GetDecimal(dRow["CostLabor"].ToString())));
@@ -1606,7 +1606,7 @@ public class dbglobals
                 if (dRate > 100)
                     dRate = 100;
             }
-            if (globals.GetInt(aTable["InvoiceTypeCode"]) == 5)
+            if (globals.GetInt(aTable["InvoiceTypeCode"]) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 if ((dInvTotal > 0) && (globals.GetCurrency(aTable["FixedSubTotal"]) != 0))
                     dProgRate = dInvTotal / (globals.GetCurrency(aTable["FixedSubTotal"])) * 100;
@@ -2145,11 +2145,11 @@ public class dbglobals
         string procName = "dbglobals.FindOrder " + modID.ToString() + ", " + globals.QuotedStr(orderUID);
         try
         {
-            if (modID == 8)
+            if (modID == (int)globals.tSubModule.tsService)
                 result = dbRoutines.getDataByUID("Service", orderUID);
-            else if (modID == 9)
+            else if (modID == (int)globals.tSubModule.tsInstall)
                 result = dbRoutines.getDataByUID("Install", orderUID);
-            else if (modID == 12)
+            else if (modID == (int)globals.tSubModule.tsInvoices)
                 result = dbRoutines.getDataByUID("Invoice", orderUID);
             return result;
         }
@@ -2217,8 +2217,8 @@ public class dbglobals
         string procName = "dbglobals.validateUser " + globals.QuotedStr(empID);
         try
         {
-            DataRow tSQL = findWSUser(empID, wPass);
-            if ((tSQL == null) || (tSQL.Table.Rows.Count == 0))
+            DataRow dUser = findWSUser(empID, wPass);
+            if ((dUser == null) || (dUser.Table.Rows.Count == 0))
             {
                 result = false;
                 UID = "failed";
@@ -2226,7 +2226,7 @@ public class dbglobals
             else
             {
                 result = true;
-                UID = globals.GetString(tSQL["UID"]);
+                UID = globals.GetString(dUser["UID"]);
             }
         }
         catch (Exception ex)
@@ -2627,7 +2627,7 @@ public class dbglobals
     {
         DataSet dRows = null;
         DataRow dRow = null;
-        bool doDo = false;
+        bool doSnap = false;
         TimeSpan ts;
 
         string procName = "dbglobals.doSnapShots " + globals.QuotedStr(manual.ToString()) + ", "
@@ -2642,15 +2642,15 @@ public class dbglobals
                     ts = DateTime.Now.Date.Subtract(globals.GetDate(dRow["LastSnapShot"].ToString()));
                     if (globals.IsEmpty(dRow["LastSnapShot"].ToString()) || ts.Days >= globals.GetInt(dRow["SnapDays"].ToString()))
                     {
-                        doDo = true;
+                        doSnap = true;
                         dRow["lastSnapShot"] = DateTime.Now.Date;
                         dbRoutines.UpdateTable(dRow, "defaults", "lastSnapShot");
                     }
                 }
             }
             else
-                doDo = true;
-            if (doDo == false)
+                doSnap = true;
+            if (doSnap == false)
                 return;
             if (forceAll == false)
                 dRows = dbRoutines.GetDataSet("Select UID from inventory where isActive = 'true'");
@@ -3680,7 +3680,7 @@ public class dbglobals
     [SqlProcedure]
     public static void CheckSLAStatus()
     {
-        DataSet defs = null;
+        DataSet dOrders = null;
         DataRow dRow = null;
         List<string> mSQL = new List<string>();
         DataRow nd = null;
@@ -3706,10 +3706,10 @@ public class dbglobals
             mSQL.Add("and b.UID is null");
             mSQL.Add("and a.DateTimeDue is not null and a.DateTimeDue <= @p1");
             mSQL.Add("and a.Closed = 'false'");
-            defs = dbRoutines.getDataSet(globals.ListToString(mSQL), parms);
-            if (defs != null)
+            dOrders = dbRoutines.getDataSet(globals.ListToString(mSQL), parms);
+            if (dOrders != null)
             {
-                foreach (DataRow dRow1 in defs.Tables["Table"].Rows)
+                foreach (DataRow dRow1 in dOrders.Tables["Table"].Rows)
                 {
                     nd = dbRoutines.getDataByUID("SLACategory", dRow1["SLACatUID"].ToString());
                     if ((nd != null) && (globals.IsEmpty(nd["nOrderStatusUID"].ToString()) == false)
@@ -3976,19 +3976,19 @@ public class dbglobals
         {
             dRow = dbRoutines.getDataRow("Select UID from service where UID = @p1", UID);
             if (dRow != null)
-                return 8;
+                return (int)globals.tSubModule.tsService;
             dRow = dbRoutines.getDataRow("Select UID from install where UID = @p1", UID);
             if (dRow != null)
-                return 9;
+                return (int)globals.tSubModule.tsInstall;
             dRow = dbRoutines.getDataRow("Select UID from invoice where UID = @p1", UID);
             if (dRow != null)
-                return 12;
+                return (int)globals.tSubModule.tsInvoices;
             dRow = dbRoutines.getDataRow("Select UID from cust where UID = @p1", UID);
             if (dRow != null)
-                return 5;
+                return (int)globals.tSubModule.tsCustomer;
             dRow = dbRoutines.getDataRow("Select UID from custEquip where UID = @p1", UID);
             if (dRow != null)
-                return 55;
+                return (int)globals.tSubModule.tsCustEquip;
             return 0;
         }
         catch (Exception ex)
