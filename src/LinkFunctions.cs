@@ -626,12 +626,12 @@ public class LinkFunctions
             // An order material row with CostOverride set supplies the link's cost instead of the
             // MatDetail cost. Without that row the link's current ItemCost is kept as the fallback
             // value.
-            DataRow dX = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
+            DataRow dOrderMat = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
             bool bCostOverride = false;
             decimal dCost1 = 0;
-            if (dX != null) {
-                bCostOverride = globals.GetBoolean(dX["CostOverride"].ToString());
-                dCost1 = globals.GetDecimal(dX["Cost"].ToString());
+            if (dOrderMat != null) {
+                bCostOverride = globals.GetBoolean(dOrderMat["CostOverride"].ToString());
+                dCost1 = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
             else dCost1 = globals.GetDecimal(dCustEQ["ItemCost"].ToString());
             dCost = globals.GetDecimal(dCustEQ["ItemRetail"].ToString());
@@ -850,17 +850,17 @@ public class LinkFunctions
             + ", " + globals.QuotedStr(DidAllocate.ToString())
             + ", " + ((int)eStatus).ToString();
         decimal dQty;
-        DataRow dX;
+        DataRow dOrderMat;
         bool bCostOverride;
         decimal aCost;
         try {
             dQty = globals.GetDecimal(dNew["Quantity"].ToString());
-            dX = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dNew["MatUID"]);
+            dOrderMat = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dNew["MatUID"]);
             bCostOverride = false;
             aCost = 0;
-            if (dX != null) {
-                bCostOverride = globals.GetBoolean(dX["CostOverride"].ToString());
-                aCost = globals.GetDecimal(dX["Cost"].ToString());
+            if (dOrderMat != null) {
+                bCostOverride = globals.GetBoolean(dOrderMat["CostOverride"].ToString());
+                aCost = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
 
             // Stock moves happen only when DoApply allows the transition. The link-field
