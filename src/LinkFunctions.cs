@@ -610,10 +610,10 @@ public class LinkFunctions
     /// false.
     /// </summary>
     private static bool ReserveLink(DataRow dCustEQ) {
-        decimal dCost = 0, dReqQty = 0;
+        decimal dRetail = 0, dReqQty = 0;
         string sQuery, sErrorMsg = "", sSerial = "";
 
-        string sLocation = "";
+        string sItemNum = "";
         globals.tMatLinkStatus eHoldStatus;
         DataRow dDetail = null;
         DataRow dMat = null;
@@ -634,11 +634,11 @@ public class LinkFunctions
                 dCost1 = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
             else dCost1 = globals.GetDecimal(dCustEQ["ItemCost"].ToString());
-            dCost = globals.GetDecimal(dCustEQ["ItemRetail"].ToString());
+            dRetail = globals.GetDecimal(dCustEQ["ItemRetail"].ToString());
             dReqQty = globals.GetDecimal(dCustEQ["Quantity"].ToString());
 
             OriginalQty = dReqQty;
-            sLocation = dCustEQ["ItemNum"].ToString();
+            sItemNum = dCustEQ["ItemNum"].ToString();
             sSerial = dCustEQ["SerialNumber"].ToString();
             dMat = dbRoutines.getDataByUID("Inventory", dCustEQ["ItemUID"].ToString());
             eHoldStatus = globals.GetLinkStatus(dCustEQ);
