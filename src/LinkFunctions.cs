@@ -674,7 +674,7 @@ public class LinkFunctions
                         dCustEQ["locationUID"] = dDetail["locationUID"].ToString();
                         dCustEQ["MatDetailUID"] = dDetail["UID"].ToString();
                         dCustEQ["JitCount"] = 0;
-                        dCustEQ["LinkStatusCode"] = 1;
+                        dCustEQ["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatOnHold;
                         dCustEQ["LinkStatusDate"] = System.DateTime.Now;
                         if (!bCostOverride) dCustEQ["ItemCost"] = dDetail["ItemCost"];
                         else dCustEQ["ItemCost"] = dCost1;
@@ -691,7 +691,7 @@ public class LinkFunctions
                         dCustEQ["SerialNumber"] = dDetail["SerialNumber"].ToString();
                         dCustEQ["locationUID"] = dDetail["locationUID"].ToString();
                         dCustEQ["MatDetailUID"] = dDetail["UID"].ToString();
-                        dCustEQ["LinkStatusCode"] = 1;
+                        dCustEQ["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatOnHold;
                         dCustEQ["LinkStatusDate"] = System.DateTime.Now;
                         dCustEQ["InvenDUID"] = dDetail["InvenDUID"].ToString();
                         if (!bCostOverride) dCustEQ["ItemCost"] = dDetail["ItemCost"];
@@ -938,7 +938,7 @@ public class LinkFunctions
             if (eStatus != globals.tMatLinkStatus.tMatHasOrderedJit) {
                 if (globals.GetDecimal(dNew["POCount"].ToString()) > 0) {
                	    dNew["POCount"] = 0;
-               	    dNew["POStatusCode"] = 4;
+               	    dNew["POStatusCode"] = (int)globals.tPOStatus.tPOCancel;
                 }
             }
 
