@@ -34,7 +34,7 @@ public class MatLink
         string aTableName = "CustEquip";
         int TodayYear, TodayMonth, TodayDay, FiscalMonth, FiscalDay;
         DateTime dFiscalDate;
-        DataRow dCust = null;
+        DataRow dDefaults = null;
         bool rollYTD = false;
         string procName = "MatLink.CustEquipUpdate ";
         List<object> parms = new List<object>();
@@ -48,14 +48,14 @@ public class MatLink
             // Without RollYTD the cut-off is January 1 of the current year. Invoices dated before
             // the cut-off are never flagged for COGS reposting below.
             ytd = new DateTime(DateTime.Now.Year, 1, 1);
-            dCust = dbRoutines.GetDataRow("Select RollYTD, FiscalYear from Defaults");
-            rollYTD = globals.GetBoolean(dCust["RollYTD"].ToString());
+            dDefaults = dbRoutines.GetDataRow("Select RollYTD, FiscalYear from Defaults");
+            rollYTD = globals.GetBoolean(dDefaults["RollYTD"].ToString());
             if (rollYTD)
             {
                 TodayYear = DateTime.Now.Year;
                 TodayMonth = DateTime.Now.Month;
                 TodayDay = DateTime.Now.Day;
-                dFiscalDate = globals.GetDate(dCust["FiscalYear"].ToString());
+                dFiscalDate = globals.GetDate(dDefaults["FiscalYear"].ToString());
                 FiscalMonth = dFiscalDate.Month;
                 FiscalDay = dFiscalDate.Day;
                 // The YTD start moves to the fiscal month and day. For example, with a fiscal
@@ -478,7 +478,7 @@ public class MatLink
         DataRow dItem = null;
         DataRow dv = null;
         DataRow dInv = null;
-        DataRow dnOrder = null;
+        DataRow dDefaults = null;
         List<object> parms = new List<object>();
         string useLocation;
         decimal itemCost = 0;
@@ -609,11 +609,11 @@ public class MatLink
             if ((dOrderMat != null && globals.GetBoolean(dOrderMat["AddToCustEQ"].ToString())) || asEquip)
                 dCustEQ["isEquipment"] = true;
 
-            dnOrder = dbRoutines.GetDataRow("Select AutoReserve from defaults");
+            dDefaults = dbRoutines.GetDataRow("Select AutoReserve from defaults");
             // With AutoReserve on, an allocation of a non-serialized item is turned into a hold
             // against specific MatDetail stock instead of plain allocation.
-            if ((aStatus == (int)globals.tMatLinkStatus.tMatAllocate) && (dnOrder != null) &&
-                 globals.GetBoolean(dnOrder["AutoReserve"]) && (dInv != null) && !globals.GetBoolean(dInv["Serialized"]))
+            if ((aStatus == (int)globals.tMatLinkStatus.tMatAllocate) && (dDefaults != null) &&
+                 globals.GetBoolean(dDefaults["AutoReserve"]) && (dInv != null) && !globals.GetBoolean(dInv["Serialized"]))
                 HoldItem(dCustEQ, globals.GetDecimal(dCustEQ["Quantity"].ToString()), 
                          (int)globals.tMatLinkStatus.tMatOnHold, MatDUID, out cUID, useLocation);
             else if (aStatus == (int)globals.tMatLinkStatus.tMatAllocate)
