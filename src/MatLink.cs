@@ -1160,7 +1160,7 @@ public class MatLink
                                  int aStatus, string MatDUID, out string cUID, string LocationUID)
     {
         decimal qReduced = 0;
-        string zoneQry;
+        string stockQry;
         DataRow dStock = null;
         DataRow dNew = null;
         DataSet dsStock = null;
@@ -1173,13 +1173,13 @@ public class MatLink
         {
             // A cost override on the order material replaces each held detail's ItemCost on a full
             // match.
-            DataRow dms = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
+            DataRow dOrderMat = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
             bool CostOverRide = false;
             decimal useCost = 0;
-            if (dms != null)
+            if (dOrderMat != null)
             {
-                CostOverRide = globals.GetBoolean(dms["CostOverride"].ToString());
-                useCost = globals.GetDecimal(dms["Cost"].ToString());
+                CostOverRide = globals.GetBoolean(dOrderMat["CostOverride"].ToString());
+                useCost = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
             // With a location given, the matching InvenDetail is preferred as the filter. The
             // location is used only when no such detail exists.
@@ -1194,26 +1194,26 @@ public class MatLink
             qReduced = aQuantity;
             cUID = "";
             parms.Add(dCustEQ["ItemUID"]);
-            zoneQry = "Select UID, Available from MatDetail where (Available > 0) and ItemUID = @p1";
+            stockQry = "Select UID, Available from MatDetail where (Available > 0) and ItemUID = @p1";
             if (MatDUID != "")
             {
                 parms.Add(MatDUID);
                 // Parameter numbers follow parms.Count, so a missing MatDUID shifts the later
                 // filters down by one.
-                zoneQry += " and uid = @p2";
+                stockQry += " and uid = @p2";
             }
             if (dTest != null)
             {
                 parms.Add(dTest["UID"]);
-                zoneQry += " and Invenduid = @p" + parms.Count.ToString();
+                stockQry += " and Invenduid = @p" + parms.Count.ToString();
             }
             else if (LocationUID != "")
             {
                 parms.Add(LocationUID);
-                zoneQry += " and Locationuid = @p" + parms.Count.ToString();
+                stockQry += " and Locationuid = @p" + parms.Count.ToString();
             }
-            zoneQry += " order by Available desc";
-            dsStock = dbRoutines.getDataSet(zoneQry, parms);
+            stockQry += " order by Available desc";
+            dsStock = dbRoutines.getDataSet(stockQry, parms);
 
             foreach (DataRow dm in dsStock.Tables["Table"].Rows)
             {
