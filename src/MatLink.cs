@@ -2065,7 +2065,7 @@ public class MatLink
     private static void ApplyMatViewChanges(DataRow dMatView)
     {
         bool invChange, statChange;
-        string AddOrder;
+        string OrderUID;
         long OrderNum;
         globals.tMatLinkStatus OldStatus, NewStatus;
         DataRow dRow = null;
@@ -2076,7 +2076,7 @@ public class MatLink
             dRow = dbRoutines.getDataByUID("CustEquip", dMatView["UID"].ToString());
             if (dRow != null)
             {
-                AddOrder = dRow["OrderUID"].ToString();
+                OrderUID = dRow["OrderUID"].ToString();
                 OrderNum = globals.GetLongInt(dRow["OrderNumber"].ToString());
                 OldStatus = (globals.tMatLinkStatus)globals.GetInt(dRow["LinkStatusCode"].ToString());
                 NewStatus = (globals.tMatLinkStatus)globals.GetInt(dMatView["LinkStatusCode"].ToString());
