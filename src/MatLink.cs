@@ -2607,7 +2607,7 @@ public class MatLink
 
             if (doApply || reverseLink)
             {
-                if ((int)trType != 0 && trType != globals.tInvAction.iModifySale)
+                if (trType != globals.tInvAction.iDummy && trType != globals.tInvAction.iModifySale)
                     Inventory.AddTrans(dLink["ItemUID"].ToString(), dLink["OrderUID"].ToString(), globals.GetLongInt(dLink["OrderNumber"].ToString()),
                                         qReduce, (int)trType, globals.LinkStatusToStr((int)stat),
                                         "Update Status", false, false, InvenDUID, dLink["MatDetailUID"].ToString());
