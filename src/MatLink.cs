@@ -876,7 +876,7 @@ public class MatLink
 
     /// <summary>
     /// Creates links for one order material or pack line at the requested status. result is true
-    /// only when qReduced is zero, and cUID returns the last link UID.
+    /// only when aQuantity is zero, and cUID returns the last link UID.
     /// </summary>
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void ApplyHold(decimal aQuantity,
@@ -891,7 +891,6 @@ public class MatLink
                                  decimal iCount)
     {
         string eUID = "";
-        decimal qReduced = 0;
         List<string> myCmd = new List<string>();
         List<string> myLCmd = new List<string>();
         DataRow dOrderMat = null;
@@ -908,7 +907,6 @@ public class MatLink
             else
                 tblName = "OrderMat";
             dOrderMat = dbRoutines.getDataByUID(tblName, dUID);
-            qReduced = aQuantity;
             cUID = "";
             if (dOrderMat != null)
             {
@@ -921,11 +919,11 @@ public class MatLink
                 // is no longer forced to JIT.
                 if ((MatDUID != "") && (globals.GetBoolean(dOrderMat["ForceJit"].ToString())))
                     dbRoutines.execQuery("Update ordermat set ForceJit = 'false' where UID = @p1", dUID);
-                CreateMatLink(MatDUID, useLocation, "", qReduced, aStatus, IsPackItem, false, dUID, out eUID, ZoneUID, iCount);
+                CreateMatLink(MatDUID, useLocation, "", aQuantity, aStatus, IsPackItem, false, dUID, out eUID, ZoneUID, iCount);
             }
             cUID = eUID;
             // result is true only when the requested quantity is zero.
-            result = (qReduced == 0);
+            result = (aQuantity == 0);
         }
         catch (Exception re)
         {
