@@ -38,7 +38,7 @@ public class Inventory
     {
         DataSet dsInserted, dsDeleted; 
         DataRow dOld = null;
-        DataRow dNew = null;
+        DataRow dDefaults = null;
         DataRow dRow;
         string TName = "inventory";
      
@@ -72,7 +72,7 @@ public class Inventory
                 if (dsInserted != null)
                 {
                     // The snapshot setting is read once per statement, not once per row.
-                    dNew = dbRoutines.GetDataRow("Select SnapShots from defaults");
+                    dDefaults = dbRoutines.GetDataRow("Select SnapShots from defaults");
 
                     foreach (DataRow dRec in dsInserted.Tables["Table"].Rows)
                     {
@@ -82,7 +82,7 @@ public class Inventory
 
                         SetTotals(dRow);
 
-                        if (globals.GetBoolean(dNew["SnapShots"].ToString()))
+                        if (globals.GetBoolean(dDefaults["SnapShots"].ToString()))
                             AddSnapShot(dRow["UID"].ToString(), "", globals.GetDecimal(dRow["Quantity"].ToString()), globals.GetDecimal(dRow["Available"].ToString()), globals.GetDecimal(dRow["Reserved"].ToString()), globals.GetCurrency(dRow["Cost"].ToString()), globals.GetCurrency(dRow["SumCost"].ToString()), globals.GetCurrency(dRow["SumRetail"].ToString()));
                         
                         dbglobals.UpdateFromParent(dRow, dOld, TName, "InventoryID", true, false, false);
@@ -1819,22 +1819,22 @@ public class Inventory
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void TransferDeliveredIn(string tLocation, string CustEQUID, out string result)
     {
-        DataRow dOrderMat;
+        DataRow dCustEQ;
         DataRow dItem = null;
         result = "";
 
         string mName = "Inventory.TransferDeliveredIn " + globals.QuotedStr(tLocation) + ", " + globals.QuotedStr(CustEQUID);
         try
         {
-          dOrderMat = dbRoutines.getDataByUID("CustEQUIP", CustEQUID);
-          if (dOrderMat != null)
-            dItem = dbRoutines.getDataByUID("Inventory", dOrderMat["ITEMUID"].ToString());
+          dCustEQ = dbRoutines.getDataByUID("CustEQUIP", CustEQUID);
+          if (dCustEQ != null)
+            dItem = dbRoutines.getDataByUID("Inventory", dCustEQ["ITEMUID"].ToString());
           
           if (dItem != null)
           {
             // The quantity delivered back in is the line's quantity less its JIT and PO counts.
             // Example: 10 - 3 - 2 = 5.
-            CreateMatDetail(globals.GetString(dOrderMat["ITEMUID"].ToString()), "", "", "", tLocation, globals.GetString(dOrderMat["VENDORUID"].ToString()), globals.GetString(dOrderMat["InvConditionUID"].ToString()), "", "", globals.GetString(dOrderMat["SERIALNUMBER"].ToString()), "", "", "", (globals.GetDecimal(dOrderMat["QUANTITY"].ToString())) - globals.GetDecimal(dOrderMat["JITCOUNT"].ToString()) - globals.GetDecimal(dOrderMat["POCOUNT"].ToString()), globals.GetDecimal(dOrderMat["ITEMCOST"].ToString()), globals.GetDecimal(dOrderMat["ITEMRETAIL"].ToString()), "", false, globals.GetString(dOrderMat["InvStatusUID"].ToString()), out result, dOrderMat["ZoneUID"].ToString(), "", "");
+            CreateMatDetail(globals.GetString(dCustEQ["ITEMUID"].ToString()), "", "", "", tLocation, globals.GetString(dCustEQ["VENDORUID"].ToString()), globals.GetString(dCustEQ["InvConditionUID"].ToString()), "", "", globals.GetString(dCustEQ["SERIALNUMBER"].ToString()), "", "", "", (globals.GetDecimal(dCustEQ["QUANTITY"].ToString())) - globals.GetDecimal(dCustEQ["JITCOUNT"].ToString()) - globals.GetDecimal(dCustEQ["POCOUNT"].ToString()), globals.GetDecimal(dCustEQ["ITEMCOST"].ToString()), globals.GetDecimal(dCustEQ["ITEMRETAIL"].ToString()), "", false, globals.GetString(dCustEQ["InvStatusUID"].ToString()), out result, dCustEQ["ZoneUID"].ToString(), "", "");
           }
         }
         catch (Exception excep)
@@ -2446,7 +2446,7 @@ public class Inventory
     }
     public static void ClearAllocation(string iUID, decimal aCount)
     {
-        DataSet dTrans = null;
+        DataSet dsAllocated = null;
         DataRow dCust = null;
         string mSel;
 
@@ -2459,10 +2459,10 @@ public class Inventory
             Params.Add(iUID);
             Params.Add((int)globals.tMatLinkStatus.tMatAllocated); 
             mSel = @"Select UID, Quantity from CustEquip where InvenDUID = @p1 and LinkStatusCode = @p2 order by quantity desc";
-            dTrans = dbRoutines.getDataSet(mSel, Params);
-            if (dTrans != null)
+            dsAllocated = dbRoutines.getDataSet(mSel, Params);
+            if (dsAllocated != null)
             {
-                foreach (DataRow dRec in dTrans.Tables["Table"].Rows)
+                foreach (DataRow dRec in dsAllocated.Tables["Table"].Rows)
                 {
                    dCust = dbRoutines.getDataByUID("CustEQuip", dRec["UID"].ToString());
                     
