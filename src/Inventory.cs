@@ -1510,27 +1510,27 @@ public class Inventory
 
     private static void CalcInventoryMarkup(DataRow dRow)
     {
-        decimal Retail;    
+        decimal Cost;    
 
         string mName = "Inventory.CalcInventoryMarkup " + globals.QuotedStr(dRow["UID"].ToString());
         try
         {
-            Retail = globals.GetDecimal(dRow["COST"].ToString());
+            Cost = globals.GetDecimal(dRow["COST"].ToString());
 
             if (globals.GetBoolean(dRow["USEMARKUP1"].ToString()))
-                dRow["RETAIL1"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP1"].ToString()) / 100));
+                dRow["RETAIL1"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP1"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP2"].ToString()))
-                dRow["RETAIL2"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP2"].ToString()) / 100));
+                dRow["RETAIL2"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP2"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP3"].ToString()))
-                dRow["RETAIL3"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP3"].ToString()) / 100));
+                dRow["RETAIL3"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP3"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP4"].ToString()))
-                dRow["RETAIL4"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP4"].ToString()) / 100));
+                dRow["RETAIL4"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP4"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP5"].ToString()))
-                dRow["RETAIL5"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP5"].ToString()) / 100));
+                dRow["RETAIL5"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP5"].ToString()) / 100));
         }
         catch (Exception excep)
         {
@@ -2208,7 +2208,7 @@ public class Inventory
     }
     private static void TransferReservedOut(string fLocation, decimal cReserved, DataRow dMatDetail, string OrderUID, long OrderNumber, int iAction)
     {
-        string MatDUID, iStatus;
+        string InvDetailUID, iStatus;
 
         string mName = "Inventory.TransferReservedOut " +
             globals.QuotedStr(fLocation) + ", " +
@@ -2224,9 +2224,9 @@ public class Inventory
             {
                 //We can actually do a couple ways, from the mat detail recoird or using the invfetail referenced by the mat detail
                 //we want the invDetail            
-                MatDUID = dMatDetail["INVENDUID"].ToString();
+                InvDetailUID = dMatDetail["INVENDUID"].ToString();
                 if (cReserved != 0)
-                    AddTrans(globals.GetString(dMatDetail["ItemUID"].ToString()), OrderUID, OrderNumber, cReserved * -1, iAction, iStatus, "Transfer Reserved Out", true, true, MatDUID, dMatDetail["UID"].ToString());
+                    AddTrans(globals.GetString(dMatDetail["ItemUID"].ToString()), OrderUID, OrderNumber, cReserved * -1, iAction, iStatus, "Transfer Reserved Out", true, true, InvDetailUID, dMatDetail["UID"].ToString());
             }
         }
         catch (Exception excep)
