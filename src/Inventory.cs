@@ -2122,9 +2122,6 @@ public class Inventory
         List<string> cList = new List<string>();
         List<Object> Params = new List<object>();
         string nDUID = "";
-        string oDUID = "";
-
-        oDUID = MatDUID;
 
         string mName = "Inventory.TransferReserved " +
             globals.QuotedStr(fLocation) + ", " +
@@ -2168,7 +2165,7 @@ public class Inventory
                 else
                     newMatDUID = dMatDetail["UID"].ToString();
 
-                if (oDUID != newMatDUID)
+                if (MatDUID != newMatDUID)
                     dMatDetail = dbRoutines.getDataByUID("MatDetail", newMatDUID);
 
                 dMatDetail["InvenDUID"] = nDUID;
@@ -2187,10 +2184,10 @@ public class Inventory
                 // Both the new and the original record are recalculated through the self-update
                 // trigger path when they differ.
                 CalcMatDetail(newMatDUID, "", false);
-                if (newMatDUID != oDUID)
-                    CalcMatDetail(oDUID, "", false);
+                if (newMatDUID != MatDUID)
+                    CalcMatDetail(MatDUID, "", false);
 
-                if (oDUID != newMatDUID)
+                if (MatDUID != newMatDUID)
                     AddTrans(dMatDetail["ItemUID"].ToString(), OrderUID, OrderNumber, fQty, (int)globals.tTransType.ttAddStock, globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatIssued), "Transfer Reserved In", false, true, nDUID, dMatDetail["UID"].ToString());
                 else
                     AddTrans(dMatDetail["ItemUID"].ToString(), OrderUID, OrderNumber, fQty, (int)globals.tTransType.ttAddStock, globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatIssued), "Location Changed", false, true, nDUID, dMatDetail["UID"].ToString());
