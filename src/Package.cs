@@ -387,7 +387,7 @@ public class Package
     {
         bool Held;
         decimal PullQty;
-        string LocationUID, ErrorMsg;
+        string LocationUID, LinkUID;
         DataRow pRow = null;
         decimal invCount = 0;
         string sProc = "Package.ProcessMatNonBreak " + globals.QuotedStr(oTable) + ", " +
@@ -408,11 +408,11 @@ public class Package
                 // an HMP hold. Both holds are only made when doUpdate is set.
                 if (!globals.GetBoolean(tblPackItems["MANUALPULL"].ToString())) {
                     if (doUpdate)
-                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.JOR, "", true, pRow["UID"].ToString(), out Held, out ErrorMsg, LocationUID, ZoneUID, invCount);
+                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.JOR, "", true, pRow["UID"].ToString(), out Held, out LinkUID, LocationUID, ZoneUID, invCount);
                 }
                 else {
                     if (doUpdate)
-                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.HMP, "", true, pRow["UID"].ToString(), out Held, out ErrorMsg, LocationUID, ZoneUID, invCount);
+                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.HMP, "", true, pRow["UID"].ToString(), out Held, out LinkUID, LocationUID, ZoneUID, invCount);
                 }
             }
         }
@@ -431,7 +431,7 @@ public class Package
         bool Held;
         decimal PullQty;
         DataRow Temp = null;
-        string LocationUID, ErrorMsg;
+        string LocationUID, LinkUID;
         decimal invCount;
         string sProc = "Package.ReserveMatBreak " + globals.QuotedStr(oTable) + ", " + globals.QuotedStr(dMTable["UID"].ToString()) + ", " +
             globals.QuotedStr(doUpdate.ToString()) + ", " + globals.QuotedStr(IsProposal.ToString()) + ", " + globals.QuotedStr(IsInvoice.ToString())  + ", " + 
@@ -465,10 +465,10 @@ public class Package
             if (doUpdate) {
                 if (!globals.GetBoolean(dPackItems["MANUALPULL"].ToString()))
                 {
-                    MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.JOR, "", false, Temp["UID"].ToString(), out Held, out ErrorMsg, LocationUID, ZoneUID, invCount);
+                    MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.JOR, "", false, Temp["UID"].ToString(), out Held, out LinkUID, LocationUID, ZoneUID, invCount);
 				}
                 else
-                    MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.HMP, "", false, Temp["UID"].ToString(), out Held, out ErrorMsg, LocationUID, ZoneUID, invCount);
+                    MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.HMP, "", false, Temp["UID"].ToString(), out Held, out LinkUID, LocationUID, ZoneUID, invCount);
             }
         }
         catch (Exception eError) {
@@ -487,7 +487,7 @@ public class Package
         bool Held;
         decimal PullQty;
         DataRow Temp = null;
-        string LocationUID, ErrorMsg;
+        string LocationUID, LinkUID;
         decimal invCount;
         string sProc = "Package.ProcessMatBreak " + globals.QuotedStr(oTable) + ", " + globals.QuotedStr(dMTable["UID"].ToString()) + ", " +
             globals.QuotedStr(doUpdate.ToString()) + ", " + globals.QuotedStr(IsProposal.ToString()) + ", " + globals.QuotedStr(IsInvoice.ToString())  + ", " + 
@@ -512,11 +512,11 @@ public class Package
             if (doUpdate) {
                 if (!globals.GetBoolean(dPackItems["MANUALPULL"].ToString())) {
                     if (doUpdate)
-                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.JOR, "", false, Temp["UID"].ToString(), out Held, out ErrorMsg, LocationUID, ZoneUID, invCount);
+                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.JOR, "", false, Temp["UID"].ToString(), out Held, out LinkUID, LocationUID, ZoneUID, invCount);
 				}
                 else {
                     if (doUpdate)
-                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.HMP, "", false, Temp["UID"].ToString(), out Held, out ErrorMsg, LocationUID, ZoneUID, invCount);
+                        MatLink.ApplyHold(PullQty, (int)MatLink.HoldType.HMP, "", false, Temp["UID"].ToString(), out Held, out LinkUID, LocationUID, ZoneUID, invCount);
                 }
             }
         }
