@@ -223,7 +223,7 @@ public class RMA
             //generate an RMA number
             if (globals.IsEmpty(dRow["RMANUMBER"].ToString()) || globals.GetLongInt(dRow["RMANUMBER"].ToString()) == 0)
             {
-                dRow["RMANUMBER"] = nextNum.getNextNum(7);
+                dRow["RMANUMBER"] = nextNum.getNextNum((int)globals.tNumTypes.ntRMA);
                 nField.Add("RMANumber");
             }
 
@@ -579,7 +579,7 @@ public class RMA
                     dDetail = dbRoutines.getDataByUID("matDetail", aNewUID);
                     if(dDetail != null)
                         Inventory.AddTrans(dItem["ItemUID"].ToString(), dItem["RMAUID"].ToString(), globals.GetLongInt(dItem["RMANUMBER"].ToString()), 
-                                aQty, 26, "", "RMA Receive", false, true, dDetail["INVENDUID"].ToString(), aNewUID);
+                                aQty, (int)globals.tInvAction.iRMAReceive, "", "RMA Receive", false, true, dDetail["INVENDUID"].ToString(), aNewUID);
                 }
 
             }
@@ -784,7 +784,7 @@ public class RMA
                 // gets its own invoice number.
                 dInv = dbRoutines.NewRec("Invoice", "RM");
                 Invoice.InitInvoiceFromCust(dInv, dRow);
-                nNum = nextNum.getNextNum(3);
+                nNum = nextNum.getNextNum((int)globals.tNumTypes.ntInvoice);
                 dInv["INVOICENUMBER"] = nNum;
                 nUID = dInv["UID"].ToString();
                 dItem["CreditNumber"] = nNum;
@@ -841,7 +841,7 @@ public class RMA
                     dCustEquip["QUANTITY"] = aQty;
                     dCustEquip["PACKUID"] = "";
                     dCustEquip["INVOICEDQTY"] = 0;
-                    dCustEquip["LINKSTATUSCODE"] = 11;
+                    dCustEquip["LINKSTATUSCODE"] = (int)globals.tMatLinkStatus.tMatRMACredit;
                     dbRoutines.InsertRecord(dCustEquip, "CustEquip");
                 }
 
