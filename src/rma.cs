@@ -413,7 +413,7 @@ public class RMA
             if (dRMA != null)
             {
                 dRow = dbRoutines.getDataRow("Select coalesce(sum(CostOfRepair), 0) as tCost from RMAItem where RMAUID = @p1",
-                                            (object)aUID);
+                                            aUID);
 
                 if (dRow != null)
                 {
