@@ -38,7 +38,7 @@ public class Inventory
     {
         DataSet dsInserted, dsDeleted; 
         DataRow dOld = null;
-        DataRow dNew = null;
+        DataRow dDefaults = null;
         DataRow dRow;
         string TName = "inventory";
      
@@ -72,7 +72,7 @@ public class Inventory
                 if (dsInserted != null)
                 {
                     // The snapshot setting is read once per statement, not once per row.
-                    dNew = dbRoutines.GetDataRow("Select SnapShots from defaults");
+                    dDefaults = dbRoutines.GetDataRow("Select SnapShots from defaults");
 
                     foreach (DataRow dRec in dsInserted.Tables["Table"].Rows)
                     {
@@ -82,7 +82,7 @@ public class Inventory
 
                         SetTotals(dRow);
 
-                        if (globals.GetBoolean(dNew["SnapShots"].ToString()))
+                        if (globals.GetBoolean(dDefaults["SnapShots"].ToString()))
                             AddSnapShot(dRow["UID"].ToString(), "", globals.GetDecimal(dRow["Quantity"].ToString()), globals.GetDecimal(dRow["Available"].ToString()), globals.GetDecimal(dRow["Reserved"].ToString()), globals.GetCurrency(dRow["Cost"].ToString()), globals.GetCurrency(dRow["SumCost"].ToString()), globals.GetCurrency(dRow["SumRetail"].ToString()));
                         
                         dbglobals.UpdateFromParent(dRow, dOld, TName, "InventoryID", true, false, false);
@@ -1510,27 +1510,27 @@ public class Inventory
 
     private static void CalcInventoryMarkup(DataRow dRow)
     {
-        decimal Retail;    
+        decimal Cost;    
 
         string mName = "Inventory.CalcInventoryMarkup " + globals.QuotedStr(dRow["UID"].ToString());
         try
         {
-            Retail = globals.GetDecimal(dRow["COST"].ToString());
+            Cost = globals.GetDecimal(dRow["COST"].ToString());
 
             if (globals.GetBoolean(dRow["USEMARKUP1"].ToString()))
-                dRow["RETAIL1"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP1"].ToString()) / 100));
+                dRow["RETAIL1"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP1"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP2"].ToString()))
-                dRow["RETAIL2"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP2"].ToString()) / 100));
+                dRow["RETAIL2"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP2"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP3"].ToString()))
-                dRow["RETAIL3"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP3"].ToString()) / 100));
+                dRow["RETAIL3"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP3"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP4"].ToString()))
-                dRow["RETAIL4"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP4"].ToString()) / 100));
+                dRow["RETAIL4"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP4"].ToString()) / 100));
 
             if (globals.GetBoolean(dRow["USEMARKUP5"].ToString()))
-                dRow["RETAIL5"] = Retail * (1 + (globals.GetDecimal(dRow["MARKUP5"].ToString()) / 100));
+                dRow["RETAIL5"] = Cost * (1 + (globals.GetDecimal(dRow["MARKUP5"].ToString()) / 100));
         }
         catch (Exception excep)
         {
@@ -1819,22 +1819,22 @@ public class Inventory
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void TransferDeliveredIn(string tLocation, string CustEQUID, out string result)
     {
-        DataRow dOrderMat;
+        DataRow dCustEQ;
         DataRow dItem = null;
         result = "";
 
         string mName = "Inventory.TransferDeliveredIn " + globals.QuotedStr(tLocation) + ", " + globals.QuotedStr(CustEQUID);
         try
         {
-          dOrderMat = dbRoutines.getDataByUID("CustEQUIP", CustEQUID);
-          if (dOrderMat != null)
-            dItem = dbRoutines.getDataByUID("Inventory", dOrderMat["ITEMUID"].ToString());
+          dCustEQ = dbRoutines.getDataByUID("CustEQUIP", CustEQUID);
+          if (dCustEQ != null)
+            dItem = dbRoutines.getDataByUID("Inventory", dCustEQ["ITEMUID"].ToString());
           
           if (dItem != null)
           {
             // The quantity delivered back in is the line's quantity less its JIT and PO counts.
             // Example: 10 - 3 - 2 = 5.
-            CreateMatDetail(globals.GetString(dOrderMat["ITEMUID"].ToString()), "", "", "", tLocation, globals.GetString(dOrderMat["VENDORUID"].ToString()), globals.GetString(dOrderMat["InvConditionUID"].ToString()), "", "", globals.GetString(dOrderMat["SERIALNUMBER"].ToString()), "", "", "", (globals.GetDecimal(dOrderMat["QUANTITY"].ToString())) - globals.GetDecimal(dOrderMat["JITCOUNT"].ToString()) - globals.GetDecimal(dOrderMat["POCOUNT"].ToString()), globals.GetDecimal(dOrderMat["ITEMCOST"].ToString()), globals.GetDecimal(dOrderMat["ITEMRETAIL"].ToString()), "", false, globals.GetString(dOrderMat["InvStatusUID"].ToString()), out result, dOrderMat["ZoneUID"].ToString(), "", "");
+            CreateMatDetail(globals.GetString(dCustEQ["ITEMUID"].ToString()), "", "", "", tLocation, globals.GetString(dCustEQ["VENDORUID"].ToString()), globals.GetString(dCustEQ["InvConditionUID"].ToString()), "", "", globals.GetString(dCustEQ["SERIALNUMBER"].ToString()), "", "", "", (globals.GetDecimal(dCustEQ["QUANTITY"].ToString())) - globals.GetDecimal(dCustEQ["JITCOUNT"].ToString()) - globals.GetDecimal(dCustEQ["POCOUNT"].ToString()), globals.GetDecimal(dCustEQ["ITEMCOST"].ToString()), globals.GetDecimal(dCustEQ["ITEMRETAIL"].ToString()), "", false, globals.GetString(dCustEQ["InvStatusUID"].ToString()), out result, dCustEQ["ZoneUID"].ToString(), "", "");
           }
         }
         catch (Exception excep)
@@ -2122,9 +2122,6 @@ public class Inventory
         List<string> cList = new List<string>();
         List<Object> Params = new List<object>();
         string nDUID = "";
-        string oDUID = "";
-
-        oDUID = MatDUID;
 
         string mName = "Inventory.TransferReserved " +
             globals.QuotedStr(fLocation) + ", " +
@@ -2168,7 +2165,7 @@ public class Inventory
                 else
                     newMatDUID = dMatDetail["UID"].ToString();
 
-                if (oDUID != newMatDUID)
+                if (MatDUID != newMatDUID)
                     dMatDetail = dbRoutines.getDataByUID("MatDetail", newMatDUID);
 
                 dMatDetail["InvenDUID"] = nDUID;
@@ -2187,10 +2184,10 @@ public class Inventory
                 // Both the new and the original record are recalculated through the self-update
                 // trigger path when they differ.
                 CalcMatDetail(newMatDUID, "", false);
-                if (newMatDUID != oDUID)
-                    CalcMatDetail(oDUID, "", false);
+                if (newMatDUID != MatDUID)
+                    CalcMatDetail(MatDUID, "", false);
 
-                if (oDUID != newMatDUID)
+                if (MatDUID != newMatDUID)
                     AddTrans(dMatDetail["ItemUID"].ToString(), OrderUID, OrderNumber, fQty, (int)globals.tTransType.ttAddStock, globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatIssued), "Transfer Reserved In", false, true, nDUID, dMatDetail["UID"].ToString());
                 else
                     AddTrans(dMatDetail["ItemUID"].ToString(), OrderUID, OrderNumber, fQty, (int)globals.tTransType.ttAddStock, globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatIssued), "Location Changed", false, true, nDUID, dMatDetail["UID"].ToString());
@@ -2208,7 +2205,7 @@ public class Inventory
     }
     private static void TransferReservedOut(string fLocation, decimal cReserved, DataRow dMatDetail, string OrderUID, long OrderNumber, int iAction)
     {
-        string MatDUID, iStatus;
+        string InvDetailUID, iStatus;
 
         string mName = "Inventory.TransferReservedOut " +
             globals.QuotedStr(fLocation) + ", " +
@@ -2224,9 +2221,9 @@ public class Inventory
             {
                 //We can actually do a couple ways, from the mat detail recoird or using the invfetail referenced by the mat detail
                 //we want the invDetail            
-                MatDUID = dMatDetail["INVENDUID"].ToString();
+                InvDetailUID = dMatDetail["INVENDUID"].ToString();
                 if (cReserved != 0)
-                    AddTrans(globals.GetString(dMatDetail["ItemUID"].ToString()), OrderUID, OrderNumber, cReserved * -1, iAction, iStatus, "Transfer Reserved Out", true, true, MatDUID, dMatDetail["UID"].ToString());
+                    AddTrans(globals.GetString(dMatDetail["ItemUID"].ToString()), OrderUID, OrderNumber, cReserved * -1, iAction, iStatus, "Transfer Reserved Out", true, true, InvDetailUID, dMatDetail["UID"].ToString());
             }
         }
         catch (Exception excep)
@@ -2446,7 +2443,7 @@ public class Inventory
     }
     public static void ClearAllocation(string iUID, decimal aCount)
     {
-        DataSet dTrans = null;
+        DataSet dsAllocated = null;
         DataRow dCust = null;
         string mSel;
 
@@ -2459,10 +2456,10 @@ public class Inventory
             Params.Add(iUID);
             Params.Add((int)globals.tMatLinkStatus.tMatAllocated); 
             mSel = @"Select UID, Quantity from CustEquip where InvenDUID = @p1 and LinkStatusCode = @p2 order by quantity desc";
-            dTrans = dbRoutines.getDataSet(mSel, Params);
-            if (dTrans != null)
+            dsAllocated = dbRoutines.getDataSet(mSel, Params);
+            if (dsAllocated != null)
             {
-                foreach (DataRow dRec in dTrans.Tables["Table"].Rows)
+                foreach (DataRow dRec in dsAllocated.Tables["Table"].Rows)
                 {
                    dCust = dbRoutines.getDataByUID("CustEQuip", dRec["UID"].ToString());
                     

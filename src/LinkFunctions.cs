@@ -610,10 +610,10 @@ public class LinkFunctions
     /// false.
     /// </summary>
     private static bool ReserveLink(DataRow dCustEQ) {
-        decimal dCost = 0, dReqQty = 0;
+        decimal dRetail = 0, dReqQty = 0;
         string sQuery, sErrorMsg = "", sSerial = "";
 
-        string sLocation = "";
+        string sItemNum = "";
         globals.tMatLinkStatus eHoldStatus;
         DataRow dDetail = null;
         DataRow dMat = null;
@@ -626,19 +626,19 @@ public class LinkFunctions
             // An order material row with CostOverride set supplies the link's cost instead of the
             // MatDetail cost. Without that row the link's current ItemCost is kept as the fallback
             // value.
-            DataRow dX = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
+            DataRow dOrderMat = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
             bool bCostOverride = false;
             decimal dCost1 = 0;
-            if (dX != null) {
-                bCostOverride = globals.GetBoolean(dX["CostOverride"].ToString());
-                dCost1 = globals.GetDecimal(dX["Cost"].ToString());
+            if (dOrderMat != null) {
+                bCostOverride = globals.GetBoolean(dOrderMat["CostOverride"].ToString());
+                dCost1 = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
             else dCost1 = globals.GetDecimal(dCustEQ["ItemCost"].ToString());
-            dCost = globals.GetDecimal(dCustEQ["ItemRetail"].ToString());
+            dRetail = globals.GetDecimal(dCustEQ["ItemRetail"].ToString());
             dReqQty = globals.GetDecimal(dCustEQ["Quantity"].ToString());
 
             OriginalQty = dReqQty;
-            sLocation = dCustEQ["ItemNum"].ToString();
+            sItemNum = dCustEQ["ItemNum"].ToString();
             sSerial = dCustEQ["SerialNumber"].ToString();
             dMat = dbRoutines.getDataByUID("Inventory", dCustEQ["ItemUID"].ToString());
             eHoldStatus = globals.GetLinkStatus(dCustEQ);
@@ -674,7 +674,7 @@ public class LinkFunctions
                         dCustEQ["locationUID"] = dDetail["locationUID"].ToString();
                         dCustEQ["MatDetailUID"] = dDetail["UID"].ToString();
                         dCustEQ["JitCount"] = 0;
-                        dCustEQ["LinkStatusCode"] = 1;
+                        dCustEQ["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatOnHold;
                         dCustEQ["LinkStatusDate"] = System.DateTime.Now;
                         if (!bCostOverride) dCustEQ["ItemCost"] = dDetail["ItemCost"];
                         else dCustEQ["ItemCost"] = dCost1;
@@ -691,7 +691,7 @@ public class LinkFunctions
                         dCustEQ["SerialNumber"] = dDetail["SerialNumber"].ToString();
                         dCustEQ["locationUID"] = dDetail["locationUID"].ToString();
                         dCustEQ["MatDetailUID"] = dDetail["UID"].ToString();
-                        dCustEQ["LinkStatusCode"] = 1;
+                        dCustEQ["LinkStatusCode"] = (int)globals.tMatLinkStatus.tMatOnHold;
                         dCustEQ["LinkStatusDate"] = System.DateTime.Now;
                         dCustEQ["InvenDUID"] = dDetail["InvenDUID"].ToString();
                         if (!bCostOverride) dCustEQ["ItemCost"] = dDetail["ItemCost"];
@@ -850,17 +850,17 @@ public class LinkFunctions
             + ", " + globals.QuotedStr(DidAllocate.ToString())
             + ", " + ((int)eStatus).ToString();
         decimal dQty;
-        DataRow dX;
+        DataRow dOrderMat;
         bool bCostOverride;
         decimal aCost;
         try {
             dQty = globals.GetDecimal(dNew["Quantity"].ToString());
-            dX = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dNew["MatUID"]);
+            dOrderMat = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dNew["MatUID"]);
             bCostOverride = false;
             aCost = 0;
-            if (dX != null) {
-                bCostOverride = globals.GetBoolean(dX["CostOverride"].ToString());
-                aCost = globals.GetDecimal(dX["Cost"].ToString());
+            if (dOrderMat != null) {
+                bCostOverride = globals.GetBoolean(dOrderMat["CostOverride"].ToString());
+                aCost = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
 
             // Stock moves happen only when DoApply allows the transition. The link-field
@@ -938,7 +938,7 @@ public class LinkFunctions
             if (eStatus != globals.tMatLinkStatus.tMatHasOrderedJit) {
                 if (globals.GetDecimal(dNew["POCount"].ToString()) > 0) {
                	    dNew["POCount"] = 0;
-               	    dNew["POStatusCode"] = 4;
+               	    dNew["POStatusCode"] = (int)globals.tPOStatus.tPOCancel;
                 }
             }
 

@@ -34,7 +34,7 @@ public class MatLink
         string aTableName = "CustEquip";
         int TodayYear, TodayMonth, TodayDay, FiscalMonth, FiscalDay;
         DateTime dFiscalDate;
-        DataRow dCust = null;
+        DataRow dDefaults = null;
         bool rollYTD = false;
         string procName = "MatLink.CustEquipUpdate ";
         List<object> parms = new List<object>();
@@ -48,14 +48,14 @@ public class MatLink
             // Without RollYTD the cut-off is January 1 of the current year. Invoices dated before
             // the cut-off are never flagged for COGS reposting below.
             ytd = new DateTime(DateTime.Now.Year, 1, 1);
-            dCust = dbRoutines.GetDataRow("Select RollYTD, FiscalYear from Defaults");
-            rollYTD = globals.GetBoolean(dCust["RollYTD"].ToString());
+            dDefaults = dbRoutines.GetDataRow("Select RollYTD, FiscalYear from Defaults");
+            rollYTD = globals.GetBoolean(dDefaults["RollYTD"].ToString());
             if (rollYTD)
             {
                 TodayYear = DateTime.Now.Year;
                 TodayMonth = DateTime.Now.Month;
                 TodayDay = DateTime.Now.Day;
-                dFiscalDate = globals.GetDate(dCust["FiscalYear"].ToString());
+                dFiscalDate = globals.GetDate(dDefaults["FiscalYear"].ToString());
                 FiscalMonth = dFiscalDate.Month;
                 FiscalDay = dFiscalDate.Day;
                 // The YTD start moves to the fiscal month and day. For example, with a fiscal
@@ -478,7 +478,7 @@ public class MatLink
         DataRow dItem = null;
         DataRow dv = null;
         DataRow dInv = null;
-        DataRow dnOrder = null;
+        DataRow dDefaults = null;
         List<object> parms = new List<object>();
         string useLocation;
         decimal itemCost = 0;
@@ -609,11 +609,11 @@ public class MatLink
             if ((dOrderMat != null && globals.GetBoolean(dOrderMat["AddToCustEQ"].ToString())) || asEquip)
                 dCustEQ["isEquipment"] = true;
 
-            dnOrder = dbRoutines.GetDataRow("Select AutoReserve from defaults");
+            dDefaults = dbRoutines.GetDataRow("Select AutoReserve from defaults");
             // With AutoReserve on, an allocation of a non-serialized item is turned into a hold
             // against specific MatDetail stock instead of plain allocation.
-            if ((aStatus == (int)globals.tMatLinkStatus.tMatAllocate) && (dnOrder != null) &&
-                 globals.GetBoolean(dnOrder["AutoReserve"]) && (dInv != null) && !globals.GetBoolean(dInv["Serialized"]))
+            if ((aStatus == (int)globals.tMatLinkStatus.tMatAllocate) && (dDefaults != null) &&
+                 globals.GetBoolean(dDefaults["AutoReserve"]) && (dInv != null) && !globals.GetBoolean(dInv["Serialized"]))
                 HoldItem(dCustEQ, globals.GetDecimal(dCustEQ["Quantity"].ToString()), 
                          (int)globals.tMatLinkStatus.tMatOnHold, MatDUID, out cUID, useLocation);
             else if (aStatus == (int)globals.tMatLinkStatus.tMatAllocate)
@@ -876,7 +876,7 @@ public class MatLink
 
     /// <summary>
     /// Creates links for one order material or pack line at the requested status. result is true
-    /// only when qReduced is zero, and cUID returns the last link UID.
+    /// only when aQuantity is zero, and cUID returns the last link UID.
     /// </summary>
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void ApplyHold(decimal aQuantity,
@@ -891,7 +891,6 @@ public class MatLink
                                  decimal iCount)
     {
         string eUID = "";
-        decimal qReduced = 0;
         List<string> myCmd = new List<string>();
         List<string> myLCmd = new List<string>();
         DataRow dOrderMat = null;
@@ -908,7 +907,6 @@ public class MatLink
             else
                 tblName = "OrderMat";
             dOrderMat = dbRoutines.getDataByUID(tblName, dUID);
-            qReduced = aQuantity;
             cUID = "";
             if (dOrderMat != null)
             {
@@ -921,11 +919,11 @@ public class MatLink
                 // is no longer forced to JIT.
                 if ((MatDUID != "") && (globals.GetBoolean(dOrderMat["ForceJit"].ToString())))
                     dbRoutines.execQuery("Update ordermat set ForceJit = 'false' where UID = @p1", dUID);
-                CreateMatLink(MatDUID, useLocation, "", qReduced, aStatus, IsPackItem, false, dUID, out eUID, ZoneUID, iCount);
+                CreateMatLink(MatDUID, useLocation, "", aQuantity, aStatus, IsPackItem, false, dUID, out eUID, ZoneUID, iCount);
             }
             cUID = eUID;
             // result is true only when the requested quantity is zero.
-            result = (qReduced == 0);
+            result = (aQuantity == 0);
         }
         catch (Exception re)
         {
@@ -1160,7 +1158,7 @@ public class MatLink
                                  int aStatus, string MatDUID, out string cUID, string LocationUID)
     {
         decimal qReduced = 0;
-        string zoneQry;
+        string stockQry;
         DataRow dStock = null;
         DataRow dNew = null;
         DataSet dsStock = null;
@@ -1173,13 +1171,13 @@ public class MatLink
         {
             // A cost override on the order material replaces each held detail's ItemCost on a full
             // match.
-            DataRow dms = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
+            DataRow dOrderMat = dbRoutines.getDataRow("Select CostOverride, Cost from ordermat where UID = @p1", dCustEQ["MatUID"]);
             bool CostOverRide = false;
             decimal useCost = 0;
-            if (dms != null)
+            if (dOrderMat != null)
             {
-                CostOverRide = globals.GetBoolean(dms["CostOverride"].ToString());
-                useCost = globals.GetDecimal(dms["Cost"].ToString());
+                CostOverRide = globals.GetBoolean(dOrderMat["CostOverride"].ToString());
+                useCost = globals.GetDecimal(dOrderMat["Cost"].ToString());
             }
             // With a location given, the matching InvenDetail is preferred as the filter. The
             // location is used only when no such detail exists.
@@ -1194,26 +1192,26 @@ public class MatLink
             qReduced = aQuantity;
             cUID = "";
             parms.Add(dCustEQ["ItemUID"]);
-            zoneQry = "Select UID, Available from MatDetail where (Available > 0) and ItemUID = @p1";
+            stockQry = "Select UID, Available from MatDetail where (Available > 0) and ItemUID = @p1";
             if (MatDUID != "")
             {
                 parms.Add(MatDUID);
                 // Parameter numbers follow parms.Count, so a missing MatDUID shifts the later
                 // filters down by one.
-                zoneQry += " and uid = @p2";
+                stockQry += " and uid = @p2";
             }
             if (dTest != null)
             {
                 parms.Add(dTest["UID"]);
-                zoneQry += " and Invenduid = @p" + parms.Count.ToString();
+                stockQry += " and Invenduid = @p" + parms.Count.ToString();
             }
             else if (LocationUID != "")
             {
                 parms.Add(LocationUID);
-                zoneQry += " and Locationuid = @p" + parms.Count.ToString();
+                stockQry += " and Locationuid = @p" + parms.Count.ToString();
             }
-            zoneQry += " order by Available desc";
-            dsStock = dbRoutines.getDataSet(zoneQry, parms);
+            stockQry += " order by Available desc";
+            dsStock = dbRoutines.getDataSet(stockQry, parms);
 
             foreach (DataRow dm in dsStock.Tables["Table"].Rows)
             {
@@ -2065,7 +2063,7 @@ public class MatLink
     private static void ApplyMatViewChanges(DataRow dMatView)
     {
         bool invChange, statChange;
-        string AddOrder;
+        string OrderUID;
         long OrderNum;
         globals.tMatLinkStatus OldStatus, NewStatus;
         DataRow dRow = null;
@@ -2076,7 +2074,7 @@ public class MatLink
             dRow = dbRoutines.getDataByUID("CustEquip", dMatView["UID"].ToString());
             if (dRow != null)
             {
-                AddOrder = dRow["OrderUID"].ToString();
+                OrderUID = dRow["OrderUID"].ToString();
                 OrderNum = globals.GetLongInt(dRow["OrderNumber"].ToString());
                 OldStatus = (globals.tMatLinkStatus)globals.GetInt(dRow["LinkStatusCode"].ToString());
                 NewStatus = (globals.tMatLinkStatus)globals.GetInt(dMatView["LinkStatusCode"].ToString());
@@ -2607,7 +2605,7 @@ public class MatLink
 
             if (doApply || reverseLink)
             {
-                if ((int)trType != 0 && trType != globals.tInvAction.iModifySale)
+                if (trType != globals.tInvAction.iDummy && trType != globals.tInvAction.iModifySale)
                     Inventory.AddTrans(dLink["ItemUID"].ToString(), dLink["OrderUID"].ToString(), globals.GetLongInt(dLink["OrderNumber"].ToString()),
                                         qReduce, (int)trType, globals.LinkStatusToStr((int)stat),
                                         "Update Status", false, false, InvenDUID, dLink["MatDetailUID"].ToString());
