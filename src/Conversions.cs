@@ -1631,7 +1631,7 @@ public class Conversions
   public static void convertCustHour(System.String sItemUID)
   {
     DataTable dts;
-    decimal purched, used;
+    decimal purchased, used;
     DataRow dr, drt, ra;
     DataTable pdt;
     List<string> sql = new List<string>();
@@ -1644,7 +1644,7 @@ public class Conversions
       foreach (DataRow dr2 in dts.Rows)
       {
         ra = dbRoutines.getDataRow("Select sum(Quantity) as purchased from CustHours where custUID = @p1", dr2["CustUID"].ToString());
-        purched = globals.GetDecimal(ra["purchased"].ToString());
+        purchased = globals.GetDecimal(ra["purchased"].ToString());
         // Used hours are the prepaid hours on all order tasks for the customer. These are the
         // values set by the labour conversion.
         ra = dbRoutines.getDataRow("Select sum(prepaidhours) as used from ordertask where custUID = @p1", dr2["CustUID"].ToString());
@@ -1654,14 +1654,14 @@ public class Conversions
         dbRoutines.execQuery("update custhours set serviceitemuid = '', recurHourUID = '', remaining = 0, isexpired = 'true' where custUID = @p1", dr2["CustUID"].ToString());
         // A new balance is made only when something is left. For example, 10 purchased and 4 used
         // gives Remaining 6. Used at or above purchased leaves no active row.
-        if (purched > used)
+        if (purchased > used)
         {
           dr = dbRoutines.NewRec("CustHours", "CV");
           dr["CustUID"] = dr2["CustUID"];
           dr["CustName"] = dr2["Name"];
           dr["DateIn"] = DateTime.Now;
-          dr["Quantity"] = purched;
-          dr["Remaining"] = purched - used;
+          dr["Quantity"] = purchased;
+          dr["Remaining"] = purchased - used;
           dr["isExpired"] = false;
           dr["NeverExpire"] = true;
           dr["Rate"] = 0;
@@ -1675,7 +1675,7 @@ public class Conversions
           drt["PrepaidUID"] = dr["UID"];
           // The opening transaction records the full purchase, with the end amount set to the
           // remaining balance.
-          drt["TransAmount"] = purched;
+          drt["TransAmount"] = purchased;
           drt["EndAmount"] = globals.GetDecimal(dr["Remaining"].ToString());
           drt["TransType"] = "Cust Hour conversion";
           drt["EditModule"] = "Conversion " + globals.GetLibVersion();
