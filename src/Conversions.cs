@@ -139,10 +139,8 @@ public class Conversions
       // type-1 detail is removed.
       dbRoutines.ExecQuery("Delete from PropDetail where ItemTypeCode = 1 and DetailUID not in (Select UID from PropTech) and DetailUID not in (select UID from PropTask)");
       ds = dbRoutines.GetDataSet("Select * from PropTech");
-      DataRow drWT;
-      foreach (object o in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
+      foreach (DataRow drWT in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(false, drWT, "PropDetail", "PropTask", deLabor); // call the convert line item macro
       }
       // now do Orders
@@ -157,27 +155,24 @@ public class Conversions
       else
         dbRoutines.ExecQuery("update orderTech set qbexport = 'false'");
       ds = dbRoutines.GetDataSet("Select * from OrderTech");
-      foreach (object o in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
+      foreach (DataRow drWT in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(true, drWT, "OrderDetail", "OrderTask", deLabor); // call the convert line item macro
       }
       //now do RO's
       dbRoutines.ExecQuery("Delete from ROTask where UID in (select UID from ROTech) or (UID like 'CV%' and editdatetime is null)");
       dbRoutines.ExecQuery("Delete from RODetail where ItemTypeCode = 1 and DetailUID not in (Select UID from ROTech) and DetailUID not in (Select UID from roTask)");
       ds = dbRoutines.GetDataSet("Select * from ROTech");
-      foreach (object o in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
+      foreach (DataRow drWT in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(false, drWT, "RODetail", "ROTask", deLabor); // call the convert line item macro
       }
       // Now do recurring
       dbRoutines.ExecQuery("Delete from RecurTask where UID in (select UID from RecurTech) or (UID like 'CV%' and editdatetime is null)");
       dbRoutines.ExecQuery("Delete from RecurDetail where ItemTypeCode = 1 and DetailUID not in (Select UID from RecurTech) and DetailUID not in (select UID from RecurTask)");
       ds = dbRoutines.GetDataSet("Select * from RecurTech");
-      foreach (object o in ds.Tables["Table"].Rows)
+      foreach (DataRow drWT in ds.Tables["Table"].Rows)
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(false, drWT, "RecurDetail", "RecurTask", deLabor); // call the convert line item macro
       }
       // Now fix the totals on proposals-
