@@ -936,7 +936,7 @@ public class Conversions
       if (cl.Tables["Table"].Rows.Count > 0)
       {
         crow = dbRoutines.NewRec("cfHeader", "cv");
-        crow["ModuleID"] = 5;
+        crow["ModuleID"] = (int)globals.tSubModule.tsCustomer;
         crow["TabName"] = "Custom";
         crow["ModuleName"] = "Customer";
         crow["AsDetail"] = true;
@@ -949,7 +949,7 @@ public class Conversions
       foreach (DataRow dr in cl.Tables["Table"].Rows)
       {
         crow = dbRoutines.NewRec("cfLayout", "cv");
-        crow["ModuleID"] = 5;
+        crow["ModuleID"] = (int)globals.tSubModule.tsCustomer;
         dbRoutines.CopyRec(dr, crow);
         crow["AsDetail"] = true;
         crow["IsRequired"] = false;
@@ -977,7 +977,7 @@ public class Conversions
       n = 0;
       y = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 5;
+      crow["ModuleID"] = (int)globals.tSubModule.tsCustomer;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -993,22 +993,22 @@ public class Conversions
         for (rw = 1; rw <= 40; rw++)
         {
           if (defs["Label" + rw.ToString()].ToString().Length > 0)
-            AddCFLayout(5, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+            AddCFLayout((int)globals.tSubModule.tsCustomer, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
         }
       }
-      AddCFLayout(5, "Software", 1, 40, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "InstallDate", 9, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "SellingPrice", 7, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "BusinessHours", 1, 20, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "Source", 1, 40, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "Revenue", 7, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "Software", 1, 40, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "InstallDate", 9, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "SellingPrice", 7, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "BusinessHours", 1, 20, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "Source", 1, 40, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "Revenue", 7, 0, ref n, "", headerUID, ref y);
 
       // Start with sales...
       n = 0;
       y = 0;
       rw = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 1;
+      crow["ModuleID"] = (int)globals.tSubModule.tsLeads;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -1022,16 +1022,16 @@ public class Conversions
         for (rw = 1; rw <= 40; rw++)
         {
           if (defs["Label" + rw.ToString()].ToString().Length > 0)
-            AddCFLayout(1, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+            AddCFLayout((int)globals.tSubModule.tsLeads, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
         }
       }
-      AddCFLayout(1, "Source", 1, 40, ref n, "", headerUID, ref y);
-      AddCFLayout(1, "Revenue", 7, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(1, "County", 1, 30, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "Source", 1, 40, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "Revenue", 7, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "County", 1, 30, ref n, "", headerUID, ref y);
       // Picklist fields read their values from Territories and LeadStatus, so these calls have to
       // come before those tables are dropped below.
-      AddCFLayout(1, "Territory", 100, 40, ref n, "Territories", headerUID, ref y);
-      AddCFLayout(1, "LeadStatus", 100, 40, ref n, "LeadStatus", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "Territory", 100, 40, ref n, "Territories", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "LeadStatus", 100, 40, ref n, "LeadStatus", headerUID, ref y);
 
       isStd = false;
       for (rw = 1; rw <= 3; rw++)
@@ -1049,7 +1049,7 @@ public class Conversions
         y = 0;
         rw = 0;
         crow = dbRoutines.NewRec("cfHeader", "cv");
-        crow["ModuleID"] = 6;
+        crow["ModuleID"] = (int)globals.tSubModule.tsMaintenance;
         crow["TabName"] = "Standard";
         crow["AsDetail"] = false;
         crow["FormCode"] = "";
@@ -1063,7 +1063,7 @@ public class Conversions
           for (rw = 1; rw <= 3; rw++)
           {
             if (defs["ContractLabel" + rw.ToString()].ToString().Length > 0)
-              AddCFLayout(6, globals.CleanString(defs["ContractLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+              AddCFLayout((int)globals.tSubModule.tsMaintenance, globals.CleanString(defs["ContractLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
           }
         }
       }
@@ -1082,7 +1082,7 @@ public class Conversions
         y = 0;
         rw = 0;
         crow = dbRoutines.NewRec("cfHeader", "cv");
-        crow["ModuleID"] = 35;
+        crow["ModuleID"] = (int)globals.tSubModule.tsCustEQ;
         crow["TabName"] = "Standard";
         crow["AsDetail"] = false;
         crow["FormCode"] = "";
@@ -1096,7 +1096,7 @@ public class Conversions
           for (rw = 1; rw <= 3; rw++)
           {
             if (defs["CustEQLabel" + rw.ToString()].ToString().Length > 0)
-              AddCFLayout(35, globals.CleanString(defs["CustEQLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+              AddCFLayout((int)globals.tSubModule.tsCustEQ, globals.CleanString(defs["CustEQLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
           }
         }
       }
@@ -1104,7 +1104,7 @@ public class Conversions
       y = 0;
       rw = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 8;
+      crow["ModuleID"] = (int)globals.tSubModule.tsService;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -1113,16 +1113,16 @@ public class Conversions
       crow["ModuleName"] = globals.CustomModToString(globals.tSubModule.tsService);
       dbRoutines.InsertRecord(crow, "cfHeader");
       headerUID = crow["UID"].ToString();
-      AddCFLayout(8, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(8, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(8, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(8, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
       
       n = 0;
       y = 0;
       rw = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 9;
+      crow["ModuleID"] = (int)globals.tSubModule.tsInstall;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -1131,10 +1131,10 @@ public class Conversions
       crow["ModuleName"] = globals.CustomModToString(globals.tSubModule.tsInstall);
       dbRoutines.InsertRecord(crow, "cfHeader");
       headerUID = crow["UID"].ToString();
-      AddCFLayout(9, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(9, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(9, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(9, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
      
       // Dropped last, after every picklist has been read from them.
       dbRoutines.DropTable("cInstalllayout");
