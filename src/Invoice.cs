@@ -94,9 +94,9 @@ public class Invoice
                         // The QuickBooks IDs are queued for deletion before the rows are removed,
                         // while the deleted row still holds them.
                         if (!globals.IsEmpty(dRow["InvoiceID"].ToString()))
-                            dbglobals.addQBDelete(12, dRow["InvoiceID"].ToString());
+                            dbglobals.addQBDelete((int)globals.tSubModule.tsInvoices, dRow["InvoiceID"].ToString());
                         if (!globals.IsEmpty(dRow["GLID"].ToString()))
-                            dbglobals.addQBDelete(12, dRow["GLID"].ToString());
+                            dbglobals.addQBDelete((int)globals.tSubModule.tsInvoices, dRow["GLID"].ToString());
                         dbRoutines.execQuery("Delete from OrderTax where OrderUID = @p1", dRow["UID"]);
                         dbRoutines.execQuery("Delete from OrderTask where OrderUID = @p1", dRow["UID"]);
                         dbRoutines.execQuery("Delete from OrderMat where OrderUID = @p1", dRow["UID"]);
@@ -133,7 +133,7 @@ public class Invoice
                         RollBackInvoice(dRow["UID"].ToString(), false, out result);
                     } else if ((dCheckRow != null) && ((dRow["BillingUID"].ToString() != dCheckRow["BillingUID"].ToString()) || (dRow["CustUID"].ToString() != dCheckRow["CustUID"].ToString()))) {
                         CustHour.clearOrderPrepaids(dRow["UID"].ToString());
-                    } else if ((context.TriggerAction == TriggerAction.Insert) && globals.GetInt(dRow["InvoiceTypeCode"].ToString()) != 7) {
+                    } else if ((context.TriggerAction == TriggerAction.Insert) && globals.GetInt(dRow["InvoiceTypeCode"].ToString()) != (int)globals.tInvType.tCombined) {
                         CustHour.getPrepaidHours(dRow["CustUID"].ToString(), dRow["BillingUID"].ToString(), out pAmount);
                         if (pAmount > 0)
                             CustHour.applyOrderPrepaids(dRow["CustUID"].ToString(), dRow["BillingUID"].ToString(), dRow["UID"].ToString());
@@ -200,7 +200,7 @@ public class Invoice
                     {
                         dRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
                         if (!globals.IsEmpty(dRow["GLID"].ToString()))
-                            dbglobals.addQBDelete(12, dRow["GLID"].ToString());
+                            dbglobals.addQBDelete((int)globals.tSubModule.tsInvoices, dRow["GLID"].ToString());
 
                         if (!globals.IsEmpty(dRow["DetailUID"]))
                         {
@@ -744,7 +744,7 @@ public class Invoice
             dbglobals.CalcDiscount(dRow);
             dbglobals.GetPartnerDiscount(dRow, "RecurMat", "RecurServices", "RecurTask");
             dbglobals.CalcCommissions(dRow, "RecurMat", "RecurTask", "RecurServices");
-            if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)globals.tInvType.tFixed)
                 dRow["SalesTax"] = dRow["FixedTaxTotal"];
             else if (iCountryCode != "US")
                 dRow["SALESTAX"] = globals.FormatCurrency(dbglobals.CalcCATaxBreakOuts(dRow, iTable, rTable, sTable, pTable, tTable, false, 1));
@@ -1000,7 +1000,7 @@ public class Invoice
             // so an existing number is never renumbered.
             if ((globals.IsEmpty(dRow["INVOICENUMBER"].ToString())) || (globals.GetLongInt(dRow["INVOICENUMBER"].ToString()) == 0))
             {
-                dRow["INVOICENUMBER"] = nextNum.getNextNum(3);
+                dRow["INVOICENUMBER"] = nextNum.getNextNum((int)globals.tNumTypes.ntInvoice);
                 fList.Add("InvoiceNumber");
             }
             // When no reference number is set, it defaults to the invoice number, so the invoice
@@ -1012,7 +1012,7 @@ public class Invoice
             }
             // Voided, non-billable and type 6 invoices have their balance forced to zero before
             // Closed is derived, so they always end up closed.
-            if (globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "Voided" || globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == 6 || globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "NonBillable") {
+            if (globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "Voided" || globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == (int)globals.tInvType.tNonBillable || globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "NonBillable") {
                 fList.Add("Balance");
                 dRow["BALANCE"] = 0;
             }
@@ -1129,7 +1129,7 @@ public class Invoice
                         if (globals.GetDecimal(dRow["TaxSubTotal"].ToString()) < 0)
                             dRow["TaxSubTotal"] = 0;
                         if (!(globals.GetBoolean(dRow["LockTax"].ToString()))) {
-                            if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+                            if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)globals.tInvType.tFixed)
                                 dRow["SalesTax"] = dRow["FixedTaxTotal"];
                             else
                                 dRow["SALESTAX"] = globals.FormatCurrency(dbglobals.CalcCATaxBreakOuts(dRow, iTable, rTable, sTable, pTable, tTable, true, 3));
@@ -1149,7 +1149,7 @@ public class Invoice
                 // back from the OrderTax rows, or taken from FixedTaxTotal for type code 5,
                 // replacing the value set in the branch above.
                 if (!(iType == globals.tInvType.tQBInvoice)) {
-                    if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+                    if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)globals.tInvType.tFixed)
                         dRow["SalesTax"] = dRow["FixedTaxTotal"];
                     else
                         dRow["SalesTax"] = globals.FormatCurrency(dbglobals.GetTaxTotal("OrderTax", dRow["UID"].ToString()));
@@ -1702,7 +1702,7 @@ public class Invoice
                 return;
             // Type 7 invoices release their linked orders. result from that step is later replaced
             // by true once the invoice itself is saved.
-            if (globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == 7) {
+            if (globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == (int)globals.tInvType.tCombined) {
                 count = ClearCombined(aUID);
                 result = (count == 0);
             } else {
@@ -1790,8 +1790,8 @@ public class Invoice
 
         try {
             pList.Add(aUID);
-            pList.Add(0);
-            pList.Add(globals.InvoiceStateToStr(0));
+            pList.Add((int)globals.tInvState.tInvNot);
+            pList.Add(globals.InvoiceStateToStr((int)globals.tInvState.tInvNot));
             dbRoutines.execQuery("Update custequip set invoicedqty = 0, linkStatuscode = oldStatusCode where linkStatuscode = 5 and OrderUID = @p1", aUID);
             dbRoutines.execQuery("Update custequip set invoicedqty = 0 where linkStatuscode <> 5 and  OrderUID = @p1", aUID);
             dbRoutines.execQuery("Delete from OrderInvLink where OrderUID = @p1", aUID);
@@ -1849,7 +1849,7 @@ public class Invoice
         DataRow dCheckRow_4 = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
         DataRow dCheckRow_5 = null;
         dbRoutines.CopyRec(iRow, dRow);
-        dRow["PayTypeID"] = 11;
+        dRow["PayTypeID"] = (int)globals.tPayType.ptBalancing;
         dRow["PayType"] = "Balancing";
         dRow["PaymethodUID"] = "Balancing";
         if (dCheckRow_3 != null)
@@ -1929,7 +1929,7 @@ public class Invoice
         DataRow dCheckRow_6 = null;
         string sCheckBox = "";
         dbRoutines.CopyRec(pRow, nRow);
-        nRow["PayTypeID"] = 11;
+        nRow["PayTypeID"] = (int)globals.tPayType.ptBalancing;
         nRow["PayType"] = "Balancing";
         nRow["PaymethodUID"] = "Balancing";
         if (dCheckRow_3 != null) nRow["Paymethod"] = dCheckRow_3["Name"]; else nRow["Paymethod"] = "Balancing";
