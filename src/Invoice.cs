@@ -716,7 +716,7 @@ public class Invoice
         DataRow dCheckRow;
         DataRow dCheckRow_2;
         string iTable, tTable, rTable, sTable, pTable;
-        string eErrorMsg;
+        string fill;
         bool DoCheckRows = false;
         string aErrorSource = "Invoice.RecalcRecurring " + globals.QuotedStr(dRow["UID"].ToString());
 
@@ -771,10 +771,10 @@ public class Invoice
             dbglobals.FormatAddresses(dRow, false);
             if (globals.IsEmpty(dRow["BillingUID"].ToString()))
                 dRow["BillingUID"] = dRow["CustUID"].ToString();
-            eErrorMsg = UpdateRecurCodes(dRow);
+            fill = UpdateRecurCodes(dRow);
             if (globals.GetDecimal(dRow["SUBTOTAL"].ToString()) != 0)
                 dRow["PROFITPERCENT"] = globals.GetDecimal(dRow["PROFITTOTAL"].ToString()) / globals.GetDecimal(dRow["SUBTOTAL"].ToString()) * 100;
-            dbRoutines.UpdateTable(dRow, "Recurring", eErrorMsg + GetRecurringFList());
+            dbRoutines.UpdateTable(dRow, "Recurring", fill + GetRecurringFList());
         } catch (Exception ex) {
             dbglobals.writeELog(aErrorSource, ex.Message, ex);
             throw (ex);
@@ -787,8 +787,8 @@ public class Invoice
     /// </summary>
     static string UpdateRecurCodes(DataRow dRow)
     {
-        string eErrorMsg;
-        string errTag = "";
+        string fill;
+        string sep = "";
         List<string> fList = new List<string>();
         List<string> tList = new List<string>();
         List<string> tTable = new List<string>();
@@ -838,10 +838,10 @@ public class Invoice
             for (int i = 0; i < fList.Count; i++)
                 dbglobals.UpdateCodeValues(dRow, fList[i], tList[i], tTable[i]);
             fList.Add("TaxGroup");
-            eErrorMsg = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
-            dRow["TaxGroup"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
+            dRow["TaxGroup"] = fill;
             fList.Add("InvoiceTypeCode");
             dRow["InvoiceTypeCode"] = (int)globals.tInvType.tRecurring;
             fList.Add("InvoiceType");
@@ -850,14 +850,14 @@ public class Invoice
                 dbglobals.ResetTaxRates(dRow);
             dRow["FullClassName"] = dbglobals.GetFullNameByUID("Classes", globals.GetString(dRow["ClassUID"]));
             fList.Add("FullClassName");
-            eErrorMsg = "";        
+            fill = "";        
 
             for (int i = 0; i < fList.Count; i++) {
-                eErrorMsg = eErrorMsg + errTag + fList[i];
-                errTag = ";";
+                fill = fill + sep + fList[i];
+                sep = ";";
             }
-            eErrorMsg += ";";
-            return eErrorMsg;
+            fill += ";";
+            return fill;
         } catch (Exception ex) {
             dbglobals.writeELog(aErrorSource, ex.Message, ex);
             throw (ex);
@@ -871,7 +871,7 @@ public class Invoice
     /// </summary>
     public static void SetTotals(DataRow dRow, bool IsDeleted)
     {
-        string eErrorMsg;
+        string fill;
         bool result;
         globals.tInvType iType;
         decimal orderTotal;
@@ -887,7 +887,7 @@ public class Invoice
             }
             iType = (globals.tInvType)globals.GetInt(dRow["InvoiceTypeCode"].ToString());
             if (!IsDeleted) {
-                eErrorMsg = UpdateCodes(dRow);
+                fill = UpdateCodes(dRow);
                 dbglobals.FormatAddresses(dRow, false);
                 // When there is no separate billing party, the billing key falls back to the
                 // invoice's customer, as in RecalcRecurring.
@@ -895,7 +895,7 @@ public class Invoice
                     dRow["BillingUID"] = dRow["CustUID"].ToString();
                 // The saved fields are the codes UpdateCodes touched plus the fixed invoice field
                 // list. Any field set elsewhere but missing from both lists is not written.
-                dbRoutines.UpdateTable(dRow, "Invoice", eErrorMsg + GetInvoiceFList());
+                dbRoutines.UpdateTable(dRow, "Invoice", fill + GetInvoiceFList());
             }
             // The customer balance is recalculated for the billing party, so it is the billing
             // party whose balance changes, not necessarily the customer on the order.
@@ -917,9 +917,9 @@ public class Invoice
     /// </summary>
     static string UpdateCodes(DataRow dRow)
     {
-        string eErrorMsg;
+        string fill;
         DataRow dCustRow = null;
-        string errTag = "";
+        string sep = "";
         DataRow dCheckRow;
         List<string> fList = new List<string>();
         List<string> tList = new List<string>();
@@ -973,27 +973,27 @@ public class Invoice
             fList.Add("TaxGroup");
             // The tax group name is looked up in TaxGroup first and then in TaxCodes, because the
             // same UID column can point to either table.
-            eErrorMsg = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
-            dRow["TaxGroup"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
+            dRow["TaxGroup"] = fill;
             fList.Add("AssignedTo");
             // Assigned and technician names are looked up among users first and then among
             // vendors.
-            eErrorMsg = dbglobals.GetNameByUID("SMPUser", dRow["AssignedToUID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("Vendor", dRow["AssignedToUID"].ToString());
-            dRow["AssignedTo"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("SMPUser", dRow["AssignedToUID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("Vendor", dRow["AssignedToUID"].ToString());
+            dRow["AssignedTo"] = fill;
             fList.Add("Tech1");
-            eErrorMsg = dbglobals.GetNameByUID("SMPUSER", dRow["Tech1UID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("Vendor", dRow["Tech1UID"].ToString());
-            dRow["Tech1"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("SMPUSER", dRow["Tech1UID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("Vendor", dRow["Tech1UID"].ToString());
+            dRow["Tech1"] = fill;
             fList.Add("Tech2");
-            eErrorMsg = dbglobals.GetNameByUID("SMPuser", dRow["Tech2UID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("Vendor", dRow["Tech2UID"].ToString());
-            dRow["Tech2"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("SMPuser", dRow["Tech2UID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("Vendor", dRow["Tech2UID"].ToString());
+            dRow["Tech2"] = fill;
             fList.Add("InvoiceType");
             dRow["InvoiceType"] = globals.InvTypeToStr((globals.tInvType)globals.GetInt(dRow["InvoiceTypeCode"].ToString()));
             // An invoice number is taken from the sequence only when the number is empty or zero,
@@ -1041,16 +1041,16 @@ public class Invoice
             }
             dRow["FullClassName"] = dbglobals.GetFullNameByUID("Classes", globals.GetString(dRow["ClassUID"]));
             fList.Add("FullClassName");
-            eErrorMsg = "";        
+            fill = "";        
 
             // The entries are joined with ';' and a trailing ';' is added so the caller can append
             // the fixed field list straight after.
             for (int i = 0; i < fList.Count; i++) {
-                eErrorMsg = eErrorMsg + errTag + fList[i];
-                errTag = ";";
+                fill = fill + sep + fList[i];
+                sep = ";";
             }
-            eErrorMsg += ";";
-            return eErrorMsg;
+            fill += ";";
+            return fill;
         } catch (Exception ex) {
             dbglobals.writeELog(aErrorSource, ex.Message, ex);
             throw (ex);
