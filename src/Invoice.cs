@@ -68,7 +68,7 @@ public class Invoice
     public static void InvoiceUpdate()
     {
         DataSet tDataSet, dDataSet;
-        DataRow dRow, dCheckRow, dRecurRow;
+        DataRow dRow, dCheckRow, dTaskRow;
         string tTable = "invoice";
         decimal pAmount;
         bool result;
@@ -88,8 +88,8 @@ public class Invoice
                         // The scheduled-hours lookup runs until one match is found. After that,
                         // isSchedule stays true and the lookup is skipped for the remaining rows.
                         if (!isSchedule) {
-                            dRecurRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
-                            isSchedule = (dRecurRow != null);
+                            dTaskRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
+                            isSchedule = (dTaskRow != null);
                         }
                         // The QuickBooks IDs are queued for deletion before the rows are removed,
                         // while the deleted row still holds them.
@@ -158,8 +158,8 @@ public class Invoice
                         // only when an owner, the status or Closed changed.
                         if (!(globals.GetBoolean(dRow["IsFromOrder"].ToString())) && ((dCheckRow == null) || ((dCheckRow != null) && ((!globals.CompFields(dRow, dCheckRow, "BillingUID")) || 
                             (!globals.CompFields(dRow, dCheckRow, "CustUID")) || (!globals.CompFields(dRow, dCheckRow, "BillingStatusUID")) || (!globals.CompFields(dRow, dCheckRow, "Closed")))))) {
-                            dRecurRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
-                            isSchedule = (dRecurRow != null);
+                            dTaskRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
+                            isSchedule = (dTaskRow != null);
                         }
                     }
                 }
@@ -182,7 +182,7 @@ public class Invoice
     public static void OrderInvUpdate()
     {
         DataSet tDataSet, dDataSet;
-        DataRow dRow, dCheckRow, dRecurRow;
+        DataRow dRow, dCheckRow, dOldRow;
         string tTable = "OrderInvLink";
         List<object> aList = new List<object>();
 
@@ -263,10 +263,10 @@ public class Invoice
                     }
                     if (!globals.IsEmpty(dRow["InvoiceUID"]) && (globals.GetBoolean(dRow["doCogs"])))
                     {
-                        dRecurRow = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), tTable);
+                        dOldRow = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), tTable);
                         // COGS is flagged on the invoice only when doCogs is new or has just
                         // turned on, and only when the invoice is not already flagged.
-                        if ((dRecurRow == null) || ((dRecurRow != null) && (!dRow["doCogs"].Equals(dRecurRow["doCogs"]))))
+                        if ((dOldRow == null) || ((dOldRow != null) && (!dRow["doCogs"].Equals(dOldRow["doCogs"]))))
                             dbRoutines.execQuery("update invoice set docogs = 'true' where doCogs = 'false' and uid = @p1",  dRow["InvoiceUID"]);
                     }
                 }
