@@ -1844,34 +1844,34 @@ public class Invoice
             return;
         DataRow dRow = dbRoutines.NewRec("Payment", "BP");
         DataRow dCheckRow = dbRoutines.NewRec("payDetail", "BP");
-        DataRow dCheckRow_2 = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
-        DataRow dCheckRow_3 = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
-        DataRow dCheckRow_4 = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
-        DataRow dCheckRow_5 = null;
+        DataRow dUserRow = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
+        DataRow dPayMethodRow = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
+        DataRow dSetupRow = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
+        DataRow dAccountRow = null;
         dbRoutines.CopyRec(iRow, dRow);
         dRow["PayTypeID"] = (int)globals.tPayType.ptBalancing;
         dRow["PayType"] = "Balancing";
         dRow["PaymethodUID"] = "Balancing";
-        if (dCheckRow_3 != null)
-            dRow["Paymethod"] = dCheckRow_3["Name"];
+        if (dPayMethodRow != null)
+            dRow["Paymethod"] = dPayMethodRow["Name"];
         else
             dRow["Paymethod"] = "Balancing";
         dRow["DateIn"] = DateTime.Now.Date;
         dRow["PostedByUID"] = UserUID;
-        if (dCheckRow_4 != null) {
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingIAccount"]);
-            if (dCheckRow_5 != null) {
-                dRow["PAccountID"] = dCheckRow_4["BalancingIAccount"];
-                dRow["PAccountName"] = dCheckRow_5["Name"];
+        if (dSetupRow != null) {
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingIAccount"]);
+            if (dAccountRow != null) {
+                dRow["PAccountID"] = dSetupRow["BalancingIAccount"];
+                dRow["PAccountName"] = dAccountRow["Name"];
             }
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingDAccount"]);
-            if (dCheckRow_5 != null) {
-                dRow["DAccountID"] = dCheckRow_4["BalancingDAccount"];
-                dRow["DAccountName"] = dCheckRow_5["Name"];
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingDAccount"]);
+            if (dAccountRow != null) {
+                dRow["DAccountID"] = dSetupRow["BalancingDAccount"];
+                dRow["DAccountName"] = dAccountRow["Name"];
             }
         }
-        if (dCheckRow_2 != null)
-            dRow["PostedBy"] = dCheckRow_2["Name"];
+        if (dUserRow != null)
+            dRow["PostedBy"] = dUserRow["Name"];
         dRow["PaymentAmount"] = iRow["Balance"];
         dRow["QBExport"] = false;
         dRow["QBExported"] = false;
@@ -1922,34 +1922,34 @@ public class Invoice
         if (pRow == null) return;
         DataRow dRow = null;
         DataRow nRow = dbRoutines.NewRec("Payment", "BP");
-        DataRow dCheckRow_2 = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
-        DataRow dCheckRow_3 = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
-        DataRow dCheckRow_4 = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
-        DataRow dCheckRow_5 = null;
-        DataRow dCheckRow_6 = null;
-        string sCheckBox = "";
+        DataRow dUserRow = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
+        DataRow dPayMethodRow = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
+        DataRow dSetupRow = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
+        DataRow dAccountRow = null;
+        DataRow dBalanceRow = null;
+        string sep = "";
         dbRoutines.CopyRec(pRow, nRow);
         nRow["PayTypeID"] = (int)globals.tPayType.ptBalancing;
         nRow["PayType"] = "Balancing";
         nRow["PaymethodUID"] = "Balancing";
-        if (dCheckRow_3 != null) nRow["Paymethod"] = dCheckRow_3["Name"]; else nRow["Paymethod"] = "Balancing";
+        if (dPayMethodRow != null) nRow["Paymethod"] = dPayMethodRow["Name"]; else nRow["Paymethod"] = "Balancing";
         nRow["DateIn"] = DateTime.Now.Date;
         nRow["PostedByUID"] = UserUID;
         nRow["CheckNumber"] = "";
-        if (dCheckRow_4 != null) {
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingIAccount"]);
-            if (dCheckRow_5 != null) {
-                nRow["PAccountID"] = dCheckRow_4["BalancingIAccount"];
-                nRow["PAccountName"] = dCheckRow_5["Name"];
+        if (dSetupRow != null) {
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingIAccount"]);
+            if (dAccountRow != null) {
+                nRow["PAccountID"] = dSetupRow["BalancingIAccount"];
+                nRow["PAccountName"] = dAccountRow["Name"];
             }
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingDAccount"]);
-            if (dCheckRow_5 != null) {
-                nRow["DAccountID"] = dCheckRow_4["BalancingDAccount"];
-                nRow["DAccountName"] = dCheckRow_5["Name"];
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingDAccount"]);
+            if (dAccountRow != null) {
+                nRow["DAccountID"] = dSetupRow["BalancingDAccount"];
+                nRow["DAccountName"] = dAccountRow["Name"];
             }
         }
-        if (dCheckRow_2 != null)
-            nRow["PostedBy"] = dCheckRow_2["Name"];
+        if (dUserRow != null)
+            nRow["PostedBy"] = dUserRow["Name"];
         nRow["QBExport"] = false;
         nRow["QBExported"] = false;
         wList.Add("Select sum(balance) as balance");
@@ -1959,13 +1959,13 @@ public class Invoice
             vList.Add(aString);
             // Each invoice UID gets its own numbered parameter, @p1, @p2 and so on, in the same
             // order as vList.
-            wList.Add(sCheckBox + " (UID = @p" + vList.Count + ")");
-            sCheckBox = " or ";
+            wList.Add(sep + " (UID = @p" + vList.Count + ")");
+            sep = " or ";
         }
-        dCheckRow_6 = dbRoutines.getDataRow(globals.ListToString(wList), vList);
-        if (dCheckRow_6 != null) {
-            nRow["PaymentAmount"] = dCheckRow_6["Balance"];
-            nRow["Balance"] = dCheckRow_6["balance"];
+        dBalanceRow = dbRoutines.getDataRow(globals.ListToString(wList), vList);
+        if (dBalanceRow != null) {
+            nRow["PaymentAmount"] = dBalanceRow["Balance"];
+            nRow["Balance"] = dBalanceRow["balance"];
         }
         if (globals.GetFloat(nRow["PaymentAmount"]) > 0)
             nRow["QBExport"] = doExport;
