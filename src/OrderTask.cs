@@ -1325,7 +1325,7 @@ public class OrderTask
         string wUID = "";
         string sUID = "";
         bool isEmployee = false;
-        bool lock_em = false;
+        bool costOverride = false;
         decimal lCost= 0;
         decimal sicost = 0;
         List<object> values = new List<object>();
@@ -1334,7 +1334,7 @@ public class OrderTask
         try
         {
             dRec = dbRoutines.GetDataRow("Select laborCostOverride from defaults");
-            lock_em = globals.GetBoolean(dRec["laborCostOverride"]);
+            costOverride = globals.GetBoolean(dRec["laborCostOverride"]);
             uRec = dbRoutines.getDataByUID("SMPUser", techUID);
             if (uRec != null)
             {
@@ -1375,7 +1375,7 @@ public class OrderTask
             {
                 if (sUID == "") temp = lCost;
                 else
-                { if (lock_em) temp = sicost; else temp = lCost; }
+                { if (costOverride) temp = sicost; else temp = lCost; }
             }
 
             return temp;
