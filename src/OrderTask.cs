@@ -981,7 +981,7 @@ public class OrderTask
 
         decimal Delta;
         int roundM;
-        decimal Houra;
+        decimal Fraction;
         decimal minutes;
         decimal tInt;
         string strTest = "";
@@ -1040,10 +1040,10 @@ public class OrderTask
                     }
                     tRec = dbRoutines.GetDataRow("Select BillIncrement, HourRounding from defaults");
                     // Billable hours are split into whole hours (Delta) and a fractional part
-                    // (Houra). Only the fraction is rounded to the BillIncrement step, which is
+                    // (Fraction). Only the fraction is rounded to the BillIncrement step, which is
                     // given in minutes and converted to hours.
                     Delta = globals.GetDecimal(dRow["BillHours"]);
-                    Houra = Delta - System.Math.Truncate(Delta);
+                    Fraction = Delta - System.Math.Truncate(Delta);
                     Delta = System.Math.Truncate(Delta);
                     // The increment is stored in minutes. Example: 15 / 60 = 0.25 hour per step.
                     // Casting to decimal before dividing keeps the fraction.
@@ -1051,7 +1051,7 @@ public class OrderTask
                     roundM = globals.GetInt(tRec["HourRounding"]);
                     // Whole hours and a BillIncrement of zero are left as they are; with a zero
                     // step the loops above would never end.
-                    if (Houra != 0 && minutes != 0)
+                    if (Fraction != 0 && minutes != 0)
                     {
                         // Round up to the next increment. Example: BillHours 2.3 with a 15-minute
                         // increment gives a step of 0.25; tInt climbs 0.25, then 0.5, so billed
@@ -1059,7 +1059,7 @@ public class OrderTask
                         if (roundM == 0) //round up to the next increment
                         {
                             tInt = 0;
-                            while (tInt < Houra) tInt = tInt + minutes;
+                            while (tInt < Fraction) tInt = tInt + minutes;
                             dRow["BillHours"] = Delta + tInt;
                         }
                         else
@@ -1069,8 +1069,8 @@ public class OrderTask
                             // less than half a step (0.125), so billed hours become 2.25. With 2.4
                             // the remainder 0.15 rounds up to 2.5.
                             tInt = 0;
-                            while (tInt + minutes < Houra) tInt = tInt + minutes;
-                            if ((Houra - tInt) >= minutes / 2) tInt = tInt + minutes; //"round at midpoint 2.  if greater than or equal to 1/2 an increment, round up"
+                            while (tInt + minutes < Fraction) tInt = tInt + minutes;
+                            if ((Fraction - tInt) >= minutes / 2) tInt = tInt + minutes; //"round at midpoint 2.  if greater than or equal to 1/2 an increment, round up"
                             dRow["BillHours"] = Delta + tInt;
 
                         }
