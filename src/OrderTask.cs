@@ -218,9 +218,9 @@ public class OrderTask
             {
                 tRec = dbRoutines.GetDataRow("Select autopublishdispatch,updateAssigned from defaults");
                 dSet = dbRoutines.GetInsertedDataSet(tTable);
-                foreach (DataRow dNotNew in dSet.Tables["Table"].Rows)
+                foreach (DataRow dRec in dSet.Tables["Table"].Rows)
                 {
-                    dNew = dbRoutines.GetInsertedRow(dNotNew["UID"].ToString(), tTable);
+                    dNew = dbRoutines.GetInsertedRow(dRec["UID"].ToString(), tTable);
                     // Proposal tasks pass no old row, so SetPublish is not involved and SetTotals
                     // does no comparison.
                     SetTotals(dNew, null, "PropTask", false, true);
