@@ -1497,7 +1497,7 @@ public class OrderTask
     public static void InitRec(DataRow dRow, DataRow dCust)
     {
         DataRow dRec = null;
-        DataRow groupRec = null;
+        DataRow wRec = null;
         DataRow tRec = null;
         DataRow imRec = null;
         decimal tRate;
@@ -1543,8 +1543,8 @@ public class OrderTask
 
             values.Add(dRow["PayWageUID"]);
             values.Add(dRow["TechUID"]);
-            groupRec = dbRoutines.getDataRow("Select * from PayWages where PayrollUID = @p1 and TechUID = @p2", values);
-            if (groupRec != null) dRow["LaborCost"] = groupRec["WageAmount"];
+            wRec = dbRoutines.getDataRow("Select * from PayWages where PayrollUID = @p1 and TechUID = @p2", values);
+            if (wRec != null) dRow["LaborCost"] = wRec["WageAmount"];
             if (globals.IsEmpty(dRow["PayWageUID"].ToString()) && !globals.IsEmpty(dRow["ServiceItemUID"].ToString()))
             {
                 imRec = dbRoutines.getDataByUID("ServiceItem", dRow["ServiceitemUID"].ToString());
