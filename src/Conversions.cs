@@ -139,10 +139,8 @@ public class Conversions
       // type-1 detail is removed.
       dbRoutines.ExecQuery("Delete from PropDetail where ItemTypeCode = 1 and DetailUID not in (Select UID from PropTech) and DetailUID not in (select UID from PropTask)");
       ds = dbRoutines.GetDataSet("Select * from PropTech");
-      DataRow drWT;
-      foreach (object o in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
+      foreach (DataRow drWT in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(false, drWT, "PropDetail", "PropTask", deLabor); // call the convert line item macro
       }
       // now do Orders
@@ -157,27 +155,24 @@ public class Conversions
       else
         dbRoutines.ExecQuery("update orderTech set qbexport = 'false'");
       ds = dbRoutines.GetDataSet("Select * from OrderTech");
-      foreach (object o in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
+      foreach (DataRow drWT in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(true, drWT, "OrderDetail", "OrderTask", deLabor); // call the convert line item macro
       }
       //now do RO's
       dbRoutines.ExecQuery("Delete from ROTask where UID in (select UID from ROTech) or (UID like 'CV%' and editdatetime is null)");
       dbRoutines.ExecQuery("Delete from RODetail where ItemTypeCode = 1 and DetailUID not in (Select UID from ROTech) and DetailUID not in (Select UID from roTask)");
       ds = dbRoutines.GetDataSet("Select * from ROTech");
-      foreach (object o in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
+      foreach (DataRow drWT in ds.Tables["Table"].Rows) // this includes travel, chargeable hours, weekend and rates
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(false, drWT, "RODetail", "ROTask", deLabor); // call the convert line item macro
       }
       // Now do recurring
       dbRoutines.ExecQuery("Delete from RecurTask where UID in (select UID from RecurTech) or (UID like 'CV%' and editdatetime is null)");
       dbRoutines.ExecQuery("Delete from RecurDetail where ItemTypeCode = 1 and DetailUID not in (Select UID from RecurTech) and DetailUID not in (select UID from RecurTask)");
       ds = dbRoutines.GetDataSet("Select * from RecurTech");
-      foreach (object o in ds.Tables["Table"].Rows)
+      foreach (DataRow drWT in ds.Tables["Table"].Rows)
       {
-        drWT = (DataRow)o;
         ConvertLaborRec(false, drWT, "RecurDetail", "RecurTask", deLabor); // call the convert line item macro
       }
       // Now fix the totals on proposals-
@@ -941,7 +936,7 @@ public class Conversions
       if (cl.Tables["Table"].Rows.Count > 0)
       {
         crow = dbRoutines.NewRec("cfHeader", "cv");
-        crow["ModuleID"] = 5;
+        crow["ModuleID"] = (int)globals.tSubModule.tsCustomer;
         crow["TabName"] = "Custom";
         crow["ModuleName"] = "Customer";
         crow["AsDetail"] = true;
@@ -954,7 +949,7 @@ public class Conversions
       foreach (DataRow dr in cl.Tables["Table"].Rows)
       {
         crow = dbRoutines.NewRec("cfLayout", "cv");
-        crow["ModuleID"] = 5;
+        crow["ModuleID"] = (int)globals.tSubModule.tsCustomer;
         dbRoutines.CopyRec(dr, crow);
         crow["AsDetail"] = true;
         crow["IsRequired"] = false;
@@ -982,7 +977,7 @@ public class Conversions
       n = 0;
       y = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 5;
+      crow["ModuleID"] = (int)globals.tSubModule.tsCustomer;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -998,22 +993,22 @@ public class Conversions
         for (rw = 1; rw <= 40; rw++)
         {
           if (defs["Label" + rw.ToString()].ToString().Length > 0)
-            AddCFLayout(5, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+            AddCFLayout((int)globals.tSubModule.tsCustomer, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
         }
       }
-      AddCFLayout(5, "Software", 1, 40, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "InstallDate", 9, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "SellingPrice", 7, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "BusinessHours", 1, 20, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "Source", 1, 40, ref n, "", headerUID, ref y);
-      AddCFLayout(5, "Revenue", 7, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "Software", 1, 40, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "InstallDate", 9, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "SellingPrice", 7, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "BusinessHours", 1, 20, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "Source", 1, 40, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsCustomer, "Revenue", 7, 0, ref n, "", headerUID, ref y);
 
       // Start with sales...
       n = 0;
       y = 0;
       rw = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 1;
+      crow["ModuleID"] = (int)globals.tSubModule.tsLeads;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -1027,16 +1022,16 @@ public class Conversions
         for (rw = 1; rw <= 40; rw++)
         {
           if (defs["Label" + rw.ToString()].ToString().Length > 0)
-            AddCFLayout(1, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+            AddCFLayout((int)globals.tSubModule.tsLeads, globals.CleanString(defs["Label" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
         }
       }
-      AddCFLayout(1, "Source", 1, 40, ref n, "", headerUID, ref y);
-      AddCFLayout(1, "Revenue", 7, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(1, "County", 1, 30, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "Source", 1, 40, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "Revenue", 7, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "County", 1, 30, ref n, "", headerUID, ref y);
       // Picklist fields read their values from Territories and LeadStatus, so these calls have to
       // come before those tables are dropped below.
-      AddCFLayout(1, "Territory", 100, 40, ref n, "Territories", headerUID, ref y);
-      AddCFLayout(1, "LeadStatus", 100, 40, ref n, "LeadStatus", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "Territory", 100, 40, ref n, "Territories", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsLeads, "LeadStatus", 100, 40, ref n, "LeadStatus", headerUID, ref y);
 
       isStd = false;
       for (rw = 1; rw <= 3; rw++)
@@ -1054,7 +1049,7 @@ public class Conversions
         y = 0;
         rw = 0;
         crow = dbRoutines.NewRec("cfHeader", "cv");
-        crow["ModuleID"] = 6;
+        crow["ModuleID"] = (int)globals.tSubModule.tsMaintenance;
         crow["TabName"] = "Standard";
         crow["AsDetail"] = false;
         crow["FormCode"] = "";
@@ -1068,7 +1063,7 @@ public class Conversions
           for (rw = 1; rw <= 3; rw++)
           {
             if (defs["ContractLabel" + rw.ToString()].ToString().Length > 0)
-              AddCFLayout(6, globals.CleanString(defs["ContractLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+              AddCFLayout((int)globals.tSubModule.tsMaintenance, globals.CleanString(defs["ContractLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
           }
         }
       }
@@ -1087,7 +1082,7 @@ public class Conversions
         y = 0;
         rw = 0;
         crow = dbRoutines.NewRec("cfHeader", "cv");
-        crow["ModuleID"] = 35;
+        crow["ModuleID"] = (int)globals.tSubModule.tsCustEQ;
         crow["TabName"] = "Standard";
         crow["AsDetail"] = false;
         crow["FormCode"] = "";
@@ -1101,7 +1096,7 @@ public class Conversions
           for (rw = 1; rw <= 3; rw++)
           {
             if (defs["CustEQLabel" + rw.ToString()].ToString().Length > 0)
-              AddCFLayout(35, globals.CleanString(defs["CustEQLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
+              AddCFLayout((int)globals.tSubModule.tsCustEQ, globals.CleanString(defs["CustEQLabel" + rw.ToString()].ToString()), 1, 40, ref n, "", headerUID, ref y);
           }
         }
       }
@@ -1109,7 +1104,7 @@ public class Conversions
       y = 0;
       rw = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 8;
+      crow["ModuleID"] = (int)globals.tSubModule.tsService;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -1118,16 +1113,16 @@ public class Conversions
       crow["ModuleName"] = globals.CustomModToString(globals.tSubModule.tsService);
       dbRoutines.InsertRecord(crow, "cfHeader");
       headerUID = crow["UID"].ToString();
-      AddCFLayout(8, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(8, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(8, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(8, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsService, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
       
       n = 0;
       y = 0;
       rw = 0;
       crow = dbRoutines.NewRec("cfHeader", "cv");
-      crow["ModuleID"] = 9;
+      crow["ModuleID"] = (int)globals.tSubModule.tsInstall;
       crow["TabName"] = "Standard";
       crow["AsDetail"] = false;
       crow["FormCode"] = "";
@@ -1136,10 +1131,10 @@ public class Conversions
       crow["ModuleName"] = globals.CustomModToString(globals.tSubModule.tsInstall);
       dbRoutines.InsertRecord(crow, "cfHeader");
       headerUID = crow["UID"].ToString();
-      AddCFLayout(9, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(9, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(9, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
-      AddCFLayout(9, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "DispatchDateTime", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "WorkOrderStatusDate", 11, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "IsDownloadedByTechnician", 5, 0, ref n, "", headerUID, ref y);
+      AddCFLayout((int)globals.tSubModule.tsInstall, "DateDownloaded", 11, 0, ref n, "", headerUID, ref y);
      
       // Dropped last, after every picklist has been read from them.
       dbRoutines.DropTable("cInstalllayout");
@@ -1631,7 +1626,7 @@ public class Conversions
   public static void convertCustHour(System.String sItemUID)
   {
     DataTable dts;
-    decimal purched, used;
+    decimal purchased, used;
     DataRow dr, drt, ra;
     DataTable pdt;
     List<string> sql = new List<string>();
@@ -1644,7 +1639,7 @@ public class Conversions
       foreach (DataRow dr2 in dts.Rows)
       {
         ra = dbRoutines.getDataRow("Select sum(Quantity) as purchased from CustHours where custUID = @p1", dr2["CustUID"].ToString());
-        purched = globals.GetDecimal(ra["purchased"].ToString());
+        purchased = globals.GetDecimal(ra["purchased"].ToString());
         // Used hours are the prepaid hours on all order tasks for the customer. These are the
         // values set by the labour conversion.
         ra = dbRoutines.getDataRow("Select sum(prepaidhours) as used from ordertask where custUID = @p1", dr2["CustUID"].ToString());
@@ -1654,14 +1649,14 @@ public class Conversions
         dbRoutines.execQuery("update custhours set serviceitemuid = '', recurHourUID = '', remaining = 0, isexpired = 'true' where custUID = @p1", dr2["CustUID"].ToString());
         // A new balance is made only when something is left. For example, 10 purchased and 4 used
         // gives Remaining 6. Used at or above purchased leaves no active row.
-        if (purched > used)
+        if (purchased > used)
         {
           dr = dbRoutines.NewRec("CustHours", "CV");
           dr["CustUID"] = dr2["CustUID"];
           dr["CustName"] = dr2["Name"];
           dr["DateIn"] = DateTime.Now;
-          dr["Quantity"] = purched;
-          dr["Remaining"] = purched - used;
+          dr["Quantity"] = purchased;
+          dr["Remaining"] = purchased - used;
           dr["isExpired"] = false;
           dr["NeverExpire"] = true;
           dr["Rate"] = 0;
@@ -1675,7 +1670,7 @@ public class Conversions
           drt["PrepaidUID"] = dr["UID"];
           // The opening transaction records the full purchase, with the end amount set to the
           // remaining balance.
-          drt["TransAmount"] = purched;
+          drt["TransAmount"] = purchased;
           drt["EndAmount"] = globals.GetDecimal(dr["Remaining"].ToString());
           drt["TransType"] = "Cust Hour conversion";
           drt["EditModule"] = "Conversion " + globals.GetLibVersion();

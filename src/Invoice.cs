@@ -68,7 +68,7 @@ public class Invoice
     public static void InvoiceUpdate()
     {
         DataSet tDataSet, dDataSet;
-        DataRow dRow, dCheckRow, dRecurRow;
+        DataRow dRow, dCheckRow, dTaskRow;
         string tTable = "invoice";
         decimal pAmount;
         bool result;
@@ -88,15 +88,15 @@ public class Invoice
                         // The scheduled-hours lookup runs until one match is found. After that,
                         // isSchedule stays true and the lookup is skipped for the remaining rows.
                         if (!isSchedule) {
-                            dRecurRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
-                            isSchedule = (dRecurRow != null);
+                            dTaskRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
+                            isSchedule = (dTaskRow != null);
                         }
                         // The QuickBooks IDs are queued for deletion before the rows are removed,
                         // while the deleted row still holds them.
                         if (!globals.IsEmpty(dRow["InvoiceID"].ToString()))
-                            dbglobals.addQBDelete(12, dRow["InvoiceID"].ToString());
+                            dbglobals.addQBDelete((int)globals.tSubModule.tsInvoices, dRow["InvoiceID"].ToString());
                         if (!globals.IsEmpty(dRow["GLID"].ToString()))
-                            dbglobals.addQBDelete(12, dRow["GLID"].ToString());
+                            dbglobals.addQBDelete((int)globals.tSubModule.tsInvoices, dRow["GLID"].ToString());
                         dbRoutines.execQuery("Delete from OrderTax where OrderUID = @p1", dRow["UID"]);
                         dbRoutines.execQuery("Delete from OrderTask where OrderUID = @p1", dRow["UID"]);
                         dbRoutines.execQuery("Delete from OrderMat where OrderUID = @p1", dRow["UID"]);
@@ -133,7 +133,7 @@ public class Invoice
                         RollBackInvoice(dRow["UID"].ToString(), false, out result);
                     } else if ((dCheckRow != null) && ((dRow["BillingUID"].ToString() != dCheckRow["BillingUID"].ToString()) || (dRow["CustUID"].ToString() != dCheckRow["CustUID"].ToString()))) {
                         CustHour.clearOrderPrepaids(dRow["UID"].ToString());
-                    } else if ((context.TriggerAction == TriggerAction.Insert) && globals.GetInt(dRow["InvoiceTypeCode"].ToString()) != 7) {
+                    } else if ((context.TriggerAction == TriggerAction.Insert) && globals.GetInt(dRow["InvoiceTypeCode"].ToString()) != (int)globals.tInvType.tCombined) {
                         CustHour.getPrepaidHours(dRow["CustUID"].ToString(), dRow["BillingUID"].ToString(), out pAmount);
                         if (pAmount > 0)
                             CustHour.applyOrderPrepaids(dRow["CustUID"].ToString(), dRow["BillingUID"].ToString(), dRow["UID"].ToString());
@@ -158,8 +158,8 @@ public class Invoice
                         // only when an owner, the status or Closed changed.
                         if (!(globals.GetBoolean(dRow["IsFromOrder"].ToString())) && ((dCheckRow == null) || ((dCheckRow != null) && ((!globals.CompFields(dRow, dCheckRow, "BillingUID")) || 
                             (!globals.CompFields(dRow, dCheckRow, "CustUID")) || (!globals.CompFields(dRow, dCheckRow, "BillingStatusUID")) || (!globals.CompFields(dRow, dCheckRow, "Closed")))))) {
-                            dRecurRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
-                            isSchedule = (dRecurRow != null);
+                            dTaskRow = dbRoutines.getDataRow("Select top (1) UID from Ordertask where ScheduledHours > 0 and orderUID = @p1", dRow["UID"]);
+                            isSchedule = (dTaskRow != null);
                         }
                     }
                 }
@@ -182,7 +182,7 @@ public class Invoice
     public static void OrderInvUpdate()
     {
         DataSet tDataSet, dDataSet;
-        DataRow dRow, dCheckRow, dRecurRow;
+        DataRow dRow, dCheckRow, dOldRow;
         string tTable = "OrderInvLink";
         List<object> aList = new List<object>();
 
@@ -200,7 +200,7 @@ public class Invoice
                     {
                         dRow = dbRoutines.GetDeletedRow(aRow["UID"].ToString(), tTable);
                         if (!globals.IsEmpty(dRow["GLID"].ToString()))
-                            dbglobals.addQBDelete(12, dRow["GLID"].ToString());
+                            dbglobals.addQBDelete((int)globals.tSubModule.tsInvoices, dRow["GLID"].ToString());
 
                         if (!globals.IsEmpty(dRow["DetailUID"]))
                         {
@@ -263,10 +263,10 @@ public class Invoice
                     }
                     if (!globals.IsEmpty(dRow["InvoiceUID"]) && (globals.GetBoolean(dRow["doCogs"])))
                     {
-                        dRecurRow = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), tTable);
+                        dOldRow = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), tTable);
                         // COGS is flagged on the invoice only when doCogs is new or has just
                         // turned on, and only when the invoice is not already flagged.
-                        if ((dRecurRow == null) || ((dRecurRow != null) && (!dRow["doCogs"].Equals(dRecurRow["doCogs"]))))
+                        if ((dOldRow == null) || ((dOldRow != null) && (!dRow["doCogs"].Equals(dOldRow["doCogs"]))))
                             dbRoutines.execQuery("update invoice set docogs = 'true' where doCogs = 'false' and uid = @p1",  dRow["InvoiceUID"]);
                     }
                 }
@@ -716,7 +716,7 @@ public class Invoice
         DataRow dCheckRow;
         DataRow dCheckRow_2;
         string iTable, tTable, rTable, sTable, pTable;
-        string eErrorMsg;
+        string fill;
         bool DoCheckRows = false;
         string aErrorSource = "Invoice.RecalcRecurring " + globals.QuotedStr(dRow["UID"].ToString());
 
@@ -744,7 +744,7 @@ public class Invoice
             dbglobals.CalcDiscount(dRow);
             dbglobals.GetPartnerDiscount(dRow, "RecurMat", "RecurServices", "RecurTask");
             dbglobals.CalcCommissions(dRow, "RecurMat", "RecurTask", "RecurServices");
-            if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+            if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)globals.tInvType.tFixed)
                 dRow["SalesTax"] = dRow["FixedTaxTotal"];
             else if (iCountryCode != "US")
                 dRow["SALESTAX"] = globals.FormatCurrency(dbglobals.CalcCATaxBreakOuts(dRow, iTable, rTable, sTable, pTable, tTable, false, 1));
@@ -771,10 +771,10 @@ public class Invoice
             dbglobals.FormatAddresses(dRow, false);
             if (globals.IsEmpty(dRow["BillingUID"].ToString()))
                 dRow["BillingUID"] = dRow["CustUID"].ToString();
-            eErrorMsg = UpdateRecurCodes(dRow);
+            fill = UpdateRecurCodes(dRow);
             if (globals.GetDecimal(dRow["SUBTOTAL"].ToString()) != 0)
                 dRow["PROFITPERCENT"] = globals.GetDecimal(dRow["PROFITTOTAL"].ToString()) / globals.GetDecimal(dRow["SUBTOTAL"].ToString()) * 100;
-            dbRoutines.UpdateTable(dRow, "Recurring", eErrorMsg + GetRecurringFList());
+            dbRoutines.UpdateTable(dRow, "Recurring", fill + GetRecurringFList());
         } catch (Exception ex) {
             dbglobals.writeELog(aErrorSource, ex.Message, ex);
             throw (ex);
@@ -787,8 +787,8 @@ public class Invoice
     /// </summary>
     static string UpdateRecurCodes(DataRow dRow)
     {
-        string eErrorMsg;
-        string errTag = "";
+        string fill;
+        string sep = "";
         List<string> fList = new List<string>();
         List<string> tList = new List<string>();
         List<string> tTable = new List<string>();
@@ -838,10 +838,10 @@ public class Invoice
             for (int i = 0; i < fList.Count; i++)
                 dbglobals.UpdateCodeValues(dRow, fList[i], tList[i], tTable[i]);
             fList.Add("TaxGroup");
-            eErrorMsg = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
-            dRow["TaxGroup"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
+            dRow["TaxGroup"] = fill;
             fList.Add("InvoiceTypeCode");
             dRow["InvoiceTypeCode"] = (int)globals.tInvType.tRecurring;
             fList.Add("InvoiceType");
@@ -850,14 +850,14 @@ public class Invoice
                 dbglobals.ResetTaxRates(dRow);
             dRow["FullClassName"] = dbglobals.GetFullNameByUID("Classes", globals.GetString(dRow["ClassUID"]));
             fList.Add("FullClassName");
-            eErrorMsg = "";        
+            fill = "";        
 
             for (int i = 0; i < fList.Count; i++) {
-                eErrorMsg = eErrorMsg + errTag + fList[i];
-                errTag = ";";
+                fill = fill + sep + fList[i];
+                sep = ";";
             }
-            eErrorMsg += ";";
-            return eErrorMsg;
+            fill += ";";
+            return fill;
         } catch (Exception ex) {
             dbglobals.writeELog(aErrorSource, ex.Message, ex);
             throw (ex);
@@ -871,7 +871,7 @@ public class Invoice
     /// </summary>
     public static void SetTotals(DataRow dRow, bool IsDeleted)
     {
-        string eErrorMsg;
+        string fill;
         bool result;
         globals.tInvType iType;
         decimal orderTotal;
@@ -887,7 +887,7 @@ public class Invoice
             }
             iType = (globals.tInvType)globals.GetInt(dRow["InvoiceTypeCode"].ToString());
             if (!IsDeleted) {
-                eErrorMsg = UpdateCodes(dRow);
+                fill = UpdateCodes(dRow);
                 dbglobals.FormatAddresses(dRow, false);
                 // When there is no separate billing party, the billing key falls back to the
                 // invoice's customer, as in RecalcRecurring.
@@ -895,7 +895,7 @@ public class Invoice
                     dRow["BillingUID"] = dRow["CustUID"].ToString();
                 // The saved fields are the codes UpdateCodes touched plus the fixed invoice field
                 // list. Any field set elsewhere but missing from both lists is not written.
-                dbRoutines.UpdateTable(dRow, "Invoice", eErrorMsg + GetInvoiceFList());
+                dbRoutines.UpdateTable(dRow, "Invoice", fill + GetInvoiceFList());
             }
             // The customer balance is recalculated for the billing party, so it is the billing
             // party whose balance changes, not necessarily the customer on the order.
@@ -917,9 +917,9 @@ public class Invoice
     /// </summary>
     static string UpdateCodes(DataRow dRow)
     {
-        string eErrorMsg;
+        string fill;
         DataRow dCustRow = null;
-        string errTag = "";
+        string sep = "";
         DataRow dCheckRow;
         List<string> fList = new List<string>();
         List<string> tList = new List<string>();
@@ -973,34 +973,34 @@ public class Invoice
             fList.Add("TaxGroup");
             // The tax group name is looked up in TaxGroup first and then in TaxCodes, because the
             // same UID column can point to either table.
-            eErrorMsg = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
-            dRow["TaxGroup"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("TaxGroup", dRow["TaxGroupUID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("TaxCodes", dRow["TaxGroupUID"].ToString());
+            dRow["TaxGroup"] = fill;
             fList.Add("AssignedTo");
             // Assigned and technician names are looked up among users first and then among
             // vendors.
-            eErrorMsg = dbglobals.GetNameByUID("SMPUser", dRow["AssignedToUID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("Vendor", dRow["AssignedToUID"].ToString());
-            dRow["AssignedTo"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("SMPUser", dRow["AssignedToUID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("Vendor", dRow["AssignedToUID"].ToString());
+            dRow["AssignedTo"] = fill;
             fList.Add("Tech1");
-            eErrorMsg = dbglobals.GetNameByUID("SMPUSER", dRow["Tech1UID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("Vendor", dRow["Tech1UID"].ToString());
-            dRow["Tech1"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("SMPUSER", dRow["Tech1UID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("Vendor", dRow["Tech1UID"].ToString());
+            dRow["Tech1"] = fill;
             fList.Add("Tech2");
-            eErrorMsg = dbglobals.GetNameByUID("SMPuser", dRow["Tech2UID"].ToString());
-            if (eErrorMsg == "")
-                eErrorMsg = dbglobals.GetNameByUID("Vendor", dRow["Tech2UID"].ToString());
-            dRow["Tech2"] = eErrorMsg;
+            fill = dbglobals.GetNameByUID("SMPuser", dRow["Tech2UID"].ToString());
+            if (fill == "")
+                fill = dbglobals.GetNameByUID("Vendor", dRow["Tech2UID"].ToString());
+            dRow["Tech2"] = fill;
             fList.Add("InvoiceType");
             dRow["InvoiceType"] = globals.InvTypeToStr((globals.tInvType)globals.GetInt(dRow["InvoiceTypeCode"].ToString()));
             // An invoice number is taken from the sequence only when the number is empty or zero,
             // so an existing number is never renumbered.
             if ((globals.IsEmpty(dRow["INVOICENUMBER"].ToString())) || (globals.GetLongInt(dRow["INVOICENUMBER"].ToString()) == 0))
             {
-                dRow["INVOICENUMBER"] = nextNum.getNextNum(3);
+                dRow["INVOICENUMBER"] = nextNum.getNextNum((int)globals.tNumTypes.ntInvoice);
                 fList.Add("InvoiceNumber");
             }
             // When no reference number is set, it defaults to the invoice number, so the invoice
@@ -1012,7 +1012,7 @@ public class Invoice
             }
             // Voided, non-billable and type 6 invoices have their balance forced to zero before
             // Closed is derived, so they always end up closed.
-            if (globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "Voided" || globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == 6 || globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "NonBillable") {
+            if (globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "Voided" || globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == (int)globals.tInvType.tNonBillable || globals.GetString(dRow["BILLINGSTATUSUID"].ToString()) == "NonBillable") {
                 fList.Add("Balance");
                 dRow["BALANCE"] = 0;
             }
@@ -1041,16 +1041,16 @@ public class Invoice
             }
             dRow["FullClassName"] = dbglobals.GetFullNameByUID("Classes", globals.GetString(dRow["ClassUID"]));
             fList.Add("FullClassName");
-            eErrorMsg = "";        
+            fill = "";        
 
             // The entries are joined with ';' and a trailing ';' is added so the caller can append
             // the fixed field list straight after.
             for (int i = 0; i < fList.Count; i++) {
-                eErrorMsg = eErrorMsg + errTag + fList[i];
-                errTag = ";";
+                fill = fill + sep + fList[i];
+                sep = ";";
             }
-            eErrorMsg += ";";
-            return eErrorMsg;
+            fill += ";";
+            return fill;
         } catch (Exception ex) {
             dbglobals.writeELog(aErrorSource, ex.Message, ex);
             throw (ex);
@@ -1129,7 +1129,7 @@ public class Invoice
                         if (globals.GetDecimal(dRow["TaxSubTotal"].ToString()) < 0)
                             dRow["TaxSubTotal"] = 0;
                         if (!(globals.GetBoolean(dRow["LockTax"].ToString()))) {
-                            if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+                            if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)globals.tInvType.tFixed)
                                 dRow["SalesTax"] = dRow["FixedTaxTotal"];
                             else
                                 dRow["SALESTAX"] = globals.FormatCurrency(dbglobals.CalcCATaxBreakOuts(dRow, iTable, rTable, sTable, pTable, tTable, true, 3));
@@ -1149,7 +1149,7 @@ public class Invoice
                 // back from the OrderTax rows, or taken from FixedTaxTotal for type code 5,
                 // replacing the value set in the branch above.
                 if (!(iType == globals.tInvType.tQBInvoice)) {
-                    if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+                    if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)globals.tInvType.tFixed)
                         dRow["SalesTax"] = dRow["FixedTaxTotal"];
                     else
                         dRow["SalesTax"] = globals.FormatCurrency(dbglobals.GetTaxTotal("OrderTax", dRow["UID"].ToString()));
@@ -1702,7 +1702,7 @@ public class Invoice
                 return;
             // Type 7 invoices release their linked orders. result from that step is later replaced
             // by true once the invoice itself is saved.
-            if (globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == 7) {
+            if (globals.GetInt(dRow["INVOICETYPECODE"].ToString()) == (int)globals.tInvType.tCombined) {
                 count = ClearCombined(aUID);
                 result = (count == 0);
             } else {
@@ -1790,8 +1790,8 @@ public class Invoice
 
         try {
             pList.Add(aUID);
-            pList.Add(0);
-            pList.Add(globals.InvoiceStateToStr(0));
+            pList.Add((int)globals.tInvState.tInvNot);
+            pList.Add(globals.InvoiceStateToStr((int)globals.tInvState.tInvNot));
             dbRoutines.execQuery("Update custequip set invoicedqty = 0, linkStatuscode = oldStatusCode where linkStatuscode = 5 and OrderUID = @p1", aUID);
             dbRoutines.execQuery("Update custequip set invoicedqty = 0 where linkStatuscode <> 5 and  OrderUID = @p1", aUID);
             dbRoutines.execQuery("Delete from OrderInvLink where OrderUID = @p1", aUID);
@@ -1844,34 +1844,34 @@ public class Invoice
             return;
         DataRow dRow = dbRoutines.NewRec("Payment", "BP");
         DataRow dCheckRow = dbRoutines.NewRec("payDetail", "BP");
-        DataRow dCheckRow_2 = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
-        DataRow dCheckRow_3 = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
-        DataRow dCheckRow_4 = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
-        DataRow dCheckRow_5 = null;
+        DataRow dUserRow = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
+        DataRow dPayMethodRow = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
+        DataRow dSetupRow = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
+        DataRow dAccountRow = null;
         dbRoutines.CopyRec(iRow, dRow);
-        dRow["PayTypeID"] = 11;
+        dRow["PayTypeID"] = (int)globals.tPayType.ptBalancing;
         dRow["PayType"] = "Balancing";
         dRow["PaymethodUID"] = "Balancing";
-        if (dCheckRow_3 != null)
-            dRow["Paymethod"] = dCheckRow_3["Name"];
+        if (dPayMethodRow != null)
+            dRow["Paymethod"] = dPayMethodRow["Name"];
         else
             dRow["Paymethod"] = "Balancing";
         dRow["DateIn"] = DateTime.Now.Date;
         dRow["PostedByUID"] = UserUID;
-        if (dCheckRow_4 != null) {
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingIAccount"]);
-            if (dCheckRow_5 != null) {
-                dRow["PAccountID"] = dCheckRow_4["BalancingIAccount"];
-                dRow["PAccountName"] = dCheckRow_5["Name"];
+        if (dSetupRow != null) {
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingIAccount"]);
+            if (dAccountRow != null) {
+                dRow["PAccountID"] = dSetupRow["BalancingIAccount"];
+                dRow["PAccountName"] = dAccountRow["Name"];
             }
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingDAccount"]);
-            if (dCheckRow_5 != null) {
-                dRow["DAccountID"] = dCheckRow_4["BalancingDAccount"];
-                dRow["DAccountName"] = dCheckRow_5["Name"];
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingDAccount"]);
+            if (dAccountRow != null) {
+                dRow["DAccountID"] = dSetupRow["BalancingDAccount"];
+                dRow["DAccountName"] = dAccountRow["Name"];
             }
         }
-        if (dCheckRow_2 != null)
-            dRow["PostedBy"] = dCheckRow_2["Name"];
+        if (dUserRow != null)
+            dRow["PostedBy"] = dUserRow["Name"];
         dRow["PaymentAmount"] = iRow["Balance"];
         dRow["QBExport"] = false;
         dRow["QBExported"] = false;
@@ -1922,34 +1922,34 @@ public class Invoice
         if (pRow == null) return;
         DataRow dRow = null;
         DataRow nRow = dbRoutines.NewRec("Payment", "BP");
-        DataRow dCheckRow_2 = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
-        DataRow dCheckRow_3 = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
-        DataRow dCheckRow_4 = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
-        DataRow dCheckRow_5 = null;
-        DataRow dCheckRow_6 = null;
-        string sCheckBox = "";
+        DataRow dUserRow = dbRoutines.getDataRow("Select name from smpuser where uid = @p1", UserUID);
+        DataRow dPayMethodRow = dbRoutines.getDataRow("Select UID, Name from paymethod where UID = @p1", "Balancing");
+        DataRow dSetupRow = dbRoutines.GetDataRow("Select BalancingIAccount, BalancingDAccount from smpLinkSetup");
+        DataRow dAccountRow = null;
+        DataRow dBalanceRow = null;
+        string sep = "";
         dbRoutines.CopyRec(pRow, nRow);
-        nRow["PayTypeID"] = 11;
+        nRow["PayTypeID"] = (int)globals.tPayType.ptBalancing;
         nRow["PayType"] = "Balancing";
         nRow["PaymethodUID"] = "Balancing";
-        if (dCheckRow_3 != null) nRow["Paymethod"] = dCheckRow_3["Name"]; else nRow["Paymethod"] = "Balancing";
+        if (dPayMethodRow != null) nRow["Paymethod"] = dPayMethodRow["Name"]; else nRow["Paymethod"] = "Balancing";
         nRow["DateIn"] = DateTime.Now.Date;
         nRow["PostedByUID"] = UserUID;
         nRow["CheckNumber"] = "";
-        if (dCheckRow_4 != null) {
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingIAccount"]);
-            if (dCheckRow_5 != null) {
-                nRow["PAccountID"] = dCheckRow_4["BalancingIAccount"];
-                nRow["PAccountName"] = dCheckRow_5["Name"];
+        if (dSetupRow != null) {
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingIAccount"]);
+            if (dAccountRow != null) {
+                nRow["PAccountID"] = dSetupRow["BalancingIAccount"];
+                nRow["PAccountName"] = dAccountRow["Name"];
             }
-            dCheckRow_5 = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dCheckRow_4["BalancingDAccount"]);
-            if (dCheckRow_5 != null) {
-                nRow["DAccountID"] = dCheckRow_4["BalancingDAccount"];
-                nRow["DAccountName"] = dCheckRow_5["Name"];
+            dAccountRow = dbRoutines.getDataRow("Select Name from Accounts where AccountID = @p1", dSetupRow["BalancingDAccount"]);
+            if (dAccountRow != null) {
+                nRow["DAccountID"] = dSetupRow["BalancingDAccount"];
+                nRow["DAccountName"] = dAccountRow["Name"];
             }
         }
-        if (dCheckRow_2 != null)
-            nRow["PostedBy"] = dCheckRow_2["Name"];
+        if (dUserRow != null)
+            nRow["PostedBy"] = dUserRow["Name"];
         nRow["QBExport"] = false;
         nRow["QBExported"] = false;
         wList.Add("Select sum(balance) as balance");
@@ -1959,13 +1959,13 @@ public class Invoice
             vList.Add(aString);
             // Each invoice UID gets its own numbered parameter, @p1, @p2 and so on, in the same
             // order as vList.
-            wList.Add(sCheckBox + " (UID = @p" + vList.Count + ")");
-            sCheckBox = " or ";
+            wList.Add(sep + " (UID = @p" + vList.Count + ")");
+            sep = " or ";
         }
-        dCheckRow_6 = dbRoutines.getDataRow(globals.ListToString(wList), vList);
-        if (dCheckRow_6 != null) {
-            nRow["PaymentAmount"] = dCheckRow_6["Balance"];
-            nRow["Balance"] = dCheckRow_6["balance"];
+        dBalanceRow = dbRoutines.getDataRow(globals.ListToString(wList), vList);
+        if (dBalanceRow != null) {
+            nRow["PaymentAmount"] = dBalanceRow["Balance"];
+            nRow["Balance"] = dBalanceRow["balance"];
         }
         if (globals.GetFloat(nRow["PaymentAmount"]) > 0)
             nRow["QBExport"] = doExport;

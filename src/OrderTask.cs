@@ -218,9 +218,9 @@ public class OrderTask
             {
                 tRec = dbRoutines.GetDataRow("Select autopublishdispatch,updateAssigned from defaults");
                 dSet = dbRoutines.GetInsertedDataSet(tTable);
-                foreach (DataRow dNotNew in dSet.Tables["Table"].Rows)
+                foreach (DataRow dRec in dSet.Tables["Table"].Rows)
                 {
-                    dNew = dbRoutines.GetInsertedRow(dNotNew["UID"].ToString(), tTable);
+                    dNew = dbRoutines.GetInsertedRow(dRec["UID"].ToString(), tTable);
                     // Proposal tasks pass no old row, so SetPublish is not involved and SetTotals
                     // does no comparison.
                     SetTotals(dNew, null, "PropTask", false, true);
@@ -981,7 +981,7 @@ public class OrderTask
 
         decimal Delta;
         int roundM;
-        decimal Houra;
+        decimal Fraction;
         decimal minutes;
         decimal tInt;
         string strTest = "";
@@ -1040,10 +1040,10 @@ public class OrderTask
                     }
                     tRec = dbRoutines.GetDataRow("Select BillIncrement, HourRounding from defaults");
                     // Billable hours are split into whole hours (Delta) and a fractional part
-                    // (Houra). Only the fraction is rounded to the BillIncrement step, which is
+                    // (Fraction). Only the fraction is rounded to the BillIncrement step, which is
                     // given in minutes and converted to hours.
                     Delta = globals.GetDecimal(dRow["BillHours"]);
-                    Houra = Delta - System.Math.Truncate(Delta);
+                    Fraction = Delta - System.Math.Truncate(Delta);
                     Delta = System.Math.Truncate(Delta);
                     // The increment is stored in minutes. Example: 15 / 60 = 0.25 hour per step.
                     // Casting to decimal before dividing keeps the fraction.
@@ -1051,7 +1051,7 @@ public class OrderTask
                     roundM = globals.GetInt(tRec["HourRounding"]);
                     // Whole hours and a BillIncrement of zero are left as they are; with a zero
                     // step the loops above would never end.
-                    if (Houra != 0 && minutes != 0)
+                    if (Fraction != 0 && minutes != 0)
                     {
                         // Round up to the next increment. Example: BillHours 2.3 with a 15-minute
                         // increment gives a step of 0.25; tInt climbs 0.25, then 0.5, so billed
@@ -1059,7 +1059,7 @@ public class OrderTask
                         if (roundM == 0) //round up to the next increment
                         {
                             tInt = 0;
-                            while (tInt < Houra) tInt = tInt + minutes;
+                            while (tInt < Fraction) tInt = tInt + minutes;
                             dRow["BillHours"] = Delta + tInt;
                         }
                         else
@@ -1069,8 +1069,8 @@ public class OrderTask
                             // less than half a step (0.125), so billed hours become 2.25. With 2.4
                             // the remainder 0.15 rounds up to 2.5.
                             tInt = 0;
-                            while (tInt + minutes < Houra) tInt = tInt + minutes;
-                            if ((Houra - tInt) >= minutes / 2) tInt = tInt + minutes; //"round at midpoint 2.  if greater than or equal to 1/2 an increment, round up"
+                            while (tInt + minutes < Fraction) tInt = tInt + minutes;
+                            if ((Fraction - tInt) >= minutes / 2) tInt = tInt + minutes; //"round at midpoint 2.  if greater than or equal to 1/2 an increment, round up"
                             dRow["BillHours"] = Delta + tInt;
 
                         }
@@ -1325,7 +1325,7 @@ public class OrderTask
         string wUID = "";
         string sUID = "";
         bool isEmployee = false;
-        bool lock_em = false;
+        bool costOverride = false;
         decimal lCost= 0;
         decimal sicost = 0;
         List<object> values = new List<object>();
@@ -1334,7 +1334,7 @@ public class OrderTask
         try
         {
             dRec = dbRoutines.GetDataRow("Select laborCostOverride from defaults");
-            lock_em = globals.GetBoolean(dRec["laborCostOverride"]);
+            costOverride = globals.GetBoolean(dRec["laborCostOverride"]);
             uRec = dbRoutines.getDataByUID("SMPUser", techUID);
             if (uRec != null)
             {
@@ -1375,7 +1375,7 @@ public class OrderTask
             {
                 if (sUID == "") temp = lCost;
                 else
-                { if (lock_em) temp = sicost; else temp = lCost; }
+                { if (costOverride) temp = sicost; else temp = lCost; }
             }
 
             return temp;
@@ -1497,7 +1497,7 @@ public class OrderTask
     public static void InitRec(DataRow dRow, DataRow dCust)
     {
         DataRow dRec = null;
-        DataRow groupRec = null;
+        DataRow wRec = null;
         DataRow tRec = null;
         DataRow imRec = null;
         decimal tRate;
@@ -1543,8 +1543,8 @@ public class OrderTask
 
             values.Add(dRow["PayWageUID"]);
             values.Add(dRow["TechUID"]);
-            groupRec = dbRoutines.getDataRow("Select * from PayWages where PayrollUID = @p1 and TechUID = @p2", values);
-            if (groupRec != null) dRow["LaborCost"] = groupRec["WageAmount"];
+            wRec = dbRoutines.getDataRow("Select * from PayWages where PayrollUID = @p1 and TechUID = @p2", values);
+            if (wRec != null) dRow["LaborCost"] = wRec["WageAmount"];
             if (globals.IsEmpty(dRow["PayWageUID"].ToString()) && !globals.IsEmpty(dRow["ServiceItemUID"].ToString()))
             {
                 imRec = dbRoutines.getDataByUID("ServiceItem", dRow["ServiceitemUID"].ToString());
