@@ -52,7 +52,6 @@ using System.Collections.Generic;
                 DataRow dRow;
                 DataRow dOld = null;
                 bool Result = false;
-                DataRow dMsgRow;
 
                 String TableName = "OrderDetail";
                 Boolean isSubTotal = false;
@@ -74,9 +73,7 @@ using System.Collections.Generic;
                             //Delete the child record for each master record.
                             foreach (DataRow dr in dsOld.Tables["Table"].Rows)
                             {
-                                dMsgRow = (DataRow)dr;
-                                
-                                dRow = dbRoutines.GetDeletedRow(dMsgRow["UID"].ToString(), TableName);
+                                dRow = dbRoutines.GetDeletedRow(dr["UID"].ToString(), TableName);
                                 
                                 // DetailUID names one record, and it lives in only one of these
                                 // three tables. Running all three deletes covers every item type.
@@ -97,9 +94,7 @@ using System.Collections.Generic;
                             ds = dbRoutines.GetInsertedDataSet(TableName);
                             foreach (DataRow dr in ds.Tables["Table"].Rows)
                             {
-                                dMsgRow = (DataRow)dr;
-                                
-                                dRow = dbRoutines.GetInsertedRow(dMsgRow["UID"].ToString(), TableName);
+                                dRow = dbRoutines.GetInsertedRow(dr["UID"].ToString(), TableName);
                                 
                                 dOld = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), "OrderDetail");
                                 // A Sequence with a fractional part, such as 3.5, marks a subtotal
@@ -173,9 +168,7 @@ using System.Collections.Generic;
                             //Delete the child record for each master record.
                             foreach (DataRow dr in dsOld.Tables["Table"].Rows)
                             {
-                                DataRow dMsgRow = (DataRow)dr;
-
-                                dRow = dbRoutines.GetDeletedRow(dMsgRow["UID"].ToString(), TableName);
+                                dRow = dbRoutines.GetDeletedRow(dr["UID"].ToString(), TableName);
 
                                 dbRoutines.execQuery("Delete from PropMat where UID = @p1", dRow["DetailUID"]);
                                 dbRoutines.execQuery("Delete from PropTask where uid = @p1", dRow["DetailUID"]);
@@ -195,9 +188,7 @@ using System.Collections.Generic;
                         
                         foreach (DataRow dr in ds.Tables["Table"].Rows)
                         {
-                            DataRow dMsgRow = (DataRow)dr;
-
-                            dRow = dbRoutines.GetInsertedRow(dMsgRow["UID"].ToString(), TableName);
+                            dRow = dbRoutines.GetInsertedRow(dr["UID"].ToString(), TableName);
 
                             dOld = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), TableName);
                             // A Sequence with a fractional part marks a subtotal line, as in the
@@ -254,9 +245,7 @@ using System.Collections.Generic;
                             //Delete the child record for each master record.
                             foreach (DataRow dr in dsOld.Tables["Table"].Rows)
                             {
-                                DataRow dMsgRow = (DataRow)dr;
-
-                                dRow = dbRoutines.GetDeletedRow(dMsgRow["UID"].ToString(), TableName);
+                                dRow = dbRoutines.GetDeletedRow(dr["UID"].ToString(), TableName);
 
                                 dbRoutines.execQuery("Delete from RecurMat where UID = @p1", dRow["DetailUID"]);
                                 dbRoutines.execQuery("Delete from RecurTask where uid = @p1", dRow["DetailUID"]);
@@ -276,9 +265,7 @@ using System.Collections.Generic;
 
                         foreach (DataRow dr in ds.Tables["Table"].Rows)
                         {
-                            DataRow dMsgRow = (DataRow)dr;
-
-                            dRow = dbRoutines.GetInsertedRow(dMsgRow["UID"].ToString(), TableName);
+                            dRow = dbRoutines.GetInsertedRow(dr["UID"].ToString(), TableName);
 
                             dOld = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), TableName);
                             // A Sequence with a fractional part marks a subtotal line, as in the
@@ -333,9 +320,7 @@ using System.Collections.Generic;
                             //Delete the child record for each master record.
                             foreach (DataRow dr in dsOld.Tables["Table"].Rows)
                             {
-                                DataRow dMsgRow = (DataRow)dr;
-
-                                dRow = dbRoutines.GetDeletedRow(dMsgRow["UID"].ToString(), TableName);
+                                dRow = dbRoutines.GetDeletedRow(dr["UID"].ToString(), TableName);
 
                                 dbRoutines.execQuery("Delete from ROMat where UID = @p1", dRow["DetailUID"]);
                                 dbRoutines.execQuery("Delete from ROTask where uid = @p1", dRow["DetailUID"]);
@@ -355,9 +340,7 @@ using System.Collections.Generic;
 
                         foreach (DataRow dr in ds.Tables["Table"].Rows)
                         {
-                            DataRow dMsgRow = (DataRow)dr;
-
-                            dRow = dbRoutines.GetInsertedRow(dMsgRow["UID"].ToString(), TableName);
+                            dRow = dbRoutines.GetInsertedRow(dr["UID"].ToString(), TableName);
 
                             dOld = dbRoutines.GetDeletedRow(dRow["UID"].ToString(), TableName);
 
