@@ -61,8 +61,7 @@ public class OrderMat
                     // entry, pack rows, and equipment links with their MatLinkD rows. The MatLinkD
                     // rows are deleted first because the subquery that finds them reads CustEquip.
                     foreach (DataRow dr in uSet.Tables["Table"].Rows) {
-                        tRow = (DataRow)dr;
-                        oDRow = dbRoutines.GetDeletedRow(tRow["UID"].ToString(), pTable);
+                        oDRow = dbRoutines.GetDeletedRow(dr["UID"].ToString(), pTable);
                         //remove orderDetail entry
                         dbRoutines.execQuery(" Delete from OrderDetail where DetailUID =@p1 ",  oDRow["UID"]);
                         dbRoutines.execQuery("Delete from OrderPack where PackDetail = @p1", oDRow["UID"]);
@@ -91,8 +90,7 @@ public class OrderMat
             } else if (triggContext.TriggerAction == TriggerAction.Update || triggContext.TriggerAction == TriggerAction.Insert) {
                 uSet = dbRoutines.GetInsertedDataSet(pTable); 
                 foreach (DataRow dr in uSet.Tables["Table"].Rows) {
-                    tRow = (DataRow)dr;
-                    dRow = dbRoutines.GetInsertedRow(tRow["UID"].ToString(), pTable);
+                    dRow = dbRoutines.GetInsertedRow(dr["UID"].ToString(), pTable);
                     // hasAllocated and hasJit are set before SetTotals because SetTotals writes
                     // the whole row back. Values set after that call would not be saved.
                     tRow = dbRoutines.getDataRow("Select top(1) UID from CustEquip where LinkStatusCode = 13 and matuid = @p1", dRow["UID"]);
@@ -1216,7 +1214,6 @@ public class OrderMat
         DataTable dataTable = null;
         List<object> args = new List<object>();
         string n_UID;
-        decimal tqty = qty;
         string fSQL = "";
         result = 0;
         string rName = "OrderMat.PickStockForOrderMat " + globals.QuotedStr(dUID) + ", " + qty.ToString()
@@ -1358,7 +1355,7 @@ public class OrderMat
                     return;
                 }
             }
-            if (globals.GetInt(uRow["LinkStatusCode"].ToString()) != (int)globals.tMatLinkStatus.tMatAllocated || globals.GetDecimal(uRow["Quantity"].ToString()) != tqty) result = -7;
+            if (globals.GetInt(uRow["LinkStatusCode"].ToString()) != (int)globals.tMatLinkStatus.tMatAllocated || globals.GetDecimal(uRow["Quantity"].ToString()) != qty) result = -7;
         }  catch (Exception ex) {
             dbglobals.writeELog(rName, ex.Message, ex); 
             throw ex;
