@@ -1298,7 +1298,7 @@ public class OrderMat
             if (globals.GetDecimal(uRow["Quantity"].ToString()) > globals.GetDecimal(mRow["Available"].ToString())) {
                 totalInvoiced = globals.GetDecimal(uRow["InvoicedQty"].ToString()) - globals.GetDecimal(mRow["Available"].ToString());
                 if (totalInvoiced < 0) totalInvoiced = 0;
-                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), globals.GetDecimal(uRow["Quantity"].ToString()) - globals.GetDecimal(mRow["Available"].ToString()), 9, "", flocation, totalInvoiced);
+                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), globals.GetDecimal(uRow["Quantity"].ToString()) - globals.GetDecimal(mRow["Available"].ToString()), (int)globals.tMatLinkStatus.tMatToStock, "", flocation, totalInvoiced);
                 nRow = dbRoutines.getDataByUID("CustEquip", n_UID);
                 nRow["LocationUID"] = tLocation;
                 dbRoutines.UpdateTable(nRow, "CustEquip", "LocationUID");
@@ -1313,7 +1313,7 @@ public class OrderMat
             } else if (globals.GetDecimal(uRow["Quantity"].ToString()) > qty) {
                 totalInvoiced = globals.GetDecimal(uRow["InvoicedQty"].ToString()) - (globals.GetDecimal(uRow["Quantity"].ToString()) - qty);
                 if (totalInvoiced < 0) totalInvoiced = 0;
-                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), qty, 1, serial, tLocation, totalInvoiced);
+                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), qty, (int)globals.tMatLinkStatus.tMatOnHold, serial, tLocation, totalInvoiced);
                 nRow = dbRoutines.getDataByUID("CustEquip", n_UID);
                 uRow["Quantity"] = globals.GetDecimal(uRow["Quantity"].ToString()) - qty;
                 if (totalInvoiced > 0) uRow["InvoicedQty"] = uRow["Quantity"];
