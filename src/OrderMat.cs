@@ -560,7 +560,7 @@ public class OrderMat
     /// ItemStatus.
     /// </summary>
     private static string UpdateCodes(DataRow dRow, bool isOrder) {
-        string CodeList = "";
+        string sep = "";
         string dStr ="";
         List<string> fList = new List<string>();
         List<string> uList = new List<string>();
@@ -593,8 +593,8 @@ public class OrderMat
             dRow["TaxCode"] = dStr;
             dStr = ""; 
             for (int i = 0; i < fList.Count; i++) {
-                dStr += CodeList + fList[i];
-                CodeList = ";";
+                dStr += sep + fList[i];
+                sep = ";";
             }
             dStr += ";";
             return dStr;
@@ -1372,7 +1372,7 @@ public class OrderMat
         DataSet pSet = null;
         DataRow dRow = null;
         decimal curCost;
-        decimal curRetail;
+        decimal unitCost;
         List<string> sList = new List<string>();
         List<object> args = new List<object>(); 
         string rName = "OrderMat.updatePackageItems " + globals.QuotedStr(packUID) + ", " + globals.QuotedStr(tName);
@@ -1392,16 +1392,16 @@ public class OrderMat
                         sList.Add(" and matuid = @p1");
                         dRow = dbRoutines.getDataRow(globals.ListToString(sList), uRow["uid"]);
                         if (dRow != null) { 
-                            curRetail = globals.GetDecimal(dRow["ItemCost"].ToString());
-                            curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * curRetail;
-                             uRow["Cost"] = curRetail;
+                            unitCost = globals.GetDecimal(dRow["ItemCost"].ToString());
+                            curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * unitCost;
+                             uRow["Cost"] = unitCost;
                             uRow["TotalCost"] = globals.FormatCurrency(curCost);
                         } else {
                             dRow = dbRoutines.getDataRow("Select Cost from inventory where uid = @p1", uRow["ItemUID"]);
                             if (dRow != null) {
-                                curRetail = globals.GetDecimal(dRow["Cost"].ToString());
-                                curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * curRetail;
-                                uRow["Cost"] = curRetail;
+                                unitCost = globals.GetDecimal(dRow["Cost"].ToString());
+                                curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * unitCost;
+                                uRow["Cost"] = unitCost;
                                 uRow["TotalCost"] = globals.FormatCurrency(curCost);
                             }
                         }
