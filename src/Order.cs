@@ -610,7 +610,7 @@ public class Order
 	private static void UpdateDueDate(DataRow dNew, DataRow dOld)
 	{
 		DateTime DueDate, startOfDay;
-		double dHPD, allDueDays;
+		double dHPD, allDueHours;
 		DateTime dStartTime, dnStart, dnEnd, dTime;
 		TimeSpan tTime;
 		DataRow dRow = null;
@@ -639,7 +639,7 @@ public class Order
 					if (globals.GetDouble(dRow["Hours"].ToString()) > 0)
 					{
 						DueDate = globals.GetDateTime(dNew["DateTimeIn"].ToString());
-						allDueDays = globals.GetDouble(dRow["Hours"].ToString());
+						allDueHours = globals.GetDouble(dRow["Hours"].ToString());
 						// An order received after today's working window ends gets its window
 						// moved to the day it was received.
 						if (DueDate > dnEnd)
@@ -656,14 +656,14 @@ public class Order
 						// Each full working day of hours moves the due date forward one day.
 						// Example: start 08:00, dHPD 8, received 14:00 with 10 hours. That becomes
 						// one day plus 2 hours, so the order is due at 16:00 the next day.
-						while (allDueDays > dHPD)
+						while (allDueHours > dHPD)
 						{
 							DueDate = DueDate.AddDays(1);
 							dnEnd = dnEnd.AddDays(1);
 							dnStart = dnStart.AddDays(1);
-							allDueDays -= dHPD;
+							allDueHours -= dHPD;
 						}
-						DueDate = DueDate.AddMinutes(allDueDays * 60);
+						DueDate = DueDate.AddMinutes(allDueHours * 60);
 						// Time that spills past the window end carries into the next morning.
 						// Example: received 14:00 with 3 hours gives 17:00. That is 1 hour past
 						// 16:00, so the due time becomes 09:00 the next day. Only the hours and
@@ -747,7 +747,7 @@ public class Order
 	private static string UpdateCodes(DataRow dRow, bool isService)
 	{
 		string ret;
-		string list1 = "";
+		string sep = "";
 		DataRow dRow2 = null;
 		System.Collections.Generic.List<string> uNames = new System.Collections.Generic.List<string>();
 		System.Collections.Generic.List<string> uFields = new System.Collections.Generic.List<string>();
@@ -862,8 +862,8 @@ public class Order
 			ret = "";
 			for (int i = 0; i < uNames.Count; i++)
 			{
-				ret = ret + list1 + uNames[i];
-				list1 = ";";
+				ret = ret + sep + uNames[i];
+				sep = ";";
 			}
 
             // Bills are queued for export only once, when the order is closed. This requires that
@@ -896,9 +896,9 @@ public class Order
     /// </summary>
     public static void RecalcOrder(DataRow dRow)
 	{
-		DataRow ti = null;
+		DataRow dMat = null;
 
-        DataRow d1 = null;
+        DataRow dLinkSetup = null;
         bool HasMaterials;
         string CountryCode;
 
@@ -906,11 +906,11 @@ public class Order
 
 		try
 		{
-            d1 = dbRoutines.GetDataRow("Select CountryCode from smplinksetup");
+            dLinkSetup = dbRoutines.GetDataRow("Select CountryCode from smplinksetup");
             // When no link setup row exists, the US tax calculation is used.
-            if (d1 != null) CountryCode = d1["CountryCode"].ToString(); else CountryCode = "US";
-			ti = dbRoutines.getDataRow("Select * from OrderMat where OrderUID = @p1", dRow["UID"]);
-			if (ti == null) HasMaterials = false; else HasMaterials = true;
+            if (dLinkSetup != null) CountryCode = dLinkSetup["CountryCode"].ToString(); else CountryCode = "US";
+			dMat = dbRoutines.getDataRow("Select * from OrderMat where OrderUID = @p1", dRow["UID"]);
+			if (dMat == null) HasMaterials = false; else HasMaterials = true;
 			dbglobals.CalcItemTotals(dRow, "OrderMat");
 			dbglobals.CalcLaborTotals(dRow, "OrderTask", "OrderServices", true, HasMaterials);
 			dbglobals.CalcSubTotal(dRow, true, HasMaterials);
@@ -973,7 +973,7 @@ public class Order
 	private static void DeleteOrder(DataRow dRow)
     {
         DataSet dSet = null;
-        bool auxBool;
+        bool Found;
         string errLoc = "Order.DeleteOrder " + globals.QuotedStr(dRow["UID"].ToString());
 
         try
@@ -988,7 +988,7 @@ public class Order
 			if (dSet != null && dSet.Tables != null)
 			{
 				foreach (DataRow dr in dSet.Tables["Table"].Rows)
-					Invoice.CalcInvoiceTotals(dr["InvoiceUID"].ToString(), out auxBool);
+					Invoice.CalcInvoiceTotals(dr["InvoiceUID"].ToString(), out Found);
 			}
 			dbRoutines.execQuery("Delete from  OrderInvLink where OrderUID = @p1", dRow["UID"]);
 		}
@@ -1011,16 +1011,16 @@ public class Order
         bool isService;
         System.Collections.Generic.List<string> SQL = new System.Collections.Generic.List<string>();
         DataRow dRow = null;
-        DataRow dd = null;
-        DataRow dInvSetup = null;
+        DataRow dLink = null;
+        DataRow dDefaults = null;
         DataRow dStatus;
 		System.Collections.Generic.List<object> params1 = new System.Collections.Generic.List<object>(); ;
 		string errLoc = "Order.AutoCloseOrder " + globals.QuotedStr(aUID) + ", " + globals.QuotedStr(closedBy);
 
         try
         {
-            dInvSetup = dbRoutines.GetDataRow("Select AutoDeliver from Defaults");
-            if (dInvSetup == null || globals.GetBoolean(dInvSetup["AutoDeliver"].ToString()))
+            dDefaults = dbRoutines.GetDataRow("Select AutoDeliver from Defaults");
+            if (dDefaults == null || globals.GetBoolean(dDefaults["AutoDeliver"].ToString()))
             {
                 SQL.Clear();
                 params1.Add((int)globals.tLinkstatus.tlToDeliver);
@@ -1028,10 +1028,10 @@ public class Order
                 SQL.Add("Select a.UID from CustEquip a, inventory I where a.LinkStatusCode = @p1");
                 SQL.Add("and a.OrderUID = @p2");
                 SQL.Add("and a.ItemUID = i.uid and I.Serialized = 'false' and i.NonInventory = 'false'");
-				dd = dbRoutines.getDataRow(globals.ListToString(SQL), params1);
+				dLink = dbRoutines.getDataRow(globals.ListToString(SQL), params1);
 				// The update moves every matching row at once, so the loop normally ends after one
 				// pass. The repeated select only confirms that no rows remain.
-				while (dd != null)
+				while (dLink != null)
                 {
                     SQL.Clear();
                     params1.Clear();
@@ -1052,7 +1052,7 @@ public class Order
 					SQL.Add("Select a.UID from CustEquip a, inventory i where a.LinkStatusCode = @p1");
                     SQL.Add("and a.OrderUID = @p2");
                     SQL.Add("and a.ItemUID = i.uid and i.Serialized = 'false' and i.NonInventory = 'false'");
-					dd = dbRoutines.getDataRow(globals.ListToString(SQL), params1);
+					dLink = dbRoutines.getDataRow(globals.ListToString(SQL), params1);
                 }
             }
             params1.Clear();
@@ -1131,9 +1131,9 @@ public class Order
 	/// </summary>
 	private static void trackOrderStatus(DataRow dNew, DataRow dOld, bool isService)
     {
-        DataRow d, dRow = null;
+        DataRow dCustom, dRow = null;
         bool isNew = false;
-        DataRow dd = dbRoutines.getDataRow("Select Name from smpUser where uid = @p1", dNew["EditUID"]);
+        DataRow dUser = dbRoutines.getDataRow("Select Name from smpUser where uid = @p1", dNew["EditUID"]);
         string tableName;
         DataRow dTemp;
         string oldStatus = "";
@@ -1150,24 +1150,24 @@ public class Order
         dTemp = dbRoutines.getDataRow("Select Name from orderstatus where uid = @p1", dNew["OrderStatusUID"]);
         if (dTemp != null) newStatus = dTemp["Name"].ToString();
 
-        d = dbRoutines.getDataRow("Select * from " + tableName + " where masteruid = @p1", dNew["UID"]);
-        if (d == null)
+        dCustom = dbRoutines.getDataRow("Select * from " + tableName + " where masteruid = @p1", dNew["UID"]);
+        if (dCustom == null)
         {
             isNew = true;
-            d = dbRoutines.NewRec(tableName, "OC");
-            d["MasterUID"] = dNew["UID"];
+            dCustom = dbRoutines.NewRec(tableName, "OC");
+            dCustom["MasterUID"] = dNew["UID"];
         }
-        if (d != null)
+        if (dCustom != null)
         {
             // Each column is checked because these tables are user-defined and may lack any of the
             // STD fields.
-            if (d.Table.Columns.Contains("STDFromStatus")) d["STDFromStatus"] = oldStatus;
-            if (d.Table.Columns.Contains("STDToStatus")) d["STDToStatus"] = newStatus;
-            if (d.Table.Columns.Contains("STDDate")) d["STDDate"] = DateTime.Now;
+            if (dCustom.Table.Columns.Contains("STDFromStatus")) dCustom["STDFromStatus"] = oldStatus;
+            if (dCustom.Table.Columns.Contains("STDToStatus")) dCustom["STDToStatus"] = newStatus;
+            if (dCustom.Table.Columns.Contains("STDDate")) dCustom["STDDate"] = DateTime.Now;
             // The editor's name is filled in only when EditUID matches a user.
-            if (d.Table.Columns.Contains("STDWho") && dd != null) d["STDWho"] = dd["Name"];
+            if (dCustom.Table.Columns.Contains("STDWho") && dUser != null) dCustom["STDWho"] = dUser["Name"];
         }
-        if (isNew) dbRoutines.InsertRecord(d, tableName); else dbRoutines.UpdateFullRec(d, tableName);
+        if (isNew) dbRoutines.InsertRecord(dCustom, tableName); else dbRoutines.UpdateFullRec(dCustom, tableName);
 		if (isService && dbglobals.CustomExists(globals.tSubModule.tsService, true))
 			tableName = "cServiced";
 		else if (!isService && dbglobals.CustomExists(globals.tSubModule.tsInstall, true))
@@ -1179,7 +1179,7 @@ public class Order
         if (dRow.Table.Columns.Contains("STDFromStatus")) dRow["STDFromStatus"] = oldStatus;
         if (dRow.Table.Columns.Contains("STDToStatus")) dRow["STDToStatus"] = newStatus;
         if (dRow.Table.Columns.Contains("STDDate")) dRow["STDDate"] = DateTime.Now;
-        if (dRow.Table.Columns.Contains("STDWho") && dd != null) dRow["STDWho"] = dd["Name"];
+        if (dRow.Table.Columns.Contains("STDWho") && dUser != null) dRow["STDWho"] = dUser["Name"];
         dbRoutines.InsertRecord(dRow, tableName);
     }
 }
