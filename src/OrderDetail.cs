@@ -475,7 +475,7 @@ using System.Collections.Generic;
 
                     // Update the invoice State fields 
                     //  only if its not a subtotal or spacer
-                    if (globals.GetInt(dRow["ItemTypeCode"].ToString()) != 0)
+                    if (globals.GetInt(dRow["ItemTypeCode"].ToString()) != (int)globals.tODItemType.tODText)
                     {
                         //determine the quantity from the row
                         Decimal tQty = globals.GetDecimal(dRow["ITEMQUANTITY"].ToString());
