@@ -1069,7 +1069,7 @@ public class Dispatch
                 + ", o.rptDays as rptDays, o.DispatchHPD, o.DispatchHours ,O.DispatchEndDate "
                 + ", coalesce(a.UID, '') as OrderAssetUID, coalesce(a.AssetUID, '') as AssetUID "
                 + ", coalesce(a.AssetName, '') as AssetName, coalesce(a.LaborUID, '') as laborUID, o.Publish";
-            string jStr1 = " O.UID, O.OrderUID, O.CustUID, O.TechUID, O.StartTime as TimeStart, O.EndTime as TimeEnd, O.CustName, O.OrderNumber"
+            string assetStr = " O.UID, O.OrderUID, O.CustUID, O.TechUID, O.StartTime as TimeStart, O.EndTime as TimeEnd, O.CustName, O.OrderNumber"
                 + ", O.DateIn, O.TechName, O.TotalHours as ScheduledHours, cast(0 as bit) as IsService, cast(0 as bit) as IsSub, "
                 + " O.StartDateTime, O.EndDateTime, 2 as Layer"
                 + ", O.rSettings, coalesce(len(o.rsettings), 0) as rLen"
@@ -1078,7 +1078,7 @@ public class Dispatch
                 + ", 'false' as Publish";
             //  service, orderAsset rows not connected to Labor
 
-            sStr = " Select 1 as rType, " + jStr1 + ", M.ProjectUID, O.IsLocked, M.BillingStat  as BillStatus, 'Service' as rString"
+            sStr = " Select 1 as rType, " + assetStr + ", M.ProjectUID, O.IsLocked, M.BillingStat  as BillStatus, 'Service' as rString"
                 + ", Coalesce(M.RefNum, '') as RefNum "
 				+ ", coalesce(M.Summary, '') as Summary"
 				+ ", coalesce(M.SLACategory, '') as SLACategory"
@@ -1101,7 +1101,7 @@ public class Dispatch
             if (!iComplete)
                 sStr += " and (O.IsLocked is null or O.IsLocked = 'false')";
 			// install, orderAsset rows not connected to Labor
-            iStr = "Select 2 as rType, " + jStr1 + ", M.ProjectUID, O.IsLocked, M.BillingStat as BillStatus, 'Install' as rString"
+            iStr = "Select 2 as rType, " + assetStr + ", M.ProjectUID, O.IsLocked, M.BillingStat as BillStatus, 'Install' as rString"
                 + ", Coalesce(M.RefNum, '') as RefNum"
 				+ ", coalesce(M.Summary, '') as Summary"
 				+ ", coalesce(M.SLACategory, '') as SLACategory"
@@ -1126,7 +1126,7 @@ public class Dispatch
             if (!iComplete)
                 iStr += " and (O.IsLocked is null or O.IsLocked = 'false')";
             // invoices
-            jStr = "Select 3 as rType, " + jStr1 + ", M.ProjectUID, O.IsLocked, 'Invoiced' as BillStatus "
+            jStr = "Select 3 as rType, " + assetStr + ", M.ProjectUID, O.IsLocked, 'Invoiced' as BillStatus "
                 + ",'Invoice' as rString "
                 + ", Coalesce(M.RefNum, '') as RefNum "
 				+ ", coalesce(M.Summary, '') as Summary"
