@@ -94,7 +94,7 @@ public class wsCalls
                     tRow["NextDate"] = DateTime.Now.Date;
                     tRow["Duration"] = 1;
                     tRow["Frequency"] = "Months";
-                    tRow["FreqIndex"] = 2;
+                    tRow["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
                 }
                 try
                 {
@@ -555,9 +555,9 @@ public class wsCalls
                 }
             }
             if (isService)
-                oRow["OrderNumber"] = nextNum.getNextNum(1);
+                oRow["OrderNumber"] = nextNum.getNextNum((int)globals.tNumMaster.tnService);
             else
-                oRow["OrderNumber"] = nextNum.getNextNum(2);
+                oRow["OrderNumber"] = nextNum.getNextNum((int)globals.tNumMaster.tnInstall);
 
             uID = oRow["UID"].ToString();
 
@@ -1020,9 +1020,9 @@ public class wsCalls
                         loc = dbglobals.GetDefaultLocation(zUID, mRow["ItemUID"].ToString());
 
                         if (!globals.GetBoolean(mRow["forceJit"].ToString()))
-                            MatLink.ApplyHold(pQty, 13, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
+                            MatLink.ApplyHold(pQty, (int)globals.tMatLinkStatus.tMatAllocated, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
                         else
-                            MatLink.ApplyHold(pQty, 9, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
+                            MatLink.ApplyHold(pQty, (int)globals.tMatLinkStatus.tMatJit, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
 
                         hRow = dbRoutines.getDataRow("Select sum(quantity) as qty from custequip where matuid = @p1", oUID);
                         if (hRow != null)
