@@ -1160,7 +1160,6 @@ public class wsCalls
         string uID;
         bool inLoop = false;
         DataRow tRow = null;
-        string initID = techUID;
         string errLoc = "wsCalls.CanEditTimeSheet " + globals.QuotedStr(techUID) + ", " + globals.QuotedStr(myUID) + ", " + globals.QuotedStr(isApproved.ToString()) + ", " + globals.QuotedStr(isPayrolled.ToString());
 
         mRow = dbRoutines.getDataRow("select UID, SupervisorUID, UserGroupUID from smpUser where uid = @p1", myUID);
@@ -1195,7 +1194,7 @@ public class wsCalls
                         if (tRow != null)
                         {
                             uID = tRow["SupervisorUID"].ToString();
-                            if (globals.IsEmpty(uID) || uID == initID || uID == myUID) inLoop = true;
+                            if (globals.IsEmpty(uID) || uID == techUID || uID == myUID) inLoop = true;
                         }
                         else
                             inLoop = true;
