@@ -354,7 +354,7 @@ public class wsCalls
     private static string JSonToData(string tName, Dictionary<string, object> jArray, DataTable dTable)
     {
         Dictionary<string, object>.KeyCollection keyColl = jArray.Keys;
-        bool inLoop = false;
+        bool hasUID = false;
         DataRow tRow = null;
         bool isNew = true;
 
@@ -364,10 +364,10 @@ public class wsCalls
         string errLoc = "wsCalls.JSonToData " + globals.QuotedStr(tName) + ", " + globals.QuotedStr(jArray.ToString());
         try
         {
-            inLoop = jArray.ContainsKey("UID");
+            hasUID = jArray.ContainsKey("UID");
             string sResult = "OK";
 
-            if (inLoop)
+            if (hasUID)
                 tRow = dbRoutines.getDataByUID(tName, globals.GetString(jArray["UID"]));
 
             if (tRow == null)
@@ -669,7 +669,7 @@ public class wsCalls
             List<object> qParms = new List<object>();
 
             int aLevel = -1;
-            int modUID = 0;
+            int modID = 0;
 
             jData = "";
             status = "OK";
@@ -697,9 +697,9 @@ public class wsCalls
                 return;
             }
 
-            modUID = globals.GetInt(hRow["ModuleID"]);
+            modID = globals.GetInt(hRow["ModuleID"]);
 
-            aLevel = dbglobals.getGroupAccessLevel((globals.tSubModule)modUID, tech["UserGroupUID"].ToString());
+            aLevel = dbglobals.getGroupAccessLevel((globals.tSubModule)modID, tech["UserGroupUID"].ToString());
 
             qParms.Add(tabUID);
             qParms.Add(aLevel);
