@@ -63,7 +63,7 @@ public class AddItem {
       }
 
       // Invoices with type code 7, 8 or 10 cannot take lines. Other order types skip this check.
-      if (trueSubType == globals.tSubModule.tsInvoices && (globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == 7 || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == 10 || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == 8)) {
+      if (trueSubType == globals.tSubModule.tsInvoices && (globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCombined || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tQBInvoice || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCredit)) {
         result = -10;
         eString = "Invalid invoice type";
         return;
@@ -505,7 +505,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
 
       try {
@@ -521,9 +521,9 @@ public class AddItem {
         if(locationUID == "") fLocationUID = dbglobals.GetDefaultLocation(dOrder["ZoneUID"].ToString(), dItemStrl["ItemUID"].ToString());
         // The hold code depends on the item's forceJit flag: 13 when it is off, 9 when it is on.
         if (!globals.GetBoolean(dItemStrl["forceJit"].ToString())) { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 13, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatAllocated, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } else { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 9, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatJit, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } 
       }
       // The labour task gets the line's total hours, that is, quantity times hours per item.
@@ -610,7 +610,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
 
       try {
@@ -625,9 +625,9 @@ public class AddItem {
       if (itemResult && orderMat) {
         if(locationUID == "") fLocationUID = dbglobals.GetDefaultLocation(dOrder["ZoneUID"].ToString(), dItemStrl["ItemUID"].ToString());
         if (!globals.GetBoolean(dItemStrl["forceJit"].ToString())) { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 13, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatAllocated, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } else { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 9, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatJit, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } 
       }
       if (globals.GetDecimal(dItemStrl["ItemHours"].ToString()) > 0) {
@@ -707,7 +707,7 @@ public class AddItem {
         dTaskStr["NextDate"] = System.DateTime.Now.Date;
         dTaskStr["Duration"] = 1;
         dTaskStr["Frequency"] = "Months";
-        dTaskStr["FreqIndex"] = 2;
+        dTaskStr["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       dTaskStr["EditUID"] = UserUID;
       dbRoutines.Init(dTaskStr);
@@ -808,7 +808,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
 
       try {
@@ -894,7 +894,7 @@ public class AddItem {
         dTaskStr["NextDate"] = System.DateTime.Now.Date;
         dTaskStr["Duration"] = 1;
         dTaskStr["Frequency"] = "Months";
-        dTaskStr["FreqIndex"] = 2;
+        dTaskStr["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       try {
       dTaskStr["EditUID"] = UserUID;
@@ -976,7 +976,7 @@ public class AddItem {
         dServiceStr["NextDate"] = System.DateTime.Now.Date;
         dServiceStr["Duration"] = 1;
         dServiceStr["Frequency"] = "Months";
-        dServiceStr["FreqIndex"] = 2;
+        dServiceStr["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       try {
         dServiceStr["EditUID"] = UserUID;
@@ -1158,7 +1158,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       try {
         dItemStrl["EditUID"] = UserUID;
@@ -1171,7 +1171,7 @@ public class AddItem {
         if(locationUID == "") fLocationUID = dbglobals.GetDefaultLocation(dOrder["ZoneUID"].ToString(), dItemStrl["ItemUID"].ToString());
         // Hold code 1 is passed with the serial record's UID so the hold is tied to that unit
         // rather than to general stock.
-        MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 1, dItem["UID"].ToString(), false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+        MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatOnHold, dItem["UID"].ToString(), false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
       }
       if (globals.GetDecimal(dItemStrl["ItemHours"].ToString()) > 0) {
         if (!globals.GetBoolean(dDefaults["IgnoreLabor"].ToString())) addLaborHours(dOrder, globals.GetDecimal(dItemStrl["TotalLaborHours"].ToString()), oType, UserUID);
