@@ -38,7 +38,7 @@ public class AddItem {
     result = 0;
     globals.tSubModule oType2; //Subtype
     globals.tSubModule trueSubType;
-    DataRow dbCheck;
+    DataRow dOrder;
     DataRow dItem;
     String tcString;
     // Read once up front so the tech and subcontractor branches can check whether certification
@@ -54,7 +54,7 @@ public class AddItem {
       // The caller's type is only a hint; getOrder reports the real subtype, and every later step
       // uses trueSubType.
       oType2 = (globals.tSubModule)oType;
-      dbCheck = dbglobals.getOrder(orderUID, oType2, out trueSubType);
+      dOrder = dbglobals.getOrder(orderUID, oType2, out trueSubType);
       // tsDummy coming back from getOrder means no order of any type matched orderUID.
       if(trueSubType == globals.tSubModule.tsDummy) { 
         result = -1;
@@ -63,7 +63,7 @@ public class AddItem {
       }
 
       // Invoices with type code 7, 8 or 10 cannot take lines. Other order types skip this check.
-      if (trueSubType == globals.tSubModule.tsInvoices && (globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCombined || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tQBInvoice || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCredit)) {
+      if (trueSubType == globals.tSubModule.tsInvoices && (globals.GetInt(dOrder["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCombined || globals.GetInt(dOrder["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tQBInvoice || globals.GetInt(dOrder["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCredit)) {
         result = -10;
         eString = "Invalid invoice type";
         return;
@@ -88,25 +88,25 @@ public class AddItem {
       // An iType with no matching case leaves result at 0 with no line added.
       switch(iType) {
           case 1: //Inventory Item
-            if (!addItem(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
+            if (!addItem(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
               result = -3;
               eString = "Error adding inventory item";
             }
             break;
           case 2: //Vendor Item
-            if (!addVendItem(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
+            if (!addVendItem(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
               result = -4;
               eString = "Error adding vendor item";
             }
             break;
           case 3: //Package
-            if (!addPackage(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
+            if (!addPackage(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
               result = -5;
               eString = "Error adding package";
             }
             break;
           case 4: //Service
-            if (!addService(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID)) {
+            if (!addService(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID)) {
               result = -6;
               eString = "Error adding service item";
             }
@@ -116,7 +116,7 @@ public class AddItem {
             // certification codes as of today before any task is added.
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) { 
               tcString = "";
-              dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
+              dbglobals.ValidateTechCerts(itemUID, dOrder["serviceCodeUID"].ToString(), dOrder["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
               // Only an empty answer, with no failed certification listed, counts as a pass. Any
               // other text is returned to the caller as the error message.
               tcResult = (tcString == "");
@@ -127,7 +127,7 @@ public class AddItem {
                 result = -10;
               }
             } 
-            if (tcResult && !addTech(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID)) {
+            if (tcResult && !addTech(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID)) {
               result = -7;
               eString = "Error adding tech";
             }
@@ -137,7 +137,7 @@ public class AddItem {
             // UID.
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) {
               tcString = "";
-              dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
+              dbglobals.ValidateTechCerts(itemUID, dOrder["serviceCodeUID"].ToString(), dOrder["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
               tcResult = (tcString == "");
               if (!tcResult) { 
                 eString = tcString;
@@ -146,13 +146,13 @@ public class AddItem {
             }                                
             // Subcontractors are added through addTech as well. Only the error code differs from
             // the tech case.
-            if ( tcResult && !addTech(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID)) {
+            if ( tcResult && !addTech(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID)) {
               result = -8;
               eString = "Error adding subcontractor";
             }
             break;
           case 7: //MatDetail
-            if(!addMatDetail(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID,locationUID)) { 
+            if(!addMatDetail(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID,locationUID)) { 
                 result = -9;
                 eString = "Error adding mat detail";
               }
@@ -726,9 +726,9 @@ public class AddItem {
     String itemStrl = "";
     DataRow dItemStrl = null;
     Boolean reservePackage = true;
-    String servicePDM = "";
-    String packageUID = "";
-    String serviceDUA = "";
+    String detailStr = "";
+    String packStr = "";
+    String serviceStr = "";
     String taskStr = "";
     Boolean result;
     Decimal qty = dupX;
@@ -743,30 +743,30 @@ public class AddItem {
         case globals.tSubModule.tsInstall:
           itemStrl = "OrderMat";
           taskStr = "OrderTask";
-          packageUID = "orderPack";
-          serviceDUA = "OrderServices";
-          servicePDM = "OrderDetail";
+          packStr = "orderPack";
+          serviceStr = "OrderServices";
+          detailStr = "OrderDetail";
           break;
         case globals.tSubModule.tsService:
           itemStrl = "OrderMat";
           taskStr = "OrderTask";
-          packageUID = "orderPack";
-          serviceDUA = "OrderServices";
-          servicePDM = "OrderDetail";
+          packStr = "orderPack";
+          serviceStr = "OrderServices";
+          detailStr = "OrderDetail";
           break;
         case globals.tSubModule.tsInvoices:
           itemStrl = "OrderMat";
           taskStr = "OrderTask";
-          packageUID = "orderPack";
-          serviceDUA = "OrderServices";
-          servicePDM = "OrderDetail";
+          packStr = "orderPack";
+          serviceStr = "OrderServices";
+          detailStr = "OrderDetail";
           break;
         case globals.tSubModule.tsProposals:
           itemStrl = "PropMat";
           taskStr = "PropTask";
-          packageUID = "PropPack";
-          serviceDUA = "PropServices";
-          servicePDM = "PropDetail";
+          packStr = "PropPack";
+          serviceStr = "PropServices";
+          detailStr = "PropDetail";
           break;
         case globals.tSubModule.tsRecurOrder:
           itemStrl = "ROMat";
@@ -777,9 +777,9 @@ public class AddItem {
         case globals.tSubModule.tsRecurring:
           itemStrl = "RecurMat";
           taskStr = "RecurTask";
-          packageUID = "RecurPack";
-          serviceDUA = "RecurServices";
-          servicePDM = "RecurDetail";
+          packStr = "RecurPack";
+          serviceStr = "RecurServices";
+          detailStr = "RecurDetail";
           break;
         case globals.tSubModule.tsProjects:
           break;
@@ -821,7 +821,7 @@ public class AddItem {
       if (itemResult && reservePackage) {
         // The component quantity follows the bundle quantity on the saved line. The new line UID
         // links the components back to their parent.
-        Package.AddMatPackItems(itemStrl, packageUID,serviceDUA,taskStr,servicePDM, globals.GetDecimal(dItemStrl["Quantity"].ToString()),true,false,false, dItemStrl["UID"].ToString(), out result,false,"", globals.GetString(dOrder["ZoneUID"].ToString()), 0);
+        Package.AddMatPackItems(itemStrl, packStr,serviceStr,taskStr,detailStr, globals.GetDecimal(dItemStrl["Quantity"].ToString()),true,false,false, dItemStrl["UID"].ToString(), out result,false,"", globals.GetString(dOrder["ZoneUID"].ToString()), 0);
       }
       lineUID = dItemStrl["UID"].ToString();
 
