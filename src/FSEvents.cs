@@ -228,12 +228,12 @@ public class FSEvents
         {
             DataRow dFormat = dbRoutines.GetDataRow("Select value from settings where uid = 'outgoingstatusemail' and coalesce(len(value), 0) > 10");
             OTItem oti = new OTItem();
-            string sUnion = "Service";
-            string sUnion2 = "";
+            string sTable = "Service";
+            string sUnion = "";
             string sEmailTo = "";
             globals.tSubModule sM = globals.tSubModule.tsService;
 
-            if (!isService) { sM = globals.tSubModule.tsInstall; sUnion = "Install"; }
+            if (!isService) { sM = globals.tSubModule.tsInstall; sTable = "Install"; }
             dStatus = dbRoutines.getDataByUID("OrderStatus", globals.GetString(dData["OrderStatusUID"].ToString()));
             if (dStatus == null)
                 return;
@@ -254,15 +254,15 @@ public class FSEvents
                 q.Add(" from vendor a, OrderTask b ");
                 q.Add("where a.UID = b.TechUID and b.OrderUID = @p1");
 
-                // sUnion2 stays empty until a first SELECT is added. That way the query never
+                // sUnion stays empty until a first SELECT is added. That way the query never
                 // starts with UNION, and each later block joins with one.
-                sUnion2 = "union";
+                sUnion = "union";
             }
 
             if (globals.GetBoolean(dStatus["AssignedTo"].ToString()))
             {
                 Params.Add(dData["AssignedToUID"]);
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 q.Add("Select ");
                 q.Add("a.Name as ToName, coalesce(a.EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from smpUser a ");
@@ -270,21 +270,21 @@ public class FSEvents
                 // value just added. For example, with AllTechs on, UID is @p1 and AssignedToUID is
                 // @p2.
                 q.Add("where a.UID = @p" + Params.Count.ToString());
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["TakenBy"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 Params.Add(dData["TakenByUID"]);
                 q.Add("Select");
                 q.Add("a.Name as ToName, coalesce(a.EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from smpUser a ");
                 q.Add("where a.UID = @p" + Params.Count.ToString());
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["LeadTechnician"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 Params.Add(dData["LeadTechnicianUID"]);
                 q.Add("Select");
                 q.Add("a.Name as ToName, coalesce(a.EmailAdd, '') as ToEmail, '' as OutgoingEmail");
@@ -295,23 +295,23 @@ public class FSEvents
                 q.Add("a.Name as ToName, coalesce(a.Email, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from Vendor a ");
                 q.Add("where a.UID = @p" + Params.Count.ToString());
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["DispatchTechs"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 q.Add("Select");
                 // This takes every lead tech and needs no parameter, so the numbering of later
                 // blocks is unaffected.
                 q.Add("Name as ToName, coalesce(EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from smpUser ");
                 q.Add("where LeadTech = 'true'");
-                sUnion2 = " union ";
+                sUnion = " union ";
             }
             if (globals.GetBoolean(dStatus["Contact"].ToString()))
             {
                 Params.Add(dData["ContactUID"]);
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 q.Add("Select");
                 // Two values are added here. ContactUID is @p(Count-1) and CustName is @p(Count).
                 // With Params [UID, AssignedToUID] before this block, ContactUID becomes @p3 and
@@ -320,17 +320,17 @@ public class FSEvents
                 q.Add("@p" + Params.Count.ToString() + " as toName, Coalesce(b.Email,'') as toEmail,Coalesce(b.OutgoingEmail, '') as outgoingEmail");
                 // Contacts who opted out are excluded here, in SQL.
                 q.Add("from custcont b where b.UID = @p" + (Params.Count - 1).ToString() + " and b.Optout = 'false'");
-                sUnion2 = " union ";
+                sUnion = " union ";
             }
             if (globals.GetBoolean(dStatus["bContact"].ToString()))
             {
                 Params.Add(dData["BillContactUID"]);
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 q.Add("Select");
                 Params.Add(dData["CustName"]);
                 q.Add("@p" + Params.Count.ToString() + " as toName, Coalesce(b.Email,'') as toEmail,Coalesce(b.OutgoingEmail, '') as outgoingEmail");
                 q.Add("from custcont b where b.UID = @p" + (Params.Count - 1).ToString() + " and b.Optout = 'false'");
-                sUnion2 = " union ";
+                sUnion = " union ";
             }
             if (!globals.IsEmpty(dStatus["EmailList"].ToString()))
             {
@@ -349,11 +349,11 @@ public class FSEvents
                     if (!globals.IsEmpty(sEmail))
                     {
                         Params.Add(sEmail);
-                        q.Add(sUnion2);
+                        q.Add(sUnion);
                         // A listed address has no name, so the same parameter serves as both name
                         // and email.
                         q.Add("Select @p" + Params.Count.ToString() + " as ToName, @p" + Params.Count.ToString() + " as toEmail, '' as outgoingEmail");
-                        sUnion2 = "union";
+                        sUnion = "union";
                     }
                 }
             }
@@ -392,7 +392,7 @@ public class FSEvents
                 q.Add(", c.OrderStatus, c.Closed");
                 // Reading from Inserted only works inside the trigger that fired. The status and
                 // closed values come from the named order table joined on UID.
-                q.Add("FROM Inserted a left outer join " + sUnion + " c on c.UID = a.UID");
+                q.Add("FROM Inserted a left outer join " + sTable + " c on c.UID = a.UID");
                 q.Add("left outer join custCont b on a.Contactuid = b.UID");
                 q.Add("where a.UID = @p1");
                 // This is a separate call, so @p1 here is the order UID, not the recipient
@@ -436,8 +436,8 @@ public class FSEvents
         {
             DataRow dFormat = dbRoutines.GetDataRow("Select value from settings where uid = 'postatusemail' and coalesce(len(value), 0) > 10");
             OTItem oti = new OTItem();
-            string sUnion = "PO";
-            string sUnion2 = "";
+            string sTable = "PO";
+            string sUnion = "";
             string sEmailTo = "";
             globals.tSubModule sM = globals.tSubModule.tsPurchaseOrders;
             dStatus = dbRoutines.getDataByUID("POStatus", globals.GetString(dData["POStatusUID"].ToString()));
@@ -452,59 +452,59 @@ public class FSEvents
                 q.Add("a.Name as ToName, coalesce(a.EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from smpUser a, PO b ");
                 q.Add("where a.UID = @p1");
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["RequestedBy"].ToString()))
             {
                 Params.Add(dData["RequestedByUID"]);
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 q.Add("Select ");
                 q.Add("a.Name as ToName, coalesce(a.EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from smpUser a ");
                 q.Add("where a.UID = @p" + Params.Count.ToString());
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["ApprovedBy"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 Params.Add(dData["ApprovedByUID"]);
                 q.Add("Select");
                 q.Add("a.Name as ToName, coalesce(a.EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from smpUser a ");
                 q.Add("where a.UID = @p" + Params.Count.ToString());
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["VendorPOEmail"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 Params.Add(dData["VendorUID"]);
                 q.Add("Select");
                 // Vendors are reached at their PO email address rather than their general email.
                 q.Add("a.Name as ToName, coalesce(a.POEmail, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from vendor a ");
                 q.Add("where a.UID = @p" + Params.Count.ToString());
-                sUnion2 = "union";
+                sUnion = "union";
             }
             if (globals.GetBoolean(dStatus["VendorContact"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 Params.Add(dData["ContactUID"]);
                 q.Add("Select");
                 q.Add("Name as ToName, coalesce(EmailAdd, '') as ToEmail, '' as OutgoingEmail");
                 q.Add(" from vContact");
                 q.Add("where uid =  @p" + Params.Count.ToString());
-                sUnion2 = " union ";
+                sUnion = " union ";
             }
             if (globals.GetBoolean(dStatus["ShippingContact"].ToString()))
             {
-                q.Add(sUnion2);
+                q.Add(sUnion);
                 // Two values are added. ShipContact is @p(Count-1) and ShipEmail is @p(Count). The
                 // shipping email is used as given, with no lookup or opt-out check.
                 Params.Add(dData["ShipContact"]);
                 Params.Add(dData["ShipEmail"]);
                 q.Add("Select");
                 q.Add("@p" + (Params.Count-1).ToString() + " as toName, @p" + Params.Count.ToString() +  " as toEmail, '' as outgoingEmail");
-                sUnion2 = " union ";
+                sUnion = " union ";
             }
             if (!globals.IsEmpty(dStatus["EmailList"].ToString()))
             {
@@ -520,9 +520,9 @@ public class FSEvents
                     if (!globals.IsEmpty(sEmail))
                     {
                         Params.Add(sEmail);
-                        q.Add(sUnion2);
+                        q.Add(sUnion);
                         q.Add("Select @p" + Params.Count.ToString() + " as ToName, @p" + Params.Count.ToString() + " as toEmail, '' as outgoingEmail");
-                        sUnion2 = "union";
+                        sUnion = "union";
                     }
                 }
             }
@@ -550,7 +550,7 @@ public class FSEvents
                     q.Add("'Contact Phone: ' + coalesce(b.fPhone1, '') + '<br>' as summary");
                 }
                 q.Add(", c.POStatus, c.Closed");
-                q.Add("FROM Inserted a left outer join " + sUnion + " c on c.UID = a.UID");
+                q.Add("FROM Inserted a left outer join " + sTable + " c on c.UID = a.UID");
                 q.Add("left outer join vContact b on a.Contactuid = b.UID");
                 q.Add("where a.UID = @p1");
                 // @p1 here is the PO UID from its own call.
@@ -721,12 +721,12 @@ public class FSEvents
         {
             DataRow dFormat = dbRoutines.GetDataRow("Select value from settings where uid = 'FCPOSOutgoing' and coalesce(len(value), 0) > 10");
             OTItem oti = new OTItem();
-            string sUnion = "Service";
+            string sTable = "Service";
             globals.tSubModule sM = globals.tSubModule.tsService;
             if (!isService)
             {
                 sM = globals.tSubModule.tsInstall;
-                sUnion = "Install";
+                sTable = "Install";
             }
 
             // Placeholders are fixed by add order: @p1 AssignedToUID, @p2 TakenByUID, @p3
@@ -790,7 +790,7 @@ public class FSEvents
             }
             // Unlike the status emails, status and closed come from the inserted row itself.
             q.Add(", a.OrderStatus, a.Closed");
-            q.Add("FROM Inserted a left outer join " + sUnion + " c on c.UID = a.UID");
+            q.Add("FROM Inserted a left outer join " + sTable + " c on c.UID = a.UID");
             q.Add("left outer join custCont b on a.Contactuid = b.UID");
             q.Add("where a.UID = @p1");
             dOrder = dbRoutines.getDataRow(globals.ListToString(q), dData["UID"]);
