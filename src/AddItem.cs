@@ -38,7 +38,7 @@ public class AddItem {
     result = 0;
     globals.tSubModule oType2; //Subtype
     globals.tSubModule trueSubType;
-    DataRow dbCheck;
+    DataRow dOrder;
     DataRow dItem;
     String tcString;
     // Read once up front so the tech and subcontractor branches can check whether certification
@@ -54,7 +54,7 @@ public class AddItem {
       // The caller's type is only a hint; getOrder reports the real subtype, and every later step
       // uses trueSubType.
       oType2 = (globals.tSubModule)oType;
-      dbCheck = dbglobals.getOrder(orderUID, oType2, out trueSubType);
+      dOrder = dbglobals.getOrder(orderUID, oType2, out trueSubType);
       // tsDummy coming back from getOrder means no order of any type matched orderUID.
       if(trueSubType == globals.tSubModule.tsDummy) { 
         result = -1;
@@ -63,7 +63,7 @@ public class AddItem {
       }
 
       // Invoices with type code 7, 8 or 10 cannot take lines. Other order types skip this check.
-      if (trueSubType == globals.tSubModule.tsInvoices && (globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == 7 || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == 10 || globals.GetInt(dbCheck["InvoiceTypeCode"].ToString()) == 8)) {
+      if (trueSubType == globals.tSubModule.tsInvoices && (globals.GetInt(dOrder["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCombined || globals.GetInt(dOrder["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tQBInvoice || globals.GetInt(dOrder["InvoiceTypeCode"].ToString()) == (int)globals.tInvType.tCredit)) {
         result = -10;
         eString = "Invalid invoice type";
         return;
@@ -88,25 +88,25 @@ public class AddItem {
       // An iType with no matching case leaves result at 0 with no line added.
       switch(iType) {
           case 1: //Inventory Item
-            if (!addItem(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
+            if (!addItem(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
               result = -3;
               eString = "Error adding inventory item";
             }
             break;
           case 2: //Vendor Item
-            if (!addVendItem(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
+            if (!addVendItem(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
               result = -4;
               eString = "Error adding vendor item";
             }
             break;
           case 3: //Package
-            if (!addPackage(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
+            if (!addPackage(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID, locationUID)) {
               result = -5;
               eString = "Error adding package";
             }
             break;
           case 4: //Service
-            if (!addService(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID)) {
+            if (!addService(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID)) {
               result = -6;
               eString = "Error adding service item";
             }
@@ -116,7 +116,7 @@ public class AddItem {
             // certification codes as of today before any task is added.
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) { 
               tcString = "";
-              dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
+              dbglobals.ValidateTechCerts(itemUID, dOrder["serviceCodeUID"].ToString(), dOrder["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
               // Only an empty answer, with no failed certification listed, counts as a pass. Any
               // other text is returned to the caller as the error message.
               tcResult = (tcString == "");
@@ -127,7 +127,7 @@ public class AddItem {
                 result = -10;
               }
             } 
-            if (tcResult && !addTech(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID)) {
+            if (tcResult && !addTech(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID)) {
               result = -7;
               eString = "Error adding tech";
             }
@@ -137,7 +137,7 @@ public class AddItem {
             // UID.
             if (globals.GetBoolean(dbDefaults["techCompliance"].ToString())) {
               tcString = "";
-              dbglobals.ValidateTechCerts(itemUID, dbCheck["serviceCodeUID"].ToString(), dbCheck["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
+              dbglobals.ValidateTechCerts(itemUID, dOrder["serviceCodeUID"].ToString(), dOrder["CertCodeUID"].ToString(), System.DateTime.Now.Date, out tcString); 
               tcResult = (tcString == "");
               if (!tcResult) { 
                 eString = tcString;
@@ -146,13 +146,13 @@ public class AddItem {
             }                                
             // Subcontractors are added through addTech as well. Only the error code differs from
             // the tech case.
-            if ( tcResult && !addTech(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID)) {
+            if ( tcResult && !addTech(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID)) {
               result = -8;
               eString = "Error adding subcontractor";
             }
             break;
           case 7: //MatDetail
-            if(!addMatDetail(dbCheck, dItem, trueSubType, dupX, UserUID, out lineUID,locationUID)) { 
+            if(!addMatDetail(dOrder, dItem, trueSubType, dupX, UserUID, out lineUID,locationUID)) { 
                 result = -9;
                 eString = "Error adding mat detail";
               }
@@ -505,7 +505,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
 
       try {
@@ -521,9 +521,9 @@ public class AddItem {
         if(locationUID == "") fLocationUID = dbglobals.GetDefaultLocation(dOrder["ZoneUID"].ToString(), dItemStrl["ItemUID"].ToString());
         // The hold code depends on the item's forceJit flag: 13 when it is off, 9 when it is on.
         if (!globals.GetBoolean(dItemStrl["forceJit"].ToString())) { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 13, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatAllocated, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } else { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 9, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatJit, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } 
       }
       // The labour task gets the line's total hours, that is, quantity times hours per item.
@@ -610,7 +610,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
 
       try {
@@ -625,9 +625,9 @@ public class AddItem {
       if (itemResult && orderMat) {
         if(locationUID == "") fLocationUID = dbglobals.GetDefaultLocation(dOrder["ZoneUID"].ToString(), dItemStrl["ItemUID"].ToString());
         if (!globals.GetBoolean(dItemStrl["forceJit"].ToString())) { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 13, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatAllocated, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } else { 
-          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 9, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+          MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatJit, "", false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
         } 
       }
       if (globals.GetDecimal(dItemStrl["ItemHours"].ToString()) > 0) {
@@ -707,7 +707,7 @@ public class AddItem {
         dTaskStr["NextDate"] = System.DateTime.Now.Date;
         dTaskStr["Duration"] = 1;
         dTaskStr["Frequency"] = "Months";
-        dTaskStr["FreqIndex"] = 2;
+        dTaskStr["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       dTaskStr["EditUID"] = UserUID;
       dbRoutines.Init(dTaskStr);
@@ -726,9 +726,9 @@ public class AddItem {
     String itemStrl = "";
     DataRow dItemStrl = null;
     Boolean reservePackage = true;
-    String servicePDM = "";
-    String packageUID = "";
-    String serviceDUA = "";
+    String detailStr = "";
+    String packStr = "";
+    String serviceStr = "";
     String taskStr = "";
     Boolean result;
     Decimal qty = dupX;
@@ -743,30 +743,30 @@ public class AddItem {
         case globals.tSubModule.tsInstall:
           itemStrl = "OrderMat";
           taskStr = "OrderTask";
-          packageUID = "orderPack";
-          serviceDUA = "OrderServices";
-          servicePDM = "OrderDetail";
+          packStr = "orderPack";
+          serviceStr = "OrderServices";
+          detailStr = "OrderDetail";
           break;
         case globals.tSubModule.tsService:
           itemStrl = "OrderMat";
           taskStr = "OrderTask";
-          packageUID = "orderPack";
-          serviceDUA = "OrderServices";
-          servicePDM = "OrderDetail";
+          packStr = "orderPack";
+          serviceStr = "OrderServices";
+          detailStr = "OrderDetail";
           break;
         case globals.tSubModule.tsInvoices:
           itemStrl = "OrderMat";
           taskStr = "OrderTask";
-          packageUID = "orderPack";
-          serviceDUA = "OrderServices";
-          servicePDM = "OrderDetail";
+          packStr = "orderPack";
+          serviceStr = "OrderServices";
+          detailStr = "OrderDetail";
           break;
         case globals.tSubModule.tsProposals:
           itemStrl = "PropMat";
           taskStr = "PropTask";
-          packageUID = "PropPack";
-          serviceDUA = "PropServices";
-          servicePDM = "PropDetail";
+          packStr = "PropPack";
+          serviceStr = "PropServices";
+          detailStr = "PropDetail";
           break;
         case globals.tSubModule.tsRecurOrder:
           itemStrl = "ROMat";
@@ -777,9 +777,9 @@ public class AddItem {
         case globals.tSubModule.tsRecurring:
           itemStrl = "RecurMat";
           taskStr = "RecurTask";
-          packageUID = "RecurPack";
-          serviceDUA = "RecurServices";
-          servicePDM = "RecurDetail";
+          packStr = "RecurPack";
+          serviceStr = "RecurServices";
+          detailStr = "RecurDetail";
           break;
         case globals.tSubModule.tsProjects:
           break;
@@ -808,7 +808,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
 
       try {
@@ -821,7 +821,7 @@ public class AddItem {
       if (itemResult && reservePackage) {
         // The component quantity follows the bundle quantity on the saved line. The new line UID
         // links the components back to their parent.
-        Package.AddMatPackItems(itemStrl, packageUID,serviceDUA,taskStr,servicePDM, globals.GetDecimal(dItemStrl["Quantity"].ToString()),true,false,false, dItemStrl["UID"].ToString(), out result,false,"", globals.GetString(dOrder["ZoneUID"].ToString()), 0);
+        Package.AddMatPackItems(itemStrl, packStr,serviceStr,taskStr,detailStr, globals.GetDecimal(dItemStrl["Quantity"].ToString()),true,false,false, dItemStrl["UID"].ToString(), out result,false,"", globals.GetString(dOrder["ZoneUID"].ToString()), 0);
       }
       lineUID = dItemStrl["UID"].ToString();
 
@@ -894,7 +894,7 @@ public class AddItem {
         dTaskStr["NextDate"] = System.DateTime.Now.Date;
         dTaskStr["Duration"] = 1;
         dTaskStr["Frequency"] = "Months";
-        dTaskStr["FreqIndex"] = 2;
+        dTaskStr["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       try {
       dTaskStr["EditUID"] = UserUID;
@@ -976,7 +976,7 @@ public class AddItem {
         dServiceStr["NextDate"] = System.DateTime.Now.Date;
         dServiceStr["Duration"] = 1;
         dServiceStr["Frequency"] = "Months";
-        dServiceStr["FreqIndex"] = 2;
+        dServiceStr["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       try {
         dServiceStr["EditUID"] = UserUID;
@@ -1158,7 +1158,7 @@ public class AddItem {
         dItemStrl["NextDate"] = System.DateTime.Now.Date;
         dItemStrl["Duration"] = 1;
         dItemStrl["Frequency"] = "Months";
-        dItemStrl["FreqIndex"] = 2;
+        dItemStrl["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
       }
       try {
         dItemStrl["EditUID"] = UserUID;
@@ -1171,7 +1171,7 @@ public class AddItem {
         if(locationUID == "") fLocationUID = dbglobals.GetDefaultLocation(dOrder["ZoneUID"].ToString(), dItemStrl["ItemUID"].ToString());
         // Hold code 1 is passed with the serial record's UID so the hold is tied to that unit
         // rather than to general stock.
-        MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), 1, dItem["UID"].ToString(), false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
+        MatLink.ApplyHold(globals.GetFloat(dItemStrl["Quantity"].ToString()), (int)globals.tMatLinkStatus.tMatOnHold, dItem["UID"].ToString(), false, dItemStrl["UID"].ToString(), out result,out holdUID, fLocationUID, dOrder["ZoneUID"].ToString(), 0);
       }
       if (globals.GetDecimal(dItemStrl["ItemHours"].ToString()) > 0) {
         if (!globals.GetBoolean(dDefaults["IgnoreLabor"].ToString())) addLaborHours(dOrder, globals.GetDecimal(dItemStrl["TotalLaborHours"].ToString()), oType, UserUID);

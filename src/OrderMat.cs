@@ -61,8 +61,7 @@ public class OrderMat
                     // entry, pack rows, and equipment links with their MatLinkD rows. The MatLinkD
                     // rows are deleted first because the subquery that finds them reads CustEquip.
                     foreach (DataRow dr in uSet.Tables["Table"].Rows) {
-                        tRow = (DataRow)dr;
-                        oDRow = dbRoutines.GetDeletedRow(tRow["UID"].ToString(), pTable);
+                        oDRow = dbRoutines.GetDeletedRow(dr["UID"].ToString(), pTable);
                         //remove orderDetail entry
                         dbRoutines.execQuery(" Delete from OrderDetail where DetailUID =@p1 ",  oDRow["UID"]);
                         dbRoutines.execQuery("Delete from OrderPack where PackDetail = @p1", oDRow["UID"]);
@@ -91,8 +90,7 @@ public class OrderMat
             } else if (triggContext.TriggerAction == TriggerAction.Update || triggContext.TriggerAction == TriggerAction.Insert) {
                 uSet = dbRoutines.GetInsertedDataSet(pTable); 
                 foreach (DataRow dr in uSet.Tables["Table"].Rows) {
-                    tRow = (DataRow)dr;
-                    dRow = dbRoutines.GetInsertedRow(tRow["UID"].ToString(), pTable);
+                    dRow = dbRoutines.GetInsertedRow(dr["UID"].ToString(), pTable);
                     // hasAllocated and hasJit are set before SetTotals because SetTotals writes
                     // the whole row back. Values set after that call would not be saved.
                     tRow = dbRoutines.getDataRow("Select top(1) UID from CustEquip where LinkStatusCode = 13 and matuid = @p1", dRow["UID"]);
@@ -562,7 +560,7 @@ public class OrderMat
     /// ItemStatus.
     /// </summary>
     private static string UpdateCodes(DataRow dRow, bool isOrder) {
-        string CodeList = "";
+        string sep = "";
         string dStr ="";
         List<string> fList = new List<string>();
         List<string> uList = new List<string>();
@@ -595,8 +593,8 @@ public class OrderMat
             dRow["TaxCode"] = dStr;
             dStr = ""; 
             for (int i = 0; i < fList.Count; i++) {
-                dStr += CodeList + fList[i];
-                CodeList = ";";
+                dStr += sep + fList[i];
+                sep = ";";
             }
             dStr += ";";
             return dStr;
@@ -1216,7 +1214,6 @@ public class OrderMat
         DataTable dataTable = null;
         List<object> args = new List<object>();
         string n_UID;
-        decimal tqty = qty;
         string fSQL = "";
         result = 0;
         string rName = "OrderMat.PickStockForOrderMat " + globals.QuotedStr(dUID) + ", " + qty.ToString()
@@ -1301,7 +1298,7 @@ public class OrderMat
             if (globals.GetDecimal(uRow["Quantity"].ToString()) > globals.GetDecimal(mRow["Available"].ToString())) {
                 totalInvoiced = globals.GetDecimal(uRow["InvoicedQty"].ToString()) - globals.GetDecimal(mRow["Available"].ToString());
                 if (totalInvoiced < 0) totalInvoiced = 0;
-                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), globals.GetDecimal(uRow["Quantity"].ToString()) - globals.GetDecimal(mRow["Available"].ToString()), 9, "", flocation, totalInvoiced);
+                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), globals.GetDecimal(uRow["Quantity"].ToString()) - globals.GetDecimal(mRow["Available"].ToString()), (int)globals.tMatLinkStatus.tMatToStock, "", flocation, totalInvoiced);
                 nRow = dbRoutines.getDataByUID("CustEquip", n_UID);
                 nRow["LocationUID"] = tLocation;
                 dbRoutines.UpdateTable(nRow, "CustEquip", "LocationUID");
@@ -1316,7 +1313,7 @@ public class OrderMat
             } else if (globals.GetDecimal(uRow["Quantity"].ToString()) > qty) {
                 totalInvoiced = globals.GetDecimal(uRow["InvoicedQty"].ToString()) - (globals.GetDecimal(uRow["Quantity"].ToString()) - qty);
                 if (totalInvoiced < 0) totalInvoiced = 0;
-                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), qty, 1, serial, tLocation, totalInvoiced);
+                n_UID = MatLink.dupMatLink(uRow["UID"].ToString(), mRow["UID"].ToString(), qty, (int)globals.tMatLinkStatus.tMatOnHold, serial, tLocation, totalInvoiced);
                 nRow = dbRoutines.getDataByUID("CustEquip", n_UID);
                 uRow["Quantity"] = globals.GetDecimal(uRow["Quantity"].ToString()) - qty;
                 if (totalInvoiced > 0) uRow["InvoicedQty"] = uRow["Quantity"];
@@ -1358,7 +1355,7 @@ public class OrderMat
                     return;
                 }
             }
-            if (globals.GetInt(uRow["LinkStatusCode"].ToString()) != (int)globals.tMatLinkStatus.tMatAllocated || globals.GetDecimal(uRow["Quantity"].ToString()) != tqty) result = -7;
+            if (globals.GetInt(uRow["LinkStatusCode"].ToString()) != (int)globals.tMatLinkStatus.tMatAllocated || globals.GetDecimal(uRow["Quantity"].ToString()) != qty) result = -7;
         }  catch (Exception ex) {
             dbglobals.writeELog(rName, ex.Message, ex); 
             throw ex;
@@ -1375,7 +1372,7 @@ public class OrderMat
         DataSet pSet = null;
         DataRow dRow = null;
         decimal curCost;
-        decimal curRetail;
+        decimal unitCost;
         List<string> sList = new List<string>();
         List<object> args = new List<object>(); 
         string rName = "OrderMat.updatePackageItems " + globals.QuotedStr(packUID) + ", " + globals.QuotedStr(tName);
@@ -1395,16 +1392,16 @@ public class OrderMat
                         sList.Add(" and matuid = @p1");
                         dRow = dbRoutines.getDataRow(globals.ListToString(sList), uRow["uid"]);
                         if (dRow != null) { 
-                            curRetail = globals.GetDecimal(dRow["ItemCost"].ToString());
-                            curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * curRetail;
-                             uRow["Cost"] = curRetail;
+                            unitCost = globals.GetDecimal(dRow["ItemCost"].ToString());
+                            curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * unitCost;
+                             uRow["Cost"] = unitCost;
                             uRow["TotalCost"] = globals.FormatCurrency(curCost);
                         } else {
                             dRow = dbRoutines.getDataRow("Select Cost from inventory where uid = @p1", uRow["ItemUID"]);
                             if (dRow != null) {
-                                curRetail = globals.GetDecimal(dRow["Cost"].ToString());
-                                curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * curRetail;
-                                uRow["Cost"] = curRetail;
+                                unitCost = globals.GetDecimal(dRow["Cost"].ToString());
+                                curCost = globals.GetDecimal(uRow["Quantity"].ToString()) * unitCost;
+                                uRow["Cost"] = unitCost;
                                 uRow["TotalCost"] = globals.FormatCurrency(curCost);
                             }
                         }

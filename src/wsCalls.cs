@@ -94,7 +94,7 @@ public class wsCalls
                     tRow["NextDate"] = DateTime.Now.Date;
                     tRow["Duration"] = 1;
                     tRow["Frequency"] = "Months";
-                    tRow["FreqIndex"] = 2;
+                    tRow["FreqIndex"] = (int)globals.frequencyTypes.ftMonthly;
                 }
                 try
                 {
@@ -354,7 +354,7 @@ public class wsCalls
     private static string JSonToData(string tName, Dictionary<string, object> jArray, DataTable dTable)
     {
         Dictionary<string, object>.KeyCollection keyColl = jArray.Keys;
-        bool inLoop = false;
+        bool hasUID = false;
         DataRow tRow = null;
         bool isNew = true;
 
@@ -364,10 +364,10 @@ public class wsCalls
         string errLoc = "wsCalls.JSonToData " + globals.QuotedStr(tName) + ", " + globals.QuotedStr(jArray.ToString());
         try
         {
-            inLoop = jArray.ContainsKey("UID");
+            hasUID = jArray.ContainsKey("UID");
             string sResult = "OK";
 
-            if (inLoop)
+            if (hasUID)
                 tRow = dbRoutines.getDataByUID(tName, globals.GetString(jArray["UID"]));
 
             if (tRow == null)
@@ -555,9 +555,9 @@ public class wsCalls
                 }
             }
             if (isService)
-                oRow["OrderNumber"] = nextNum.getNextNum(1);
+                oRow["OrderNumber"] = nextNum.getNextNum((int)globals.tNumMaster.tnService);
             else
-                oRow["OrderNumber"] = nextNum.getNextNum(2);
+                oRow["OrderNumber"] = nextNum.getNextNum((int)globals.tNumMaster.tnInstall);
 
             uID = oRow["UID"].ToString();
 
@@ -669,7 +669,7 @@ public class wsCalls
             List<object> qParms = new List<object>();
 
             int aLevel = -1;
-            int modUID = 0;
+            int modID = 0;
 
             jData = "";
             status = "OK";
@@ -697,9 +697,9 @@ public class wsCalls
                 return;
             }
 
-            modUID = globals.GetInt(hRow["ModuleID"]);
+            modID = globals.GetInt(hRow["ModuleID"]);
 
-            aLevel = dbglobals.getGroupAccessLevel((globals.tSubModule)modUID, tech["UserGroupUID"].ToString());
+            aLevel = dbglobals.getGroupAccessLevel((globals.tSubModule)modID, tech["UserGroupUID"].ToString());
 
             qParms.Add(tabUID);
             qParms.Add(aLevel);
@@ -1020,9 +1020,9 @@ public class wsCalls
                         loc = dbglobals.GetDefaultLocation(zUID, mRow["ItemUID"].ToString());
 
                         if (!globals.GetBoolean(mRow["forceJit"].ToString()))
-                            MatLink.ApplyHold(pQty, 13, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
+                            MatLink.ApplyHold(pQty, (int)globals.tMatLinkStatus.tMatAllocated, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
                         else
-                            MatLink.ApplyHold(pQty, 9, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
+                            MatLink.ApplyHold(pQty, (int)globals.tMatLinkStatus.tMatJit, "", false, mRow["UID"].ToString(), out isApplied, out holdUID, loc, zUID, 0);
 
                         hRow = dbRoutines.getDataRow("Select sum(quantity) as qty from custequip where matuid = @p1", oUID);
                         if (hRow != null)
@@ -1160,7 +1160,6 @@ public class wsCalls
         string uID;
         bool inLoop = false;
         DataRow tRow = null;
-        string initID = techUID;
         string errLoc = "wsCalls.CanEditTimeSheet " + globals.QuotedStr(techUID) + ", " + globals.QuotedStr(myUID) + ", " + globals.QuotedStr(isApproved.ToString()) + ", " + globals.QuotedStr(isPayrolled.ToString());
 
         mRow = dbRoutines.getDataRow("select UID, SupervisorUID, UserGroupUID from smpUser where uid = @p1", myUID);
@@ -1195,7 +1194,7 @@ public class wsCalls
                         if (tRow != null)
                         {
                             uID = tRow["SupervisorUID"].ToString();
-                            if (globals.IsEmpty(uID) || uID == initID || uID == myUID) inLoop = true;
+                            if (globals.IsEmpty(uID) || uID == techUID || uID == myUID) inLoop = true;
                         }
                         else
                             inLoop = true;
