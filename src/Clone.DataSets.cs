@@ -17,7 +17,7 @@ using System.Data;
 			DataRow dMaster = null;
 			DataRow dCust = null;
 			DataRow dClient = null;
-			DataRow dRecBOOP = null;
+			DataRow dDefaults = null;
 			string errLoc = "Clones.CloneDataSets " + globals.QuotedStr(fMaster) + ", " + globals.QuotedStr(fDetail) +
 				", " + globals.QuotedStr(fTech) + ", " + globals.QuotedStr(fService) + ", " + globals.QuotedStr(fMat) + ", "
 				+ globals.QuotedStr(fPack) + ", " + aType.ToString() + globals.QuotedStr(mUID) + ", " + globals.QuotedStr(CustUID) + ", " +
@@ -25,7 +25,7 @@ using System.Data;
 			try
 			{
 				dMaster = dbRoutines.getDataByUID(fMaster, mUID);
-				dRecBOOP = dbRoutines.GetDataRow("Select clearOnClone, dExportProposal from Defaults");
+				dDefaults = dbRoutines.GetDataRow("Select clearOnClone, dExportProposal from Defaults");
 				result = 0;
 				tNum = (globals.tNumTypes)aType;
 				if (dMaster == null)
@@ -106,7 +106,7 @@ using System.Data;
 						dMaster["PONumber"] = "";
 						// When the Defaults flag is set, the people, status and project links are
 						// also reset, so the clone starts unassigned.
-						if (globals.GetBoolean(dRecBOOP["ClearonClone"].ToString()))
+						if (globals.GetBoolean(dDefaults["ClearonClone"].ToString()))
 						{
 							dMaster["TakenBy"] = "";
 							dMaster["TakenByUID"] = "";
@@ -134,8 +134,8 @@ using System.Data;
 						dMaster["QBProposal"] = false;
 						dMaster["ProposalID"] = "";
 						dMaster["QBExported"] = false;
-						if (dRecBOOP != null)
-							dMaster["QBExport"] = dRecBOOP["dExportProposal"];
+						if (dDefaults != null)
+							dMaster["QBExport"] = dDefaults["dExportProposal"];
 						dMaster["Closed"] = false;
 						dMaster["ClosedBy"] = "";
 						dMaster["ClosedByUID"] = "";
