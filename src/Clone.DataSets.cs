@@ -77,17 +77,17 @@ using System.Data;
 				}
 				dMaster["CustUID"] = CustUID;
 				// for return to inventory always use the same order number.
-				if (aType != 13)
+				if (aType != (int)globals.OrderTypes.tORepair)
 				{
 					// aType 0 keeps the source order number. Every other type draws the next
 					// number for its number type.
-					if (aType != 0)
+					if (aType != (int)globals.OrderTypes.tORecurring)
 					{
 						aNum = nextNum.getNextNum(aType);
 						dMaster["OrderNumber"] = aNum;
 					}
 					dMaster["DateTimeIn"] = System.DateTime.Now;
-					if (aType == 2 || aType == 1)
+					if (aType == (int)globals.OrderTypes.tOInstall || aType == (int)globals.OrderTypes.tOService)
 					{
 						dMaster["InvoiceUID"] = "";
 						dMaster["InvoiceNumber"] = 0;
@@ -122,7 +122,7 @@ using System.Data;
 						}
 
 					}
-					else if (aType == 4)
+					else if (aType == (int)globals.OrderTypes.tOProposal)
 					{
 						dMaster["Converted"] = false;
 						dMaster["InvoicedTotal"] = 0;
@@ -150,10 +150,10 @@ using System.Data;
 				// The four flags say whether this is an order (anything but a proposal), a return
 				// order, or a return to inventory (aType 0). Material holds are placed only for
 				// orders.
-				CloneDetails(dMaster, fDetail, fTech, fService, fMat, fPack, mUID, !(tNum == globals.tNumTypes.ntProposal), tNum == globals.tNumTypes.ntROOrders, aType == 0, out result);
+				CloneDetails(dMaster, fDetail, fTech, fService, fMat, fPack, mUID, !(tNum == globals.tNumTypes.ntProposal), tNum == globals.tNumTypes.ntROOrders, aType == (int)globals.OrderTypes.tORecurring, out result);
 				// Proposals (aType 4) clear the accounting line IDs on the copied service and
 				// material lines, so they can be exported again as new lines.
-				if (aType == 4)
+				if (aType == (int)globals.OrderTypes.tOProposal)
 				{
 					dbRoutines.execQuery("Update " + fService + " set QBLineID = '' where orderUID = @p1", dMaster["UID"]);
 					dbRoutines.execQuery("Update " + fMat + " set QBLineID = '' where orderUID = @p1", dMaster["UID"]);
