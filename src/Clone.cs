@@ -203,7 +203,7 @@ public partial class Clone
                         // Invoice type 5 records do not have their fields recalculated from the
                         // percentage. iPct comes in as a whole percent and is passed as a
                         // fraction, so 50 becomes 0.5.
-                        if (globals.GetInt(dOrder["INVOICETYPECODE"].ToString()) != 5)
+                        if (globals.GetInt(dOrder["INVOICETYPECODE"].ToString()) != (int)globals.InvoiceTypes.tFixedFeeInv)
                             CalcOrderFields(dProposal, dOrder, iPct / 100, false);
                         if (globals.GetDecimal(dProposal["DISCOUNTRATE"].ToString()) > 0)
                         {
@@ -217,12 +217,12 @@ public partial class Clone
                         // An order whose invoice type is still 0 is given type 7 before the
                         // details are cloned.
                         if (globals.GetInt(dOrder["INVOICETYPECODE"].ToString()) == 0)
-                            dOrder["INVOICETYPECODE"] = 7;
+                            dOrder["INVOICETYPECODE"] = (int)iTypes.itSalesOrder;
                         CloneProposalDetailsToOrder(tDetailName, tMatLinkName, IsService, out fNewQty, dProposal, dOrder);
                         // For type 5, the order and all of its tasks, materials and services are
                         // marked fixed. This runs after the details are cloned so that the new
                         // child rows exist to be updated.
-                        if (globals.GetInt(dOrder["INVOICETYPECODE"].ToString()) == 5)
+                        if (globals.GetInt(dOrder["INVOICETYPECODE"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
                         {
                             dOrder["ISFIXED"] = true;
                             dbRoutines.execQuery("Update OrderTask Set isFixed = 'true' where OrderUID = @p1", result);
@@ -286,9 +286,9 @@ public partial class Clone
                 // written back.
                 dProposal["PROGRESSUID"] = result;
                 if (IsService)
-                    dProposal["ORDERTYPE"] = 1;
+                    dProposal["ORDERTYPE"] = (int)globals.tPropType.tPropService;
                 else
-                    dProposal["ORDERTYPE"] = 2;
+                    dProposal["ORDERTYPE"] = (int)globals.tPropType.tPropInstall;
 
                 dbRoutines.UpdateTable(dProposal, "Proposal", "ProgressUID;OrderType");
             }
@@ -335,9 +335,9 @@ public partial class Clone
                 if (aNum == 0)
                 {
                     if (IsService)
-                        dOrder["OrderNumber"] = nextNum.getNextNum(1);
+                        dOrder["OrderNumber"] = nextNum.getNextNum((int)NextNumTypes.Order);
                     else
-                        dOrder["OrderNumber"] = nextNum.getNextNum(2);
+                        dOrder["OrderNumber"] = nextNum.getNextNum((int)NextNumTypes.Install);
                 }
                 else
                     dOrder["OrderNumber"] = aNum;
@@ -405,7 +405,7 @@ public partial class Clone
                     try
                     {
                         result = globals.GetString(dInvoice["UID"].ToString());
-                        if (globals.GetInt(dInvoice["INVOICETYPECODE"].ToString()) != 5)
+                        if (globals.GetInt(dInvoice["INVOICETYPECODE"].ToString()) != (int)globals.InvoiceTypes.tFixedFeeInv)
                             CalcOrderFields(dProposal, dInvoice, iPct / 100, false);
                         if (globals.GetDecimal(dProposal["DISCOUNTRATE"].ToString()) > 0)
                         {
@@ -417,7 +417,7 @@ public partial class Clone
                         else
                             dInvoice["DISCOUNTRATE"] = 0;
                         CloneProposalDetailsToInvoice(tDetailName, tMatLinkName, out fNewQty, dProposal, dInvoice);
-                        if (globals.GetInt(dInvoice["INVOICETYPECODE"].ToString()) == 5)
+                        if (globals.GetInt(dInvoice["INVOICETYPECODE"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
                         {
                             dInvoice["ISFIXED"] = true;
                             dbRoutines.execQuery("Update OrderTask Set isFixed = 'true' where OrderUID = @p1", result);
@@ -456,7 +456,7 @@ public partial class Clone
                 dbRoutines.DropTempTable(tMatLinkName);
 
                 dProposal["PROGRESSUID"] = result;
-                dProposal["ORDERTYPE"] = 3;
+                dProposal["ORDERTYPE"] = (int)globals.tPropType.tPropInvoice;
 
                 dbRoutines.UpdateTable(dProposal, "Proposal", "ProgressUID;OrderType");
             }
@@ -502,7 +502,7 @@ public partial class Clone
                 if (aNum != 0)
                     dInvoice["InvoiceNumber"] = aNum;
                 else
-                    dInvoice["InvoiceNumber"] = nextNum.getNextNum(3);
+                    dInvoice["InvoiceNumber"] = nextNum.getNextNum((int)globals.NextType.tInvoice);
                 dInvoice["QBEXPORT"] = globals.GetBoolean(dDef["DEXPORTINVOICE"].ToString());
                 dInvoice["CLOSED"] = false;
                 dInvoice["INVOICEDATE"] = DateTime.Now.Date;
@@ -634,15 +634,15 @@ public partial class Clone
                             // Item types 3, 4 and 5 are material lines. Their order detail comes
                             // from AddMatItemToOrder, so they are skipped here to avoid a second
                             // detail row for the same line.
-                            if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) != 3 && globals.GetInt(dPDetail["itemTypeCode"].ToString()) != 4
-                                && globals.GetInt(dPDetail["itemTypeCode"].ToString()) != 5)
+                            if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) != (int)globals.tItemType.itMatItem && globals.GetInt(dPDetail["itemTypeCode"].ToString()) != (int)globals.tItemType.itCustEQItem
+                                && globals.GetInt(dPDetail["itemTypeCode"].ToString()) != (int)globals.tItemType.itSubEQItem)
                             {
                                 dNewRec = dbRoutines.NewRec("OrderDetail", "CO");
                                 cloneRecord(dOrder, dDetail, dNewRec, "", true);
                                 dbRoutines.InsertRecord(dNewRec, "OrderDetail");
                             }
-                            if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == 1
-                                || globals.GetInt(dPDetail["ItemTypeCode"].ToString()) == 8)
+                            if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itTaskItem
+                                || globals.GetInt(dPDetail["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupLabor)
                             {
                                 dItem = dbRoutines.getDataRow("select * from " + tTaskName + " where oldUID = @p1", dPDetail["DetailUID"]);
                                 dNewRec = dbRoutines.NewRec("OrderTask", "CO");
@@ -667,17 +667,17 @@ public partial class Clone
                                 CustHour.applyPrepaidHours(dNewRec, true, dOrder["CustUID"].ToString(), dOrder["BillingUID"].ToString());
                                 dbRoutines.InsertRecord(dNewRec, "OrderTask");
                             }
-                            else if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == 2
-                                || globals.GetInt(dPDetail["ItemTypeCode"].ToString()) == 6)
+                            else if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itSvcItem
+                                || globals.GetInt(dPDetail["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupSvcItem)
                             {
                                 dItem = dbRoutines.getDataRow("select * from " + tServiceName + " where oldUID = @p1", dPDetail["DetailUID"]);
                                 dNewRec = dbRoutines.NewRec("OrderServices", "CO");
                                 cloneRecord(dOrder, dItem, dNewRec, "CustName", true);
                                 dbRoutines.InsertRecord(dNewRec, "Orderservices");
                             }
-                            else if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == 3
-                                || globals.GetInt(dPDetail["itemTypeCode"].ToString()) == 4
-                                 || globals.GetInt(dPDetail["itemTypeCode"].ToString()) == 5)
+                            else if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itMatItem
+                                || globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itCustEQItem
+                                 || globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itSubEQItem)
                             {
                                 dItem = dbRoutines.getDataByUID("PropMat", dPDetail["DetailUID"].ToString());
                                 if (dItem != null)
