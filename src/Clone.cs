@@ -545,8 +545,6 @@ public partial class Clone
         DataRow dDetail = null;
         DataRow dItem = null;
         DataRow dNewRec = null;
-        DataRow dPubSub = null;
-        DataRow dPDetail = null;
         DataRow dPMat = null;
         DataTable dtTaskDetail = null;
         string propUID = "";
@@ -585,10 +583,9 @@ public partial class Clone
                 {
                     foreach (DataRow dr in dsPSubs.Tables["Table"].Rows)
                     {
-                        dPubSub = dr;
-                        dPubSub["UID"] = globals.GetUID("PS");
-                        dPubSub["ServiceUID"] = globals.GetString(dOrder["UID"].ToString());
-                        dbRoutines.InsertRecord(dPubSub, "ServiceSub");
+                        dr["UID"] = globals.GetUID("PS");
+                        dr["ServiceUID"] = globals.GetString(dOrder["UID"].ToString());
+                        dbRoutines.InsertRecord(dr, "ServiceSub");
                     }
                 }
                 // The first call links lines of item type 0, which have no task or service row.
@@ -625,29 +622,28 @@ public partial class Clone
                 {
                     foreach (DataRow dr in dsPDetail.Tables["Table"].Rows)
                     {
-                        dPDetail = dr;
                         // Proposal lines that were not included in the selection have no row in
                         // the temporary detail table. Such lines produce nothing in the order.
-                        dDetail = dbRoutines.getDataRow("Select * from " + tDetailName + " where oldUID = @p1", dPDetail["UID"]);
+                        dDetail = dbRoutines.getDataRow("Select * from " + tDetailName + " where oldUID = @p1", dr["UID"]);
                         if (dDetail != null)
                         {
                             // Item types 3, 4 and 5 are material lines. Their order detail comes
                             // from AddMatItemToOrder, so they are skipped here to avoid a second
                             // detail row for the same line.
-                            if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) != (int)globals.tItemType.itMatItem && globals.GetInt(dPDetail["itemTypeCode"].ToString()) != (int)globals.tItemType.itCustEQItem
-                                && globals.GetInt(dPDetail["itemTypeCode"].ToString()) != (int)globals.tItemType.itSubEQItem)
+                            if (globals.GetInt(dr["itemTypeCode"].ToString()) != (int)globals.tItemType.itMatItem && globals.GetInt(dr["itemTypeCode"].ToString()) != (int)globals.tItemType.itCustEQItem
+                                && globals.GetInt(dr["itemTypeCode"].ToString()) != (int)globals.tItemType.itSubEQItem)
                             {
                                 dNewRec = dbRoutines.NewRec("OrderDetail", "CO");
                                 cloneRecord(dOrder, dDetail, dNewRec, "", true);
                                 dbRoutines.InsertRecord(dNewRec, "OrderDetail");
                             }
-                            if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itTaskItem
-                                || globals.GetInt(dPDetail["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupLabor)
+                            if (globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itTaskItem
+                                || globals.GetInt(dr["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupLabor)
                             {
-                                dItem = dbRoutines.getDataRow("select * from " + tTaskName + " where oldUID = @p1", dPDetail["DetailUID"]);
+                                dItem = dbRoutines.getDataRow("select * from " + tTaskName + " where oldUID = @p1", dr["DetailUID"]);
                                 dNewRec = dbRoutines.NewRec("OrderTask", "CO");
                                 cloneRecord(dOrder, dItem, dNewRec, "CustName", true);
-                                dtTaskDetail = dbRoutines.getDataTable("Select * from taskDetail where taskUID = @p1", dPDetail["DetailUID"]);
+                                dtTaskDetail = dbRoutines.getDataTable("Select * from taskDetail where taskUID = @p1", dr["DetailUID"]);
                                 if (dtTaskDetail != null)
                                 {
                                     // Task detail rows are moved onto the new task by rewriting
@@ -667,19 +663,19 @@ public partial class Clone
                                 CustHour.applyPrepaidHours(dNewRec, true, dOrder["CustUID"].ToString(), dOrder["BillingUID"].ToString());
                                 dbRoutines.InsertRecord(dNewRec, "OrderTask");
                             }
-                            else if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itSvcItem
-                                || globals.GetInt(dPDetail["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupSvcItem)
+                            else if (globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itSvcItem
+                                || globals.GetInt(dr["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupSvcItem)
                             {
-                                dItem = dbRoutines.getDataRow("select * from " + tServiceName + " where oldUID = @p1", dPDetail["DetailUID"]);
+                                dItem = dbRoutines.getDataRow("select * from " + tServiceName + " where oldUID = @p1", dr["DetailUID"]);
                                 dNewRec = dbRoutines.NewRec("OrderServices", "CO");
                                 cloneRecord(dOrder, dItem, dNewRec, "CustName", true);
                                 dbRoutines.InsertRecord(dNewRec, "Orderservices");
                             }
-                            else if (globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itMatItem
-                                || globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itCustEQItem
-                                 || globals.GetInt(dPDetail["itemTypeCode"].ToString()) == (int)globals.tItemType.itSubEQItem)
+                            else if (globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itMatItem
+                                || globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itCustEQItem
+                                 || globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itSubEQItem)
                             {
-                                dItem = dbRoutines.getDataByUID("PropMat", dPDetail["DetailUID"].ToString());
+                                dItem = dbRoutines.getDataByUID("PropMat", dr["DetailUID"].ToString());
                                 if (dItem != null)
                                 {
                                     dMat = dbRoutines.NewRec("OrderMat", "PC");
@@ -704,7 +700,7 @@ public partial class Clone
                                         dPMat["ORDERAMT"] = globals.GetDecimal(dDetail["INCTOTAL"].ToString());
                                         dPMat["ProposalUID"] = dProposal["UID"].ToString();
                                         dPMat["ProposalNumber"] = dProposal["ORDERNUMBER"];
-                                        dPMat["DetailUID"] = dPDetail["UID"].ToString();
+                                        dPMat["DetailUID"] = dr["UID"].ToString();
                                         dPMat["dUID"] = tUID;
                                         dbRoutines.InsertRecord(dPMat, "PropOrderLink");
                                     }
@@ -721,7 +717,7 @@ public partial class Clone
                                     // created for the material, and the proposal material key to
                                     // the new material row. Later updates use both, so the map
                                     // must be filled here before the loop ends.
-                                    dbRoutines.execQuery("Update " + tIDLink + "  set NewUID = " + globals.QuotedStr(dMat["OrderDetailUID"].ToString()) + " where OldUID = @p1", dPDetail["UID"]);
+                                    dbRoutines.execQuery("Update " + tIDLink + "  set NewUID = " + globals.QuotedStr(dMat["OrderDetailUID"].ToString()) + " where OldUID = @p1", dr["UID"]);
                                     dbRoutines.execQuery("Update " + tIDLink + "  set NewUID = " + globals.QuotedStr(dMat["UID"].ToString()) + " where OldUID = @p1", dItem["UID"]);
                                 }
                             }
