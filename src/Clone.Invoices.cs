@@ -4,7 +4,7 @@ using System.Data;
 
 public partial class Clone {
   private static void CloneProposalDetailsToInvoice(String tDetailSelect, string tMatLinkName, out int result, System.Data.DataRow dProposal, System.Data.DataRow dInvoice) {
-    string ItemUID, tempTable, ProposalLinkTable, SelectedOrders, IdTranslationTable, InsertQuery;
+    string ItemUID, tempTable, tTaskName, whereClause, IdTranslationTable, tPOLink;
     System.Data.DataSet dsDetails;
     System.Data.DataSet dsSubs;
     System.Data.DataRow dOrderLink = null;
@@ -12,7 +12,7 @@ public partial class Clone {
     tOldUID = dProposal["UID"].ToString();
 
     bool pUselink;
-    System.Data.DataRow dLink = null;
+    System.Data.DataRow dItem = null;
     System.Data.DataRow dOld = null;
     System.Data.DataRow dNew = null;
     DataTable dtDetail = null;
@@ -29,11 +29,11 @@ public partial class Clone {
     try {
 
       tempTable = globals.GetUID("#td");
-      ProposalLinkTable = globals.GetUID("#pt");
-      InsertQuery = globals.GetUID("#pi");
-      string ServicesLink = globals.GetUID("#ps");
-      SelectedOrders = "Where Include = 'true'";
-      CloneOrderDetails(tDetailSelect, tempTable, SelectedOrders, dInvoice["UID"].ToString(), true, null);
+      tTaskName = globals.GetUID("#pt");
+      tPOLink = globals.GetUID("#pi");
+      string tServiceName = globals.GetUID("#ps");
+      whereClause = "Where Include = 'true'";
+      CloneOrderDetails(tDetailSelect, tempTable, whereClause, dInvoice["UID"].ToString(), true, null);
 
       // Cloned lines carry the included count as their quantity, not the quantity on the proposal,
       // before any link or detail is built from them.
@@ -49,16 +49,16 @@ public partial class Clone {
         }
       }
 
-      // The link rows are gathered into InsertQuery across three calls and written once by
+      // The link rows are gathered into tPOLink across three calls and written once by
       // BatchDump. The order matters: each CreatePropLink after the first joins on the link table
       // produced by the preceding CloneaDetail.
-      CreatePropLink(InsertQuery, tempTable, "", "where ItemTypeCode = 0", true, dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dProposal);
-      CloneaDetail(ProposalLinkTable, tempTable, "proptask", dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dInvoice["CUSTUID"].ToString(), dInvoice["CUSTNAME"].ToString(), true, false, true, false, false);
-      CreatePropLink(InsertQuery, tempTable, ProposalLinkTable, "where a.UID = b.OrderDetailUID", false, dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dProposal);
-      CloneaDetail(ServicesLink, tempTable, "propServices", dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dInvoice["CUSTUID"].ToString(), dInvoice["CUSTNAME"].ToString(), false, false, true, false, false);
-      CreatePropLink(InsertQuery, tempTable, ServicesLink, "where a.UID = b.OrderDetailUID", false, dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dProposal);
+      CreatePropLink(tPOLink, tempTable, "", "where ItemTypeCode = 0", true, dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dProposal);
+      CloneaDetail(tTaskName, tempTable, "proptask", dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dInvoice["CUSTUID"].ToString(), dInvoice["CUSTNAME"].ToString(), true, false, true, false, false);
+      CreatePropLink(tPOLink, tempTable, tTaskName, "where a.UID = b.OrderDetailUID", false, dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dProposal);
+      CloneaDetail(tServiceName, tempTable, "propServices", dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dInvoice["CUSTUID"].ToString(), dInvoice["CUSTNAME"].ToString(), false, false, true, false, false);
+      CreatePropLink(tPOLink, tempTable, tServiceName, "where a.UID = b.OrderDetailUID", false, dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dProposal);
 
-      dbRoutines.BatchDump(InsertQuery, "PropOrderLink");
+      dbRoutines.BatchDump(tPOLink, "PropOrderLink");
 
       dsDetails = dbRoutines.GetDataSet("Select * from " + tDetailSelect + " where Include = 'true' order by sequence");
       IdTranslationTable = globals.GetUID("#ID");
@@ -91,10 +91,10 @@ public partial class Clone {
             }
 
             if ((globals.GetInt(dr["itemTypeCode"].ToString()) == 1) || (globals.GetInt(dr["ItemTypeCode"].ToString()) == 8)) {
-              // If the task link row is missing, dLink is null and cloneRecord receives null.
-              dLink = dbRoutines.getDataRow("select * from " + ProposalLinkTable + " where oldUID = @p1", dr["DetailUID"]);
+              // If the task link row is missing, dItem is null and cloneRecord receives null.
+              dItem = dbRoutines.getDataRow("select * from " + tTaskName + " where oldUID = @p1", dr["DetailUID"]);
               dNew = dbRoutines.NewRec("OrderTask", "CO");
-              cloneRecord(dInvoice, dLink, dNew, "CustName", true);
+              cloneRecord(dInvoice, dItem, dNew, "CustName", true);
               OrderTask.CalcLaborRecordTotals(dNew, false, "ordermat");
               dtDetail = dbRoutines.getDataTable("Select * from taskDetail where taskUID = @p1", dr["DetailUID"]);
               if (dtDetail != null) {
@@ -112,17 +112,17 @@ public partial class Clone {
               dbRoutines.InsertRecord(dNew, "OrderTask");
 
             } else if ((globals.GetInt(dr["itemTypeCode"].ToString()) == 2) || (globals.GetInt(dr["ItemTypeCode"].ToString()) == 6)) {
-              dLink = dbRoutines.getDataRow("select * from " + ServicesLink + " where oldUID = @p1", dr["DetailUID"]);
+              dItem = dbRoutines.getDataRow("select * from " + tServiceName + " where oldUID = @p1", dr["DetailUID"]);
               dNew = dbRoutines.NewRec("OrderServices", "CO");
-              cloneRecord(dInvoice, dLink, dNew, "CustName", true);
+              cloneRecord(dInvoice, dItem, dNew, "CustName", true);
               dbRoutines.InsertRecord(dNew, "Orderservices");
 
 
             } else if ((globals.GetInt(dr["itemTypeCode"].ToString()) == 3) || (globals.GetInt(dr["itemTypeCode"].ToString()) == 4) || (globals.GetInt(dr["itemTypeCode"].ToString()) == 5)) {
-              dLink = dbRoutines.getDataByUID("PropMat", dr["DetailUID"].ToString());
-              if (dLink != null) {
+              dItem = dbRoutines.getDataByUID("PropMat", dr["DetailUID"].ToString());
+              if (dItem != null) {
                 dNew = dbRoutines.NewRec("OrderMat", "PC");
-                AddMatItemToOrder(dInvoice, dLink, dNew, "OrderMat", tMatLinkName, globals.tMatLinkStatus.tMatSold, globals.GetDecimal(dr["IncludeCount"].ToString()), true, dProposal["ZoneUID"].ToString());
+                AddMatItemToOrder(dInvoice, dItem, dNew, "OrderMat", tMatLinkName, globals.tMatLinkStatus.tMatSold, globals.GetDecimal(dr["IncludeCount"].ToString()), true, dProposal["ZoneUID"].ToString());
 
                 // The row is reloaded from the table because ORDERDETAILUID is read from the
                 // stored OrderMat record, not from the in-memory row passed in above.
@@ -156,7 +156,7 @@ public partial class Clone {
                 // OrderMat. This lets the MatUID and PackDetail updates below repoint links that
                 // referenced either one.
                 dbRoutines.execQuery("Update " + IdTranslationTable + "  set NewUID = " + globals.QuotedStr(dNew["OrderDetailUID"].ToString()) + " where OldUID = @p1", dr["UID"]);
-                dbRoutines.execQuery("Update " + IdTranslationTable + "  set NewUID = " + globals.QuotedStr(dNew["UID"].ToString()) + " where OldUID = @p1", dLink["UID"]);
+                dbRoutines.execQuery("Update " + IdTranslationTable + "  set NewUID = " + globals.QuotedStr(dNew["UID"].ToString()) + " where OldUID = @p1", dItem["UID"]);
 
 
               }
@@ -193,7 +193,7 @@ public partial class Clone {
     string UIDTable, tmpTableName;
     System.Data.DataRow dOrderRow;
     System.Data.DataRow dInvoice = null;
-    System.Data.DataRow dOrder = null;
+    System.Data.DataRow dDoIt = null;
     List<string> lstCmdt = new List<string>();
     List<object> lstParams = new List<object>();
     result = false;
@@ -214,10 +214,10 @@ public partial class Clone {
       result = false;
       // When the ValidateOrder procedure exists, it decides whether to proceed. When it is absent,
       // the order is always accepted.
-      dOrder = dbRoutines.getDataRow(globals.ListToString(lstCmdt), lstParams);
+      dDoIt = dbRoutines.getDataRow(globals.ListToString(lstCmdt), lstParams);
 
 
-      if ((dOrder != null) && globals.GetBoolean(dOrder["DoIt"].ToString())) {
+      if ((dDoIt != null) && globals.GetBoolean(dDoIt["DoIt"].ToString())) {
         UIDTable = globals.GetUID("#DS");
         tmpTableName = globals.GetUID("#ML");
         Order.AutoCloseOrder(OrderUID, UserUID);
@@ -273,7 +273,7 @@ public partial class Clone {
     System.Data.DataRow dDefaults = null;
     System.Data.DataRow dInvoice = null;
     System.Data.DataRow dInvSetup = null;
-    System.Data.DataRow dDetail = null;
+    System.Data.DataRow dDoIt = null;
     List<string> lstCmdt = new List<string>();
     List<object> lstParams = new List<object>();
 
@@ -295,8 +295,8 @@ public partial class Clone {
       // an empty invoice UID to cleanFailed.
       result = "";
 
-      dDetail = dbRoutines.getDataRow(globals.ListToString(lstCmdt), lstParams);
-      if ((dDetail != null) && globals.GetBoolean(dDetail["DoIt"].ToString())) {
+      dDoIt = dbRoutines.getDataRow(globals.ListToString(lstCmdt), lstParams);
+      if ((dDoIt != null) && globals.GetBoolean(dDoIt["DoIt"].ToString())) {
         UIDTable = globals.GetUID("#DS");
         tmpTable = globals.GetUID("#ML");
 
