@@ -81,16 +81,16 @@ public partial class Clone {
           if (dOld != null) {
             // Codes 3, 4 and 5 get no OrderDetail insert here. Their detail UID is taken from the
             // stored OrderMat row in the branch below.
-            if ((globals.GetInt(dr["itemTypeCode"].ToString()) != 3) &&
-                (globals.GetInt(dr["itemTypeCode"].ToString()) != 4) &&
-                (globals.GetInt(dr["itemTypeCode"].ToString()) != 5)) {
+            if ((globals.GetInt(dr["itemTypeCode"].ToString()) != (int)globals.tItemType.itMatItem) &&
+                (globals.GetInt(dr["itemTypeCode"].ToString()) != (int)globals.tItemType.itCustEQItem) &&
+                (globals.GetInt(dr["itemTypeCode"].ToString()) != (int)globals.tItemType.itSubEQItem)) {
               // create the order detail record.
               dNew = dbRoutines.NewRec("OrderDetail", "CO");
               cloneRecord(dInvoice, dOld, dNew, "", true);
               dbRoutines.InsertRecord(dNew, "OrderDetail");
             }
 
-            if ((globals.GetInt(dr["itemTypeCode"].ToString()) == 1) || (globals.GetInt(dr["ItemTypeCode"].ToString()) == 8)) {
+            if ((globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itTaskItem) || (globals.GetInt(dr["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupLabor)) {
               // If the task link row is missing, dItem is null and cloneRecord receives null.
               dItem = dbRoutines.getDataRow("select * from " + tTaskName + " where oldUID = @p1", dr["DetailUID"]);
               dNew = dbRoutines.NewRec("OrderTask", "CO");
@@ -111,14 +111,14 @@ public partial class Clone {
               CustHour.applyPrepaidHours(dNew, true, dInvoice["CustUID"].ToString(), dInvoice["BillingUID"].ToString());
               dbRoutines.InsertRecord(dNew, "OrderTask");
 
-            } else if ((globals.GetInt(dr["itemTypeCode"].ToString()) == 2) || (globals.GetInt(dr["ItemTypeCode"].ToString()) == 6)) {
+            } else if ((globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itSvcItem) || (globals.GetInt(dr["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupSvcItem)) {
               dItem = dbRoutines.getDataRow("select * from " + tServiceName + " where oldUID = @p1", dr["DetailUID"]);
               dNew = dbRoutines.NewRec("OrderServices", "CO");
               cloneRecord(dInvoice, dItem, dNew, "CustName", true);
               dbRoutines.InsertRecord(dNew, "Orderservices");
 
 
-            } else if ((globals.GetInt(dr["itemTypeCode"].ToString()) == 3) || (globals.GetInt(dr["itemTypeCode"].ToString()) == 4) || (globals.GetInt(dr["itemTypeCode"].ToString()) == 5)) {
+            } else if ((globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itMatItem) || (globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itCustEQItem) || (globals.GetInt(dr["itemTypeCode"].ToString()) == (int)globals.tItemType.itSubEQItem)) {
               dItem = dbRoutines.getDataByUID("PropMat", dr["DetailUID"].ToString());
               if (dItem != null) {
                 dNew = dbRoutines.NewRec("OrderMat", "PC");
@@ -395,18 +395,18 @@ public partial class Clone {
           // These follow the same 1→2→5 order as in AddOrderToCombined, with the two excluded
           // statuses passed as 5 and 4.
           lstParams.Clear();
-          lstParams.Add(2);
-          lstParams.Add(1);
+          lstParams.Add((int)globals.tMatLinkStatus.tMatDelivered);
+          lstParams.Add((int)globals.tMatLinkStatus.tMatOnHold);
           lstParams.Add(UID);
           dbRoutines.execQuery("update CustEquip Set LinkStatusCode = @p1 where LinkStatusCode = @p2 and OrderUID = @p3", lstParams);
           lstParams.Clear();
-          lstParams.Add(5);
-          lstParams.Add(2);
+          lstParams.Add((int)globals.tMatLinkStatus.tMatInvoiced);
+          lstParams.Add((int)globals.tMatLinkStatus.tMatDelivered);
           lstParams.Add(UID);
           dbRoutines.execQuery("update CustEquip Set LinkStatusCode = @p1, InvoicedQty = Quantity where LinkStatusCode = @p2 and OrderUID = @p3", lstParams);
           lstParams.Clear();
-          lstParams.Add(5);
-          lstParams.Add(4);
+          lstParams.Add((int)globals.tEqStatus.Illogical);
+          lstParams.Add((int)globals.tEqStatus.Killed);
           lstParams.Add(UID);
           dbRoutines.execQuery("update CustEquip Set InvoicedQty = Quantity  where (LinkStatusCode <> @p1) and (linkStatusCode <> @p2) and (InvoicedQty <> Quantity) and OrderUID = @p3", lstParams);
 
