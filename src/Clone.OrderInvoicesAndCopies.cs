@@ -41,7 +41,7 @@ public partial class Clone {
 				
 			//11/8/12; this will be a read only field, so when creating an order as a Completed order, this is needed
 			VarsList.Clear();
-			VarsList.Add((object)DateTime.Now);
+			VarsList.Add(DateTime.Now);
 			dbRoutines.execQuery("Update " + tDetailTable + " Set DateIn = @p1", DateTime.Now);
 
 			CloneaDetail(sDetailTable, rDetailTable, "recurServices", dInvoice["UID"].ToString(), dInvoice["INVOICENUMBER"].ToString(), dInvoice["CUSTUID"].ToString(), dInvoice["CUSTNAME"].ToString(), false, false, false, false, false);
