@@ -350,8 +350,8 @@ public partial class Clone
                     dEquip["MATDETAILUID"] = "";
                     // Equipment copied onto an invoice is stored with link status 14 and with its
                     // purchase-order status cleared.
-                    dEquip["LINKSTATUSCODE"] = 14;
-                    dEquip["LINKSTATUS"] = globals.LinkStatusToStr(14);
+                    dEquip["LINKSTATUSCODE"] = (int)globals.tMatLinkStatus.tMatPInvoice;
+                    dEquip["LINKSTATUS"] = globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatPInvoice);
                     dEquip["IsEquipment"] = false;
                     dEquip["LINKSTATUSDATE"] = DateTime.Now.Date;
                     dEquip["JITCOUNT"] = 0;
@@ -460,13 +460,13 @@ public partial class Clone
                                     MatLinkUID = q["MatDUID"].ToString();
                                     // Each linked quantity is held against its own link row with
                                     // code 13, and is counted so it is not held twice below.
-                                    MatLink.ApplyHold(globals.GetDecimal(q["qty"].ToString()), 13, MatLinkUID, false, matUID, out r, out s, "", ZoneUID, 0);
+                                    MatLink.ApplyHold(globals.GetDecimal(q["qty"].ToString()), (int)globals.tMatLinkStatus.tMatAllocate, MatLinkUID, false, matUID, out r, out s, "", ZoneUID, 0);
                                 }
                                 else
                                 {
                                     LinkedQty += globals.GetDecimal(q["IncCount"].ToString());
                                     MatLinkUID = q["MatDUID"].ToString();
-                                    MatLink.ApplyHold(globals.GetDecimal(q["IncCount"].ToString()), 13, MatLinkUID, false, matUID, out r, out s, "", ZoneUID, 0);
+                                    MatLink.ApplyHold(globals.GetDecimal(q["IncCount"].ToString()), (int)globals.tMatLinkStatus.tMatAllocate, MatLinkUID, false, matUID, out r, out s, "", ZoneUID, 0);
                                 }
                             }
                             else if (nStatus == globals.tMatLinkStatus.tMatPInvoice)
@@ -481,8 +481,8 @@ public partial class Clone
                                 dEquip["QUANTITY"] = globals.GetDecimal(q["INCCOUNT"].ToString());
                                 dEquip["INVOICEDQTY"] = globals.GetDecimal(q["INCCOUNT"].ToString());
                                 dEquip["MATDETAILUID"] = "";
-                                dEquip["LINKSTATUSCODE"] = 14;
-                                dEquip["LINKSTATUS"] = globals.LinkStatusToStr(14);
+                                dEquip["LINKSTATUSCODE"] = (int)globals.tMatLinkStatus.tMatPInvoice;
+                                dEquip["LINKSTATUS"] = globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatPInvoice);
                                 dEquip["IsEquipment"] = false;
                                 dEquip["LINKSTATUSDATE"] = DateTime.Now.Date;
                                 dEquip["JITCOUNT"] = 0;
@@ -514,9 +514,9 @@ public partial class Clone
             {
                 // Code 13 is used normally and code 9 when ForceJit is set.
                 if (!globals.GetBoolean( tData["ForceJit"].ToString()))
-                    MatLink.ApplyHold(toLink, 13, "", false, matUID, out r, out s, "", ZoneUID, 0);
+                    MatLink.ApplyHold(toLink, (int)globals.tMatLinkStatus.tMatAllocate, "", false, matUID, out r, out s, "", ZoneUID, 0);
                 else
-                    MatLink.ApplyHold(toLink, 9, "", false, matUID, out r, out s, "", ZoneUID, 0);
+                    MatLink.ApplyHold(toLink, (int)globals.tMatLinkStatus.tMatHasJit, "", false, matUID, out r, out s, "", ZoneUID, 0);
             }
         }
         catch (Exception e)
@@ -571,8 +571,8 @@ public partial class Clone
                         dEquip["QUANTITY"] = globals.GetDecimal(dr["IncCount"].ToString());
                         dEquip["INVOICEDQTY"] = globals.GetDecimal(dr["IncCount"].ToString());
                         dEquip["ORDERUID"] = dInvoice["UID"].ToString();
-                        dEquip["LINKSTATUSCODE"] = 5;
-                        dEquip["LINKSTATUS"] =  globals.LinkStatusToStr(5);
+                        dEquip["LINKSTATUSCODE"] = (int)globals.tMatLinkStatus.tMatInvoiced;
+                        dEquip["LINKSTATUS"] =  globals.LinkStatusToStr((int)globals.tMatLinkStatus.tMatInvoiced);
                         dEquip["LINKSTATUSDATE"] = DateTime.Now.Date;
                         dEquip["JITCOUNT"] = 0;
                         dEquip["POSTATUSCODE"] = 0;
@@ -652,18 +652,18 @@ public partial class Clone
                             // true argument marks these holds as package holds, unlike material
                             // lines.
                             if (!globals.GetBoolean(dMat["ForceJit"].ToString())) 
-                                MatLink.ApplyHold(globals.GetDecimal(q["qty"].ToString()), 13, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
+                                MatLink.ApplyHold(globals.GetDecimal(q["qty"].ToString()), (int)globals.tMatLinkStatus.tMatAllocate, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
                             else
-                                MatLink.ApplyHold(globals.GetDecimal(q["qty"].ToString()), 9, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
+                                MatLink.ApplyHold(globals.GetDecimal(q["qty"].ToString()), (int)globals.tMatLinkStatus.tMatHasJit, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
                         }
                         else
                         {
                             LinkedQty += globals.GetDecimal(q["IncCount"].ToString());
                             MatLinkUID = q["MatDUID"].ToString();
                             if (!globals.GetBoolean(dMat["ForceJit"].ToString())) 
-                                MatLink.ApplyHold(globals.GetDecimal(q["IncCount"].ToString()), 13, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
+                                MatLink.ApplyHold(globals.GetDecimal(q["IncCount"].ToString()), (int)globals.tMatLinkStatus.tMatAllocate, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
                             else
-                                MatLink.ApplyHold(globals.GetDecimal(q["IncCount"].ToString()), 9, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
+                                MatLink.ApplyHold(globals.GetDecimal(q["IncCount"].ToString()), (int)globals.tMatLinkStatus.tMatHasJit, MatLinkUID, true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
                         }
                     }
                 }
@@ -674,9 +674,9 @@ public partial class Clone
             if (toLink > 0)
             {
                 if (!globals.GetBoolean(dMat["ForceJit"].ToString()))
-                    MatLink.ApplyHold(toLink, 13, "", true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
+                    MatLink.ApplyHold(toLink, (int)globals.tMatLinkStatus.tMatAllocate, "", true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
                 else
-                    MatLink.ApplyHold(toLink, 9, "", true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
+                    MatLink.ApplyHold(toLink, (int)globals.tMatLinkStatus.tMatHasJit, "", true, dMat["UID"].ToString(), out r, out s, "", ZoneUID, 0);
             }
         }
         catch (Exception e)
