@@ -304,7 +304,7 @@ public partial class Clone
                 //punt any left
                 qry.Add("Update " + detailTable);
                 qry.Add("set Include = 0");
-                qry.Add("where includeCount = 0 and itemTypeCode <> " + 0.ToString() + " and itemTypeCode <> 9");
+                qry.Add("where includeCount = 0 and itemTypeCode <> " + ((int)globals.tODItemType.tODText).ToString() + " and itemTypeCode <> 9");
 
                 // All the statements are sent to the server as a single batch.
                 dbRoutines.execQuery(globals.ListToString(qry), OrderUID);
@@ -437,7 +437,7 @@ public partial class Clone
                 //punt any left
                 qry.Add("Update " + detailTable);
                 qry.Add("set Include = 0");
-                qry.Add("where includeCount = 0 and ItemTypeCode <> 9 and itemTypeCode <> " + 0.ToString());
+                qry.Add("where includeCount = 0 and ItemTypeCode <> 9 and itemTypeCode <> " + ((int)globals.tODItemType.tODText).ToString());
 
 
                 dbRoutines.execQuery(globals.ListToString(qry), UID);
