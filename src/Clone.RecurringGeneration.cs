@@ -17,8 +17,8 @@ public partial class Clone
     public static void GenerateRecurOrders(DateTime StartDate, DateTime EndDate, string roUID, string UserUID, out int result, out string rUID)
     {
         String rSectionOne = null;
-        String orderNo, nRoDetailTemp, woDetailUID, orderDetail, matService;
-        Boolean workToDo = false;
+        String roOrderUID, nRoDetailTemp, woDetailUID, orderDetail, holdUID;
+        Boolean isDone = false;
         DateTime iDate;
         List<string> list = new List<string>();
         DataSet dSet = null;
@@ -26,9 +26,9 @@ public partial class Clone
         DataRow dOrders = null;
         DataRow dDetail = null;
         DataRow dService = null;
-        DataRow dMat = null;
+        DataRow dRepair = null;
         DataRow dCust = null;
-        DataRow dItems = null;
+        DataRow dUser = null;
         DataRow dItemDetail = null;
         DataRow dLabor = null;
         DataRow dOrderDetail = null;
@@ -50,9 +50,9 @@ public partial class Clone
         {
             iDate = StartDate;
 
-            // dItems holds the user row that fills TakenBy. It stays null for a blank UserUID or
+            // dUser holds the user row that fills TakenBy. It stays null for a blank UserUID or
             // an unknown user.
-            if (UserUID != "") dItems = dbRoutines.getDataByUID("SMPUser", UserUID);
+            if (UserUID != "") dUser = dbRoutines.getDataByUID("SMPUser", UserUID);
 
             // The due filter is kept in rSectionOne because the temp-table fill below reuses it
             // with the same @p1.
@@ -100,8 +100,8 @@ public partial class Clone
             }
 
             dbRoutines.ExecQuery("Create table " + rUID + "( UID nvarchar(20))");
-            orderNo = "";
-            while (!workToDo && dSet != null)
+            roOrderUID = "";
+            while (!isDone && dSet != null)
             {
                 list.Clear();
 
@@ -136,7 +136,7 @@ public partial class Clone
 
                     // A new OrderUID means the pending order in dMaster is complete, so it is
                     // finished and saved before the next order is started.
-                    if (dRecurr["OrderUID"].ToString() != orderNo)
+                    if (dRecurr["OrderUID"].ToString() != roOrderUID)
                     {
                         if (dMaster != null)
                         {
@@ -149,19 +149,19 @@ public partial class Clone
                             dbRoutines.execQuery("Update a set a.PackDetail = b.NewUID from OrderMat a, " + nRoDetailTemp +  " b   Where a.PackDetail =  b.oldUID and a.OrderUID = @p1", dMaster["UID"]);
 
                             // Every repair on the template is copied onto the new order, dated
-                            // today. orderNo still holds the previous template here.
-                            dSet1 = dbRoutines.getDataSet("Select * from roRepair where orderuid = @p1", orderNo);
+                            // today. roOrderUID still holds the previous template here.
+                            dSet1 = dbRoutines.getDataSet("Select * from roRepair where orderuid = @p1", roOrderUID);
                             if (dSet1 != null)
                             {
                                 foreach (DataRow dr in dSet1.Tables["Table"].Rows)
                                 {
                                     dService = dr;
-                                    dMat = dbRoutines.NewRec("Repair", "RR");
-                                    dbRoutines.CopyRec(dMaster, dMat);
-                                    dbRoutines.CopyRec(dService, dMat);
-                                    dMat["OrderUID"] = dMaster["UID"];
-                                    dMat["DateIn"] = DateTime.Now.Date;
-                                    dbRoutines.InsertRecord(dMat, "Repair");
+                                    dRepair = dbRoutines.NewRec("Repair", "RR");
+                                    dbRoutines.CopyRec(dMaster, dRepair);
+                                    dbRoutines.CopyRec(dService, dRepair);
+                                    dRepair["OrderUID"] = dMaster["UID"];
+                                    dRepair["DateIn"] = DateTime.Now.Date;
+                                    dbRoutines.InsertRecord(dRepair, "Repair");
                                 }
                             }
                             // Totals are set before the header is inserted. The header row is
@@ -170,13 +170,13 @@ public partial class Clone
                             if (asService)
                             {
                                 dbglobals.newCustom(globals.tSubModule.tsService, dMaster);
-                                dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsService, orderNo, dMaster["UID"].ToString());
+                                dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsService, roOrderUID, dMaster["UID"].ToString());
                                 dbRoutines.InsertRecord(dMaster, "Service");                                
                             }
                             else
                             {
                                 dbglobals.newCustom(globals.tSubModule.tsInstall, dMaster);
-                                dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsInstall, orderNo, dMaster["UID"].ToString());
+                                dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsInstall, roOrderUID, dMaster["UID"].ToString());
                                 dbRoutines.InsertRecord(dMaster, "Install");
                             }
                             dMaster = null;
@@ -184,7 +184,7 @@ public partial class Clone
                         // asService is captured here because it decides which table the order is
                         // saved to when it is finished later.
                         asService = !globals.GetBoolean(dOrders["AsInstall"].ToString());
-                        orderNo = dRecurr["OrderUID"].ToString();
+                        roOrderUID = dRecurr["OrderUID"].ToString();
                         dCust = dbRoutines.getDataByUID("Cust", dRecurr["CustUID"].ToString());
                         // Counted when the order is started, even before any of its lines are
                         // made.
@@ -215,10 +215,10 @@ public partial class Clone
                         dMaster["InvoiceTypeCode"] = (int)iTypes.itSalesOrder;
                         dMaster["ROUID"] = dRecurr["ORDERUID"].ToString();
                         dMaster["DateTimeIn"] = DateTime.Now ;
-                        if (dItems != null)
+                        if (dUser != null)
                         {
                             dMaster["TakenByUID"] = UserUID;
-                            dMaster["TakenBy"] = dItems["Name"].ToString();
+                            dMaster["TakenBy"] = dUser["Name"].ToString();
                         }
                         dbRoutines.CopyRec(dRecurr, dMaster);
                     }
@@ -359,9 +359,9 @@ public partial class Clone
                                 // hold for the quantity. Both use the customer's zone, which is
                                 // blank when the customer is not found.
                                 if (globals.GetBoolean(dOrderDetail["ISPACKAGE"].ToString())) Package.AddMatPackItems("OrderMat", "OrderPack", "OrderServices", "OrderTask", "OrderDetail",
-                                    globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), true, false, false, orderDetail, out workToDo, false, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
+                                    globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), true, false, false, orderDetail, out isDone, false, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
                                 else MatLink.ApplyHold(globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), (int)globals.holdOrderTypes.holdOrderMatRecoursed, "",
-                                     false, orderDetail, out workToDo, out matService, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
+                                     false, orderDetail, out isDone, out holdUID, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
                                 dOrderDetail = dbRoutines.getDataByUID("OrderMat", orderDetail);
                                 dItemDetail = dbRoutines.getDataByUID("orderDetail", dOrderDetail["OrderDetailUID"].ToString());
                                 pValues.Clear();
@@ -400,37 +400,37 @@ public partial class Clone
                     dbRoutines.execQuery("Update a set a.MatUID = b.NewUID from OrderTask a, " + nRoDetailTemp + " b   Where a.matUID =  b.oldUID and a.OrderUID = @p1", dMaster["UID"]);
                     dbRoutines.execQuery("Update a set a.PackDetail = b.NewUID from OrderMat a, " + nRoDetailTemp + " b   Where a.PackDetail =  b.oldUID and a.OrderUID = @p1", dMaster["UID"]);
 
-                    dSet1 = dbRoutines.getDataSet("Select * from roRepair where orderuid = @p1", orderNo);
+                    dSet1 = dbRoutines.getDataSet("Select * from roRepair where orderuid = @p1", roOrderUID);
                     if (dSet1 != null)
                     {
                         foreach (DataRow dr in dSet1.Tables["Table"].Rows)
                         {
                             dService = dr;
-                            dMat = dbRoutines.NewRec("Repair", "RR");
-                            dbRoutines.CopyRec(dMaster, dMat);
-                            dbRoutines.CopyRec(dService, dMat);
-                            dMat["OrderUID"] = dMaster["UID"];
-                            dMat["DateIn"] = DateTime.Now.Date;
-                            dbRoutines.InsertRecord(dMat, "Repair");
+                            dRepair = dbRoutines.NewRec("Repair", "RR");
+                            dbRoutines.CopyRec(dMaster, dRepair);
+                            dbRoutines.CopyRec(dService, dRepair);
+                            dRepair["OrderUID"] = dMaster["UID"];
+                            dRepair["DateIn"] = DateTime.Now.Date;
+                            dbRoutines.InsertRecord(dRepair, "Repair");
                         }
                     }
                     Order.SetTotals(dMaster, null, asService, false, false);
                     if (asService)
                     {
                         dbglobals.newCustom(globals.tSubModule.tsService, dMaster);
-                        dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsService, orderNo, dMaster["UID"].ToString());
+                        dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsService, roOrderUID, dMaster["UID"].ToString());
                         dbRoutines.InsertRecord(dMaster, "Service");
                     }
                     else
                     {
                         dbglobals.newCustom(globals.tSubModule.tsInstall, dMaster);
-                        dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsInstall, orderNo, dMaster["UID"].ToString());
+                        dbglobals.CopyCustoms(globals.tSubModule.tsRecurOrder, globals.tSubModule.tsInstall, roOrderUID, dMaster["UID"].ToString());
                         dbRoutines.InsertRecord(dMaster, "Install");
                     }
                     dMaster = null;
-                    // orderNo is cleared so the first row of the next pass always starts a new
+                    // roOrderUID is cleared so the first row of the next pass always starts a new
                     // order, even for the same template.
-                    orderNo = "";
+                    roOrderUID = "";
                 }
 
                 //iupdate any unlikned child rows        
@@ -438,7 +438,7 @@ public partial class Clone
                 {
                     // Date mode fills in parent links for this pass before searching the
                     // following days.
-                    workToDo = false;
+                    isDone = false;
                     // Self-join on the mapping table: each row's new parent is the new id of the
                     // row whose old id was its old parent.
                     dbRoutines.ExecQuery("Update a set a.NewParentUID = b.NewUID from " + nRoDetailTemp + " a, " + nRoDetailTemp + " b where a.OldParentUID = b.OldUID");
@@ -448,7 +448,7 @@ public partial class Clone
                                          nRoDetailTemp + " c where a.UID = c.NewUID and b.UID = c.NewParentUID and coalesce(len(c.NewParentUID), 0) > 0");
                     // Looks for the next day with due details. If none is found before EndDate,
                     // the method ends here.
-                    while (iDate < EndDate && !workToDo)
+                    while (iDate < EndDate && !isDone)
                     {
                         iDate = iDate.AddDays(1);
                         list.Clear();
@@ -462,12 +462,12 @@ public partial class Clone
                         list.Add("and coalesce(Len(CustUID), 0) > 0");
                         list.Add("Order by CustUID, OrderUID, Sequence");
                         dSet = dbRoutines.getDataSet(globals.ListToString(list), parms);
-                        if (dSet != null && dSet.Tables["Table"].Rows.Count != 0) workToDo = true;
+                        if (dSet != null && dSet.Tables["Table"].Rows.Count != 0) isDone = true;
                     }
-                    if (!workToDo) return;
+                    if (!isDone) return;
                     // When the day found is at or past EndDate, the loop ends after this final
                     // pass.
-                    workToDo = false;
+                    isDone = false;
                 }
                 else
                 {
@@ -476,7 +476,7 @@ public partial class Clone
                     dbRoutines.ExecQuery("Update a set a.ParentUID = b.UID, a.ParentRecUID = b.RecUID from orderdetail a, orderdetail b, " +
                                          nRoDetailTemp + " c where a.UID = c.NewUID and b.UID = c.NewParentUID and coalesce(len(c.NewParentUID), 0) > 0");
                      // Single-template mode always stops after one pass.
-                     workToDo = true;
+                     isDone = true;
                 }
             }
         }
@@ -497,22 +497,22 @@ public partial class Clone
         int myDow;
         int idx;
 
-        Boolean workToDo;
+        Boolean dayFound;
 
         DateTime FuncResult = aDate;
         myDow = (int)FuncResult.DayOfWeek;
         idx = 0;
-        workToDo = false;
+        dayFound = false;
 
         string myMethod = "Clones.setOrderDate " + globals.QuotedStr(aDate.ToString()) + ", " + globals.QuotedStr(dMaster["UID"].ToString());
 
         try
         {
-            while (!workToDo && idx < 7)
+            while (!dayFound && idx < 7)
             {
                 // myDow + idx can reach 12. IsWeekDayAvailable wraps it back to 0 to 6.
-                workToDo = IsWeekDayAvailable(dMaster, myDow + idx);
-                if (!workToDo) idx++;
+                dayFound = IsWeekDayAvailable(dMaster, myDow + idx);
+                if (!dayFound) idx++;
             }
             if (idx < 7) FuncResult = FuncResult.AddDays(idx);
             return FuncResult;
@@ -571,35 +571,35 @@ public partial class Clone
     /// Returns the flag for weekday iDow, where 0 is Sunday, as DayOfWeek counts. Values 7 to 13
     /// are wrapped by subtracting 7. Any other value returns false.
     /// </summary>
-    private static Boolean IsWeekDayAvailable(DataRow aDataSet, int iDow)
+    private static Boolean IsWeekDayAvailable(DataRow dMaster, int iDow)
     {
         Boolean FuncResult = false;
-        string myMethod = "Clones.IsWeekDayAvailable " + globals.QuotedStr(aDataSet["UID"].ToString()) + ", " + iDow.ToString();
+        string myMethod = "Clones.IsWeekDayAvailable " + globals.QuotedStr(dMaster["UID"].ToString()) + ", " + iDow.ToString();
         try
         {
             if (iDow >= 7) iDow -= 7;
             switch (iDow)
             {
                 case 0:
-                    FuncResult = globals.GetBoolean(aDataSet["SUNDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["SUNDAY"].ToString());
                     break;
                 case 1:
-                    FuncResult = globals.GetBoolean(aDataSet["MONDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["MONDAY"].ToString());
                     break;
                 case 2:
-                    FuncResult = globals.GetBoolean(aDataSet["TUESDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["TUESDAY"].ToString());
                     break;
                 case 3:
-                    FuncResult = globals.GetBoolean(aDataSet["WEDNESDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["WEDNESDAY"].ToString());
                     break;
                 case 4:
-                    FuncResult = globals.GetBoolean(aDataSet["THURSDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["THURSDAY"].ToString());
                     break;
                 case 5:
-                    FuncResult = globals.GetBoolean(aDataSet["FRIDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["FRIDAY"].ToString());
                     break;
                 case 6:
-                    FuncResult = globals.GetBoolean(aDataSet["SATURDAY"].ToString());
+                    FuncResult = globals.GetBoolean(dMaster["SATURDAY"].ToString());
                     break;
             }
             return FuncResult;
@@ -621,7 +621,7 @@ public partial class Clone
     [Microsoft.SqlServer.Server.SqlProcedure]
     public static void GenerateRecurring(DateTime StartDate, DateTime EndDate, string UID, out int result, out string rUID)
     {
-        bool workToDo = false;
+        bool isDone = false;
         string sSQL, invUID;
         DataSet ds = null;
         List<object> parms = new List<object>();
@@ -653,7 +653,7 @@ public partial class Clone
                 // The query is rerun after each pass. A record due several times before EndDate is
                 // invoiced once per pass. The loop ends only when no record qualifies, so each
                 // invoice must move its record's next date on or close it.
-                while (!workToDo)
+                while (!isDone)
                 {
                     foreach (DataRow dRecur in ds.Tables["Table"].Rows)
                     {
@@ -670,9 +670,9 @@ public partial class Clone
                     if (UID == "")
                     {
                         ds = dbRoutines.getDataSet("Select UID from recurring where " + sSQL, parms);
-                        if (ds == null || ds.Tables["Table"].Rows.Count == 0) workToDo = true;
+                        if (ds == null || ds.Tables["Table"].Rows.Count == 0) isDone = true;
                     }
-                    else workToDo = true;
+                    else isDone = true;
                 }
             }
         }
