@@ -25,7 +25,6 @@ public partial class Clone
         DataRow dMaster = null;
         DataRow dOrders = null;
         DataRow dDetail = null;
-        DataRow dService = null;
         DataRow dRepair = null;
         DataRow dCust = null;
         DataRow dUser = null;
@@ -155,10 +154,9 @@ public partial class Clone
                             {
                                 foreach (DataRow dr in dSet1.Tables["Table"].Rows)
                                 {
-                                    dService = dr;
                                     dRepair = dbRoutines.NewRec("Repair", "RR");
                                     dbRoutines.CopyRec(dMaster, dRepair);
-                                    dbRoutines.CopyRec(dService, dRepair);
+                                    dbRoutines.CopyRec(dr, dRepair);
                                     dRepair["OrderUID"] = dMaster["UID"];
                                     dRepair["DateIn"] = DateTime.Now.Date;
                                     dbRoutines.InsertRecord(dRepair, "Repair");
@@ -405,10 +403,9 @@ public partial class Clone
                     {
                         foreach (DataRow dr in dSet1.Tables["Table"].Rows)
                         {
-                            dService = dr;
                             dRepair = dbRoutines.NewRec("Repair", "RR");
                             dbRoutines.CopyRec(dMaster, dRepair);
-                            dbRoutines.CopyRec(dService, dRepair);
+                            dbRoutines.CopyRec(dr, dRepair);
                             dRepair["OrderUID"] = dMaster["UID"];
                             dRepair["DateIn"] = DateTime.Now.Date;
                             dbRoutines.InsertRecord(dRepair, "Repair");
