@@ -12,12 +12,12 @@ public partial class Clone
         string sSQL;
         string aUID;
         DataSet dSet = null;
-        DataRow dSchedule = null;
+        DataRow dOrder = null;
         DataRow dMaint = null;
         DataRow dCust = null;
         DataRow dOrderTask = null;
         DataRow dServ = null;
-        DataRow dEq = null;
+        DataRow dRepair = null;
         DataRow dDefault = null;
         DataSet dEqSet = null;
         DataRow dCustEq = null;
@@ -68,31 +68,31 @@ public partial class Clone
                     foreach (DataRow dRow in dSet.Tables["Table"].Rows)
                     {
                         result = result + 1;
-                        dSchedule = dbRoutines.NewRec("Service", "SO");
+                        dOrder = dbRoutines.NewRec("Service", "SO");
                         dCust = dbRoutines.getDataByUID("Cust", dRow["CustUID"].ToString());
                         if (dCust != null)
-                            dbRoutines.CopyRec(dCust, dSchedule);
-                        dSchedule["InvoiceTypeCode"] = 7;
+                            dbRoutines.CopyRec(dCust, dOrder);
+                        dOrder["InvoiceTypeCode"] = 7;
                         // The order UID is captured before CopyRec, which is then called with the
                         // extra true flag. Every child row below is linked through aUID, while the
-                        // repairs use dSchedule["UID"] instead.
-                        aUID = dSchedule["UID"].ToString();
+                        // repairs use dOrder["UID"] instead.
+                        aUID = dOrder["UID"].ToString();
                         // Schedule fields are copied over the customer fields, so where both
                         // tables have the same column the schedule's value wins. Priority, number,
                         // PMUID and date are set after this so the copy cannot overwrite them.
-                        dbRoutines.CopyRec(dRow, dSchedule, true);
+                        dbRoutines.CopyRec(dRow, dOrder, true);
                         if (dDefault != null)
-                            dSchedule["Priority"] = globals.GetInt(dDefault["OrderPriority"].ToString());
-                        dSchedule["ORDERNUMBER"] = nextNum.getNextNum(1);
-                        dSchedule["PMUID"] = dRow["UID"].ToString();
-                        dSchedule["DATETIMEIN"] = setOrderDate(globals.GetDate(dRow["NEXTDATE"].ToString()), dRow);
+                            dOrder["Priority"] = globals.GetInt(dDefault["OrderPriority"].ToString());
+                        dOrder["ORDERNUMBER"] = nextNum.getNextNum(1);
+                        dOrder["PMUID"] = dRow["UID"].ToString();
+                        dOrder["DATETIMEIN"] = setOrderDate(globals.GetDate(dRow["NEXTDATE"].ToString()), dRow);
                         if (globals.GetBoolean(dRow["PRINTTICKET"].ToString()))
                         {
                             dbRoutines.ExecQuery("Insert into " + rUID + " select  " + globals.QuotedStr(aUID));
                         }
-                        dSchedule["ASSIGNEDTOUID"] = dRow["TechUID"].ToString();
-                        dSchedule["AssignedTo"] = dRow["TECHNAME"].ToString();
-                        dbglobals.SetLeadTech(dSchedule);
+                        dOrder["ASSIGNEDTOUID"] = dRow["TechUID"].ToString();
+                        dOrder["AssignedTo"] = dRow["TECHNAME"].ToString();
+                        dbglobals.SetLeadTech(dOrder);
 
                         dMaint = dbRoutines.getDataByUID("Maint", dRow["MaintUID"].ToString());
                         // A labor task is only made when expected hours are non-zero and a
@@ -101,8 +101,8 @@ public partial class Clone
                         {
                             dOrderTask = dbRoutines.NewRec("OrderTask", "OT");
                             dbRoutines.CopyRec(dRow, dOrderTask);
-                            dbRoutines.CopyRec(dSchedule, dOrderTask);
-                            dOrderTask["USECUSTOMRATES"] = dSchedule["USECUSTRATES"];
+                            dbRoutines.CopyRec(dOrder, dOrderTask);
+                            dOrderTask["USECUSTOMRATES"] = dOrder["USECUSTRATES"];
                             // InitRec runs after both copies, so whatever it sets overrides the
                             // copied values. ISLOCKED, ORDERUID, DATEIN and SCHEDULEDHOURS are set
                             // after it, so those values hold.
@@ -126,7 +126,7 @@ public partial class Clone
                                 dServ = dbRoutines.NewRec("OrderServices", "OS");
                                 dbRoutines.CopyRec(dRow, dServ);
                                 dbRoutines.CopyRec(dEqRow, dServ);
-                                dbRoutines.CopyRec(dSchedule, dServ);
+                                dbRoutines.CopyRec(dOrder, dServ);
                                 dServ["OrderUID"] = aUID;
                                 dServ["DateIn"] = setOrderDate(globals.GetDate(dRow["NEXTDATE"].ToString()), dRow);
                                 OrderService.InitRec(dServ);
@@ -145,31 +145,31 @@ public partial class Clone
                                 // UID so it shows against the generated order.
                                 if (dCustEq != null)
                                 {
-                                    dEq = dbRoutines.NewRec("Repair", "OR");
-                                    dbRoutines.CopyRec(dCustEq, dEq);
-                                    dbRoutines.CopyRec(dRow, dEq);
-                                    dEq["ORDERNUMBER"] = dSchedule["ORDERNUMBER"];
-                                    dEq["ORDERUID"] = dSchedule["UID"];
-                                    dEq["DateIn"] = setOrderDate(globals.GetDate(dRow["NEXTDATE"].ToString()), dRow);
-                                    dbRoutines.InsertRecord(dEq, "Repair");
+                                    dRepair = dbRoutines.NewRec("Repair", "OR");
+                                    dbRoutines.CopyRec(dCustEq, dRepair);
+                                    dbRoutines.CopyRec(dRow, dRepair);
+                                    dRepair["ORDERNUMBER"] = dOrder["ORDERNUMBER"];
+                                    dRepair["ORDERUID"] = dOrder["UID"];
+                                    dRepair["DateIn"] = setOrderDate(globals.GetDate(dRow["NEXTDATE"].ToString()), dRow);
+                                    dbRoutines.InsertRecord(dRepair, "Repair");
                                 }
 
                             }
                         }
                         // Totals and customs are set on the in-memory order before it is inserted,
-                        // because the insert writes dSchedule as it stands at that point.
-                        Order.SetTotals(dSchedule, null, true, false, false);
-                        dbglobals.newCustom(globals.tSubModule.tsService, dSchedule);
-                        dbglobals.CopyCustoms(globals.tSubModule.tsCustomer, globals.tSubModule.tsService, dSchedule["CustUID"].ToString(), dSchedule["UID"].ToString());
+                        // because the insert writes dOrder as it stands at that point.
+                        Order.SetTotals(dOrder, null, true, false, false);
+                        dbglobals.newCustom(globals.tSubModule.tsService, dOrder);
+                        dbglobals.CopyCustoms(globals.tSubModule.tsCustomer, globals.tSubModule.tsService, dOrder["CustUID"].ToString(), dOrder["UID"].ToString());
                         // PM Schedule custom.
-                        dbglobals.CopyCustoms(globals.tSubModule.tsScheduledService, globals.tSubModule.tsService, dRow["UID"].ToString(), dSchedule["UID"].ToString());
-                        dbRoutines.InsertRecord(dSchedule, "Service");
+                        dbglobals.CopyCustoms(globals.tSubModule.tsScheduledService, globals.tSubModule.tsService, dRow["UID"].ToString(), dOrder["UID"].ToString());
+                        dbRoutines.InsertRecord(dOrder, "Service");
                         // LASTDATE is today, not the generated order date. With the filter's
                         // LastDate test this keeps the schedule from being picked up again in the
                         // same run once StartDate is earlier than today.
                         dRow["LASTDATE"] = DateTime.Now.Date;
-                        dRow["SERVUID"] = dSchedule["UID"];
-                        dRow["ORDERNUMBER"] = dSchedule["OrderNumber"];
+                        dRow["SERVUID"] = dOrder["UID"];
+                        dRow["ORDERNUMBER"] = dOrder["OrderNumber"];
                         dRow["GENERATEDCOUNT"] = (globals.GetInt(dRow["GENERATEDCOUNT"].ToString()) + 1);
                         // NEXTDATE must be advanced before UpdateTable, which writes only the
                         // listed columns.
@@ -270,7 +270,7 @@ public partial class Clone
     {
         int y, m, d, n;
         DateTime cDate;
-        int Wn;
+        int weekType;
         cDate = aDate;
         const int wDefault = 0;
         const int wFirst = 1;
@@ -298,10 +298,10 @@ public partial class Clone
             else
                 n = (int)DayOfWeek.Sunday;
 
-            Wn = globals.GetInt(dRow["WeekType"].ToString());
-            if (Wn == wDefault)
+            weekType = globals.GetInt(dRow["WeekType"].ToString());
+            if (weekType == wDefault)
                 cDate = cDate.AddDays(7);
-            else if (Wn == wFirst)
+            else if (weekType == wFirst)
                 cDate = cDate.AddDays(14);
             else
             {
@@ -313,11 +313,11 @@ public partial class Clone
                 cDate = cDate.AddMonths(1);
                 y = cDate.Year; m = cDate.Month;
 
-                if (Wn == wSecond)
+                if (weekType == wSecond)
                     cDate = globals.EncodeDateMonthWeek(y, m, 1, n);
-                else if (Wn == wThird)
+                else if (weekType == wThird)
                     cDate = globals.EncodeDateMonthWeek(y, m, 2, n);
-                else if (Wn == wFourth)
+                else if (weekType == wFourth)
                     cDate = globals.EncodeDateMonthWeek(y, m, 3, n);
                 else
                 { // Loop
@@ -356,7 +356,7 @@ public partial class Clone
     {
         int y, m, d, n;
         DateTime cDate;
-        int Wn;
+        int weekType;
         y = aDate.Year; m = aDate.Month;
         cDate = new DateTime(y, m, 1);
         const int wFirst = 4;
@@ -399,13 +399,13 @@ public partial class Clone
             else
                 n = (int)DayOfWeek.Monday;
 
-            Wn = globals.GetInt(dRow["FreqIndex"].ToString());
+            weekType = globals.GetInt(dRow["FreqIndex"].ToString());
 
-            if (Wn == wFirst)
+            if (weekType == wFirst)
                 cDate = globals.EncodeDateMonthWeek(y, m, 1, n);
-            else if (Wn == wSecond)
+            else if (weekType == wSecond)
                 cDate = globals.EncodeDateMonthWeek(y, m, 2, n);
-            else if (Wn == wThird)
+            else if (weekType == wThird)
                 cDate = globals.EncodeDateMonthWeek(y, m, 3, n);
             else
             { // Loop
@@ -475,7 +475,7 @@ public partial class Clone
     private static void CreateROFromProposal(string aUID, string tDetailName, string tMatLinkName, bool fromOrder, out string result)
     {
         int i;
-        DataRow dOrder = null;
+        DataRow dProposal = null;
         DataRow dDest = null;
         DataRow dOrderExists = null;
         bool isnew = true;
@@ -493,15 +493,15 @@ public partial class Clone
             if (dOrderExists == null)
                 return;
 
-            dOrder = dbRoutines.getDataByUID("Proposal", aUID);
-            if (dOrder != null)
+            dProposal = dbRoutines.getDataByUID("Proposal", aUID);
+            if (dProposal != null)
             {
                 // Create the RO order, then create the lines, then details and finally matlinks.
-                CopyProposalToRO(dOrder, out dDest, out isnew);
+                CopyProposalToRO(dProposal, out dDest, out isnew);
                 if (dDest != null)
                 {
                     result = globals.GetString(dDest["UID"].ToString());
-                    CloneProposalDetailsToRO(tDetailName, tMatLinkName, out i, dOrder, dDest, fromOrder);
+                    CloneProposalDetailsToRO(tDetailName, tMatLinkName, out i, dProposal, dDest, fromOrder);
                     if (isnew)
                         dbRoutines.InsertRecord(dDest, "ROOrder");
                     else
@@ -519,7 +519,7 @@ public partial class Clone
                     sql.Add("Set ConvertedCount = ItemQuantity");
                     sql.Add("where OrderUID = @p1");
                     sql.Add("and ConvertedCount <> ItemQuantity and nextdate is not null and coalesce(duration, 0) > 0");
-                    dbRoutines.execQuery(globals.ListToString(sql), dOrder["UID"]);
+                    dbRoutines.execQuery(globals.ListToString(sql), dProposal["UID"]);
                     dbRoutines.DropTempTable(tDetailName);
                     dbRoutines.DropTempTable(tMatLinkName);
                 }
