@@ -72,7 +72,7 @@ public partial class Clone
                         dCust = dbRoutines.getDataByUID("Cust", dRow["CustUID"].ToString());
                         if (dCust != null)
                             dbRoutines.CopyRec(dCust, dOrder);
-                        dOrder["InvoiceTypeCode"] = 7;
+                        dOrder["InvoiceTypeCode"] = (int)iTypes.itSalesOrder;
                         // The order UID is captured before CopyRec, which is then called with the
                         // extra true flag. Every child row below is linked through aUID, while the
                         // repairs use dOrder["UID"] instead.
@@ -83,7 +83,7 @@ public partial class Clone
                         dbRoutines.CopyRec(dRow, dOrder, true);
                         if (dDefault != null)
                             dOrder["Priority"] = globals.GetInt(dDefault["OrderPriority"].ToString());
-                        dOrder["ORDERNUMBER"] = nextNum.getNextNum(1);
+                        dOrder["ORDERNUMBER"] = nextNum.getNextNum((int)NextNumTypes.Order);
                         dOrder["PMUID"] = dRow["UID"].ToString();
                         dOrder["DATETIMEIN"] = setOrderDate(globals.GetDate(dRow["NEXTDATE"].ToString()), dRow);
                         if (globals.GetBoolean(dRow["PRINTTICKET"].ToString()))
@@ -659,29 +659,29 @@ public partial class Clone
                 {
                     // Matlinks have a pseudo "Row" in the RODetail, hence the RowUID.  The matlink is created
                     // in the same sense as the orderdetail matlink is created, so it must not come out looking like a standard line.
-                    if (globals.GetInt(dRow["itemTypeCode"].ToString()) != 3
-                        && globals.GetInt(dRow["itemTypeCode"].ToString()) != 4
-                        && globals.GetInt(dRow["itemTypeCode"].ToString()) != 5)
+                    if (globals.GetInt(dRow["itemTypeCode"].ToString()) != (int)globals.tItemType.itMatItem
+                        && globals.GetInt(dRow["itemTypeCode"].ToString()) != (int)globals.tItemType.itCustEQItem
+                        && globals.GetInt(dRow["itemTypeCode"].ToString()) != (int)globals.tItemType.itSubEQItem)
                     {
                         dNew = dbRoutines.NewRec("roDetail", "CO");
                         cloneRecord(dOrder, dTarget, dNew, "", true);
                         dbRoutines.InsertRecord(dNew, "roDetail");
                     }
-                    if (globals.GetInt(dRow["itemTypeCode"].ToString()) == 1 || globals.GetInt(dRow["ItemTypeCode"].ToString()) == 8)
+                    if (globals.GetInt(dRow["itemTypeCode"].ToString()) == (int)globals.tItemType.itTaskItem || globals.GetInt(dRow["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupLabor)
                     {
                         dLink = dbRoutines.getDataRow("select * from " + tTaskName + " where oldUID = @p1", dRow["DetailUID"]);
                         dNew = dbRoutines.NewRec("roTask", "CO");
                         cloneRecord(dOrder, dLink, dNew, n, false);
                         dbRoutines.InsertRecord(dNew, "roTask");
                     }
-                    else if (globals.GetInt(dRow["itemTypeCode"].ToString()) == 2 || globals.GetInt(dRow["ItemTypeCode"].ToString()) == 6)
+                    else if (globals.GetInt(dRow["itemTypeCode"].ToString()) == (int)globals.tItemType.itSvcItem || globals.GetInt(dRow["ItemTypeCode"].ToString()) == (int)globals.tItemType.itMarkupSvcItem)
                     {
                         dLink = dbRoutines.getDataRow("select * from " + tServiceName + " where oldUID = @p1", dRow["DetailUID"]);
                         dNew = dbRoutines.NewRec("roServices", "CO");
                         cloneRecord(dOrder, dLink, dNew, n, false);
                         dbRoutines.InsertRecord(dNew, "roServices");
                     }
-                    else if (globals.GetInt(dRow["itemTypeCode"].ToString()) == 3 || globals.GetInt(dRow["itemTypeCode"].ToString()) == 4 || globals.GetInt(dRow["itemTypeCode"].ToString()) == 5)
+                    else if (globals.GetInt(dRow["itemTypeCode"].ToString()) == (int)globals.tItemType.itMatItem || globals.GetInt(dRow["itemTypeCode"].ToString()) == (int)globals.tItemType.itCustEQItem || globals.GetInt(dRow["itemTypeCode"].ToString()) == (int)globals.tItemType.itSubEQItem)
                     {
                         dLink = dbRoutines.getDataByUID("propmat", dRow["DetailUID"].ToString());
                         dNew = dbRoutines.NewRec("roMat", "CO");
