@@ -55,7 +55,7 @@ public class Incomingmail
         int mailNoticeOrderProcessing;
         bool issueAdded = false;
         int validateAction;
-        DataRow defaults;
+        DataRow dIssue;
         DataRow dRow = null;
         DataRow smpUserData = null;
         DataRow dataRowCust = null;
@@ -90,12 +90,12 @@ public class Incomingmail
             smpUserData = dbRoutines.getDataRow("Select * from smpUser where Name = @p1", dRow["AssignedTo"]);
 
             if (globals.GetLongInt(dRow["OrderNum"].ToString()) > 0)
-                defaults = dbRoutines.getDataRow("Select * from Issue where Article = @p1", dRow["OrderNum"]);
+                dIssue = dbRoutines.getDataRow("Select * from Issue where Article = @p1", dRow["OrderNum"]);
             else
-                defaults = null;
+                dIssue = null;
 
             //see if order exists:
-            if (defaults == null)
+            if (dIssue == null)
             {
                 //new order.  determine customer:
                 issueAdded = true;
@@ -109,22 +109,22 @@ public class Incomingmail
                     if (validateAction == 49 && globals.IsEmpty(dataRow["CustUID"].ToString()))
                         return;
 
-                    //get defaults:
-                    defaults = dbRoutines.NewRec("Issue", "IW");
-                    defaults["Article"] = nextNum.getNextNum(10);
+                    //get dIssue:
+                    dIssue = dbRoutines.NewRec("Issue", "IW");
+                    dIssue["Article"] = nextNum.getNextNum(10);
 
                     if (dData["subject"].ToString().Length > 70)
-                        defaults["Title"] = dData["Subject"].ToString().Substring(0, 70);
+                        dIssue["Title"] = dData["Subject"].ToString().Substring(0, 70);
                     else
-                        defaults["Title"] = dData["Subject"];
+                        dIssue["Title"] = dData["Subject"];
 
                     if (dd != null)
-                        defaults["NotifyCustomer"] = globals.GetBoolean(dd["AutoNotify"].ToString());
+                        dIssue["NotifyCustomer"] = globals.GetBoolean(dd["AutoNotify"].ToString());
                     else
-                        defaults["NotifyCustomer"] = false;
+                        dIssue["NotifyCustomer"] = false;
 
-                    defaults["Closed"] = false;
-                    defaults["DateIn"] = DateTime.Now;
+                    dIssue["Closed"] = false;
+                    dIssue["DateIn"] = DateTime.Now;
 
                     if (!globals.IsEmpty(dRow["Account"].ToString()))
                         dataRowCust = dbRoutines.getDataRow("Select * from cust where AccountNumber = @p1", dRow["Account"]);
@@ -134,14 +134,14 @@ public class Incomingmail
 
                     if (dataRowCust != null)
                     {
-                        defaults["CustName"] = dataRowCust["Name"];
-                        defaults["CustUID"] = dataRowCust["UID"].ToString();
+                        dIssue["CustName"] = dataRowCust["Name"];
+                        dIssue["CustUID"] = dataRowCust["UID"].ToString();
 
-                        if (globals.GetString(dataRow["CustUID"].ToString()).Equals(globals.GetString(defaults["CustUID"].ToString())))
+                        if (globals.GetString(dataRow["CustUID"].ToString()).Equals(globals.GetString(dIssue["CustUID"].ToString())))
                         {
                             //email is for the same customer record found
-                            defaults["CustContUID"] = dataRow["UID"];
-                            defaults["Contact"] = dataRow["Name"];
+                            dIssue["CustContUID"] = dataRow["UID"];
+                            dIssue["Contact"] = dataRow["Name"];
                         }
                         else
                         {
@@ -151,38 +151,38 @@ public class Incomingmail
                             DataRow dCust = dbRoutines.getDataRow("Select * from CustCont where Email = @p1 and CustUID = @p2", param);
                             if (dCust != null)
                             {
-                                defaults["CustContUID"] = dCust["UID"];
-                                defaults["Contact"] = dataRow["Name"];
+                                dIssue["CustContUID"] = dCust["UID"];
+                                dIssue["Contact"] = dataRow["Name"];
                             }
                             else
                             {
-                                defaults["CustContUID"] = dataRowCust["ContactUID"];
-                                defaults["Contact"] = dataRowCust["ContactName"];
+                                dIssue["CustContUID"] = dataRowCust["ContactUID"];
+                                dIssue["Contact"] = dataRowCust["ContactName"];
 
                             }
                         }
                     }
                     else
                     {
-                        defaults["CustUID"] = dataRow["CustUID"].ToString();
-                        defaults["CustContUID"] = dataRow["UID"].ToString();
-                        defaults["Contact"] = dataRow["Name"];
+                        dIssue["CustUID"] = dataRow["CustUID"].ToString();
+                        dIssue["CustContUID"] = dataRow["UID"].ToString();
+                        dIssue["Contact"] = dataRow["Name"];
                     }
 
 
                     if (smpUserData != null && issueAdded == true)
                     {
-                        defaults["AssignedToUID"] = smpUserData["UID"].ToString();
-                        defaults["AssignedTo"] = smpUserData["UserName"].ToString();
-                        defaults["TakenByUID"] = smpUserData["UID"].ToString();
-                        defaults["TakenBy"] = smpUserData["UserName"].ToString();
+                        dIssue["AssignedToUID"] = smpUserData["UID"].ToString();
+                        dIssue["AssignedTo"] = smpUserData["UserName"].ToString();
+                        dIssue["TakenByUID"] = smpUserData["UID"].ToString();
+                        dIssue["TakenBy"] = smpUserData["UserName"].ToString();
                     }
 
                     if (issueAdded)
                     {
-                        defaults["Problem"] = dData["Body"].ToString().Replace("#10", "<br>");
-                        defaults["Problem"] = dData["Body"].ToString().Replace("\n", "<br>");
-                        defaults["Problem"] = dData["Body"].ToString();
+                        dIssue["Problem"] = dData["Body"].ToString().Replace("#10", "<br>");
+                        dIssue["Problem"] = dData["Body"].ToString().Replace("\n", "<br>");
+                        dIssue["Problem"] = dData["Body"].ToString();
                     }
                 }
                 else
@@ -196,30 +196,30 @@ public class Incomingmail
                     tagLinenumber = globals.GetString(dData["Body"].ToString()).IndexOf(tagLine);
 
                 if (tagLinenumber > -1)
-                    defaults["Problem"] = globals.GetString(defaults["Problem"].ToString()) + "<div> *************************<br>" + globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber) + "</div>";
+                    dIssue["Problem"] = globals.GetString(dIssue["Problem"].ToString()) + "<div> *************************<br>" + globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber) + "</div>";
                 else
-                    defaults["Problem"] = globals.GetString(defaults["Problem"].ToString()) + "<div>*************************<br>" + globals.GetString(dData["Body"].ToString()) + "</div>";
+                    dIssue["Problem"] = globals.GetString(dIssue["Problem"].ToString()) + "<div>*************************<br>" + globals.GetString(dData["Body"].ToString()) + "</div>";
                 
             }
 
-            Issue.UpdateIssueStatus(defaults, null);
+            Issue.UpdateIssueStatus(dIssue, null);
 
-            defaults["WhoEdit"] = "SMEEmailHandler";
+            dIssue["WhoEdit"] = "SMEEmailHandler";
 
             if (issueAdded)
             {
-                dbRoutines.InsertRecord(defaults, "Issue");
-                dbglobals.WriteLogEntry(defaults["CustUID"].ToString(), defaults["UID"].ToString(),
+                dbRoutines.InsertRecord(dIssue, "Issue");
+                dbglobals.WriteLogEntry(dIssue["CustUID"].ToString(), dIssue["UID"].ToString(),
                     26, "Issue Created", "Issue Generated from " + dData["FromName"].ToString(),
-                    "IncEmail", "Auto Notice", defaults["Title"].ToString());
+                    "IncEmail", "Auto Notice", dIssue["Title"].ToString());
             }
             else
             {
-                 dbRoutines.UpdateFullRec(defaults, "Issue");
+                 dbRoutines.UpdateFullRec(dIssue, "Issue");
 
-                 dbglobals.WriteLogEntry(defaults["CustUID"].ToString(), defaults["UID"].ToString(),
+                 dbglobals.WriteLogEntry(dIssue["CustUID"].ToString(), dIssue["UID"].ToString(),
                     26, "Issue Updated", "Issue updated from " + dData["FromName"].ToString(),
-                    "IncEmail", "Auto Notice", defaults["Title"].ToString());
+                    "IncEmail", "Auto Notice", dIssue["Title"].ToString());
 
             }
 
