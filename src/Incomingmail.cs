@@ -111,7 +111,7 @@ public class Incomingmail
 
                     //get dIssue:
                     dIssue = dbRoutines.NewRec("Issue", "IW");
-                    dIssue["Article"] = nextNum.getNextNum(10);
+                    dIssue["Article"] = nextNum.getNextNum((int)globals.tNumTypes.ntTechBase);
 
                     if (dData["subject"].ToString().Length > 70)
                         dIssue["Title"] = dData["Subject"].ToString().Substring(0, 70);
@@ -210,7 +210,7 @@ public class Incomingmail
             {
                 dbRoutines.InsertRecord(dIssue, "Issue");
                 dbglobals.WriteLogEntry(dIssue["CustUID"].ToString(), dIssue["UID"].ToString(),
-                    26, "Issue Created", "Issue Generated from " + dData["FromName"].ToString(),
+                    (int)globals.tSubModule.tsCustIssue, "Issue Created", "Issue Generated from " + dData["FromName"].ToString(),
                     "IncEmail", "Auto Notice", dIssue["Title"].ToString());
             }
             else
@@ -218,7 +218,7 @@ public class Incomingmail
                  dbRoutines.UpdateFullRec(dIssue, "Issue");
 
                  dbglobals.WriteLogEntry(dIssue["CustUID"].ToString(), dIssue["UID"].ToString(),
-                    26, "Issue Updated", "Issue updated from " + dData["FromName"].ToString(),
+                    (int)globals.tSubModule.tsCustIssue, "Issue Updated", "Issue updated from " + dData["FromName"].ToString(),
                     "IncEmail", "Auto Notice", dIssue["Title"].ToString());
 
             }
@@ -433,7 +433,7 @@ public class Incomingmail
                 {
                     //-----------------------------------
                     dbglobals.WriteLogEntry(dRow2["UID"].ToString(), dRow2["UID"].ToString(),
-                        1, "Contact Created", " Generated from " + dRow1["Name"].ToString(),
+                        (int)globals.tSubModule.tsLeads, "Contact Created", " Generated from " + dRow1["Name"].ToString(),
                         "IncEmail", "Auto Notice", dData["Body"].ToString());
 
                     //-----------------------------------
@@ -444,7 +444,7 @@ public class Incomingmail
             if (newLead)
             {
                 dbglobals.WriteLogEntry(dRow2["UID"].ToString(), dRow2["UID"].ToString(),
-                    1, "Lead Created", " Lead Generated from " + dData["FromEmail"].ToString(),
+                    (int)globals.tSubModule.tsLeads, "Lead Created", " Lead Generated from " + dData["FromEmail"].ToString(),
                     "IncEmail", "Auto Notice", dData["Body"].ToString());
                 //--------------------------------------
                 dbRoutines.InsertRecord(dRow2, "Sales");
@@ -452,7 +452,7 @@ public class Incomingmail
             else
             {
                 dbglobals.WriteLogEntry(dRow2["UID"].ToString(), dRow2["UID"].ToString(),
-                    1, "Lead Updated", " Lead Update from " + dData["FromEmail"].ToString(),
+                    (int)globals.tSubModule.tsLeads, "Lead Updated", " Lead Update from " + dData["FromEmail"].ToString(),
                     "IncEmail", "Auto Notice", dData["Body"].ToString());
                 //--------------------------------------
                 dbRoutines.UpdateFullRec(dRow2, "Sales");
@@ -589,7 +589,7 @@ public class Incomingmail
                    
 
                     if (globals.GetLongInt(tmpData["OrderNum"].ToString()) == 0) 
-                        oldRow["OrderNumber"] = nextNum.getNextNum(1);
+                        oldRow["OrderNumber"] = nextNum.getNextNum((int)globals.tNumTypes.ntService);
                     else
                         oldRow["OrderNumber"] = globals.GetLongInt(tmpData["OrderNum"].ToString());
 
@@ -668,7 +668,7 @@ public class Incomingmail
                 {
                     //-----------------------------------
                     dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                        8, "Order Created", dSet + " Order Generated from " + dataRow["Name"].ToString(),
+                        (int)globals.tSubModule.tsService, "Order Created", dSet + " Order Generated from " + dataRow["Name"].ToString(),
                         "IncEmail", "Auto Notice", dData["Body"].ToString());
                     //--------------------------------------
                     dbRoutines.InsertRecord(oldRow, dSet);
@@ -678,11 +678,11 @@ public class Incomingmail
                   
                     if (tagLinenumber == -1)
                         dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                       8, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
+                       (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
                        "IncEmail", "Auto Notice", dData["Body"].ToString()); 
                     else
                         dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                        8, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
+                        (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
                         "IncEmail", "Auto Notice", globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber));
                    
                     //--------------------------------------
@@ -698,7 +698,7 @@ public class Incomingmail
                 {
                     //-----------------------------------
                     dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                        8, "Order Created", dSet + " Order Generated from " + dData["FromEmail"].ToString(),
+                        (int)globals.tSubModule.tsService, "Order Created", dSet + " Order Generated from " + dData["FromEmail"].ToString(),
                         "IncEmail", "Auto Notice", dData["Body"].ToString());
                     //--------------------------------------
                     dbRoutines.InsertRecord(oldRow, "Service");
@@ -707,11 +707,11 @@ public class Incomingmail
                 {
                     if (tagLinenumber == -1)
                           dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                       8, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
+                       (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
                          "IncEmail", "Auto Notice", dData["Body"].ToString()); 
                     else
                     dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                    8, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
+                    (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
                       "IncEmail", "Auto Notice", globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber));
                    
                     //--------------------------------------
