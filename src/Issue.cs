@@ -11,7 +11,7 @@ public class Issue
     {
         DataSet ds = null;
         DataRow dOld = null;
-        DataRow doc;
+        DataRow dNew;
         const string aTable = "Issue";
 
         var oContext = SqlContext.TriggerContext;
@@ -28,25 +28,25 @@ public class Issue
 
                 foreach (DataRow m in ds.Tables["Table"].Rows)
                 {
-                    doc = dbRoutines.GetInsertedRow(m["UID"].ToString(), aTable);
-                    dOld = dbRoutines.GetDeletedRow(doc["UID"].ToString(), aTable);
+                    dNew = dbRoutines.GetInsertedRow(m["UID"].ToString(), aTable);
+                    dOld = dbRoutines.GetDeletedRow(dNew["UID"].ToString(), aTable);
 
                     // The status is set before any e-mail goes out, so the status checks below and
                     // the notice queries read the updated value.
-                    UpdateIssueStatus(doc, dOld);
+                    UpdateIssueStatus(dNew, dOld);
 
                     if (dbglobals.doEmail())
                     {
-                        if (globals.GetBoolean(doc["NotifyCustomer"].ToString()))
-                            emailIssue(doc, dOld);
+                        if (globals.GetBoolean(dNew["NotifyCustomer"].ToString()))
+                            emailIssue(dNew, dOld);
 
-                        emailIssueTech(doc, dOld);
+                        emailIssueTech(dNew, dOld);
 
                         // A status e-mail is sent on every insert and whenever the status UID
                         // differs from the old row. This includes a change made by
                         // UpdateIssueStatus above.
-                        if (dOld == null || (!doc["issueStatusUID"].Equals(dOld["IssueStatusUID"])))
-                            FSEvents.AddIssueStatusEmail(doc, dOld);
+                        if (dOld == null || (!dNew["issueStatusUID"].Equals(dOld["IssueStatusUID"])))
+                            FSEvents.AddIssueStatusEmail(dNew, dOld);
                     }
                 } // foreach
             } //if Delete
@@ -422,7 +422,7 @@ public class Issue
         bool OptOut;
         DataRow dEmail = null;
         bool hasIssue = false;
-        string sUID;
+        string sTable;
 
         string cSubSectionName = "Issues.emailTicketStatusChange ";
 
@@ -449,9 +449,9 @@ public class Issue
                 return;
              
             if (isService) 
-                sUID = "Service"; 
+                sTable = "Service"; 
             else 
-                sUID = "Install"; 
+                sTable = "Install"; 
             
             // A missing contact row counts as opted out.
             DataRow dCont = dbRoutines.getDataRow("Select Optout from CustCont where UID = @p1", dNew["ContactUID"]);
@@ -469,9 +469,9 @@ public class Issue
             SqlContext.Pipe.Send("  Queue verified");
 
             if (EmailOpenTickets == true && dOld == null)
-                dEmail = dbRoutines.getDataRow(openTicketQuery(dNew, sUID), dNew["UID"]);
+                dEmail = dbRoutines.getDataRow(openTicketQuery(dNew, sTable), dNew["UID"]);
             else if (EmailClosedTickets == true && dOld != null)
-                    dEmail = dbRoutines.getDataRow(closedTicketQuery(dNew, sUID), dNew["UID"]);
+                    dEmail = dbRoutines.getDataRow(closedTicketQuery(dNew, sTable), dNew["UID"]);
 
             if (dEmail == null)
                 return;
