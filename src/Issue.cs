@@ -103,7 +103,7 @@ public class Issue
 
             // The fields set after the copies override whatever CopyRec placed in the same
             // columns.
-            dOrder["OrderNumber"] = nextNum.getNextNum(1);
+            dOrder["OrderNumber"] = nextNum.getNextNum((int)globals.tNumTypes.ntService);
             dOrder["Closed"]   = false;
             dOrder["DateTimeIn"] = DateTime.Now;
             dOrder["ClosedBy"]   = "";
