@@ -126,8 +126,7 @@ public class MasterSearch
                 {
                     foreach (string checkString in sCheckStrings)
                     {
-                        field1 = checkString;
-                        WhereClause = WhereClause + field2 + "(CONTAINS (M." + dRow["FIELDNAME"].ToString() + ", " + globals.QuotedStr(wildChar + field1.Replace(" ", " near ") + wildChar) + "))";
+                        WhereClause = WhereClause + field2 + "(CONTAINS (M." + dRow["FIELDNAME"].ToString() + ", " + globals.QuotedStr(wildChar + checkString.Replace(" ", " near ") + wildChar) + "))";
                         if (Exact)
                             field2 = " and ";
                         else
@@ -138,16 +137,15 @@ public class MasterSearch
                 {
                     foreach (string checkString in sCheckStrings)
                     {
-                        field1 = checkString;
-                        if (globals.IsDigitString(field1))
+                        if (globals.IsDigitString(checkString))
                         {
                             if (Exact)
                             {
-                                WhereClause = WhereClause + field2 + " (cast(m." + dRow["FIELDNAME"].ToString() + " as varchar) = " + globals.QuotedStr(field1) + ")";
+                                WhereClause = WhereClause + field2 + " (cast(m." + dRow["FIELDNAME"].ToString() + " as varchar) = " + globals.QuotedStr(checkString) + ")";
                             }
                             else
                             {
-                                WhereClause = WhereClause + field2 + " (cast(m." + dRow["FIELDNAME"].ToString() + " as varchar) like " + globals.QuotedStr(wildChar + field1 + wildChar) + ")";
+                                WhereClause = WhereClause + field2 + " (cast(m." + dRow["FIELDNAME"].ToString() + " as varchar) like " + globals.QuotedStr(wildChar + checkString + wildChar) + ")";
                             }
                             if (Exact)
                                 field2 = " and ";
@@ -161,14 +159,13 @@ public class MasterSearch
 
                     foreach (string checkString in sCheckStrings)
                     {
-                        field1 = checkString;
                         if (Exact)
                         {
-                            WhereClause = WhereClause + field2 + " (m." + dRow["FIELDNAME"].ToString() + " = " + globals.QuotedStr(field1) + ")";
+                            WhereClause = WhereClause + field2 + " (m." + dRow["FIELDNAME"].ToString() + " = " + globals.QuotedStr(checkString) + ")";
                         }
                         else
                         {
-                            WhereClause = WhereClause + field2 + " (m." + dRow["FIELDNAME"].ToString() + " like " + globals.QuotedStr(wildChar + field1 + wildChar) + ")";
+                            WhereClause = WhereClause + field2 + " (m." + dRow["FIELDNAME"].ToString() + " like " + globals.QuotedStr(wildChar + checkString + wildChar) + ")";
                         }
                         if (Exact)
                             field2 = " and ";
