@@ -30,9 +30,9 @@ public class FSEmail
         // it is empty, but line 148 still adds line breaks. For example, a tagLine of X puts X and
         // three newlines before the summary.
         DataRow drDefaults = dbRoutines.GetDataRow("Select tagLine from defaults");
-        string sLocation = "";
+        string sTagLine = "";
         if (drDefaults != null)
-            sLocation = drDefaults["tagLine"].ToString()+"\n";
+            sTagLine = drDefaults["tagLine"].ToString()+"\n";
 
         string ssHeader = "fsEmail.FSEmailFromQ";
         try
@@ -61,7 +61,7 @@ public class FSEmail
             SQL.Add("   IF @xmlBody.value('(/event/isEvent)[1]','bit') = 0");
             SQL.Add("      SELECT dbo.SendEmail(");
             SQL.Add("          @xmlBody.value('(/event/subject)[1]','nvarchar(max)'),");
-            SQL.Add("          " +globals.QuotedStr(sLocation+"\n")+"+");
+            SQL.Add("          " +globals.QuotedStr(sTagLine+"\n")+"+");
             SQL.Add("          @xmlBody.value('(/event/summary)[1]','nvarchar(max)'),");
             SQL.Add("          @xmlBody.value('(/event/toName)[1]','nvarchar(max)'),");
             SQL.Add("          @xmlBody.value('(/event/toEmail)[1]','nvarchar(max)'),");
