@@ -186,7 +186,7 @@ public class FSEmail
             //Fill Email Client with settings
             mClient.EnableSsl = pbSmtpSSL;
             mClient.Timeout = piTimeout;
-            mClient.Credentials = (ICredentialsByHost)new NetworkCredential(psSmtpUser, psSmtpPassword);
+            mClient.Credentials = new NetworkCredential(psSmtpUser, psSmtpPassword);
             mClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
             //Fill Email Message with settings
@@ -421,7 +421,7 @@ public class FSEmail
         // client.
         if (!psSmtpUser.Equals("") || !psSmtpPassword.Equals(""))
         {
-            pClient.Credentials = (ICredentialsByHost)new NetworkCredential(psSmtpUser, psSmtpPassword);
+            pClient.Credentials = new NetworkCredential(psSmtpUser, psSmtpPassword);
         }
 
 
