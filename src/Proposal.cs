@@ -200,7 +200,7 @@ public class Proposal
         DataRow cRow;
         DataRow dData;
         DataRow dCountry;
-        bool OK;
+        bool matFound;
         string c_CountryCode;
 
         string c_ErrBase = "Proposal.recalcProposal " + QuotedStr(dRow["UID"].ToString());
@@ -219,20 +219,20 @@ public class Proposal
             else
                 c_CountryCode = "US";
             
-            // OK records whether the proposal has any PropMat rows, and the labor, subtotal and US
+            // matFound records whether the proposal has any PropMat rows, and the labor, subtotal and US
             // tax steps receive it.
             cRow = dbRoutines.getDataRow("Select * from PropMat where OrderUID = @p1", dRow["UID"]);
             
             if (cRow == null)
-                OK = false;
+                matFound = false;
             else
-                OK = true;
+                matFound = true;
 
             dbglobals.CalcItemTotals(dRow, "PropMat");
 
-            dbglobals.CalcLaborTotals(dRow, "PropTask", "PropServices", false, OK);
+            dbglobals.CalcLaborTotals(dRow, "PropTask", "PropServices", false, matFound);
 
-            dbglobals.CalcSubTotal(dRow, false, OK);
+            dbglobals.CalcSubTotal(dRow, false, matFound);
 
             // Discount and partner discount are taken after the subtotal they use.
             dbglobals.CalcDiscount(dRow);
@@ -254,7 +254,7 @@ public class Proposal
                     if (c_CountryCode != "US")
                         dRow["SALESTAX"] = dbglobals.CalcCATaxBreakOuts(dRow, "PropMat", "PropTask", "PropServices", "PropPack", "PropTax", true, 1);
                     else
-                        dRow["SALESTAX"] = dbglobals.CalcTaxBreakOuts(dRow, "PropTax", globals.GetDecimal(dRow["DiscountAmt"].ToString()), 0, true, false, OK);
+                        dRow["SALESTAX"] = dbglobals.CalcTaxBreakOuts(dRow, "PropTax", globals.GetDecimal(dRow["DiscountAmt"].ToString()), 0, true, false, matFound);
                        
 
                     // Both tax paths fill PropTax; the final SalesTax is the PropTax sum, which
