@@ -246,7 +246,7 @@ public class Proposal
             {
 
                 // Invoice type 5 uses the fixed tax total instead of calculated breakouts.
-                if (globals.GetInt(dRow["InvoiceTypeCode"]) == 5)
+                if (globals.GetInt(dRow["InvoiceTypeCode"]) == (int)tInvType.tFixed)
                     dRow["SalesTax"] = dRow["FixedTaxTotal"];
                 else
                 {
@@ -436,7 +436,7 @@ public class Proposal
             // before REFNUM, which copies it.
             if (IsEmpty(dRow["ORDERNUMBER"].ToString()) || (GetLongInt(dRow["ORDERNUMBER"].ToString()) == 0))
             {
-                dRow["ORDERNUMBER"] = nextNum.getNextNum(4);
+                dRow["ORDERNUMBER"] = nextNum.getNextNum((int)tNumTypes.ntProposal);
                 Lookup.Add("OrderNumber");
             }
 
