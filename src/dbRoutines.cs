@@ -482,12 +482,12 @@ public class dbRoutines
 	}
 	public static void UpdateFullRec(DataRow dRow, string TableName)
 	{
-		string mySQL, seperator, fName;
+		string fList, seperator, fName;
 		List<string> tFields = new List<string>();
 
 		tFields = getFieldList(TableName, true);
 		seperator = "";
-		mySQL = "";
+		fList = "";
 		for (int i = 0; i <= dRow.Table.Columns.Count - 1; i++)
 		{
 			fName = dRow.Table.Columns[i].ColumnName;
@@ -495,12 +495,12 @@ public class dbRoutines
 			{
 				if ((fName.ToLower() != "recuid" && fName.ToLower() != "edittimestamp" && fName.ToLower() != "pngsignature" && fName.ToLower() != "uid"))
 				{
-					mySQL = mySQL + seperator + fName;
+					fList = fList + seperator + fName;
 					seperator = ";";
 				}
 			}
 		}
-		UpdateTable(dRow, TableName, mySQL);
+		UpdateTable(dRow, TableName, fList);
 	}
 	public static void InsertRecord(DataRow dRow, string TableName)
 	{
