@@ -469,7 +469,7 @@ public class dbRoutines
 			}
 			finally
 			{
-				if (myConn != null) ((IDisposable)myConn).Dispose();
+				if (myConn != null) myConn.Dispose();
 			}
 
 			if (rb == true)
@@ -597,7 +597,7 @@ public class dbRoutines
 			}
 			finally
 			{
-				if (myConn != null) ((IDisposable)myConn).Dispose();
+				if (myConn != null) myConn.Dispose();
 			}
 
 			if (rb == true && TableName != "eLog")
