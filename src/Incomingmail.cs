@@ -55,7 +55,7 @@ public class Incomingmail
         int mailNoticeOrderProcessing;
         bool issueAdded = false;
         int validateAction;
-        DataRow defaults;
+        DataRow dIssue;
         DataRow dRow = null;
         DataRow smpUserData = null;
         DataRow dataRowCust = null;
@@ -90,12 +90,12 @@ public class Incomingmail
             smpUserData = dbRoutines.getDataRow("Select * from smpUser where Name = @p1", dRow["AssignedTo"]);
 
             if (globals.GetLongInt(dRow["OrderNum"].ToString()) > 0)
-                defaults = dbRoutines.getDataRow("Select * from Issue where Article = @p1", dRow["OrderNum"]);
+                dIssue = dbRoutines.getDataRow("Select * from Issue where Article = @p1", dRow["OrderNum"]);
             else
-                defaults = null;
+                dIssue = null;
 
             //see if order exists:
-            if (defaults == null)
+            if (dIssue == null)
             {
                 //new order.  determine customer:
                 issueAdded = true;
@@ -109,22 +109,22 @@ public class Incomingmail
                     if (validateAction == 49 && globals.IsEmpty(dataRow["CustUID"].ToString()))
                         return;
 
-                    //get defaults:
-                    defaults = dbRoutines.NewRec("Issue", "IW");
-                    defaults["Article"] = nextNum.getNextNum(10);
+                    //get dIssue:
+                    dIssue = dbRoutines.NewRec("Issue", "IW");
+                    dIssue["Article"] = nextNum.getNextNum((int)globals.tNumTypes.ntTechBase);
 
                     if (dData["subject"].ToString().Length > 70)
-                        defaults["Title"] = dData["Subject"].ToString().Substring(0, 70);
+                        dIssue["Title"] = dData["Subject"].ToString().Substring(0, 70);
                     else
-                        defaults["Title"] = dData["Subject"];
+                        dIssue["Title"] = dData["Subject"];
 
                     if (dd != null)
-                        defaults["NotifyCustomer"] = globals.GetBoolean(dd["AutoNotify"].ToString());
+                        dIssue["NotifyCustomer"] = globals.GetBoolean(dd["AutoNotify"].ToString());
                     else
-                        defaults["NotifyCustomer"] = false;
+                        dIssue["NotifyCustomer"] = false;
 
-                    defaults["Closed"] = false;
-                    defaults["DateIn"] = DateTime.Now;
+                    dIssue["Closed"] = false;
+                    dIssue["DateIn"] = DateTime.Now;
 
                     if (!globals.IsEmpty(dRow["Account"].ToString()))
                         dataRowCust = dbRoutines.getDataRow("Select * from cust where AccountNumber = @p1", dRow["Account"]);
@@ -134,14 +134,14 @@ public class Incomingmail
 
                     if (dataRowCust != null)
                     {
-                        defaults["CustName"] = dataRowCust["Name"];
-                        defaults["CustUID"] = dataRowCust["UID"].ToString();
+                        dIssue["CustName"] = dataRowCust["Name"];
+                        dIssue["CustUID"] = dataRowCust["UID"].ToString();
 
-                        if (globals.GetString(dataRow["CustUID"].ToString()).Equals(globals.GetString(defaults["CustUID"].ToString())))
+                        if (globals.GetString(dataRow["CustUID"].ToString()).Equals(globals.GetString(dIssue["CustUID"].ToString())))
                         {
                             //email is for the same customer record found
-                            defaults["CustContUID"] = dataRow["UID"];
-                            defaults["Contact"] = dataRow["Name"];
+                            dIssue["CustContUID"] = dataRow["UID"];
+                            dIssue["Contact"] = dataRow["Name"];
                         }
                         else
                         {
@@ -151,38 +151,38 @@ public class Incomingmail
                             DataRow dCust = dbRoutines.getDataRow("Select * from CustCont where Email = @p1 and CustUID = @p2", param);
                             if (dCust != null)
                             {
-                                defaults["CustContUID"] = dCust["UID"];
-                                defaults["Contact"] = dataRow["Name"];
+                                dIssue["CustContUID"] = dCust["UID"];
+                                dIssue["Contact"] = dataRow["Name"];
                             }
                             else
                             {
-                                defaults["CustContUID"] = dataRowCust["ContactUID"];
-                                defaults["Contact"] = dataRowCust["ContactName"];
+                                dIssue["CustContUID"] = dataRowCust["ContactUID"];
+                                dIssue["Contact"] = dataRowCust["ContactName"];
 
                             }
                         }
                     }
                     else
                     {
-                        defaults["CustUID"] = dataRow["CustUID"].ToString();
-                        defaults["CustContUID"] = dataRow["UID"].ToString();
-                        defaults["Contact"] = dataRow["Name"];
+                        dIssue["CustUID"] = dataRow["CustUID"].ToString();
+                        dIssue["CustContUID"] = dataRow["UID"].ToString();
+                        dIssue["Contact"] = dataRow["Name"];
                     }
 
 
                     if (smpUserData != null && issueAdded == true)
                     {
-                        defaults["AssignedToUID"] = smpUserData["UID"].ToString();
-                        defaults["AssignedTo"] = smpUserData["UserName"].ToString();
-                        defaults["TakenByUID"] = smpUserData["UID"].ToString();
-                        defaults["TakenBy"] = smpUserData["UserName"].ToString();
+                        dIssue["AssignedToUID"] = smpUserData["UID"].ToString();
+                        dIssue["AssignedTo"] = smpUserData["UserName"].ToString();
+                        dIssue["TakenByUID"] = smpUserData["UID"].ToString();
+                        dIssue["TakenBy"] = smpUserData["UserName"].ToString();
                     }
 
                     if (issueAdded)
                     {
-                        defaults["Problem"] = dData["Body"].ToString().Replace("#10", "<br>");
-                        defaults["Problem"] = dData["Body"].ToString().Replace("\n", "<br>");
-                        defaults["Problem"] = dData["Body"].ToString();
+                        dIssue["Problem"] = dData["Body"].ToString().Replace("#10", "<br>");
+                        dIssue["Problem"] = dData["Body"].ToString().Replace("\n", "<br>");
+                        dIssue["Problem"] = dData["Body"].ToString();
                     }
                 }
                 else
@@ -196,30 +196,30 @@ public class Incomingmail
                     tagLinenumber = globals.GetString(dData["Body"].ToString()).IndexOf(tagLine);
 
                 if (tagLinenumber > -1)
-                    defaults["Problem"] = globals.GetString(defaults["Problem"].ToString()) + "<div> *************************<br>" + globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber) + "</div>";
+                    dIssue["Problem"] = globals.GetString(dIssue["Problem"].ToString()) + "<div> *************************<br>" + globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber) + "</div>";
                 else
-                    defaults["Problem"] = globals.GetString(defaults["Problem"].ToString()) + "<div>*************************<br>" + globals.GetString(dData["Body"].ToString()) + "</div>";
+                    dIssue["Problem"] = globals.GetString(dIssue["Problem"].ToString()) + "<div>*************************<br>" + globals.GetString(dData["Body"].ToString()) + "</div>";
                 
             }
 
-            Issue.UpdateIssueStatus(defaults, null);
+            Issue.UpdateIssueStatus(dIssue, null);
 
-            defaults["WhoEdit"] = "SMEEmailHandler";
+            dIssue["WhoEdit"] = "SMEEmailHandler";
 
             if (issueAdded)
             {
-                dbRoutines.InsertRecord(defaults, "Issue");
-                dbglobals.WriteLogEntry(defaults["CustUID"].ToString(), defaults["UID"].ToString(),
-                    26, "Issue Created", "Issue Generated from " + dData["FromName"].ToString(),
-                    "IncEmail", "Auto Notice", defaults["Title"].ToString());
+                dbRoutines.InsertRecord(dIssue, "Issue");
+                dbglobals.WriteLogEntry(dIssue["CustUID"].ToString(), dIssue["UID"].ToString(),
+                    (int)globals.tSubModule.tsCustIssue, "Issue Created", "Issue Generated from " + dData["FromName"].ToString(),
+                    "IncEmail", "Auto Notice", dIssue["Title"].ToString());
             }
             else
             {
-                 dbRoutines.UpdateFullRec(defaults, "Issue");
+                 dbRoutines.UpdateFullRec(dIssue, "Issue");
 
-                 dbglobals.WriteLogEntry(defaults["CustUID"].ToString(), defaults["UID"].ToString(),
-                    26, "Issue Updated", "Issue updated from " + dData["FromName"].ToString(),
-                    "IncEmail", "Auto Notice", defaults["Title"].ToString());
+                 dbglobals.WriteLogEntry(dIssue["CustUID"].ToString(), dIssue["UID"].ToString(),
+                    (int)globals.tSubModule.tsCustIssue, "Issue Updated", "Issue updated from " + dData["FromName"].ToString(),
+                    "IncEmail", "Auto Notice", dIssue["Title"].ToString());
 
             }
 
@@ -433,7 +433,7 @@ public class Incomingmail
                 {
                     //-----------------------------------
                     dbglobals.WriteLogEntry(dRow2["UID"].ToString(), dRow2["UID"].ToString(),
-                        1, "Contact Created", " Generated from " + dRow1["Name"].ToString(),
+                        (int)globals.tSubModule.tsLeads, "Contact Created", " Generated from " + dRow1["Name"].ToString(),
                         "IncEmail", "Auto Notice", dData["Body"].ToString());
 
                     //-----------------------------------
@@ -444,7 +444,7 @@ public class Incomingmail
             if (newLead)
             {
                 dbglobals.WriteLogEntry(dRow2["UID"].ToString(), dRow2["UID"].ToString(),
-                    1, "Lead Created", " Lead Generated from " + dData["FromEmail"].ToString(),
+                    (int)globals.tSubModule.tsLeads, "Lead Created", " Lead Generated from " + dData["FromEmail"].ToString(),
                     "IncEmail", "Auto Notice", dData["Body"].ToString());
                 //--------------------------------------
                 dbRoutines.InsertRecord(dRow2, "Sales");
@@ -452,7 +452,7 @@ public class Incomingmail
             else
             {
                 dbglobals.WriteLogEntry(dRow2["UID"].ToString(), dRow2["UID"].ToString(),
-                    1, "Lead Updated", " Lead Update from " + dData["FromEmail"].ToString(),
+                    (int)globals.tSubModule.tsLeads, "Lead Updated", " Lead Update from " + dData["FromEmail"].ToString(),
                     "IncEmail", "Auto Notice", dData["Body"].ToString());
                 //--------------------------------------
                 dbRoutines.UpdateFullRec(dRow2, "Sales");
@@ -589,7 +589,7 @@ public class Incomingmail
                    
 
                     if (globals.GetLongInt(tmpData["OrderNum"].ToString()) == 0) 
-                        oldRow["OrderNumber"] = nextNum.getNextNum(1);
+                        oldRow["OrderNumber"] = nextNum.getNextNum((int)globals.tNumTypes.ntService);
                     else
                         oldRow["OrderNumber"] = globals.GetLongInt(tmpData["OrderNum"].ToString());
 
@@ -668,7 +668,7 @@ public class Incomingmail
                 {
                     //-----------------------------------
                     dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                        8, "Order Created", dSet + " Order Generated from " + dataRow["Name"].ToString(),
+                        (int)globals.tSubModule.tsService, "Order Created", dSet + " Order Generated from " + dataRow["Name"].ToString(),
                         "IncEmail", "Auto Notice", dData["Body"].ToString());
                     //--------------------------------------
                     dbRoutines.InsertRecord(oldRow, dSet);
@@ -678,11 +678,11 @@ public class Incomingmail
                   
                     if (tagLinenumber == -1)
                         dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                       8, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
+                       (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
                        "IncEmail", "Auto Notice", dData["Body"].ToString()); 
                     else
                         dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                        8, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
+                        (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dataRow["Name"].ToString(),
                         "IncEmail", "Auto Notice", globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber));
                    
                     //--------------------------------------
@@ -698,7 +698,7 @@ public class Incomingmail
                 {
                     //-----------------------------------
                     dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                        8, "Order Created", dSet + " Order Generated from " + dData["FromEmail"].ToString(),
+                        (int)globals.tSubModule.tsService, "Order Created", dSet + " Order Generated from " + dData["FromEmail"].ToString(),
                         "IncEmail", "Auto Notice", dData["Body"].ToString());
                     //--------------------------------------
                     dbRoutines.InsertRecord(oldRow, "Service");
@@ -707,11 +707,11 @@ public class Incomingmail
                 {
                     if (tagLinenumber == -1)
                           dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                       8, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
+                       (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
                          "IncEmail", "Auto Notice", dData["Body"].ToString()); 
                     else
                     dbglobals.WriteLogEntry(oldRow["CustUID"].ToString(), oldRow["UID"].ToString(),
-                    8, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
+                    (int)globals.tSubModule.tsService, "Order Update", dSet + " Order Updated from " + dData["FromEmail"].ToString(),
                       "IncEmail", "Auto Notice", globals.GetString(dData["Body"].ToString()).Substring(0, tagLinenumber));
                    
                     //--------------------------------------
