@@ -18,7 +18,7 @@ public partial class Clone
     {
         String rSectionOne = null;
         String roOrderUID, nRoDetailTemp, woDetailUID, orderDetail, holdUID;
-        Boolean isDone = false;
+        Boolean workToDo = false;
         DateTime iDate;
         List<string> list = new List<string>();
         DataSet dSet = null;
@@ -100,7 +100,7 @@ public partial class Clone
 
             dbRoutines.ExecQuery("Create table " + rUID + "( UID nvarchar(20))");
             roOrderUID = "";
-            while (!isDone && dSet != null)
+            while (!workToDo && dSet != null)
             {
                 list.Clear();
 
@@ -357,9 +357,9 @@ public partial class Clone
                                 // hold for the quantity. Both use the customer's zone, which is
                                 // blank when the customer is not found.
                                 if (globals.GetBoolean(dOrderDetail["ISPACKAGE"].ToString())) Package.AddMatPackItems("OrderMat", "OrderPack", "OrderServices", "OrderTask", "OrderDetail",
-                                    globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), true, false, false, orderDetail, out isDone, false, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
+                                    globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), true, false, false, orderDetail, out workToDo, false, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
                                 else MatLink.ApplyHold(globals.GetDecimal(dOrderDetail["QUANTITY"].ToString()), (int)globals.holdOrderTypes.holdOrderMatRecoursed, "",
-                                     false, orderDetail, out isDone, out holdUID, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
+                                     false, orderDetail, out workToDo, out holdUID, "", (dCust != null ? dCust["ZoneUID"].ToString() : ""), 0);
                                 dOrderDetail = dbRoutines.getDataByUID("OrderMat", orderDetail);
                                 dItemDetail = dbRoutines.getDataByUID("orderDetail", dOrderDetail["OrderDetailUID"].ToString());
                                 pValues.Clear();
@@ -435,7 +435,7 @@ public partial class Clone
                 {
                     // Date mode fills in parent links for this pass before searching the
                     // following days.
-                    isDone = false;
+                    workToDo = false;
                     // Self-join on the mapping table: each row's new parent is the new id of the
                     // row whose old id was its old parent.
                     dbRoutines.ExecQuery("Update a set a.NewParentUID = b.NewUID from " + nRoDetailTemp + " a, " + nRoDetailTemp + " b where a.OldParentUID = b.OldUID");
@@ -445,7 +445,7 @@ public partial class Clone
                                          nRoDetailTemp + " c where a.UID = c.NewUID and b.UID = c.NewParentUID and coalesce(len(c.NewParentUID), 0) > 0");
                     // Looks for the next day with due details. If none is found before EndDate,
                     // the method ends here.
-                    while (iDate < EndDate && !isDone)
+                    while (iDate < EndDate && !workToDo)
                     {
                         iDate = iDate.AddDays(1);
                         list.Clear();
@@ -459,12 +459,12 @@ public partial class Clone
                         list.Add("and coalesce(Len(CustUID), 0) > 0");
                         list.Add("Order by CustUID, OrderUID, Sequence");
                         dSet = dbRoutines.getDataSet(globals.ListToString(list), parms);
-                        if (dSet != null && dSet.Tables["Table"].Rows.Count != 0) isDone = true;
+                        if (dSet != null && dSet.Tables["Table"].Rows.Count != 0) workToDo = true;
                     }
-                    if (!isDone) return;
+                    if (!workToDo) return;
                     // When the day found is at or past EndDate, the loop ends after this final
                     // pass.
-                    isDone = false;
+                    workToDo = false;
                 }
                 else
                 {
@@ -473,7 +473,7 @@ public partial class Clone
                     dbRoutines.ExecQuery("Update a set a.ParentUID = b.UID, a.ParentRecUID = b.RecUID from orderdetail a, orderdetail b, " +
                                          nRoDetailTemp + " c where a.UID = c.NewUID and b.UID = c.NewParentUID and coalesce(len(c.NewParentUID), 0) > 0");
                      // Single-template mode always stops after one pass.
-                     isDone = true;
+                     workToDo = true;
                 }
             }
         }
