@@ -18,8 +18,8 @@ public class MasterSearch
         globals.tSearchType sType;
         List<string> sCheckStrings = new List<string>();
         int RowCount;
-        string ttName = QuoteName(tName);
-        string ttDisplay = QuoteName(tName + "2");
+        string ttName = MatLink.QuoteTableName(tName);
+        string ttDisplay = MatLink.QuoteTableName(tName + "2");
 
         string funcString = "MasterSearchRoutines.BuildSearchQuery " + globals.QuotedStr(tName) + ", " + nLimit.ToString() + ", " + globals.QuotedStr(sValue) + ", " + globals.QuotedStr(Exact.ToString()) + ", " + aSearchType.ToString() + ", " + globals.QuotedStr(doName.ToString()) + ", " + globals.QuotedStr(doItems.ToString()) + ", " + globals.QuotedStr(doSerial.ToString()) + ", " + globals.QuotedStr(doNumber.ToString()) + ", " + globals.QuotedStr(doNotes.ToString()) + ", " + globals.QuotedStr(SortOrder);
         try
@@ -234,14 +234,6 @@ public class MasterSearch
             throw ex;
         }
         return RowCount;
-    }
-
-    private static string QuoteName(string name)
-    {
-        string[] parts = name.Split('.');
-        for (int i = 0; i < parts.Length; i++)
-            parts[i] = "[" + parts[i].Replace("]", "]]") + "]";
-        return string.Join(".", parts);
     }
 
     static string BuildFromClause(string aTableName)
@@ -577,8 +569,8 @@ public class MasterSearch
     {
         List<string> LQuery;
         LQuery = new List<string>();
-        dbRoutines.DropTable(QuoteName(tTemp));
-        LQuery.Add("Create Table " + QuoteName(tTemp));
+        dbRoutines.DropTable(MatLink.QuoteTableName(tTemp));
+        LQuery.Add("Create Table " + MatLink.QuoteTableName(tTemp));
         LQuery.Add("(");
         LQuery.Add("UID varchar(20),");
         LQuery.Add("JumpMod varchar(20),");

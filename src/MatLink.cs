@@ -1927,7 +1927,7 @@ public class MatLink
     /// dbo.#t becomes [dbo].[#t]. A part already in brackets is unwrapped first, so it is not
     /// wrapped twice. Empty parts, as in a..b, stay empty.
     /// </summary>
-    private static string QuoteTableName(string name)
+    internal static string QuoteTableName(string name)
     {
         string[] parts = name.Split('.');
         for (int i = 0; i < parts.Length; i++)
