@@ -1236,7 +1236,7 @@ public class FixIt
         aList.Add("from userlog u ");
         aList.Add("join ttab t on t.useruid = u.useruid ");
         aList.Add("where u.RecUID > t.recuid and u.action = 'Log Out' ");
-        aList.Add("order by t.recuid ");
+        aList.Add("order by u.recuid ");
         aList.Add("if((select count(*) from #TableKiller) = 0) ");
         aList.Add("begin  ");
         aList.Add("select Getdate() as ActionDateTime, 'None' as action, 0 as RecUID ");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 using Microsoft.SqlServer.Server;
 
 public class MasterSearch
@@ -224,6 +225,10 @@ public class MasterSearch
             LQuery.Add("Select m.UID, m.JumpMod, m.MasterUID, m.Name, m.Phone, m.Contact, m.CustName, '" + System.Convert.ToInt32(globals.tSubModule.tsVendors) + "' as MMod, 'Vendor' as iDesc");
             LQuery.Add("from " + ttName + " m, Vendor s");
             LQuery.Add("where m.MasterUID = s.UID");
+            // The sort order is a whole ORDER BY clause: only the result's own columns may stand in it.
+            string sortColumn = @"(UID|JumpMod|MasterUID|Name|Phone|Contact|CustName|MMod|iDesc|\d+)(\s+(asc|desc))?";
+            if (!Regex.IsMatch(SortOrder, @"^\s*(order\s+by\s+" + sortColumn + @"(\s*,\s*" + sortColumn + @")*)?\s*$", RegexOptions.IgnoreCase))
+                throw new ArgumentException("Invalid sort order: " + SortOrder);
             LQuery.Add(SortOrder);
 
             dbRoutines.ExecQuery(globals.ListToString(LQuery));

@@ -230,6 +230,8 @@ namespace Backend.Tests
             Assert.Equal("tech1:Log Out", db.Value("select UserName + ':' + Action from UserLog where RecUID = 2"));
             Assert.Equal("Log Out", db.Run("exec dbo.getLogOutUID 1").Rows[0]["Action"]);
             Assert.Equal("None", db.Run("exec dbo.getLogOutUID 2").Rows[0]["Action"]);
+            db.Run("exec dbo.TPClock 'U1', 'Log Out'\nupdate UserLog set Notes = 'moved' where RecUID = 2");
+            Assert.Equal(2, db.Run("exec dbo.getLogOutUID 1").Rows[0]["RecUID"]);
             Assert.Equal(7m, db.Run("exec dbo.sp_inventorysnapshot '2024-02-15'").Rows[0]["Quantity"]);
         }
 
@@ -461,6 +463,8 @@ namespace Backend.Tests
             Assert.Equal(new object[] { "K1", "Cust.Contacts", "C2", "(Customer: Best Ltd)", "Customer" }, t.Rows[1].ItemArray);
             Assert.Equal(new object[] { "S1", "Service", "S1", " (Customer: Acme Corp)", "Acme Corp, Service #1001,Jan  5 2024 10:30AM" }, t.Rows[2].ItemArray);
             Assert.Equal("Name : Acme Corp Contact: Ann Phone: 5551234", db.Value("select iDesc from tSrch where UID = 'C1'"));
+            db.Fails("exec dbo.BuildMSearchQuery 'tSrch', 0, 'acme', 0, 0, 1, 0, 1, 0, 0, 0, 'order by UID; delete from Cust'");
+            Assert.Equal(2, db.Value("select count(*) from Cust"));
         }
 
         [Fact]
