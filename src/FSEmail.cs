@@ -332,9 +332,9 @@ public class FSEmail
                             "</BODY>" + Environment.NewLine +
                             "</HTML>";
         // Placeholders: {0} start, {1} end, {2} location, {3} organizer name, {4} organizer email,
-        // {5} braced UID, {6} summary, {7} subject, {8} current UTC time, {9} attendee. Values are
-        // inserted as given, with no iCalendar escaping. METHOD must agree with the method
-        // parameter set at line 511.
+        // {5} braced UID, {6} summary, {7} subject, {8} current UTC time, {9} attendee. Location,
+        // summary and subject are escaped as iCalendar text by ICalText. METHOD must agree with the
+        // method parameter set at line 511.
         String strICLTypeText = "BEGIN:VCALENDAR" + Environment.NewLine +
                             (pbCancel ? "METHOD:CANCEL" : "METHOD:REQUEST") + Environment.NewLine +
                             "PRODID:Microsoft CDO for Microsoft Exchange" + Environment.NewLine +
@@ -445,7 +445,7 @@ public class FSEmail
            
             // Start, end and stamp are converted to UTC with a trailing Z. Every attendee gets the
             // same braced UID, so a later cancel with that UID refers to the same meeting.
-            strICAL = String.Format(strICLTypeText, dtStart.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), dtEnd.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), psLocation, psOrganizerName, psOrganizerEmail, "{" + psUID + "}", psSummary, psSubject, DateTime.Now.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), psUser);
+            strICAL = String.Format(strICLTypeText, dtStart.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), dtEnd.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), ICalText(psLocation), psOrganizerName, psOrganizerEmail, "{" + psUID + "}", ICalText(psSummary), ICalText(psSubject), DateTime.Now.ToUniversalTime().ToString("yyyyMMddTHHmmssZ"), psUser);
             // iCalendar lines end in CRLF (RFC 5545) whatever the host's newline; the 7bit part is sent as it is.
             strICAL = strICAL.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
@@ -527,5 +527,13 @@ public class FSEmail
         }
 
         return pRes;
+    }
+    /// <summary>
+    /// Escapes an iCalendar TEXT value (RFC 5545): backslash, semicolon and comma get a backslash,
+    /// and a line break becomes \n. A null value gives an empty text.
+    /// </summary>
+    private static String ICalText(String psText)
+    {
+        return globals.GetString(psText).Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\\n").Replace("\n", "\\n").Replace("\r", "\\n");
     }
 }

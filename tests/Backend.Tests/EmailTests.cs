@@ -61,6 +61,13 @@ namespace Backend.Tests
             Assert.Equal(2, Array.FindAll(m, x => x.Contains("METHOD:REQUEST")).Length);
             Assert.Contains("METHOD:CANCEL", Array.Find(m, x => x.Contains("METHOD:CANCEL")));
             Assert.Contains("UID:{T1}", m[0]);
+            // text values are escaped in the calendar part
+            string odd = "Odd " + Guid.NewGuid().ToString("N");
+            db.Value("select dbo.SendEmailEvent('2026-12-20 09:00', '2026-12-20 10:00', '" + odd + ", front; back', 'Call Ann\nJam', 'Acme\n12 Main St, Springfield', 'Ann', 'ann@example.com', 'Office', 'office@example.com', '127.0.0.1', " + Port + ", 10000, '', '', 0, 'T1', 0)");
+            m = Delivered("Subject: " + odd);
+            Assert.Contains("SUMMARY:" + odd + "\\, front\\; back", m[0]);
+            Assert.Contains("LOCATION:Acme\\n12 Main St\\, Springfield", m[0]);
+            Assert.Contains("DESCRIPTION:Call Ann\\nJam\\N", m[0]);
         }
 
         [Fact]
