@@ -147,7 +147,7 @@ public class Incomingmail
                         {
                             //email found for applies to a different customer record
                             param.Add(dData["FromEmail"].ToString());
-                            param.Add(dataRow["CustUID"].ToString());
+                            param.Add(dIssue["CustUID"].ToString());
                             DataRow dCust = dbRoutines.getDataRow("Select * from CustCont where Email = @p1 and CustUID = @p2", param);
                             if (dCust != null)
                             {

@@ -208,6 +208,12 @@ namespace Backend.Tests
             Assert.Equal("tom", r["AssignedTo"]);
             Assert.Equal("It jams<div>*************************<br>Still jams</div>", r["Problem"]);
             Assert.Equal("Lee Corp", r["lead"]);
+            // an account number of another customer links that customer's contact with the sender's email
+            t = db.Run(@"insert into Cust (UID, Name, AccountNumber) values ('C2', 'Beta', 'B-200')
+                insert into CustCont (UID, CustUID, Name, Email) values ('K2', 'C2', 'Ann', 'ann@example.com')
+                insert into IncomingMail (UID, Type, FromEmail, FromName, Subject, Body, RecData) values ('M5', 'Issue', 'ann@example.com', 'Ann', 'Scanner', 'x', '<accountnumber>B-200</accountnumber>')
+                select CustUID, CustContUID from Issue where Title = 'Scanner'");
+            Assert.Equal(new object[] { "C2", "K2" }, t.Rows[0].ItemArray);
         }
 
         [Fact]
