@@ -104,6 +104,7 @@ public class wsCalls
                 }
                 catch
                 {
+                    throw;
                 }
             }
         }

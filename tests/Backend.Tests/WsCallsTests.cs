@@ -66,6 +66,10 @@ namespace Backend.Tests
                 select ScheduledHours, EndDateTime from OrderTask");
             Assert.Equal(8m, Dec(t.Rows[0]["ScheduledHours"]));
             Assert.Equal(new DateTime(2024, 3, 1, 16, 0, 0), t.Rows[0]["EndDateTime"]);
+            // a task that the table refuses fails the call
+            db.Run("alter table OrderTask add constraint CK_OrderTask_Hours check (ScheduledHours <= 24)");
+            Assert.Contains("check constraint", db.Fails("exec dbo.startWSTask 'tom', 'pw1', 'S1', '2024-03-01 08:00', '2024-03-03 10:30'"));
+            Assert.Equal(1, db.Value("select count(*) from OrderTask"));
         }
 
         [Fact]
