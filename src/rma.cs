@@ -676,9 +676,8 @@ public class RMA
                 dDetail = dbRoutines.getDataByUID("MatDetail", dNew["StockUID"].ToString());
                 if (dDetail != null)
                 {
-                    // On delete, Available is set again from the detail's Quantity plus the part
-                    // of the line not yet received. It is not adjusted from its current value.
-                    tAmt = globals.GetDecimal(dDetail["Quantity"].ToString());
+                    // On delete, Available is raised by the part of the line not yet received.
+                    tAmt = globals.GetDecimal(dDetail["Available"].ToString());
                     rqdif = globals.GetDecimal(dNew["QUANTITY"].ToString()) - globals.GetDecimal(dNew["ActualQty"].ToString());
                     dDetail["Available"] = tAmt + rqdif;
                     dbRoutines.UpdateTable(dDetail, "MatDetail", "Available");

@@ -101,6 +101,13 @@ namespace Backend.Tests
             DataTable t = db.Run("select LinkStatusCode, OutForRMA from CustEquip");
             Assert.Equal(2, t.Rows[0]["LinkStatusCode"]);
             Assert.Equal(false, t.Rows[0]["OutForRMA"]);
+            // A line deleted while 2 of the stock are reserved gives back only its own 3.
+            db.Run(Rma(2, 3, 0) + @"alter table CustEquip disable trigger all
+                insert into CustEquip (UID, ItemUID, LinkStatusCode, Quantity, MatDetailUID) select 'CE2', 'I1', 1, 2, UID from MatDetail
+                alter table CustEquip enable trigger all
+                update MatDetail set Available = Available - 2
+                delete from RMAItem");
+            Assert.Equal(8m, db.Value("select Available from MatDetail"));
         }
 
         [Fact]
