@@ -711,7 +711,8 @@ public class OrderMat
 
     /// <summary>
     /// Cost and retail are refilled from package, inventory or vendor data. Each later lookup that
-    /// returns a row replaces the values found earlier, and the vendor item lookup comes last.
+    /// returns a row replaces the values found earlier, and the vendor item lookup comes last. A
+    /// generated group package adds up the sums of its vendor, inventory and service members.
     /// </summary>
     public static void CalcMatValues(DataRow oTable) {
         decimal tRetail;
@@ -754,13 +755,13 @@ public class OrderMat
                                 }
                                 dRow = dbRoutines.getDataRow("Select sum(cost) as cost, sum(retail" + curLevel +") as retail from inventory where UID in (Select ItemUID from Packitem where coalesce(len(vItemUID), 0) = 0 and PackUID = @p1)", oTable["ItemUID"]);
                                 if (dRow != null) {
-                                    sCost = globals.GetDecimal(dRow["cost"].ToString());
-                                    retail =  globals.GetDecimal(dRow["Retail"].ToString());
+                                    sCost += globals.GetDecimal(dRow["cost"].ToString());
+                                    retail +=  globals.GetDecimal(dRow["Retail"].ToString());
                                 }
                                 dRow = dbRoutines.getDataRow("Select sum(cost) as cost, sum(retail) as retail from ServiceItem where UID in (Select ItemUID from Packitem where PackUID = @p1)", oTable["ItemUID"]);
                                 if (dRow != null) {
-                                    sCost = globals.GetDecimal(dRow["cost"].ToString());
-                                    retail = sCost + globals.GetDecimal(dRow["Retail"].ToString());
+                                    sCost += globals.GetDecimal(dRow["cost"].ToString());
+                                    retail += globals.GetDecimal(dRow["Retail"].ToString());
                                 }
                             } else {
                                 sCost = globals.GetDecimal(uRow["SUMCOST"].ToString());

@@ -425,6 +425,17 @@ namespace Backend.Tests
             db.Run("update ROTask set FreqIndex = 0 update ROMat set FreqIndex = 0, NextDate = '2090-03-02'");
             Assert.Equal(4, db.Value("declare @n int, @t varchar(30) exec dbo.GenerateRecurOrders '2090-03-02', '2090-03-05', '', 'U1', @n output, @t output select @n"));
             Assert.Equal(new DateTime(2090, 3, 6), db.Value("select NextDate from ROTask"));
+            // a generated group package is priced from all its members: vendor 3/5, inventory 4/7, service 10/20
+            db.Run(@"insert into Inventory (UID, Name, Cost, Retail1) values ('I1', 'Widget', 4, 7)
+                insert into VendItem (UID, Cost, Retail) values ('VI1', 3, 5)
+                insert into ServiceItem (UID, Name, Cost, Retail) values ('SV1', 'Fit', 10, 20)
+                insert into Package (UID, Name, Generate, AsGroup) values ('PK1', 'Kit', 1, 1)
+                insert into PackItem (UID, PackUID, VItemUID, ItemUID, isLabor, Quantity) values ('PI1', 'PK1', 'VI1', null, 0, 1), ('PI2', 'PK1', null, 'I1', 0, 1), ('PI3', 'PK1', null, 'SV1', 1, 1)
+                insert into ROMat (UID, OrderUID, ItemName, ItemUID, IsPackage, AsGroup, GeneratePrice, PriceLevel, Quantity, NextDate, FreqIndex, Duration) values ('RM2', 'RO1', 'Kit', 'PK1', 1, 1, 1, 1, 1, '2090-04-02', 2, 1)
+                declare @n int, @t varchar(30) exec dbo.GenerateRecurOrders '2090-04-02', '2090-04-02', '', 'U1', @n output, @t output");
+            DataRow p = db.Run("select Cost, Retail from OrderMat where IsPackage = 1").Rows[0];
+            Assert.Equal(17m, p["Cost"]);
+            Assert.Equal(32m, p["Retail"]);
         }
 
         [Fact]
