@@ -294,11 +294,11 @@ public class Order
 					}
 					if (dbglobals.doEmail())
 					{
-                        Issue.EmailTicketStatusChange(dRow, dDeleted, true);
-                        FSEvents.AddTaskEmail(dRow, true, false);
+                        Issue.EmailTicketStatusChange(dRow, dDeleted, false);
+                        FSEvents.AddTaskEmail(dRow, false, false);
                         if (dDeleted == null || !dRow["OrderStatusUID"].Equals(dDeleted["OrderStatusUID"]) ||
                           (dRow.Table.Columns.IndexOf("SERVREQ") > -1 && dDeleted.Table.Columns.IndexOf("SERVREQ") > -1 &&
-                          !string.Equals(globals.GetString(dRow["ServReq"].ToString()), globals.GetString(dDeleted["servReq"].ToString())))) FSEvents.AddOrderStatusEmail(dRow, dDeleted, true);
+                          !string.Equals(globals.GetString(dRow["ServReq"].ToString()), globals.GetString(dDeleted["servReq"].ToString())))) FSEvents.AddOrderStatusEmail(dRow, dDeleted, false);
 						if (dbglobals.GetValueSetting("FCPOSEMAIL").Equals("1")) FSEvents.AddFCPOSEmail(dRow, false, false);
 					}
 					if (!DoSetTech &&

@@ -121,6 +121,12 @@ namespace Backend.Tests
             t = db.Run(@"delete from Install where UID = 'I1'
                 select (select count(*) from OrderMat) as m, (select count(*) from OrderTask) as k");
             Assert.Equal(new object[] { 0, 1 }, t.Rows[0].ItemArray);
+            // with email on, the published task of an install order is mailed under the Install module (9)
+            db.Run(@"insert into SMPUser (UID, Name, EmailAdd) values ('U9', 'Tom', 'tom@example.com')
+                insert into OrderTask (UID, OrderUID, TechUID, Tech, publish) values ('T2', 'I2', 'U9', 'Tom', 1)
+                insert into sys.assemblies (name) values ('FieldScheduler')
+                update Install set Summary = 'Cams' where UID = 'I2'");
+            Assert.Equal(9, db.Value("select ModuleID from RecNotes where Subject = 'Email Sent to  Tom'"));
         }
 
         [Fact]
