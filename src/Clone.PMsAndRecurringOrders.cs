@@ -724,7 +724,7 @@ public partial class Clone
             dbRoutines.ExecQuery("Update a set a.Description = b.Description from rodetail a, propdetail b, " + tID + " c "
             + "where a.UID = c.NewUID and b.UID = c.OldUID and a.Description <> b.Description");
             dbRoutines.ExecQuery("Update a set a.LineNumber = b.LineNumber from rodetail a, propdetail b, " + tID + " c "
-                + "where a.UID = c.NewUID and b.UID = c.OldUID and a.LineNumber <> b.LineNumber");
+                + "where a.UID = c.NewUID and b.UID = c.OldUID and (a.LineNumber is null or a.LineNumber <> b.LineNumber)");
             dbRoutines.ExecQuery("Update a set a.Sequence = b.Sequence, a.PrintHide = b.PrintHide from rodetail a, propdetail b, " + tID + " c "
                 + "where a.UID = c.NewUID and b.UID = c.OldUID");
             // The no-change update on type 9 lines is kept on purpose: it makes their update

@@ -499,8 +499,9 @@ namespace Backend.Tests
         public void ConvertProposalToROMovesTheRecurringLinesOnce()
         {
             using Db db = new Db();
-            db.Run(Proposal + "update PropDetail set NextDate = '2090-03-10', Duration = 1, FreqIndex = 2 where DetailUID = 'PT1'");
+            db.Run(Proposal + "update PropDetail set NextDate = '2090-03-10', Duration = 1, FreqIndex = 2, LineNumber = '7' where DetailUID = 'PT1'");
             string r = (string)db.Value("declare @r varchar(20) exec dbo.ConvertProposalToRO 'P1', 'U1', @r output select @r");
+            Assert.Equal("7", db.Value("select LineNumber from RODetail where OrderUID = '" + r + "'"));
             Assert.Equal("C1", db.Value("select CustUID from ROOrder where UID = '" + r + "'"));
             Assert.Equal(10m, db.Value("select BillHours from ROTask where OrderUID = '" + r + "'"));
             Assert.Equal(1, db.Value("select count(*) from RODetail where OrderUID = '" + r + "'"));
