@@ -891,9 +891,10 @@ using System.Collections.Generic;
                 eList.Add(dRow["DetailUID"]);
          
                 // The extra condition leaves children that already match untouched, so their own
-                // triggers do not fire for nothing. A null value on either side never compares as
-                // different, so such a child is left unchanged.
-                cmdStr = "set duration = @p1, FreqIndex = @p2, Frequency = @p3, NextDate = @p4 where UID = @p5 and (duration <> @p1 or freqIndex <> @p2 or frequency <> @p3 or nextDate <> @p4)";
+                // triggers do not fire for nothing. A child value that is still null counts as
+                // different when the parent has a value; a null parent value alone is no change.
+                cmdStr = "set duration = @p1, FreqIndex = @p2, Frequency = @p3, NextDate = @p4 where UID = @p5 and (duration <> @p1 or freqIndex <> @p2 or frequency <> @p3 or nextDate <> @p4"
+                    + " or (duration is null and @p1 is not null) or (freqIndex is null and @p2 is not null) or (frequency is null and @p3 is not null) or (nextDate is null and @p4 is not null))";
 
                 //Update the Schedule Parts, Tasks and fees
                 dbRoutines.execQuery("Update roMat " + cmdStr, eList);

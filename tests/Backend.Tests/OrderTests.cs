@@ -292,6 +292,10 @@ namespace Backend.Tests
                 update RODetail set NextDate = '2024-04-01', Duration = 3 where DetailUID = 'RM2'
                 select m.NextDate, m.Duration, o.NextGeneration from ROMat m, ROOrder o where m.UID = 'RM2' and o.UID = m.OrderUID");
             Assert.Equal(new object[] { new DateTime(2024, 4, 1), 3, new DateTime(2024, 4, 1) }, t.Rows[0].ItemArray);
+            // a material without a date yet takes the date given to its line
+            Assert.Equal(new DateTime(2024, 5, 1), db.Value(@"insert into ROMat (UID, OrderUID, Quantity, Retail, Duration, FreqIndex, Frequency) values ('RM3', 'R1', 1, 10, 1, 2, 'Monthly')
+                update RODetail set NextDate = '2024-05-01' where DetailUID = 'RM3'
+                select NextDate from ROMat where UID = 'RM3'"));
         }
 
         [Fact]
