@@ -488,6 +488,9 @@ namespace Backend.Tests
             Assert.Equal(2, db.Value("select count(*) from OrderServices where ServiceDesc = 'Boiler check' and CustEQItem = 'Boiler'"));
             Assert.Equal(2, db.Value("select count(*) from Repair"));
             Assert.Equal(0, db.Value("declare @n int, @t varchar(30) exec dbo.GeneratePMs '2090-01-01', '2090-02-10', 'NOPE', @n output, @t output select @n"));
+            // a one-off in the range is generated once though the range starts after today (the index fails a repeat instead of looping)
+            db.Run("create unique index PMDate on Service (PMUID, DateTimeIn) insert into PM (UID, CustUID, RecurType, SpecDate, NextDate, LastDate, GeneratedCount) values ('PM5', 'C2', 1, '2090-01-15', '2090-01-15', '2020-01-01', 0)");
+            Assert.Equal(1, db.Value("declare @n int, @t varchar(30) exec dbo.GeneratePMs '2090-01-01', '2090-02-10', '', @n output, @t output select @n"));
         }
 
         [Fact]
@@ -507,8 +510,9 @@ namespace Backend.Tests
         public void ConvertProposalToROMovesTheRecurringLinesOnce()
         {
             using Db db = new Db();
-            db.Run(Proposal + "update PropDetail set NextDate = '2090-03-10', Duration = 1, FreqIndex = 2 where DetailUID = 'PT1'");
+            db.Run(Proposal + "update PropDetail set NextDate = '2090-03-10', Duration = 1, FreqIndex = 2, LineNumber = '7' where DetailUID = 'PT1'");
             string r = (string)db.Value("declare @r varchar(20) exec dbo.ConvertProposalToRO 'P1', 'U1', @r output select @r");
+            Assert.Equal("7", db.Value("select LineNumber from RODetail where OrderUID = '" + r + "'"));
             Assert.Equal("C1", db.Value("select CustUID from ROOrder where UID = '" + r + "'"));
             Assert.Equal(10m, db.Value("select BillHours from ROTask where OrderUID = '" + r + "'"));
             Assert.Equal(1, db.Value("select count(*) from RODetail where OrderUID = '" + r + "'"));
