@@ -178,7 +178,7 @@ public partial class Clone {
       dbRoutines.ExecQuery("Update a set a.ParentUID = b.UID, a.ParentRecUID = b.RecUID from Orderdetail a, orderdetail b, " + IdTranslationTable + " c where a.UID = c.NewUID and b.UID = c.NewParentUID and coalesce(len(c.NewParentUID), 0) > 0");
       dbRoutines.ExecQuery("Update a set a.PrintHide = b.PrintHide from orderdetail a, propdetail b, " + IdTranslationTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.PrintHide <> b.PrintHide");
       dbRoutines.ExecQuery("Update a set a.Description = b.Description from orderdetail a, propdetail b, " + IdTranslationTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.Description <> b.Description");
-      dbRoutines.ExecQuery("Update a set a.LineNumber = b.LineNumber from orderdetail a, propdetail b, " + IdTranslationTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.LineNumber <> b.LineNumber");
+      dbRoutines.ExecQuery("Update a set a.LineNumber = b.LineNumber from orderdetail a, propdetail b, " + IdTranslationTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and (a.LineNumber is null or a.LineNumber <> b.LineNumber)");
 
       // This sets UID to itself, so no value changes. It still counts as an update, so any update
       // trigger on orderDetail runs for the type 9 rows of this invoice.

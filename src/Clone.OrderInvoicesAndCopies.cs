@@ -136,7 +136,7 @@ public partial class Clone {
 			dbRoutines.ExecQuery("Update a set a.Description = b.Description from orderdetail a, recurdetail b, " +
 				idTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.Description <> b.Description");
 			dbRoutines.ExecQuery("Update a set a.LineNumber = b.LineNumber from orderdetail a, recurdetail b, " +
-				idTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.LineNumber <> b.LineNumber");
+				idTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and (a.LineNumber is null or a.LineNumber <> b.LineNumber)");
 			dbRoutines.execQuery("update orderdetail set UID = UID where orderUID = @p1 and " +
 				"ItemTypeCode = 9",dInvoice["UID"]);
 
@@ -493,7 +493,7 @@ public partial class Clone {
 			dbRoutines.ExecQuery("Update a set a.Description = b.Description from orderdetail a, orderdetail b, " +
 				idTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.Description <> b.Description");
 			dbRoutines.ExecQuery("Update a set a.LineNumber = b.LineNumber from orderdetail a, orderdetail b, " +
-				idTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and a.LineNumber <> b.LineNumber");
+				idTable + " c where a.UID = c.NewUID and b.UID = c.OldUID and (a.LineNumber is null or a.LineNumber <> b.LineNumber)");
 			dbRoutines.execQuery("update orderdetail set UID = UID where orderUID = @p1  and " +
 				"ItemTypeCode = 9",dOrder["UID"]);
 		} catch (Exception ex) {

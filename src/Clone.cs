@@ -750,7 +750,7 @@ public partial class Clone
                 dbRoutines.ExecQuery("Update a set a.Description = b.Description from orderdetail a, propdetail b, " + tIDLink + " c " +
                                     "where a.UID = c.NewUID and b.UID = c.OldUID and a.Description <> b.Description");
                 dbRoutines.ExecQuery("Update a set a.LineNumber = b.LineNumber from orderdetail a, propdetail b, " + tIDLink + " c " +
-                                    "where a.UID = c.NewUID and b.UID = c.OldUID and a.LineNumber <> b.LineNumber");
+                                    "where a.UID = c.NewUID and b.UID = c.OldUID and (a.LineNumber is null or a.LineNumber <> b.LineNumber)");
                 // This is a no-op update on item type 9 rows of the order. Its only effect is to
                 // fire any update triggers on those rows.
                 dbRoutines.execQuery("update orderdetail set UID = UID where orderUID = @p1 and ItemTypeCode = 9", dOrder["UID"]);

@@ -49,8 +49,9 @@ namespace Backend.Tests
         public void ConvertProposalToOrderMakesTheOrderAndMarksTheProposal()
         {
             using Db db = new Db();
-            db.Run(Proposal);
+            db.Run(Proposal + "update PropDetail set LineNumber = '7' where DetailUID = 'PT1'");
             string r = (string)db.Value("declare @r varchar(20) exec dbo.ConvertProposalToOrder 'P1', 1, 0, 'U1', 0, 100, @r output select @r");
+            Assert.Equal("7", db.Value("select LineNumber from OrderDetail where ItemTypeCode = 1 and OrderUID = '" + r + "'"));
             DataRow o = db.Run("select * from Service where UID = '" + r + "'").Rows[0];
             Assert.Equal("P1", o["ProposalUID"]);
             Assert.Equal(500, o["ProposalNumber"]);
@@ -98,8 +99,9 @@ namespace Backend.Tests
         public void ConvertProposalToInvoiceTakesThePercentOfTheCharges()
         {
             using Db db = new Db();
-            db.Run(Proposal);
+            db.Run(Proposal + "update PropDetail set LineNumber = '7' where DetailUID = 'PT1'");
             string r = (string)db.Value("declare @r varchar(20) exec dbo.ConvertProposalToInvoice 'P1', 'U1', 0, 0, 50, @r output select @r");
+            Assert.Equal("7", db.Value("select LineNumber from OrderDetail where ItemTypeCode = 1 and OrderUID = '" + r + "'"));
             DataRow i = db.Run("select * from Invoice where UID = '" + r + "'").Rows[0];
             Assert.Equal("P1", i["ProposalUID"]);
             Assert.Equal(false, i["IsFromOrder"]);
@@ -272,9 +274,10 @@ namespace Backend.Tests
         public void CreateInvoiceFromOrderInvoicesTheSelectedPart()
         {
             using Db db = new Db();
-            db.Run(Order);
+            db.Run(Order + "update OrderDetail set LineNumber = '7' where DetailUID = 'OT1'");
             string r = (string)db.Value(@"exec dbo.FillOrderSelectTable 50, 1, 1, '##tdO', '##tmO', 0, 'S1'
                 declare @r varchar(20) exec dbo.CreateInvoiceFromOrder 'S1', 50, 1, '##tdO', '##tmO', 0, @r output select @r");
+            Assert.Equal("7", db.Value("select LineNumber from OrderDetail where ItemTypeCode = 1 and OrderUID = '" + r + "'"));
             DataRow i = db.Run("select Labor, Materials, Service, Freight from Invoice where UID = '" + r + "'").Rows[0];
             Assert.Equal(240m, i["Labor"]);
             Assert.Equal(30m, i["Materials"]);
