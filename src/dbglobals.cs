@@ -862,9 +862,9 @@ public class dbglobals
                     taxRate = globals.GetDecimal(dCode["TaxRate"].ToString()) / 100;
                     if ((taxRate != 0) && (ItemTotal > 0) && (StoreIt))
                     {
-                        taxAmount = globals.FormatCurrency(ItemTotal * taxRate);
+                        taxAmount = globals.FormatCurrency(taxAmount + ItemTotal * taxRate);
                         WriteTaxTable(tTable, UID, globals.GetString(dCode["UID"].ToString()), globals.GetString(dCode["Name"].ToString()),
-                            globals.GetDecimal(dCode["TAXRATE"].ToString()), ItemTotal, taxAmount);
+                            globals.GetDecimal(dCode["TAXRATE"].ToString()), ItemTotal, globals.FormatCurrency(ItemTotal * taxRate));
                     }
                     else
                         taxAmount = globals.FormatCurrency(taxAmount + ItemTotal * taxRate);
