@@ -1129,6 +1129,7 @@ public class dbglobals
                 taxRows = dbRoutines.getDataSet("Select TaxUID, TaxCode, TaxRate, coalesce(sum(TaxedAmount), 0) as tAmount,  coalesce(sum(taxTotal), 0) as tTotal from " + tTable
                     + " Where OrderUID = @p1 Group by TaxUID, taxCode, TaxRate", dMaster["UID"]);
                 dbRoutines.execQuery("Delete from " + tTable + " Where OrderUID = @p1", dMaster["UID"]);
+                totalTax = 0;
                 if (taxRows == null)
                     totalTax = 0;
                 else if (taxRows.Tables.Count == 0)
