@@ -1408,6 +1408,7 @@ public class dbglobals
                         + " Where OrderUID = @p1 Group by TaxUID, taxCode, TaxRate", dMaster["UID"]);
                     dbRoutines.execQuery("Delete from " + tTable + " Where OrderUID = @p1", dMaster["UID"]);
                     totalTax = 0;
+                    taxAmount = 0;
                     if (dTotals == null)
                         taxAmount = 0;
                     else if (dTotals.Tables.Count == 0)
