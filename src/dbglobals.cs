@@ -1008,7 +1008,7 @@ public class dbglobals
                     payTaxUID = groupUID;
                 if (((groupUID == "") && (!(globals.GetBoolean(dSetup["PREPAIDASPAYMENT"].ToString())))) || (groupUID != ""))
                 {
-                    totalTax = totalTax + CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["PrepaidTaxable"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
+                    totalTax = totalTax - CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["PrepaidTaxable"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
                     deducted = deducted + globals.GetDecimal(dMaster["PrepaidTaxable"].ToString());
                 }
             }
@@ -1019,7 +1019,7 @@ public class dbglobals
             if (((groupUID == "") && (globals.GetBoolean(dSetup["DISCOUNTBEFORETAX"].ToString()))) || (groupUID != ""))
             {
                 deducted = deducted + globals.GetDecimal(dMaster["DiscountAmt"].ToString());
-                totalTax = totalTax + CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["DiscountAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
+                totalTax = totalTax - CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["DiscountAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
             }
             if (RecType == 3)
             {
@@ -1030,7 +1030,7 @@ public class dbglobals
                 if (((groupUID == "") && (globals.GetBoolean(dSetup["CREDITBEFORETAX"].ToString()))) || (groupUID != ""))
                 {
                     deducted = deducted + globals.GetDecimal(dMaster["CREDITAMT"].ToString());
-                    totalTax = totalTax + CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["CreditAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
+                    totalTax = totalTax - CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["CreditAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
                 }
             }
             taxable = laborAmt + matAmt + serviceAmt + otherAmt;
