@@ -1035,7 +1035,7 @@ public class dbglobals
             }
             taxable = laborAmt + matAmt + serviceAmt + otherAmt;
             if (groupUID != "")
-                totalTax = totalTax + CalcItemTaxes(groupUID, taxable, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
+                totalTax = totalTax + CalcItemTaxes(groupUID, taxable - otherAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
             else if (globals.GetInt(dMaster["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedMatItemUID"].ToString()), "");

@@ -278,15 +278,15 @@ namespace Backend.Tests
         public void CanadianRecurringTaxesTheDiscountedAmount()
         {
             using Db db = new Db();
-            // 100 material and a 10 discount leave 90 taxable at 8%.
+            // 100 material, 10 other charges and a 10 discount leave 100 taxable at 8%.
             db.Run(Setup + @"
                 update smplinksetup set CountryCode = 'CA'
-                insert into Recurring (UID, CustUID, TaxGroupUID, DiscountAmt) values ('R1', 'C1', 'TG1', 10)
+                insert into Recurring (UID, CustUID, TaxGroupUID, DiscountAmt, OtherCharges) values ('R1', 'C1', 'TG1', 10, 10)
                 insert into RecurMat (UID, OrderUID, Quantity, Retail, TotalRetail, NonTaxable) values ('RM1', 'R1', 2, 50, 100, 0)");
             DataRow r = db.Run("select SubTotal, TaxSubTotal, SalesTax from Recurring").Rows[0];
-            Assert.Equal(100m, r["SubTotal"]);
-            Assert.Equal(90m, r["TaxSubTotal"]);
-            Assert.Equal(7.2m, r["SalesTax"]);
+            Assert.Equal(110m, r["SubTotal"]);
+            Assert.Equal(100m, r["TaxSubTotal"]);
+            Assert.Equal(8m, r["SalesTax"]);
         }
 
         [Fact]
