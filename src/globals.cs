@@ -10,7 +10,7 @@ using System.Reflection;
 
 public class globals
 {
-    static readonly Random seq = new Random();
+    static readonly Random seq = Random.Shared;
 
     #region Enums
 
