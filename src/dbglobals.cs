@@ -862,9 +862,9 @@ public class dbglobals
                     taxRate = globals.GetDecimal(dCode["TaxRate"].ToString()) / 100;
                     if ((taxRate != 0) && (ItemTotal > 0) && (StoreIt))
                     {
-                        taxAmount = globals.FormatCurrency(ItemTotal * taxRate);
+                        taxAmount = globals.FormatCurrency(taxAmount + ItemTotal * taxRate);
                         WriteTaxTable(tTable, UID, globals.GetString(dCode["UID"].ToString()), globals.GetString(dCode["Name"].ToString()),
-                            globals.GetDecimal(dCode["TAXRATE"].ToString()), ItemTotal, taxAmount);
+                            globals.GetDecimal(dCode["TAXRATE"].ToString()), ItemTotal, globals.FormatCurrency(ItemTotal * taxRate));
                     }
                     else
                         taxAmount = globals.FormatCurrency(taxAmount + ItemTotal * taxRate);
@@ -1008,7 +1008,7 @@ public class dbglobals
                     payTaxUID = groupUID;
                 if (((groupUID == "") && (!(globals.GetBoolean(dSetup["PREPAIDASPAYMENT"].ToString())))) || (groupUID != ""))
                 {
-                    totalTax = totalTax + CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["PrepaidTaxable"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
+                    totalTax = totalTax - CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["PrepaidTaxable"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
                     deducted = deducted + globals.GetDecimal(dMaster["PrepaidTaxable"].ToString());
                 }
             }
@@ -1019,7 +1019,7 @@ public class dbglobals
             if (((groupUID == "") && (globals.GetBoolean(dSetup["DISCOUNTBEFORETAX"].ToString()))) || (groupUID != ""))
             {
                 deducted = deducted + globals.GetDecimal(dMaster["DiscountAmt"].ToString());
-                totalTax = totalTax + CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["DiscountAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
+                totalTax = totalTax - CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["DiscountAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
             }
             if (RecType == 3)
             {
@@ -1030,12 +1030,12 @@ public class dbglobals
                 if (((groupUID == "") && (globals.GetBoolean(dSetup["CREDITBEFORETAX"].ToString()))) || (groupUID != ""))
                 {
                     deducted = deducted + globals.GetDecimal(dMaster["CREDITAMT"].ToString());
-                    totalTax = totalTax + CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["CreditAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
+                    totalTax = totalTax - CalcItemTaxes(payTaxUID, globals.GetDecimal(dMaster["CreditAmt"].ToString()), false, globals.GetString(dMaster["UID"].ToString()), tTable);
                 }
             }
             taxable = laborAmt + matAmt + serviceAmt + otherAmt;
             if (groupUID != "")
-                totalTax = totalTax + CalcItemTaxes(groupUID, taxable, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
+                totalTax = totalTax + CalcItemTaxes(groupUID, taxable - otherAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
             else if (globals.GetInt(dMaster["InvoiceTypeCode"].ToString()) == (int)globals.InvoiceTypes.tFixedFeeInv)
             {
                 taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedMatItemUID"].ToString()), "");
@@ -1129,6 +1129,7 @@ public class dbglobals
                 taxRows = dbRoutines.getDataSet("Select TaxUID, TaxCode, TaxRate, coalesce(sum(TaxedAmount), 0) as tAmount,  coalesce(sum(taxTotal), 0) as tTotal from " + tTable
                     + " Where OrderUID = @p1 Group by TaxUID, taxCode, TaxRate", dMaster["UID"]);
                 dbRoutines.execQuery("Delete from " + tTable + " Where OrderUID = @p1", dMaster["UID"]);
+                totalTax = 0;
                 if (taxRows == null)
                     totalTax = 0;
                 else if (taxRows.Tables.Count == 0)
@@ -1407,6 +1408,7 @@ public class dbglobals
                         + " Where OrderUID = @p1 Group by TaxUID, taxCode, TaxRate", dMaster["UID"]);
                     dbRoutines.execQuery("Delete from " + tTable + " Where OrderUID = @p1", dMaster["UID"]);
                     totalTax = 0;
+                    taxAmount = 0;
                     if (dTotals == null)
                         taxAmount = 0;
                     else if (dTotals.Tables.Count == 0)
