@@ -491,9 +491,9 @@ namespace Backend.Tests
             Assert.Equal(2, db.Value("select count(*) from OrderServices where ServiceDesc = 'Boiler check' and CustEQItem = 'Boiler'"));
             Assert.Equal(2, db.Value("select count(*) from Repair"));
             Assert.Equal(0, db.Value("declare @n int, @t varchar(30) exec dbo.GeneratePMs '2090-01-01', '2090-02-10', 'NOPE', @n output, @t output select @n"));
-            // a one-off in the range is generated once though the range starts after today (the index fails a repeat instead of looping)
-            db.Run("create unique index PMDate on Service (PMUID, DateTimeIn) insert into PM (UID, CustUID, RecurType, SpecDate, NextDate, LastDate, GeneratedCount) values ('PM5', 'C2', 1, '2090-01-15', '2090-01-15', '2020-01-01', 0)");
-            Assert.Equal(1, db.Value("declare @n int, @t varchar(30) exec dbo.GeneratePMs '2090-01-01', '2090-02-10', '', @n output, @t output select @n"));
+            // one-offs in the range, one never generated yet, are generated once though the range starts after today (the index fails a repeat instead of looping)
+            db.Run("create unique index PMDate on Service (PMUID, DateTimeIn) insert into PM (UID, CustUID, RecurType, SpecDate, NextDate, LastDate, GeneratedCount) values ('PM5', 'C2', 1, '2090-01-15', '2090-01-15', '2020-01-01', 0), ('PM6', 'C2', 1, '2090-01-20', '2090-01-20', null, 0)");
+            Assert.Equal(2, db.Value("declare @n int, @t varchar(30) exec dbo.GeneratePMs '2090-01-01', '2090-02-10', '', @n output, @t output select @n"));
         }
 
         [Fact]
