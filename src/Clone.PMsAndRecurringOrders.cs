@@ -38,9 +38,9 @@ public partial class Clone
                 // @p1 is StartDate, @p2 is the current time, @p3 is EndDate and @p4 is today's
                 // date, in the order they were added to args. RecurType 1 is a one-off on SpecDate
                 // and is only taken while LastDate is empty or before both StartDate and today (a
-                // generation sets it to today, so the rerun below does not take it again) and no EndDate is
-                // set; other types are due once NextDate reaches EndDate, or when NextDate is
-                // empty but an end count has not been reached.
+                // generation sets it to today, so the rerun below does not take it again) and no
+                // EndDate is set; other types are due once NextDate reaches EndDate, or when
+                // NextDate is empty but an end count has not been reached.
                 sSQL = "(LastDate is null or LastDate <= @p1) and (endDate is null or endDate >= @p2) and ((RecurType <> 1 and (NextDate <= @p3) or ((NextDate is null) and (Ends = 'true') and (GeneratedCount < EndAfter))) or "
                     + " (RecurType = 1 and (LastDate is null or (LastDate < @p1 and LastDate < @p4)) and SpecDate >= "
                     + " @p1 and SpecDate <= @p3 and EndDate is null))";

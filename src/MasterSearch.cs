@@ -25,6 +25,10 @@ public class MasterSearch
         string funcString = "MasterSearchRoutines.BuildSearchQuery " + globals.QuotedStr(tName) + ", " + nLimit.ToString() + ", " + globals.QuotedStr(sValue) + ", " + globals.QuotedStr(Exact.ToString()) + ", " + aSearchType.ToString() + ", " + globals.QuotedStr(doName.ToString()) + ", " + globals.QuotedStr(doItems.ToString()) + ", " + globals.QuotedStr(doSerial.ToString()) + ", " + globals.QuotedStr(doNumber.ToString()) + ", " + globals.QuotedStr(doNotes.ToString()) + ", " + globals.QuotedStr(SortOrder);
         try
         {
+            // The sort order is a whole ORDER BY clause: only the result's own columns may stand in it.
+            string sortColumn = @"(UID|JumpMod|MasterUID|Name|Phone|Contact|CustName|MMod|iDesc|\d+)(\s+(asc|desc))?";
+            if (!Regex.IsMatch(SortOrder, @"^\s*(order\s+by\s+" + sortColumn + @"(\s*,\s*" + sortColumn + @")*)?\s*$", RegexOptions.IgnoreCase))
+                throw new ArgumentException("Invalid sort order: " + SortOrder);
             sType = (globals.tSearchType)aSearchType;
             foreach (string checkString in sValue.Split('|'))
             {
@@ -225,10 +229,6 @@ public class MasterSearch
             LQuery.Add("Select m.UID, m.JumpMod, m.MasterUID, m.Name, m.Phone, m.Contact, m.CustName, '" + System.Convert.ToInt32(globals.tSubModule.tsVendors) + "' as MMod, 'Vendor' as iDesc");
             LQuery.Add("from " + ttName + " m, Vendor s");
             LQuery.Add("where m.MasterUID = s.UID");
-            // The sort order is a whole ORDER BY clause: only the result's own columns may stand in it.
-            string sortColumn = @"(UID|JumpMod|MasterUID|Name|Phone|Contact|CustName|MMod|iDesc|\d+)(\s+(asc|desc))?";
-            if (!Regex.IsMatch(SortOrder, @"^\s*(order\s+by\s+" + sortColumn + @"(\s*,\s*" + sortColumn + @")*)?\s*$", RegexOptions.IgnoreCase))
-                throw new ArgumentException("Invalid sort order: " + SortOrder);
             LQuery.Add(SortOrder);
 
             dbRoutines.ExecQuery(globals.ListToString(LQuery));
