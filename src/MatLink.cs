@@ -983,10 +983,11 @@ public class MatLink
                 dConDetail = dbRoutines.getDataSet(globals.ListToString(cmds), parms);
                 if ((dConDetail == null) || dConDetail.Tables["Table"].Rows.Count == 0)
                 {
+                    // Without a zone, stock at any other location is taken next.
                     cmds.Clear();
                     cmds.Add("Select UID, Unallocated from InvenDetail where Unallocated > 0 and ItemUID = @p1");
-                    cmds.Add("and LocationUID = @p2 order by unallocated desc");
-                    dConDetail = dbRoutines.getDataSet(globals.ListToString(cmds), parms);
+                    cmds.Add("order by unallocated desc");
+                    dConDetail = dbRoutines.getDataSet(globals.ListToString(cmds), ItemUID);
                     if ((dConDetail == null) || dConDetail.Tables["Table"].Rows.Count == 0)
                     {
                         cmds.Clear();
@@ -1006,9 +1007,11 @@ public class MatLink
             dConDetail = dbRoutines.getDataSet(globals.ListToString(cmds), parms);
             if ((dConDetail == null) || dConDetail.Tables["Table"].Rows.Count == 0)
             {
+                // With a zone, stock at the zone's other locations is taken next.
                 cmds.Clear();
+                parms[1] = ZoneUID;
                 cmds.Add("Select UID, Unallocated from InvenDetail where Unallocated > 0 and ItemUID = @p1");
-                cmds.Add("and LocationUID = @p2 Order by unallocated desc");
+                cmds.Add("and LocationUID in (Select UID from Location where ZoneUID = @p2) Order by unallocated desc");
                 dConDetail = dbRoutines.getDataSet(globals.ListToString(cmds), parms);
                 if ((dConDetail == null) || dConDetail.Tables["Table"].Rows.Count == 0)
                 {
@@ -1096,6 +1099,8 @@ public class MatLink
                             dNew["InvoicedQty"] = dNew["Quantity"];
                             dCustEQ["InvoicedQty"] = globals.GetDecimal(dCustEQ["InvoicedQty"].ToString()) - globals.GetDecimal(dNew["Quantity"].ToString());
                         }
+                        else
+                            dCustEQ["InvoicedQty"] = 0;
                         UpdateCustEQCodes(dNew, true);
                         dbRoutines.InsertRecord(dNew, "CustEquip");
                     }
@@ -1271,6 +1276,8 @@ public class MatLink
                         dNew["InvoicedQty"] = dNew["Quantity"];
                         dCustEQ["InvoicedQty"] = globals.GetDecimal(dCustEQ["InvoicedQty"].ToString()) - globals.GetDecimal(dNew["Quantity"].ToString());
                     }
+                    else
+                        dCustEQ["InvoicedQty"] = 0;
                     UpdateCustEQCodes(dNew, true);
                     dbRoutines.InsertRecord(dNew, "CustEquip");
                 }

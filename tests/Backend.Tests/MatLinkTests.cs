@@ -76,6 +76,12 @@ namespace Backend.Tests
                 select @before as before, Available from MatDetail where UID = 'MD1'");
             Assert.Equal(0m, Dec(t.Rows[0]["before"]));
             Assert.Equal(2m, Dec(t.Rows[0]["Available"]));
+
+            // allocating a link with no location: the default location L1 has no Bolt, so the stock at L2 is taken
+            t = db.Run(@"insert into CustEquip (UID, CustUID, ItemUID, OrderUID, Quantity, LinkStatusCode, LocationUID) values ('E9','C1','I2','S1',3,7,'')
+                update CustEquip set LinkStatusCode = 13 where UID = 'E9'
+                select LinkStatusCode, InvenDUID, LocationUID, Quantity from CustEquip where UID = 'E9'");
+            Assert.Equal(new object[] { 13, "ID2", "L2", 3m }, new[] { t.Rows[0][0], t.Rows[0][1], t.Rows[0][2], Dec(t.Rows[0][3]) });
         }
 
         [Fact]
@@ -101,9 +107,11 @@ namespace Backend.Tests
         public void CreateMatLinkHoldsLargestDetailFirstAndJitsTheShortfall()
         {
             using Db db = Open();
-            DataTable t = db.Run(D + @"exec dbo.CreateMatLink '', '', '', 10, 1, 0, 0, 'OM1', @c output, '', 0
+            DataTable t = db.Run(D + @"exec dbo.CreateMatLink '', '', '', 10, 1, 0, 0, 'OM1', @c output, '', 3
                 select UID, Quantity, LinkStatusCode, MatDetailUID, JitCount, ItemCost, case when UID = @c then 1 else 0 end as last
                 from CustEquip order by RecUID");
+            // the 3 invoiced stay on the first link only
+            Assert.Equal(new[] { 3m, 0m, 0m }, db.Run("select InvoicedQty from CustEquip order by RecUID").Rows.Cast<DataRow>().Select(r => Dec(r[0])));
             Assert.Equal(3, t.Rows.Count);
             Assert.Equal(("MD1", 6m, 4m), ((string)t.Rows[0]["MatDetailUID"], Dec(t.Rows[0]["Quantity"]), Dec(t.Rows[0]["ItemCost"])));
             Assert.Equal(("MD2", 2m, 4.5m), ((string)t.Rows[1]["MatDetailUID"], Dec(t.Rows[1]["Quantity"]), Dec(t.Rows[1]["ItemCost"])));
@@ -117,12 +125,12 @@ namespace Backend.Tests
         public void CreateMatLinkAllocatesUnallocatedStockOrHoldsWithAutoReserve()
         {
             using Db db = Open();
-            DataTable t = db.Run(D + @"exec dbo.CreateMatLink '', '', '', 10, 13, 0, 0, 'OM1', @c output, '', 0
-                select Quantity, LinkStatusCode, InvenDUID, JitCount from CustEquip order by RecUID");
+            DataTable t = db.Run(D + @"exec dbo.CreateMatLink '', '', '', 10, 13, 0, 0, 'OM1', @c output, '', 3
+                select Quantity, LinkStatusCode, InvenDUID, JitCount, InvoicedQty from CustEquip order by RecUID");
             Assert.Equal(2, t.Rows.Count);
-            Assert.Equal((8m, 13), (Dec(t.Rows[0]["Quantity"]), (int)t.Rows[0]["LinkStatusCode"]));
+            Assert.Equal((8m, 13, 3m), (Dec(t.Rows[0]["Quantity"]), (int)t.Rows[0]["LinkStatusCode"], Dec(t.Rows[0]["InvoicedQty"])));
             Assert.Equal("ID1", t.Rows[0]["InvenDUID"]);
-            Assert.Equal((2m, 9), (Dec(t.Rows[1]["Quantity"]), (int)t.Rows[1]["LinkStatusCode"]));
+            Assert.Equal((2m, 9, 0m), (Dec(t.Rows[1]["Quantity"]), (int)t.Rows[1]["LinkStatusCode"], Dec(t.Rows[1]["InvoicedQty"])));
             Assert.Equal(0m, Dec(db.Value("select Unallocated from InvenDetail where UID = 'ID1'")));
 
             t = db.Run(D + @"update Defaults set AutoReserve = 1
