@@ -1040,9 +1040,9 @@ public class dbglobals
             {
                 taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedMatItemUID"].ToString()), "");
                 fixedTax = fixedTax + CalcItemTaxes(taxUID, matAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
-                taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedLaborItemUID"].ToString()), "");
+                taxUID = GetItemTaxRate(false, false, globals.GetString(dMaster["FixedLaborItemUID"].ToString()), "DefaultLabor");
                 fixedTax = fixedTax + CalcItemTaxes(taxUID, laborAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
-                taxUID = GetItemTaxRate(true, false, globals.GetString(dMaster["FixedServiceItemUID"].ToString()), "");
+                taxUID = GetItemTaxRate(false, false, globals.GetString(dMaster["FixedServiceItemUID"].ToString()), "DefaultService");
                 fixedTax = fixedTax + CalcItemTaxes(taxUID, serviceAmt, StoreIt, globals.GetString(dMaster["UID"].ToString()), tTable);
                 dMaster["FixedTaxTotal"] = fixedTax;
                 totalTax = totalTax + fixedTax;
@@ -1654,7 +1654,7 @@ public class dbglobals
             {
                 bNone = false;
                 bOver = dNotInv < 0;
-                bSome = dInvQty > 1;
+                bSome = dInvQty > 0;
             }
             if (isProposal)
             {
@@ -3333,6 +3333,8 @@ public class dbglobals
                             if (globals.IsEmpty(tParent) == false)
                                 tMaster = tParent;
                         }
+                        else
+                            tParent = "";
                     }
                 }
             }
@@ -3349,6 +3351,7 @@ public class dbglobals
     {
         string tMaster, tSuper;
         DataRow dRow = null;
+        List<string> seen = new List<string>();
 
         result = true;
         if (SuperUID == "")
@@ -3364,8 +3367,9 @@ public class dbglobals
                 if (globals.IsEmpty(tSuper) == false)
                     tMaster = tSuper;
 
-                while ((globals.IsEmpty(tSuper) == false) && (result))
+                while ((globals.IsEmpty(tSuper) == false) && (result) && !seen.Contains(tSuper))
                 {
+                    seen.Add(tSuper);
                     if ((globals.IsEmpty(tSuper) == false) && (tSuper == UID))
                         result = false;
                     if (result)
@@ -3378,6 +3382,8 @@ public class dbglobals
                             if (globals.IsEmpty(tSuper) == false)
                                 tMaster = tSuper;
                         }
+                        else
+                            tSuper = "";
                     }
                 }
             }

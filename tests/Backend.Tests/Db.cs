@@ -43,6 +43,14 @@ namespace Backend.Tests
             return Shell.Tables.Count > 0 ? Shell.Tables[0] : null;
         }
 
+        /// <summary>Runs T-SQL that must end within the given seconds; fails the test when it does not (a loop that never ends).</summary>
+        public DataTable RunWithin(int seconds, string sql)
+        {
+            System.Threading.Tasks.Task<DataTable> run = System.Threading.Tasks.Task.Run(() => Run(sql));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(seconds)), "still running after " + seconds + " s: " + sql);
+            return run.Result;
+        }
+
         /// <summary>Runs T-SQL that must fail; returns the error text.</summary>
         public string Fails(string sql)
         {

@@ -243,7 +243,8 @@ namespace Backend.Tests
                 update OrderDetail set UID = UID where DetailUID = 'M1'
                 select d.InvoicedCount, d.InvoiceState, s.Invoiced from OrderDetail d, Service s where d.DetailUID = 'M1' and s.UID = d.OrderUID";
             db.Run("insert into OrderInvLink (UID, OrderUID, DetailUID) select 'L1', OrderUID, UID from OrderDetail where DetailUID = 'M1'");
-            Assert.Equal(new object[] { 1m, "Partial Invoiced", false }, db.Run(string.Format(link, 1, 50)).Rows[0].ItemArray);
+            // one of two units invoiced: the order is partly invoiced too
+            Assert.Equal(new object[] { 1m, "Partial Invoiced", true }, db.Run(string.Format(link, 1, 50)).Rows[0].ItemArray);
             Assert.Equal(new object[] { 3m, "Over Invoiced", true }, db.Run(string.Format(link, 3, 150)).Rows[0].ItemArray);
             Assert.Equal(new object[] { 2m, "Fully Invoiced", true }, db.Run(string.Format(link, 2, 100)).Rows[0].ItemArray);
             Assert.Equal(0, db.Value("delete from OrderDetail where DetailUID = 'M1' select count(*) from OrderMat"));

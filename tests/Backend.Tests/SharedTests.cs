@@ -313,6 +313,17 @@ namespace Backend.Tests
                 exec dbo.SuperValid 'U2', '', @f output
                 select @a, @b, @c, @d, @e, @f");
             Assert.Equal(new object[] { false, true, true, false, true, true }, t.Rows[0].ItemArray);
+            // an ancestor whose parent or supervisor is gone, and supervisors in a loop, end the walk
+            t = db.RunWithin(30, @"disable trigger all on Classes
+                insert into Classes (UID, Name, ParentUID) values ('F', 'f', 'GONE')
+                enable trigger all on Classes
+                insert into SMPUser (UID, Name, SupervisorUID) values ('U4', 'Away', 'GONE'), ('U5', 'Ping', 'U6'), ('U6', 'Pong', 'U5')
+                declare @a bit, @d bit, @e bit
+                exec dbo.ParentValid 'A', 'F', 'Classes', @a output
+                exec dbo.SuperValid 'U1', 'U4', @d output
+                exec dbo.SuperValid 'U1', 'U5', @e output
+                select @a, @d, @e");
+            Assert.Equal(new object[] { true, true, true }, t.Rows[0].ItemArray);
         }
 
         [Fact]
