@@ -1189,13 +1189,15 @@ public class wsCalls
                 if (tRow != null)
                 {
                     uID = tRow["SupervisorUID"].ToString();
+                    List<string> seen = new List<string>();
                     while (!globals.IsEmpty(uID) && !inLoop && uID != myUID)
                     {
+                        seen.Add(uID);
                         tRow = dbRoutines.getDataRow("Select UID, SupervisorUID from smpUser where UID = @p1", uID);
                         if (tRow != null)
                         {
                             uID = tRow["SupervisorUID"].ToString();
-                            if (globals.IsEmpty(uID) || uID == techUID || uID == myUID) inLoop = true;
+                            if (globals.IsEmpty(uID) || uID == techUID || uID == myUID || seen.Contains(uID)) inLoop = true;
                         }
                         else
                             inLoop = true;

@@ -313,6 +313,9 @@ namespace Backend.Tests
             Assert.True(E("'T1', 'P2', 1, 0"));
             Assert.False(E("'T1', 'P2', 1, 1"));
             Assert.False(E("'TX', 'O2', 0, 0"));
+            // T3 reports to A3, and A3 and B3 to each other: the walk ends
+            Assert.Equal(false, db.RunWithin(30, D + @"insert into SMPUser (UID, Name, IsActive, SupervisorUID, UserGroupUID) values ('T3','Tim',1,'A3','G1'), ('A3','Al',1,'B3','G1'), ('B3','Bo',1,'A3','G1')
+                exec dbo.canEditTimeSheet 'T3', 'O2', 0, 0, @b output select @b").Rows[0][0]);
         }
     }
 }
