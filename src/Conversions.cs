@@ -75,12 +75,14 @@ public class Conversions
               dbRoutines.UpdateFullRec(targ, "MatLink");
             }
             // Any quantity not covered by links becomes one extra row that keeps the equipment
-            // UID. For example, quantity 5 with links holding 3 gives a new row of 2.
+            // UID unless a link already holds it. For example, quantity 5 with links holding 3
+            // gives a new row of 2.
             if (bal < globals.GetDecimal(dr["Quantity"].ToString()))
             {
               drEQ = dbRoutines.NewRec("MatLink", "CV");
               dbRoutines.CopyRec(dr, drEQ);
-              drEQ["UID"] = dr["UID"].ToString();
+              if (dbRoutines.getDataByUID("MatLink", dr["UID"].ToString()) == null)
+                drEQ["UID"] = dr["UID"].ToString();
               drEQ["DateAdded"] = dr["AddDate"];
               drEQ["isEquipment"] = true;
               drEQ["Quantity"] = globals.GetDecimal(dr["Quantity"].ToString()) - bal;
@@ -109,6 +111,7 @@ public class Conversions
     catch (Exception e)
     {
       dbglobals.writeELog(methodName, e.Message, e);
+      dbRoutines.EnableAllTriggers();
       throw e;
     }
   }
@@ -386,6 +389,7 @@ public class Conversions
       dbRoutines.ExecQuery(globals.ListToString(p));
       // Collects every detail UID still present on orders, so that invoice links to removed lines
       // can be found.
+      dbRoutines.DropTempTable("##duid");
       p.Clear();
       p.Add("select uid");
       p.Add("into ##duid");
@@ -406,6 +410,7 @@ public class Conversions
     catch (Exception ex)
     {
       dbglobals.writeELog(methodName, ex.Message, ex);
+      dbRoutines.EnableAllTriggers();
       throw ex;
     }
   }

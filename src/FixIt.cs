@@ -16,8 +16,8 @@ public class FixIt
         try
         {
             // All triggers are off while the bulk fixes run, so per-row trigger logic does not
-            // fire on every updated row. They are turned back on only after the selected fix
-            // completes normally.
+            // fire on every updated row. They are turned back on after the selected fix, whether
+            // it completes or fails.
             dbRoutines.DisableAllTriggers();
             switch (afunction)
                {
@@ -45,6 +45,7 @@ public class FixIt
         catch (Exception ex)
         {
             dbglobals.writeELog(sProcName, ex.Message, ex);
+            dbRoutines.EnableAllTriggers();
             // The error is logged with the function number before it is rethrown, so the caller
             // still sees the failure.
             throw ex;

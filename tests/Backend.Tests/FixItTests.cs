@@ -34,6 +34,10 @@ namespace Backend.Tests
             Assert.Equal(0, db.Value(DisabledTriggers));
             db.Run("exec dbo.DoAFix 999");
             Assert.Equal(0, db.Value(DisabledTriggers));
+            // a fix that fails turns them back on too: lead LC cannot take the UID CA that a lead already holds
+            db.Run("insert into Cust (UID, Name, SalesUID) values ('CA', 'Acme', 'LC')\ninsert into Sales (UID, Name) values ('CA', 'Acme lead'), ('LC', 'Second lead')");
+            Assert.Contains("duplicate key", db.Fails("exec dbo.DoAFix 325"));
+            Assert.Equal(0, db.Value(DisabledTriggers));
         }
 
         [Fact]
@@ -257,6 +261,13 @@ namespace Backend.Tests
             Assert.Equal(new[] { "ML3", "keep" }, Column(db.Run("select CustEQUID from POItem order by UID")));
             Assert.Equal(0, db.Value("select (select count(*) from MatLink) + (select count(*) from CustEQ)"));
             Assert.Equal(0, db.Value(DisabledTriggers));
+            // a link that already holds the equipment's UID keeps it; the rest gets a new UID
+            t = db.Run(@"insert into CustEQ (UID, CustUID, Quantity, ItemName) values ('Q3', 'C3', 4, 'Hub')
+                insert into MatLink (UID, Quantity) values ('Q3', 1)
+                exec dbo.Process1119
+                select UID, Quantity from CustEquip where CustUID = 'C3' order by Quantity");
+            Assert.Equal(new object[] { "Q3", 1m }, t.Rows[0].ItemArray);
+            Assert.Equal(3m, t.Rows[1]["Quantity"]);
         }
 
         [Fact]
@@ -298,6 +309,9 @@ namespace Backend.Tests
                 select (select count(*) from OrderTask) as tasks, (select count(*) from OrderDetail) as lines,
                     (select count(*) from OrderInvLink l join OrderTask k on k.OrderDetailUID = l.DetailUID) as linked");
             Assert.Equal(new object[] { 3, 3, 3 }, t.Rows[0].ItemArray);
+            // run again in the same session: it runs through and turns the triggers back on
+            db.Run("exec dbo.Process1014");
+            Assert.Equal(0, db.Value(DisabledTriggers));
         }
 
         [Fact]
